@@ -1,0 +1,18 @@
+using Avalonia.Controls;
+using Avalonia.Markup.Xaml;
+
+namespace Zenvivia.UI.Knowledge;
+
+public class KnowledgeSidebarView : UserControl
+{
+	public KnowledgeSidebarView()
+	{
+		// Loads the paired markup, whose compiled bindings expect a KnowledgeModel DataContext.
+		InitializeComponent();
+	}
+
+	private void InitializeComponent()
+	{
+		AvaloniaXamlLoader.Load(this);
+	}
+}
