@@ -67,7 +67,7 @@ public sealed partial class Authenticator : IAccessTokenProvider
     {
         var current = session;
         return current is null
-            ? new AuthState(needsSignIn ? AuthStatus.SigningInRequired : AuthStatus.SignedOut)
+            ? new AuthState(needsSignIn ? AuthStatus.SignInRequired : AuthStatus.SignedOut)
             : new AuthState(AuthStatus.SignedIn, current.SessionId, current.DeviceId);
     }
 
@@ -224,7 +224,7 @@ public sealed partial class Authenticator : IAccessTokenProvider
         using (gate.EnterScope())
         {
             current = session;
-            // A deliberate sign-out reports SignedOut, not SigningInRequired.
+            // A deliberate sign-out reports SignedOut, not SignInRequired.
             session = null;
             needsSignIn = false;
         }

@@ -44,7 +44,7 @@ internal sealed class LoopbackSignIn : IWebSignIn
         }
         catch (Exception error) when (error is not OperationCanceledException)
         {
-            throw new SignInException(SignInFailure.BrowserUnavailable, inner: error);
+            throw new SignInException(SignInFailure.Presentation, inner: error);
         }
 
         try

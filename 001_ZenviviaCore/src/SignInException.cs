@@ -35,7 +35,7 @@ public sealed class SignInException : Exception
     /// <summary>
     /// For Denied and Rejected, the server's description wins over the generic text, and the code
     /// is shown only when there is no description. access_denied and invalid_grant always get their
-    /// own text. The last arm covers BrowserUnavailable and any other value.
+    /// own text. The last arm covers Presentation (no browser to show the page) and any other value.
     /// </summary>
     private static string Text(SignInFailure failure, string? code, string? description,
         ConnectionFailure? connection) => failure switch

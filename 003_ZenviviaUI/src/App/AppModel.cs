@@ -133,7 +133,7 @@ public sealed class AppModel : Observable, IDisposable
 			ShowShell();
 			return;
 		}
-		if (services.Auth.State.Status == AuthStatus.Expired)
+		if (services.Auth.State.Status == AuthStatus.SignInRequired)
 		{
 			SignIn.Show(SignInPhase.Failed, "Вход истёк. Войдите заново.");
 		}
@@ -174,7 +174,7 @@ public sealed class AppModel : Observable, IDisposable
 			post(delegate
 			{
 				SignIn.Show(
-					error.Failure == SignInFailure.TimedOut ? SignInPhase.TimedOut : SignInPhase.Failed,
+					error.Connection == ConnectionFailure.TimedOut ? SignInPhase.TimedOut : SignInPhase.Failed,
 					error.Message);
 			});
 		}
@@ -293,7 +293,7 @@ public sealed class AppModel : Observable, IDisposable
 					SignIn.Show(SignInPhase.Idle);
 					Screen = SignIn;
 					break;
-				case AuthStatus.Expired:
+				case AuthStatus.SignInRequired:
 					CloseShell();
 					SignIn.Show(SignInPhase.Failed, "Вход истёк. Войдите заново.");
 					Screen = SignIn;

@@ -85,7 +85,7 @@ public sealed record LicenseNotice(LicenseTone Tone, string Title, string Detail
                     var reason = rejected.Error switch
                     {
                         LicenseError.WrongServer => "Она выдана для другого сервера.",
-                        LicenseError.NoProof or LicenseError.BadSignature => "Её подпись не принадлежит правообладателю.",
+                        LicenseError.UnknownKey or LicenseError.BadSignature => "Её подпись не принадлежит правообладателю.",
                         LicenseError.UnsupportedVersion => "Она выпущена для более новой версии приложения — обновите Нейроключ.",
                         _ => "Её не удалось прочитать.",
                     };

@@ -1,0 +1,28 @@
+// Part of the stand-in for the AI-assistant backend (a stand-in, not the real server): its entry point.
+namespace Zenvivia.StubServer;
+
+/// <summary>
+/// Builds the stand-in: one <see cref="StubState"/> for every area, and each area's endpoints mapped by
+/// its own <c>XxxEndpoints.Map(app, state)</c>.
+/// </summary>
+public static class StubServer
+{
+    public static WebApplication Build(string[] args, string? dataFile = null)
+    {
+        var builder = WebApplication.CreateBuilder(args);
+        var state = new StubState(dataFile ?? Path.Combine(AppContext.BaseDirectory, "data.json"))
+        {
+            TokenLifetime = TimeSpan.FromSeconds(builder.Configuration.GetValue("TokenSeconds", 300)),
+        };
+        builder.Services.AddSingleton(state);
+        var app = builder.Build();
+        AuthEndpoints.Map(app, state);
+        AccountEndpoints.Map(app, state);
+        return app;
+    }
+}
+
+internal static class Program
+{
+    private static void Main(string[] args) => StubServer.Build(args).Run();
+}
