@@ -44,9 +44,7 @@ internal sealed class AccessibilityReader(IAccessibilitySystem system, Func<Date
         if (settable == ElementSettable.None) return attributes;
         // Settable is filled in on a copy, so the instance returned by the system is left
         // unchanged.
-        var with = attributes with { };
-        with.Settable = await system.SettableAsync(settable, token, cancellation).ConfigureAwait(false);
-        return with;
+        return attributes with { Settable = await system.SettableAsync(settable, token, cancellation).ConfigureAwait(false) };
     }
 
     /// <summary>One element's attributes, or <see langword="null"/> when the element cannot be read

@@ -192,6 +192,43 @@ public static partial class ElementOutline
             shown.Where(line => line.Shown != null).Select(line => line.Shown!).ToArray());
     }
 
+    /// <summary>
+    /// One element and what is under it, depth-first. A hidden element is left out with its subtree, a
+    /// wrapper that says nothing gives its place to its children, and with a query only elements on a path
+    /// to a match are written. A text child that only repeats the label its parent lifted from it is left
+    /// out. The root asked for is always written.
+    /// </summary>
+    private static void RenderNode(ElementNode node, int depth, bool isRoot, string parentLabel, ref RenderState state)
+    {
+        if (!isRoot && IsHidden(node, state.Settings)) {
+            return;
+        }
+        if (state.Needle != null && !state.OnPath.Contains(node.Token)) {
+            return;
+        }
+        var label = Label(node);
+        if (!isRoot && node.Children.Count == 0 && ElementAttributes.TextRoles.Contains(node.Attributes.Role)
+            && label.Length > 0 && parentLabel.Contains(label, StringComparison.Ordinal)) {
+            return;
+        }
+        if (!isRoot && IsTransparent(node, label)) {
+            foreach (var child in node.Children) {
+                RenderNode(child, depth, false, parentLabel, ref state);
+            }
+            return;
+        }
+        // The focused element shows more of its value: it is usually what is being typed into.
+        var text = Indent(depth) + Line(node, label, reference: true, state.Settings,
+            node.Attributes.IsFocused ? state.Settings.FocusedValueLength : null);
+        state.Lines.Add(new OutlineLine(text, new OutlineShown(node.Token, Fingerprint(node)), true));
+        foreach (var child in node.Children) {
+            RenderNode(child, depth + 1, false, label, ref state);
+        }
+        if (node.OmittedChildren > 0) {
+            state.Lines.Add(new OutlineLine(Indent(depth + 1) + $"… ещё {node.OmittedChildren} не прочитано", null, false));
+        }
+    }
+
     /// <summary>Whether the element takes no place in the outline.</summary>
     private static bool IsHidden(ElementNode node, OutlineOptions options)
     {

@@ -60,7 +60,7 @@ public static class PointerKinds
 
 public sealed record PointerRequest
 {
-    private readonly ValueList<ValueList<ScreenPoint>> strokes = ValueList.Create<ValueList<ScreenPoint>>();
+    private readonly ValueList<ValueList<ScreenPoint>> strokes = ValueList.Create<ValueList<ScreenPoint>>([]);
 
     public PointerRequest(
         WindowRef window,
@@ -100,7 +100,7 @@ public sealed record PointerRequest
         // and end null.
         ScreenPoint? start = strokes.Count > 0 && strokes[0].Count > 0 ? strokes[0][0] : null;
         ScreenPoint? end = strokes.Count > 0 && strokes[^1].Count > 0 ? strokes[^1][^1] : null;
-        return new PointerRequest(window, PointerKind.Drag, start ?? ScreenPoint.Zero, end, strokes: strokes);
+        return new PointerRequest(window, PointerKind.Draw, start ?? ScreenPoint.Zero, end, strokes: strokes);
     }
 }
 

@@ -1,8 +1,5 @@
 using System.Collections.Generic;
-using Zenvivia.Core.AT;
 using Zenvivia.Core.Chat;
-using Zenvivia.Core.Diagnostics;
-using Zenvivia.Core.Platform.Windows;
 
 namespace Zenvivia.Core.Screen;
 

@@ -50,8 +50,8 @@ public sealed record AppInfo
     /// Both lists start empty, so Commands and Windows are never null, and Wire can enumerate them
     /// even when initializers skip them.
     /// </summary>
-    private readonly ValueList<string> commands = ValueList.Create<string>();
-    private readonly ValueList<WindowInfo> windows = ValueList.Create<WindowInfo>();
+    private readonly ValueList<string> commands = ValueList.Create<string>([]);
+    private readonly ValueList<WindowInfo> windows = ValueList.Create<WindowInfo>([]);
 
     public required string BundleId { get; init; }
     public required string Name { get; init; }
@@ -94,7 +94,7 @@ public sealed record EveryProgram
     /// </summary>
     internal const string Note = /*lang=ru*/ "Человек разрешил все программы этого компьютера, кроме закрытых всегда. В apps — запущенные; программу из installed запусти командой activate по её bundle_id, после этого она появится в apps. В installed — программы из меню «Пуск»; если нужной там нет, это ещё не значит, что она не установлена: попробуй activate по её bundle_id, и только при отказе говори, что программы нет.";
 
-    private readonly ValueList<InstalledApplication> installed = ValueList.Create<InstalledApplication>();
+    private readonly ValueList<InstalledApplication> installed = ValueList.Create<InstalledApplication>([]);
 
     /// <param name="level">Уровень доступа.</param>
     /// <param name="installed">Программы, установленные на компьютере.</param>

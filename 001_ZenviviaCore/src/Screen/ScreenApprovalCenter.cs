@@ -39,7 +39,11 @@ public sealed record ScreenApprovalRequest
 }
 
 /// <summary>The user's answer to a review request.</summary>
-public sealed record ScreenApprovalAnswer(ScreenDecision Decision, string? Amended = null, ScreenApprovalMode Mode = ScreenApprovalMode.Once);
+public sealed record ScreenApprovalAnswer(ScreenDecision Decision, string? Amended = null, ScreenApprovalMode Mode = ScreenApprovalMode.Once)
+{
+    public static readonly ScreenApprovalAnswer Approve = new(ScreenDecision.Approve);
+    public static readonly ScreenApprovalAnswer Deny = new(ScreenDecision.Deny);
+}
 
 /// <summary>How the review request resolved. Exhaustive by contract.</summary>
 public abstract record ScreenApprovalOutcome

@@ -46,8 +46,8 @@ internal static class ScreenshotComposer
             // All images are top-aligned. Shorter ones leave white canvas below them.
             canvas.Draw(
                 image,
-                destinationX: (int)ScreenMath.Rounded(x),
-                destinationY: 0,
+                left: (int)ScreenMath.Rounded(x),
+                top: 0,
                 width: Math.Max(1, (int)ScreenMath.Rounded(width)),
                 height: Math.Max(1, (int)ScreenMath.Rounded(height)));
             // The gap shrinks by the same scale as the images.

@@ -41,11 +41,7 @@ public sealed partial class ScreenExecutor(
 
     internal const string ShellProcess = "explorer.exe";
 
-    internal static readonly ScreenError StoppedError = new(ScreenErrorCode.Cancelled, "Экран больше не под управлением: вызов отменён. Новые действия доступны после явного запроса.");
-
-    internal static readonly ScreenError ElevatedError = new(ScreenErrorCode.Unsupported, "Это приложение запущено с повышенными правами: macOS не пускает обычную программу к его окнам и действиям. Закройте это приложение и запустите его сами.");
-
-    internal static readonly IReadOnlySet<int> WorkLayers = new HashSet<int> { 0, 3 };
+    // StoppedError, ElevatedError and WorkLayers: the copies built are those in ScreenExecutor.5.cs.
 
     public event Action<SystemPermission>? PermissionNeeded;
 
@@ -201,7 +197,7 @@ public sealed partial class ScreenExecutor(
             throw new ScreenError(ScreenErrorCode.Cancelled, "Срок вызова истёк до начала выполнения.");
         }
         CheckCancelled();
-        if (control.Admission(call.TurnId) != ScreenControlAdmission.Ready) {
+        if (control.Admission(call.TurnId) != ControlAdmission.Proceed) {
             throw StoppedError;
         }
         // Policy is fetched anew for every call, and the call alone decides whether confirmations
@@ -214,7 +210,7 @@ public sealed partial class ScreenExecutor(
         switch (call.Request) {
         case ScreenRequest.Apps:
             trace.ApprovedBy = ScreenApprovalSource.Mode;
-            return new ScreenResult.Apps(await ListApplicationsAsync(current).ConfigureAwait(false));
+            return new ScreenResult.Apps(await AppsAsync(current).ConfigureAwait(false));
         // A command that turns out to be a drawing request is re-sent as a pointer action in its
         // window. It then goes through window admission, control and pausing. When the guard gives
         // null, the next case handles it as a plain command.
@@ -259,7 +255,7 @@ public sealed partial class ScreenExecutor(
         Admit(policy, target, page, trace, isLook);
         // Control begins only after both admissions. The indicator therefore never shows control
         // over a window that was refused.
-        if (control.Begin(call.TurnId, new ControlTarget(target.Window.Id, target.Window.Frame, target.App.Name), Activity(call.Request)) != ScreenControlAdmission.Ready) {
+        if (control.Begin(call.TurnId, new ControlTarget(target.Window.Id, target.Window.Frame, target.App.Name), Activity(call.Request)) != ControlAdmission.Proceed) {
             throw StoppedError;
         }
         await indicator.PresentAsync(control.Snapshot).ConfigureAwait(false);
@@ -267,7 +263,7 @@ public sealed partial class ScreenExecutor(
         switch (call.Request) {
         case ScreenRequest.Describe describe:
             await RequireAsync(new SystemPermission.Accessibility()).ConfigureAwait(false);
-            DescribeResult result = await DescribeAsync(describe.Request, target, windowElement, page).ConfigureAwait(false);
+            DescribeResult result = await DescribeAsync(describe.Request, target, windowElement ?? throw windowError!, page).ConfigureAwait(false);
             IReadOnlyList<WindowAbove> above = await WindowsAboveAsync(target, policy).ConfigureAwait(false);
             return new ScreenResult.Describe(result with { Window = result.Window with { Above = above } });
         case ScreenRequest.Snapshot snapshot:
@@ -277,7 +273,7 @@ public sealed partial class ScreenExecutor(
             return new ScreenResult.Snapshot(picture with { Window = picture.Window with { Above = covering } });
         case ScreenRequest.Press or ScreenRequest.SetText or ScreenRequest.Pointer or ScreenRequest.Keyboard:
             await RequireAsync(new SystemPermission.Accessibility()).ConfigureAwait(false);
-            return new ScreenResult.Acted(await ActAsync(call, target, windowElement, page, policy, trace).ConfigureAwait(false));
+            return new ScreenResult.Acted(await ActAsync(call, target, windowElement ?? throw windowError!, page, policy, trace).ConfigureAwait(false));
         default:
             throw new ScreenError(ScreenErrorCode.Internal, "Операция не относится к окну.");
         }
@@ -510,7 +506,7 @@ public sealed partial class ScreenExecutor(
         if (holder is null) {
             return null;
         }
-        SystemWindow? window = target.Windows.FirstOrDefault(item => WindowGeometry.Token(item, item.Pid) == focused);
+        SystemWindow? window = target.Windows.FirstOrDefault(item => WindowGeometry.Match(item, [holder.Candidate], 3) == focused);
         return window is null ? null : await SiblingAsync(window, target, candidates, focused, policy).ConfigureAwait(false);
     }
 

@@ -1,6 +1,3 @@
-using Zenvivia.Core.Externalization;
-using Zenvivia.Core.Instructions;
-using Zenvivia.Core.Operation;
 
 namespace Zenvivia.Core.Screen;
 
@@ -19,7 +16,7 @@ public sealed partial class ScreenExecutor
             var attributes = await TryAttributesAsync(token).ConfigureAwait(false);
             if (attributes is null) continue;
             result.Add(new WindowCandidate(
-                new Externalization.WindowGeometry.Candidate(token, attributes.Frame, attributes.Title),
+                new WindowGeometry.Candidate(token, attributes.Frame, attributes.Title),
                 attributes.Url));
             // A failure to list children skips only the sheet search; the window itself has
             // already been added.
@@ -40,7 +37,7 @@ public sealed partial class ScreenExecutor
                 // children.
                 if (childAttributes?.Role == "AXSheet")
                     result.Add(new WindowCandidate(
-                        new Externalization.WindowGeometry.Candidate(child, childAttributes.Frame, childAttributes.Title),
+                        new WindowGeometry.Candidate(child, childAttributes.Frame, childAttributes.Title),
                         null));
             }
         }
@@ -55,12 +52,12 @@ public sealed partial class ScreenExecutor
             // Sheets are searched only when no plain window matches, so a sheet never wins over
             // its own window.
             var candidates = await WindowCandidatesAsync(target.App.Pid, false).ConfigureAwait(false);
-            var match = Externalization.WindowGeometry.Match(
+            var match = WindowGeometry.Match(
                 target.Window, [.. candidates.Select(item => item.Candidate)], 3);
             if (match.HasValue) return match.Value;
             // A focused sheet (a save panel) belongs to its window.
             candidates = await WindowCandidatesAsync(target.App.Pid, true).ConfigureAwait(false);
-            match = Externalization.WindowGeometry.Match(
+            match = WindowGeometry.Match(
                 target.Window, [.. candidates.Select(item => item.Candidate)], 3);
             if (match.HasValue) return match.Value;
         }
@@ -206,7 +203,7 @@ public sealed partial class ScreenExecutor
     {
         try
         {
-            return await ElementFactsAsync(token, windowId, false).ConfigureAwait(false);
+            return await ReadElementFactsAsync(token, windowId, false).ConfigureAwait(false);
         }
         catch (SystemFailure)
         {
@@ -359,7 +356,7 @@ public sealed partial class ScreenExecutor
                 try
                 {
                     return (
-                        new ActionFacts.Press(await ElementFactsAsync(press.Element, target.Window.Id, true).ConfigureAwait(false), press.Action),
+                        new ActionFacts.Press(await ReadElementFactsAsync(press.Element, target.Window.Id, true).ConfigureAwait(false), press.Action),
                         target);
                 }
                 catch (SystemFailure failure)
@@ -370,7 +367,7 @@ public sealed partial class ScreenExecutor
                 try
                 {
                     return (
-                        new ActionFacts.SetText(await ElementFactsAsync(setText.Element, target.Window.Id, false).ConfigureAwait(false), setText.Mode),
+                        new ActionFacts.SetText(await ReadElementFactsAsync(setText.Element, target.Window.Id, false).ConfigureAwait(false), setText.Mode),
                         target);
                 }
                 catch (SystemFailure failure)

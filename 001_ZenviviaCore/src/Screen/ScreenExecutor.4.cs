@@ -156,7 +156,7 @@ public sealed partial class ScreenExecutor
                 trace.ApprovedBy = denied.By;
                 throw denied.Error;
             case GateVerdict.Confirm confirm:
-                await AskAsync(call, "Хочет передать команду программе",
+                await AwaitApprovalAsync(call, "Хочет передать команду программе",
                     command.Name + (arguments.Count == 0 ? "" : " " + ScreenText.Quoted(string.Join(" ", arguments), 200)),
                     ScreenText.Clean(name, 80), confirm.Confirmation, trace).ConfigureAwait(false);
                 break;
@@ -167,12 +167,12 @@ public sealed partial class ScreenExecutor
         var changes = command.Effect != AppCommandEffect.Read;
         if (changes && control.Snapshot.Phase == ControlPhase.Paused)
         {
-            // Completed continues the run and Stopped turns into StoppedError. Any other outcome
+            // Clear continues the run and Stopped turns into StoppedError. Any other outcome
             // checks cancellation first, so a cancelled turn is reported as cancelled rather than
             // as still paused.
             switch (await control.WaitWhilePausedAsync(PauseTimeout(call), cancellation).ConfigureAwait(false))
             {
-                case ControlWaitOutcome.Completed:
+                case ControlWaitOutcome.Clear:
                     break;
                 case ControlWaitOutcome.Stopped:
                     throw StoppedError;
@@ -185,7 +185,7 @@ public sealed partial class ScreenExecutor
         // This runs for read commands too. A read command skips the pause wait but still needs
         // cancellation to be clear and the turn to be admitted.
         CheckCancelled();
-        if (control.Admission(call.TurnId) != ControlAdmission.Allowed)
+        if (control.Admission(call.TurnId) != ControlAdmission.Proceed)
         {
             throw StoppedError;
         }
@@ -269,7 +269,7 @@ public sealed partial class ScreenExecutor
                     throw new ScreenError(ScreenErrorCode.Internal, "Рисунок не выполнен.", null);
             }
         }
-        catch (SystemFailure failure) when (failure.Kind == SystemFailureKind.Permission)
+        catch (SystemFailure failure) when (failure.Kind == SystemFailureKind.PermissionMissing)
         {
             throw new ScreenError(ScreenErrorCode.PermissionRequired,
                 "Нет системного разрешения на команды программе " + ScreenText.Named(name, 60) +

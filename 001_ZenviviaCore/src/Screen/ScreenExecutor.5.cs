@@ -59,7 +59,7 @@ public sealed partial class ScreenExecutor {
     internal static string Subject(ActionFacts facts) => facts switch {
         ActionFacts.Command command => $"command:{command.Value.Name}",
         ActionFacts.Press press => $"press:{ElementActions.WireName(press.Action)}:{Fingerprinted(press.Element)}",
-        ActionFacts.SetText set => $"set:{(set.Mode == SetMode.Replace ? "replace" : "insert")}:{Fingerprinted(set.Element)}",
+        ActionFacts.SetText set => $"set:{(set.Mode == SetTextMode.Replace ? "replace" : "insert")}:{Fingerprinted(set.Element)}",
         ActionFacts.Pointer pointer => $"pointer:{PointerKinds.WireName(pointer.Kind)}:" +
                                         string.Join(";", pointer.Points.Select(point => $"{(point.IsInsideWindow ? "true" : "false")}|{point.CoveredBy}|" +
                                             (point.Chain.Count > 0 ? Fingerprinted(point.Chain[0]) : ""))),

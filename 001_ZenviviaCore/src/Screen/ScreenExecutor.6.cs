@@ -66,7 +66,7 @@ public sealed partial class ScreenExecutor
         control.SetWaitingForPerson(false);
         switch (outcome)
         {
-            case ScreenApprovalOutcome.Answered answered when answered.Answer == ScreenApprovalAnswer.Approved:
+            case ScreenApprovalOutcome.Answered answered when answered.Answer == ScreenApprovalAnswer.Approve:
                 trace.ApprovedBy = ScreenApprovalSource.User;
                 // The call may have been cancelled while the person decided, so approval alone
                 // does not let it proceed.
@@ -121,10 +121,12 @@ public sealed partial class ScreenExecutor
         };
         // Dialog text is read only for pressable elements when asked; otherwise it is an empty
         // array, never null.
-        facts.DialogTexts = needsDialog && pressable
-            ? await reader.DialogTextsAsync(ancestors, cancellation).ConfigureAwait(false)
-            : Array.Empty<string>();
-        facts.IsInWebContent = inWebContent;
-        return facts;
+        return facts with
+        {
+            DialogTexts = needsDialog && pressable
+                ? await reader.DialogTextsAsync(ancestors, cancellation).ConfigureAwait(false)
+                : Array.Empty<string>(),
+            IsInWebContent = inWebContent,
+        };
     }
 }

@@ -1,6 +1,3 @@
-using Zenvivia.Core.Backends;
-using Zenvivia.Core.Catalog;
-using Zenvivia.Core.Policy;
 
 namespace Zenvivia.Core.Screen;
 
@@ -140,11 +137,7 @@ public sealed partial class ScreenExecutor
                 truncated = true;
             }
 
-            everyProgram = new EveryProgram(policy.AllAppsLevel, [.. others.Take(limits.InstalledApplications).Select((InstalledApplication app) => new InstalledApplication
-            {
-                BundleId = app.BundleId,
-                Name = ScreenText.Clean(app.Name, limits.TitleLength)
-            })]);
+            everyProgram = new EveryProgram(policy.AllAppsLevel, [.. others.Take(limits.InstalledApplications).Select((InstalledApplication app) => new InstalledApplication(app.BundleId, ScreenText.Clean(app.Name, limits.TitleLength)))]);
         }
 
         return new AppsResult(apps, new PermissionSummary(accessibility, screenRecording), this.control.Snapshot.Phase, truncated, everyProgram);

@@ -53,4 +53,9 @@ public sealed record ScreenExecutorConfiguration
     public TimeSpan LookFreshness { get; init; } = TimeSpan.FromMinutes(2);
 
     public bool ConfirmUnidentifiedPoint { get; init; } = true;
+
+    /// <summary>
+    /// The assistant's own program as screen_apps names programs: windows whose title starts with it are not listed.
+    /// </summary>
+    public string BundleId { get; init; } = ApplicationFolders.BundleId(Environment.ProcessPath) ?? "zenvivia";
 }

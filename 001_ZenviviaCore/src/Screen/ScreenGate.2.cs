@@ -96,7 +96,7 @@ public static class ScreenGate {
         }
 
         // This refusal is credited to the mode, not to a rule, unlike the refusals above it.
-        if (grant.Level == ScreenAccessLevel.ViewOnly) {
+        if (grant.Level == ScreenAccessLevel.View) {
             return new GateVerdict.Deny(new ScreenError(ScreenErrorCode.Denied,
                 "Для программы " + app + " разрешён только просмотр: действовать в ней нельзя."),
                 ScreenApprovalSource.Mode);
@@ -388,7 +388,7 @@ public static class ScreenGate {
                 }
 
                 // The pattern refuses both a missing grant and a view-only grant.
-                if (input.Policy.Grant(window.App.BundleId) is not { Level: not ScreenAccessLevel.ViewOnly }) {
+                if (input.Policy.Grant(window.App.BundleId) is not { Level: not ScreenAccessLevel.View }) {
                     return new ScreenError(ScreenErrorCode.Denied,
                         "Тянуть в окно программы " + named + " нельзя: действовать в ней ассистенту не разрешено.");
                 }
@@ -493,7 +493,7 @@ public static class ScreenGate {
                 // With an empty label, only the role is shown.
                 var who = element.Label.Length == 0
                     ? element.Attributes.DisplayRole
-                    : element.Attributes.DisplayRole + " " + ScreenText.Quoted(element.Label);
+                    : element.Attributes.DisplayRole + " " + ScreenText.Quoted(element.Label, 60);
 
                 return $"В этой точке элемент {element.Token.Ref} ({who}): выполните screen_press с element={element.Token.Ref} "
                     + $"и action={ElementActions.WireName(action)}. "

@@ -57,6 +57,11 @@ public sealed record AppGrant(string BundleId, ScreenAccessLevel Level = ScreenA
     public string Id => BundleId.ToLowerInvariant();
 
     /// <summary>
+    /// Whether the grant lets the command be offered: a view-only grant offers only commands that read.
+    /// </summary>
+    public bool Allows(AppCommand command) => Level != ScreenAccessLevel.View || command.Effect == AppCommandEffect.Read;
+
+    /// <summary>
     /// Seconds since the epoch, keeping milliseconds as the fraction: 1500 ms is written as 1.5.
     /// </summary>
     internal JsonNode ToJson() => new JsonObject {["bundle_id"] = BundleId, ["level"] = Level.WireName(), ["added_at"] = AddedAt.ToUnixTimeMilliseconds() / 1000.0};

@@ -73,7 +73,11 @@ public sealed record RunningApplication(
     string? BundleId,
     string? Name,
     bool IsActive = false,
-    bool IsRegular = true);
+    bool IsRegular = true)
+{
+    /// <summary>Whether this is the process the assistant itself runs in.</summary>
+    public bool IsOwnProcess => Pid == Environment.ProcessId;
+}
 
 public sealed record InstalledApplication(string BundleId, string Name);
 

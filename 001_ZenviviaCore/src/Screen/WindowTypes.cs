@@ -6,7 +6,8 @@ namespace Zenvivia.Core.Screen;
 /// <param name="Frame">The window rect in global top-left coordinates.</param>
 /// <param name="Layer">The z-order layer when known (0 otherwise).</param>
 /// <param name="Title">The window title, when it has one and it's readable.</param>
-public sealed record SystemWindow(uint Id, int Pid, ScreenRect Frame, int Layer = 0, string? Title = null);
+/// <param name="OnScreen">Whether the window is shown on screen (not minimized or hidden).</param>
+public sealed record SystemWindow(uint Id, int Pid, ScreenRect Frame, int Layer = 0, string? Title = null, bool OnScreen = true);
 
 /// <summary>One recognized text run on the screen: what it says and where it sits.</summary>
 /// <param name="Text">The recognized string.</param>
