@@ -163,8 +163,9 @@ public sealed class StandInDesktop :
     public Task<IReadOnlyList<ElementToken>> WindowsAsync(int pid, CancellationToken cancellation = default) =>
         Task.FromResult<IReadOnlyList<ElementToken>>([.. windows.Where(window => window.Program.Pid == pid).Select(window => Token(window.Root))]);
 
+    /// <summary>The program's own front window holds its focus.</summary>
     public Task<ElementToken?> FocusedWindowAsync(int pid, CancellationToken cancellation = default) =>
-        Task.FromResult(Front is { } front && front.Program.Pid == pid ? Token(front.Root) : (ElementToken?)null);
+        Task.FromResult(windows.FirstOrDefault(window => window.Program.Pid == pid) is { } front ? Token(front.Root) : (ElementToken?)null);
 
     public Task<ElementToken?> MenuBarAsync(int pid, CancellationToken cancellation = default) =>
         Task.FromResult(windows.FirstOrDefault(window => window.Program.Pid == pid)?.MenuBar is { } bar ? Token(bar) : (ElementToken?)null);
