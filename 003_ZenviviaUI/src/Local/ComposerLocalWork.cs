@@ -207,7 +207,7 @@ public sealed class ComposerLocalWork : Observable
         // Turning full access on asks for the user's agreement first; agreeing proceeds to the choice.
         if (mode == PermissionMode.Full && context.Mode != PermissionMode.Full)
             FullAccessRequested?.Invoke(new FullAccessOffer(
-                Machined: context.CommandsFolderId == MachineLocalWork.ProjectMachineId,
+                IsDefault: context.CommandsFolderId == MachineLocalWork.ProjectMachineId,
                 () => Choose(context with { Mode = PermissionMode.Full })));
         else
             Choose(context with { Mode = mode });
