@@ -1,0 +1,86 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Markup.Xaml.Styling;
+using Avalonia.Themes.Fluent;
+using Avalonia.Threading;
+using Zenvivia.Core;
+using Zenvivia.UI.App;
+using Zenvivia.UI.Local;
+using Zenvivia.UI.MenuBar;
+using Zenvivia.UI.QuickInput;
+using Zenvivia.UI.Screen;
+using Zenvivia.UI.Shell;
+
+namespace Zenvivia.App;
+
+/// <summary>
+/// Builds the program once Avalonia is up: settings, window, screen control, local work and the
+/// app model over the live services, then the tray panel and the quick input window; all are
+/// released at exit.
+/// </summary>
+internal sealed class App(ServerAddress? launchServer, SingleInstance? instance) : Application
+{
+    private AppModel? model;
+
+    public override void Initialize()
+    {
+        Styles.Add(new FluentTheme());
+        Resources.MergedDictionaries.Add(new ResourceInclude(new Uri("avares://Zenvivia.App/")) { Source = new Uri(ThemeSource) });
+    }
+
+    /// <summary>The UI kit's theme dictionary: every Nk.* resource for the three themes.</summary>
+    public const string ThemeSource = "avares://Zenvivia.UI/src/Design/Theme.axaml";
+
+    public override void OnFrameworkInitializationCompleted()
+    {
+        if (ApplicationLifetime is not IClassicDesktopStyleApplicationLifetime desktop) return;
+        var settings = new AppSettings(AppSettings.DefaultPath(), launchServer);
+        var window = new AppWindow();
+        var screen = ScreenLive.Dependencies(() => window, () => window.ActualThemeVariant);
+        var local = LocalWorkSetup.Standard(settings, Dispatcher.UIThread.Post);
+        model = new AppModel(settings, server => AppServices.Live(server, settings, local), post: null, screen)
+        {
+            FolderPicker = new StorageFolderPicker(() => window),
+            FolderRevealer = new LauncherFolderRevealer(() => window),
+            LaunchAtLogin = Platform.LaunchAtLogin.ForThisSystem(),
+        };
+        if (OperatingSystem.IsWindows()) model.VoiceAudio = Platform.WindowsVoiceAudio.Create(Dispatcher.UIThread.Post);
+
+        var quickInput = new QuickInputWindow(new QuickInputViewModel(), [], "", "");
+        quickInput.Model.Submitted += request =>
+        {
+            quickInput.Hide();
+            if (model.CanAsk) model.Ask(request);
+        };
+        var open = () => { window.Show(); window.Activate(); };
+        var panel = new MenuBarPanelModel(new MenuBarActions
+        {
+            Decide = model.Decide,
+            StopAll = model.StopEverything,
+            OpenWindow = open,
+            QuickInput = () => quickInput.Toggle(),
+            Quit = () => desktop.Shutdown(),
+        });
+        var menuBar = new MenuBarWindow(panel);
+        var tray = new TrayIcon { Icon = new WindowIcon(MenuBarIcon.Render(32, false)), ToolTipText = model.MenuBar.IconTitle };
+        tray.Clicked += (_, _) => menuBar.Toggle();
+        model.PropertyChanged += (_, change) =>
+        {
+            if (change.PropertyName != nameof(AppModel.MenuBar)) return;
+            panel.State = model.MenuBar;
+            tray.Icon = new WindowIcon(MenuBarIcon.Render(32, model.MenuBar.IsBusy));
+            tray.ToolTipText = model.MenuBar.IconTitle;
+        };
+        TrayIcon.SetIcons(this, [tray]);
+
+        // Another launch hands its arguments over off the UI thread; the window comes to the front.
+        if (instance is not null) instance.Activated += _ => Dispatcher.UIThread.Post(open);
+        desktop.Exit += (_, _) => model.Dispose();
+        desktop.MainWindow = window;
+        window.Show(model);
+        window.Show();
+        model.Start();
+        base.OnFrameworkInitializationCompleted();
+    }
+}
