@@ -1,0 +1,9 @@
+namespace Zenvivia.UI.Settings.Tabs;
+
+/// <summary>Следствие правила.</summary>
+public enum RuleRowEffect
+{
+	Allow,
+	Ask,
+	Deny,
+}
