@@ -87,6 +87,12 @@ public sealed class SettingsTabsModel : Observable
 	public bool CanEdit => state.IsLocalWorkAllowed;
 	public bool NetworkForced => !state.IsLocalWorkAllowed;
 
+	/// <summary>Этот компьютер как устройство: имя и состояние связи.</summary>
+	public bool HasComputerStatus => state.Device is not null;
+	public string ComputerName => state.Device?.Name ?? "";
+	public string ComputerStatusText => state.Device?.State.Title() ?? "";
+	public StatusTone ComputerStatusTone => state.Device?.State.Tone() ?? StatusTone.Offline;
+
 	public IReadOnlyList<RuleRowItem> Rules { get; private set; } = [];
 	public bool HasRules => Rules.Count > 0;
 	public bool HasNoRules => Rules.Count == 0;
