@@ -5,5 +5,6 @@ public enum PermissionDecision
 {
     AllowOnce,
     AllowAlwaysInFolder,
+    StopAsking,
     Deny,
 }

@@ -34,6 +34,29 @@ MenuBarWindow : Window
    Model { get; }
 
    /// <summary>
+   /// A frameless card that hides when it loses focus or on Escape, and stays anchored to its
+   /// corner while its size changes.
+   /// </summary>
+   public
+   MenuBarWindow (MenuBarPanelModel model)
+   {
+      Model = model;
+      Content = new MenuBarPanel { DataContext = model, Margin = new Thickness (Shadow) };
+      SizeToContent = SizeToContent.WidthAndHeight;
+      CanResize = false;
+      ShowInTaskbar = false;
+      Topmost = true;
+      WindowDecorations = WindowDecorations.None;
+      TransparencyLevelHint = [WindowTransparencyLevel.Transparent];
+      Background = Brushes.Transparent;
+      model.Dismissed += Hide;
+      Activated += OnActivated;
+      Deactivated += OnDeactivated;
+      KeyDown += OnKeyDown;
+      SizeChanged += OnSizeChanged;
+   }
+
+   /// <summary>
    /// Settable so the guard can be driven by a clock other than Environment.TickCount64.
    /// </summary>
    internal Func<long>

@@ -95,7 +95,7 @@ public sealed class QuickInputWindow : Window
         ShowInTaskbar = false;
         // No system frame and a transparent surface, so the only visible edges are the body and
         // the shadow painted in the margin around it.
-        SystemDecorations = SystemDecorations.None;
+        WindowDecorations = WindowDecorations.None;
         TransparencyLevelHint = [WindowTransparencyLevel.Transparent];
         // Takes keyboard focus when shown, so typing can start without a click.
         ShowActivated = true;

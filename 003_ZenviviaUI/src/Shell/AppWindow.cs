@@ -15,8 +15,7 @@ public sealed class AppWindow : Window
     /// lights on the left instead, and other platforms reserve nothing.
     /// </summary>
     private const double WindowsCaptionButtons = 140;
-    public const TitleBarDecorations CaptionButtonsOnly =
-        TitleBarDecorations.Minimize | TitleBarDecorations.Maximize | TitleBarDecorations.Close;
+    public const WindowDecorations CaptionButtonsOnly = WindowDecorations.Full;
     private const double MacWindowButtons = 68;
 
     public AppWindow()
@@ -31,7 +30,7 @@ public sealed class AppWindow : Window
         ExtendClientAreaTitleBarHeightHint = 52;
         // macOS keeps its native window buttons; elsewhere the drawn titlebar shows only minimize,
         // maximize and close.
-        if (!OperatingSystem.IsMacOS()) WindowDrawnDecorations.SetTitleBarDecorations(this, CaptionButtonsOnly);
+        if (!OperatingSystem.IsMacOS()) WindowDecorations = CaptionButtonsOnly;
         ApplyTheme(ZenviviaThemes.Glass);
     }
 
