@@ -35,7 +35,7 @@ sealed class WindowsAccessibility : IAccessibilitySystem
             key = runtime is { Length: > 0 } ? string.Join('.', runtime) : "";
         }
         catch (COMException) { key = ""; }
-        using var _ = gate.EnterScope();
+        using var hold = gate.EnterScope();
         if (key.Length == 0) key = "?" + unnamed++;
         var token = handles.Token(key);
         elements[token.Raw] = element;

@@ -3,6 +3,7 @@ using Microsoft.Win32;
 
 namespace Zenvivia.Core.Screen.Windows;
 using System.Runtime.InteropServices;
+using System.Runtime.InteropServices.ComTypes;
 using System.Text;
 
 /// <summary>

@@ -147,7 +147,7 @@ internal sealed class WindowsCapture : IWindowCaptureSystem
         // A crop that covers everything returns the same image and copies nothing.
         if (left == 0 && top == 0 && width == image.Width && height == image.Height) return image;
         var data = new byte[width * height * 4];
-        var source = image.Pixels;
+        var source = image.Pixels.AsSpan();
         for (var row = 0; row < height; row++)
             source.Slice(((top + row) * image.Width + left) * 4, width * 4).CopyTo(data.AsSpan(row * width * 4));
         return new ScreenImage(width, height, data);
