@@ -22,7 +22,7 @@ internal readonly struct JsonContent : IEquatable<JsonContent> {
 }
 
 [CollectionBuilder(typeof(ValueList), nameof(ValueList.Create))]
-internal sealed class ValueList<T> : IReadOnlyList<T>, IEquatable<ValueList<T>> {
+public sealed class ValueList<T> : IReadOnlyList<T>, IEquatable<ValueList<T>> {
     public static readonly ValueList<T> Empty = new([]);
     /// <summary>
     /// Chosen once per T. JsonNode elements compare by content, and everything else uses default
@@ -55,13 +55,15 @@ internal sealed class ValueList<T> : IReadOnlyList<T>, IEquatable<ValueList<T>> 
     }
 }
 
-internal static class ValueList {
+public static class ValueList {
     /// <summary>
     /// An empty input always yields the shared Empty instance. Otherwise the span is copied, so
     /// later changes to the source do not show.
     /// </summary>
     public static ValueList<T> Create<T>(ReadOnlySpan<T> items) =>
         items.IsEmpty ? ValueList<T>.Empty : new(items.ToArray());
+
+    public static ValueList<T> Create<T>() => ValueList<T>.Empty;
 
     [return: NotNullIfNotNull(nameof(items))]
     public static ValueList<T>? From<T>(IEnumerable<T>? items) =>

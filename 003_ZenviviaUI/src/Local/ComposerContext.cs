@@ -1,3 +1,4 @@
+using Zenvivia.Core.Chat;
 namespace Zenvivia.UI.Local;
 
 /// Composer state. The empty id is the no-folder default.
@@ -8,9 +9,9 @@ public sealed record ComposerContext
     public IReadOnlyList<Folder> Folders
     {
         get => folders;
-        init => folders = Values.From(value);
+        init => folders = ValueList.From(value);
     }
-    private readonly Values<Folder> folders = Values.Create<Folder>();
+    private readonly ValueList<Folder> folders = ValueList.Create<Folder>();
 
     public string? FolderId { get; init; }
     /// <summary>
@@ -24,16 +25,16 @@ public sealed record ComposerContext
     public IReadOnlyList<ExecutionPlace> AvailablePlaces
     {
         get => availablePlaces;
-        init => availablePlaces = Values.From(value);
+        init => availablePlaces = ValueList.From(value);
     }
-    private readonly Values<ExecutionPlace> availablePlaces = Values.From(ExecutionPlaces.All);
+    private readonly ValueList<ExecutionPlace> availablePlaces = ValueList.From(ExecutionPlaces.All);
 
     public IReadOnlyList<PermissionMode> AvailableModes
     {
         get => availableModes;
-        init => availableModes = Values.From(value);
+        init => availableModes = ValueList.From(value);
     }
-    private readonly Values<PermissionMode> availableModes = Values.From(PermissionModes.All);
+    private readonly ValueList<PermissionMode> availableModes = ValueList.From(PermissionModes.All);
 
     public bool CanChangePlace { get; init; } = true;
     public bool IsLocalWorkAvailable { get; init; } = true;

@@ -1,3 +1,4 @@
+using Zenvivia.Core.Chat;
 using System.Collections.Generic;
 using System.Linq;
 using Zenvivia;
@@ -12,7 +13,7 @@ namespace Zenvivia.UI.Local;
 /// </summary>
 public sealed record ComposerSituation
 {
-    private readonly Values<ComposerContext.Folder> folders = Values.Create<ComposerContext.Folder>();
+    private readonly ValueList<ComposerContext.Folder> folders = ValueList.Create<ComposerContext.Folder>();
     private readonly ValueMap<string, PermissionMode> modes = ValueMap<string, PermissionMode>.Empty;
 
     /// <summary>This chat has begun.</summary>
@@ -42,7 +43,7 @@ public sealed record ComposerSituation
     public IReadOnlyList<ComposerContext.Folder> Folders
     {
         get => folders;
-        init => folders = Values.From(value);
+        init => folders = ValueList.From(value);
     }
 
     /// <summary>The mode the user picked for each workspace's chat; <c>""</c> is the ordinary chat.</summary>

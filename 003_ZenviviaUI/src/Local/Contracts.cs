@@ -1,3 +1,4 @@
+using Zenvivia.Core.Chat;
 using Zenvivia.Core;
 using Zenvivia.Core.Agents;
 
@@ -13,10 +14,10 @@ public sealed record LocalEnvironmentState
     /// These lists start empty, so a state built without setting them returns empty lists, never
     /// null.
     /// </summary>
-    private readonly Values<WorkspaceFolder> folders = [];
-    private readonly Values<ApprovalRequest> pendingRequests = [];
-    private readonly Values<RunningAction> runningActions = [];
-    private readonly Values<JournalEntry> recentJournal = [];
+    private readonly ValueList<WorkspaceFolder> folders = [];
+    private readonly ValueList<ApprovalRequest> pendingRequests = [];
+    private readonly ValueList<RunningAction> runningActions = [];
+    private readonly ValueList<JournalEntry> recentJournal = [];
 
     /// <summary>
     /// A new state reports a stopped link until one is set.
@@ -30,7 +31,7 @@ public sealed record LocalEnvironmentState
     public IReadOnlyList<WorkspaceFolder> Folders
     {
         get => folders;
-        init => folders = Values.From<WorkspaceFolder>(value);
+        init => folders = ValueList.From<WorkspaceFolder>(value);
     }
 
     /// <summary>Папка этого устройства-экрана;
@@ -46,14 +47,14 @@ public sealed record LocalEnvironmentState
     public IReadOnlyList<ApprovalRequest> PendingRequests
     {
         get => pendingRequests;
-        init => pendingRequests = Values.From<ApprovalRequest>(value);
+        init => pendingRequests = ValueList.From<ApprovalRequest>(value);
     }
 
     /// <summary>Действия агентов, идущие сейчас.</summary>
     public IReadOnlyList<RunningAction> RunningActions
     {
         get => runningActions;
-        init => runningActions = Values.From<RunningAction>(value);
+        init => runningActions = ValueList.From<RunningAction>(value);
     }
 
     /// <summary>
@@ -62,7 +63,7 @@ public sealed record LocalEnvironmentState
     public IReadOnlyList<JournalEntry> RecentJournal
     {
         get => recentJournal;
-        init => recentJournal = Values.From<JournalEntry>(value);
+        init => recentJournal = ValueList.From<JournalEntry>(value);
     }
 }
 

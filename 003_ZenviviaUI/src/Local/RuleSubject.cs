@@ -1,3 +1,4 @@
+using Zenvivia.Core.Chat;
 using System.Collections.Generic;
 
 namespace Zenvivia.UI.Local;
@@ -13,10 +14,10 @@ public abstract record RuleSubject{
     public sealed record Write(string Path) : RuleSubject;
     public sealed record Read(string Path) : RuleSubject;
     public sealed record Command : RuleSubject{
-        private readonly Values<string> prefix = [];
+        private readonly ValueList<string> prefix = [];
 
         public Command(IEnumerable<string> prefix){
-            this.prefix = Values.From(prefix);
+            this.prefix = ValueList.From(prefix);
         }
 
         public IReadOnlyList<string> Prefix => prefix;

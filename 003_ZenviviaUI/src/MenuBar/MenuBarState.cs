@@ -1,3 +1,4 @@
+using Zenvivia.Core.Chat;
 using Zenvivia.UI.Activity;
 using Zenvivia.UI.Chat;
 using Zenvivia.UI.Local;
@@ -61,8 +62,8 @@ public sealed record
 MenuBarState
 {
    readonly
-   Values<ActionSummary>
-   running = Values.Create
+   ValueList<ActionSummary>
+   running = ValueList.Create
    <ActionSummary>();
 
    readonly
@@ -89,7 +90,7 @@ MenuBarState
    {
       get => running;
       init => running
-      = Values.From
+      = ValueList.From
       (value);
    }
 
@@ -100,7 +101,7 @@ MenuBarState
    {
       get => requests;
       init => requests
-      = Values.From
+      = ValueList.From
       (value);
    }
 

@@ -1,3 +1,4 @@
+using Zenvivia.Core.Chat;
 using Zenvivia.UI.Design;
 using Zenvivia.UI.Local;
 using Zenvivia.UI.Shell;
@@ -15,10 +16,10 @@ public sealed record SettingsState
 	/// These fields are always wrapped values and are never the raw lists passed in. The content
 	/// comparison described above relies on that.
 	/// </summary>
-	private readonly Values<FolderRow> folders;
-	private readonly Values<RuleRow> rules;
-	private readonly Values<JournalRow> journal;
-	private readonly Values<PermissionMode> availableModes;
+	private readonly ValueList<FolderRow> folders;
+	private readonly ValueList<RuleRow> rules;
+	private readonly ValueList<JournalRow> journal;
+	private readonly ValueList<PermissionMode> availableModes;
 
 	/// <summary>
 	/// The owner must always set Account. A default-constructed state leaves it null even though
@@ -33,24 +34,24 @@ public sealed record SettingsState
 		get => folders;
 		// The init accessor wraps whatever list it is given, so lists set through an object
 		// initializer are compared by content too.
-		init => folders = Values.From(value);
+		init => folders = ValueList.From(value);
 	}
 	public FolderRow? DefaultFolder { get; init; }
 	public bool AllowsChatCommands { get; init; }
 	public IReadOnlyList<RuleRow> Rules
 	{
 		get => rules;
-		init => rules = Values.From(value);
+		init => rules = ValueList.From(value);
 	}
 	public IReadOnlyList<JournalRow> Journal
 	{
 		get => journal;
-		init => journal = Values.From(value);
+		init => journal = ValueList.From(value);
 	}
 	public IReadOnlyList<PermissionMode> AvailableModes
 	{
 		get => availableModes;
-		init => availableModes = Values.From(value);
+		init => availableModes = ValueList.From(value);
 	}
 	/// <summary>
 	/// Local work counts as allowed unless the owner says otherwise.
@@ -61,12 +62,12 @@ public sealed record SettingsState
 
 	public SettingsState()
 	{
-		folders = Values.Create<FolderRow>([]);
-		rules = Values.Create<RuleRow>([]);
-		journal = Values.Create<JournalRow>([]);
+		folders = ValueList.Create<FolderRow>([]);
+		rules = ValueList.Create<RuleRow>([]);
+		journal = ValueList.Create<JournalRow>([]);
 		// Lists start empty. The modes start as the full set, so a state that never sets
 		// AvailableModes offers every mode.
-		availableModes = Values.From(PermissionModes.All);
+		availableModes = ValueList.From(PermissionModes.All);
 	}
 }
 
