@@ -1,0 +1,129 @@
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.Styling;
+using Avalonia.Threading;
+using Xunit;
+using Zenvivia.Core.Transcriber;
+using Zenvivia.UI.Design;
+using Zenvivia.UI.Kit;
+
+namespace Zenvivia.Tests.Kit;
+
+/// <summary>The kit's containers under the three themes, and the rules of the kit controls that carry logic.</summary>
+public sealed class KitTests
+{
+    /// <summary>Every Nk.* key the views and code ask for.</summary>
+    private static readonly string[] Keys =
+    [
+        "Nk.Backdrop", "Nk.Surface", "Nk.SurfaceRaised", "Nk.SurfaceSunken", "Nk.Canvas", "Nk.Page", "Nk.Panel",
+        "Nk.Composer", "Nk.ComposerStroke", "Nk.Hairline", "Nk.HairlineStrong", "Nk.Hover", "Nk.Selected",
+        "Nk.Text", "Nk.TextStrong", "Nk.TextSecondary", "Nk.TextTertiary", "Nk.TextChat", "Nk.Sidebar",
+        "Nk.SidebarText", "Nk.SidebarTextSecondary", "Nk.SidebarTextTertiary", "Nk.SidebarSelected",
+        "Nk.Accent", "Nk.AccentSoft", "Nk.AccentText", "Nk.ActionInk", "Nk.Success", "Nk.Warning", "Nk.Danger",
+        "Nk.DangerText", "Nk.Info", "Nk.DiffAdded", "Nk.DiffRemoved", "Nk.InspectorDivider", "Nk.UserBubble",
+        "Nk.UserBubbleStroke", "Nk.FloatingBacking", "Nk.Elevation.Raised", "Nk.Font", "Nk.FontMono",
+    ];
+
+    public static TheoryData<string> Themes => ["Light", "Dark", "Glass"];
+
+    [AvaloniaTheory]
+    [MemberData(nameof(Themes))]
+    public void SheetAndPageOpenWithEveryKeyResolved(string name)
+    {
+        var theme = name switch { "Light" => ThemeVariant.Light, "Dark" => ThemeVariant.Dark, _ => ZenviviaThemes.Glass };
+        var sheet = new SheetScaffold { Title = "Новая база", Content = new TextInput(), Footer = { new Button { Content = "Создать" } } };
+        var host = new SheetHost { Content = sheet };
+        var page = new SectionPage { Title = "Базы знаний", Content = new SectionScroll { Content = new RowGroup() }, Actions = { new Button() } };
+        var window = new Window { RequestedThemeVariant = theme, Content = new Panel { Children = { page, host } } };
+        window.Show();
+
+        Assert.True(host.IsVisible);
+        Assert.True(SheetHost.IsOpenIn(window));
+        Assert.True(sheet.IsEffectivelyVisible);
+        Assert.True(page.IsEffectivelyVisible);
+        var missing = Keys.Where(key => !sheet.TryFindResource(key, window.ActualThemeVariant, out var value) || value is null).ToList();
+        Assert.Empty(missing);
+
+        host.Content = null;
+        Assert.False(SheetHost.IsOpenIn(window));
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public void GlassAndDarkDifferWhereGlassHasItsOwnTone()
+    {
+        Assert.NotEqual(Palette.Color("Surface", ThemeVariant.Dark), Palette.Color("Surface", ZenviviaThemes.Glass));
+        // A token without a Glass tone falls back to Dark, as Glass inherits from Dark.
+        Assert.Equal(Palette.Color("Accent", ThemeVariant.Dark), Palette.Color("Accent", ZenviviaThemes.Glass));
+        Assert.NotEqual(Palette.Color("Text", ThemeVariant.Light), Palette.Color("Text", ThemeVariant.Dark));
+    }
+
+    [AvaloniaFact]
+    public void SegmentedTabsFollowSelectionAndReportThePickedTab()
+    {
+        var tabs = new SegmentedTabs
+        {
+            ItemsSource = new[] { new SegmentedTabs.Tab(1, "Все"), new SegmentedTabs.Tab(2, "Мои", Badge: 3), new SegmentedTabs.Tab(3, "Архив", IsDisabled: true) },
+            Selection = "2",
+        };
+        var window = new Window { Content = tabs };
+        window.Show();
+        Dispatcher.UIThread.RunJobs();
+        var items = tabs.GetRealizedContainers().OfType<SegmentedTab>().ToList();
+
+        // "2" matches the id 2 by its string form; only that tab is checked.
+        Assert.Equal([false, true, false], items.Select(tab => tab.IsChecked == true));
+        Assert.False(items[2].IsEnabled);
+
+        items[0].IsChecked = true;
+        Assert.Equal(1, tabs.Selection);
+        Assert.Equal([true, false, false], items.Select(tab => tab.IsChecked == true));
+
+        // Unchecking the selected tab leaves the selection as it was; a null selection checks nothing.
+        items[0].IsChecked = false;
+        Assert.Equal(1, tabs.Selection);
+        tabs.Selection = null;
+        Assert.All(items, tab => Assert.False(tab.IsChecked == true));
+        window.Close();
+    }
+
+    [Fact]
+    public void SeekBarPositionIsClampedToTheTrack()
+    {
+        Assert.Equal(30, SeekBar.Position(50, 200, 120));
+        Assert.Equal(0, SeekBar.Position(-10, 200, 120));
+        Assert.Equal(120, SeekBar.Position(260, 200, 120));
+        Assert.Equal(0, SeekBar.Position(50, 0, 120));
+        Assert.Equal(0, SeekBar.Position(50, 200, 0));
+        Assert.Equal(0.25, SeekBar.Fraction(30, 120));
+        Assert.Equal(1, SeekBar.Fraction(200, 120));
+        Assert.Equal(0, SeekBar.Fraction(5, 0));
+    }
+
+    [AvaloniaFact]
+    public void DateTimeFieldReadsWallTimeOnItsCalendar()
+    {
+        var calendar = MeetingCalendar.Fixed("UTC+3", TimeSpan.FromHours(3));
+        var start = new DateTimeOffset(2026, 3, 5, 9, 30, 0, TimeSpan.Zero);
+        var field = new DateTimeField(calendar, start, "Начало");
+        var edits = new List<DateTimeOffset>();
+        field.Edited = edits.Add;
+
+        // Shown on the calendar's wall clock, and showing does not count as an edit.
+        Assert.Equal("05.03.2026 12:30", field.Text);
+        Assert.Empty(edits);
+
+        field.Text = "06.03.2026 08:15";
+        Assert.Equal([new DateTimeOffset(2026, 3, 6, 5, 15, 0, TimeSpan.Zero)], edits);
+        Assert.DoesNotContain("invalid", field.Classes);
+
+        field.Text = "31.02.2026 08:15";
+        Assert.Single(edits);
+        Assert.Contains("invalid", field.Classes);
+
+        field.Show(start);
+        Assert.Equal("05.03.2026 12:30", field.Text);
+        Assert.DoesNotContain("invalid", field.Classes);
+        Assert.Null(DateTimeField.Parse("завтра", calendar));
+    }
+}
