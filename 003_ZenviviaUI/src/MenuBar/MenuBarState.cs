@@ -67,10 +67,10 @@ MenuBarState
    <ActionSummary>();
 
    readonly
-   Values<
+   ValueList<
    PermissionRequest>
    requests
-   = Values
+   = ValueList
    .Create
    <PermissionRequest>();
 
