@@ -6,4 +6,4 @@ namespace Zenvivia.Core.Chat;
 public sealed record HttpResponseHead(int StatusCode, string ReasonPhrase, bool StreamsBody = false, string MimeType = "application/json");
 
 /// Answers one API request with the response head and body.
-public delegate Task<(HttpResponseHead, byte[])> ApiResponder(ApiRequest request, CancellationToken cancellation);
+public delegate Task<(Zenvivia.Core.HttpResponseHead, byte[])> ApiResponder(ApiRequest request, CancellationToken cancellation);

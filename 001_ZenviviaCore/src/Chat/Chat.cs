@@ -102,7 +102,7 @@ public sealed record CurrentTurn(CurrentTurnStatus Status)
 internal static class TurnLists
 {
     /// <summary>True while a conference seat belongs on the canvas: its final frame is not in yet.</summary>
-    public static bool IsLive(this AgentCardStatus status) => status is AgentCardStatus.Thinking or AgentCardStatus.UsingTool or AgentCardStatus.AwaitingClarification;
+    public static bool IsLive(this AgentCardStatus status) => status is AgentCardStatus.Running or AgentCardStatus.AwaitingClarification;
 
     /// <summary>Folds one published step into an agent's line; the agent frame already names him, the step says what he is doing.</summary>
     public static void Apply(this List<ToolAction> actions, TurnStep step)

@@ -371,7 +371,7 @@ public sealed class ChatLibraryModel : IDisposable
     public Task<IReadOnlyList<ChatInfo>> ChatsOfAgentAsync(
         string agentId,
         CancellationToken cancellation = default)
-        => AgentsService().ChatsAsync(agentId, cancellation: cancellation);
+        => AgentsService().ChatsAsync(agentId, page: 1, cancellation: cancellation);
 
     private IAgentsService AgentsService()
         => services.Agents ?? throw new InvalidOperationException("Сервис агентов не задан.");

@@ -33,8 +33,8 @@ public sealed record ChatModelOption(string Id, string Name)
         // named "auto".
         return new(id, JsonReading.NonBlank(Json.At(json, "name")) ?? id)
         {
-            // A type that yields no ChatModelKind counts as LLM.
-            Kind = RawValues.Parse<ChatModelKind>(Json.Str(Json.At(json, "type"))) ?? ChatModelKind.LLM,
+            // A type that yields no ChatModelKind counts as Chat.
+            Kind = RawValues.Parse<ChatModelKind>(Json.Str(Json.At(json, "type"))) ?? ChatModelKind.Chat,
             OwnedBy = Json.Str(Json.At(json, "owned_by")) ?? "",
             PriceTier = Json.Int(Json.At(json, "price_level")) ?? Json.Int(Json.At(json, "price_tier")),
         };

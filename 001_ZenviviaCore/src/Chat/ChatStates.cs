@@ -21,6 +21,7 @@ public enum ChatRole
 public enum ChatRunStatus
 {
     Idle,
+    Queued,
     Running,
     /// <summary>
     /// Transitional: a cancel has been asked for but the run has not stopped yet. Cancelled is the

@@ -12,8 +12,5 @@ public enum ChatModelKind
     VideoEditing,
 }
 
-/// A chat model selectable for the account.
-public sealed record ChatModelOption(string Id, string? Name, ChatModelKind Kind, bool IsActive, long? Size = null, string? ThumbnailFileId = null);
-
-/// The agent file upload contract.
-public sealed record UploadedFile(string Id, string Name, string? Mime, long Size, string PreviewUrl);
+// ChatModelOption and UploadedFile stood here a second time; the fuller copies in ChatModelOption.cs and
+// UploadedFile.cs are built.

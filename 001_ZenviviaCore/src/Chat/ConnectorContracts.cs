@@ -63,6 +63,8 @@ internal static class ValueList {
     public static ValueList<T> Create<T>(ReadOnlySpan<T> items) =>
         items.IsEmpty ? ValueList<T>.Empty : new(items.ToArray());
 
+    public static ValueList<T> Create<T>() => ValueList<T>.Empty;
+
     [return: NotNullIfNotNull(nameof(items))]
     public static ValueList<T>? From<T>(IEnumerable<T>? items) =>
         items is null ? null :

@@ -452,7 +452,7 @@ public sealed class ConversationModel : IDisposable
         var message = messages[index];
         if (message.Attachments.Count == 0 && AnsweredPause(index) is { MediaPauseKind: { } kind, Answer: { } answer })
         {
-            if (kind == MediaPauseKind.ModelClarification)
+            if (kind == MediaPauseKind.MediaModelSelect)
                 return mediaModelLabels.TryGetValue(answer, out var label) ? new PauseReply.Model(answer, label) : message.PauseReply;
             // A GUID in "D" form or a "__"-prefixed answer is taken as a file answer.
             if (Guid.TryParseExact(answer, "D", out _) || answer.StartsWith("__", StringComparison.Ordinal)) return new PauseReply.File();
@@ -627,7 +627,7 @@ public sealed class ConversationModel : IDisposable
         MediaKind? resumedKind = null;
         if (question is null && media is not null)
         {
-            if (media.Kind == MediaPauseKind.ModelClarification)
+            if (media.Kind == MediaPauseKind.MediaModelSelect)
             {
                 // Text that matches no offered model is still sent, but without a model mark or an
                 // expected media kind.

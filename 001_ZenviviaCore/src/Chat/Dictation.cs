@@ -358,7 +358,7 @@ public sealed class ScriptedMicrophone(MicrophoneFailure? failure = null) : IMic
                 using var scope = gate.EnterScope();
                 starts += 1;
                 // Заданный отказ микрофона возвращается как ошибка запуска.
-                if (failure is { } denied) return Task.FromException<IAsyncEnumerable<AudioChunk>>(new MicrophoneException(denied));
+                if (failure is { } denied) return Task.FromException<IAsyncEnumerable<AudioChunk>>(new MicrophoneException(denied, denied.ToString()));
                 // Completing the previous channel ends any reader still on it before it is
                 // replaced.
                 channel?.Writer.TryComplete();

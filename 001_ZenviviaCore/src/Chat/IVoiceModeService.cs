@@ -31,24 +31,9 @@ public enum VoicePhase
 }
 
 /// Who said a voice message.
-public enum VoiceRole
-{
-    User,
-    Assistant,
-}
+// VoiceRole: the fuller copy in VoiceMessage.cs is built.
 
-/// What a voice reply asks to show.
-internal enum VoiceShowKind
-{
-    Site,
-    App,
-    Chart,
-    Table,
-    Document,
-    Image,
-    Video,
-    Close,
-}
+// VoiceShowKind: built from VoiceShow.cs (same members).
 
 /// Voice mode: configuration, sessions, saved turns, recognition, replies and speech.
 public interface IVoiceModeService

@@ -36,6 +36,12 @@ public enum MediaFailureClass
     /// A result that cannot be stored or turned into a file.
     ResultUnusable,
 
+    /// The request itself was malformed.
+    Malformed,
+
+    /// The model cannot take the image input it was given.
+    ImageInput,
+
     /// Anything unrecognized.
     Other,
 }
@@ -69,4 +75,8 @@ public enum MediaStatus
     Pending,
     Succeeded,
     Failed,
+    /// <summary>
+    /// Not on the wire: a poll that has not settled yet, which never overrides a known status.
+    /// </summary>
+    Unknown,
 }

@@ -46,7 +46,7 @@ internal sealed class TurnAccumulator
     public void Seed(string content)
     {
         // Seeded content counts as complete, so no part of it is treated as still streaming.
-        var parsed = MessageContent.Parse(content, complete: true);
+        var parsed = MessageContent.Parse(content, isStreaming: false);
         Content = content;
         Replace(agents, parsed.Agents);
         // Tool actions are rebuilt from the tools on the seeded agent cards, since no live step
@@ -201,25 +201,25 @@ internal sealed class TurnAccumulator
                     ? ExpectedMedia
                     : null);
         }
-        // Streaming closes nothing. AwaitingAnswer cancels open agent cards, including pending
-        // ones, but leaves actions and steps open.
+        // Streaming closes nothing. AwaitingAnswer cancels open agent cards, except the one
+        // awaiting the answer, but leaves actions and steps open.
         switch (state.Kind)
         {
             case MessageStateKind.AwaitingAnswer:
-                TurnLists.Close(settledAgents, AgentCardStatus.Cancelled, sweepPending: true);
+                TurnLists.Close(settledAgents, AgentCardStatus.Cancelled, keepPaused: true);
                 break;
             case MessageStateKind.Complete:
-                TurnLists.Close(settledAgents, AgentCardStatus.Done, sweepPending: false);
+                TurnLists.Close(settledAgents, AgentCardStatus.Done, keepPaused: false);
                 TurnLists.Close(actionsList, ToolActionStatus.Done);
                 TurnLists.Finish(stepsList);
                 break;
             case MessageStateKind.Failed:
-                TurnLists.Close(settledAgents, AgentCardStatus.Error, sweepPending: false);
+                TurnLists.Close(settledAgents, AgentCardStatus.Error, keepPaused: false);
                 TurnLists.Close(actionsList, ToolActionStatus.Error);
                 TurnLists.Finish(stepsList);
                 break;
             case MessageStateKind.Cancelled:
-                TurnLists.Close(settledAgents, AgentCardStatus.Cancelled, sweepPending: false);
+                TurnLists.Close(settledAgents, AgentCardStatus.Cancelled, keepPaused: false);
                 TurnLists.Close(actionsList, ToolActionStatus.Cancelled);
                 TurnLists.Finish(stepsList);
                 break;

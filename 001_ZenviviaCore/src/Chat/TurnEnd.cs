@@ -1,6 +1,5 @@
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using Zenvivia.Core.LowLevel;
 
 namespace Zenvivia.Core.Chat;
 

@@ -104,9 +104,9 @@ public sealed record TurnMetadata
 /// </summary>
 public sealed record TurnRequest(string ChatId, string Model)
 {
-    private readonly ValueList<TurnMessage> messages = [];
+    private ValueList<TurnMessage> messages = [];
 
-    private readonly ValueList<string> fileIds = [];
+    private ValueList<string> fileIds = [];
 
     /// <summary>Identifies this turn in the request body.</summary>
     public string RequestId { get; init; } = NewIdentifier();
@@ -114,15 +114,15 @@ public sealed record TurnRequest(string ChatId, string Model)
     public IReadOnlyList<TurnMessage> Messages
     {
         get => messages;
-        init => messages = ValueList.From(value);
+        set => messages = ValueList.From(value);
     }
 
-    public TurnMetadata Metadata { get; init; } = new();
+    public TurnMetadata Metadata { get; set; } = new();
 
     public IReadOnlyList<string> FileIds
     {
         get => fileIds;
-        init => fileIds = ValueList.From(value);
+        set => fileIds = ValueList.From(value);
     }
 
     /// <summary>

@@ -13,6 +13,9 @@ public abstract record TurnRefusal
     {
     }
 
+    /// <summary>The refusal's own body, when one came with it.</summary>
+    public System.Text.Json.JsonDocument? Body { get; init; }
+
     /// <summary>
     /// InterruptAlreadyResolved carries no message, so it is the only refusal that reaches the
     /// final arm.

@@ -1,4 +1,3 @@
-using Zenvivia.Core.QwenCode.Json;
 
 namespace Zenvivia.Core.Chat;
 

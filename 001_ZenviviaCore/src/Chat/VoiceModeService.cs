@@ -121,7 +121,7 @@ public sealed class VoiceModeService(ApiClient api, ApiResponder? respond = null
         {
             return new VoiceSpeech(null, await _api.DataAsync(request, cancellation).ConfigureAwait(false));
         }
-        (HttpResponseHead head, byte[] wav) = await _respond(request, cancellation).ConfigureAwait(false);
+        (Zenvivia.Core.HttpResponseHead head, byte[] wav) = await _respond(request, cancellation).ConfigureAwait(false);
         return new VoiceSpeech(head.Headers.GetValueOrDefault(RequestIdHeader), wav);
     }
 

@@ -38,7 +38,7 @@ public static class VoiceSentences
         int consumed = ready.Count > 0 ? ready[^1].End : 0;
         List<string> sentences = [];
         sentences.AddRange(ready.Select(static sentence => sentence.Sentence));
-        return (new Sequence<string>(sentences), string.Concat(characters.Skip(consumed)));
+        return (ValueList.From(sentences), string.Concat(characters.Skip(consumed)));
     }
 
     private static List<(string Sentence, int End)> Sentences(IReadOnlyList<string> characters)
