@@ -117,7 +117,7 @@ public static class ChatEndpoints
                 entry.AgentId = body["agent_id"]?.GetValue<string>();
                 return Results.Json(entry.Info());
             }
-        }).WithOrder(1);
+        });
 
         // The agents' own area serves these when it is there; these answers stand in otherwise.
         app.MapGet("/api/models", () => Results.Json(new JsonObject
