@@ -167,7 +167,7 @@ public static class ChatEndpoints
                 if (entry.Run is { IsOver: false } running)
                 {
                     if (running.RequestId == requestId)
-                        return Sse(context, state, TurnRun.Single(new JsonObject { ["duplicate"] = true, ["runId"] = running.RunId, ["messageId"] = running.MessageId }), "0");
+                        return Sse(context, state, TurnRun.Single(new JsonObject { ["duplicate"] = true, ["done"] = true, ["runId"] = running.RunId, ["messageId"] = running.MessageId }), "0");
                     return Results.Json(new JsonObject
                     {
                         ["detail"] = new JsonObject { ["code"] = "chat_busy", ["message"] = "В этом чате уже идёт ответ." },
@@ -540,7 +540,7 @@ public sealed class TurnRun(StandChat chat, string requestId, string messageId)
             {
                 if (IsCancelled)
                 {
-                    Frames.Add(new JsonObject { ["type"] = "cancelled" }.ToJsonString());
+                    Frames.Add(new JsonObject { ["type"] = "cancelled", ["done"] = true }.ToJsonString());
                     Settle("cancelled", "idle", "viewed");
                     return;
                 }
