@@ -77,7 +77,7 @@ internal sealed partial class ActionExecutor
     {
         var root = new WorkspaceRoot(folder.Path);
         var requested = RequiredString(arguments, "path");
-        var target = root.Resolve(requested, requireExisting: false);
+        var target = root.Resolve(requested);
         var file = FileActions.Load(root, target);
         return new PreparedRead(
             requested,
@@ -97,7 +97,7 @@ internal sealed partial class ActionExecutor
     {
         var root = new WorkspaceRoot(folder.Path);
         var requested = RequiredString(arguments, "path");
-        var target = root.Resolve(requested, requireExisting: false);
+        var target = root.Resolve(requested);
         if (target.IsRoot)
         {
             // Resolving "/work" names the folder; without this check the write would fall through to
@@ -213,10 +213,10 @@ internal sealed partial class ActionExecutor
         // "/work" is the guest path that names the folder itself, so a call without cwd runs at
         // the workspace root.
         var cwd = OptionalString(arguments, "cwd") ?? "/work";
-        var target = root.Resolve(cwd, requireExisting: false);
-        // With create: false, a missing working directory is refused while the call is prepared
+        var target = root.Resolve(cwd);
+        // With creatingMissing: false, a missing working directory is refused while the call is prepared
         // and is never made on the user's disk.
-        root.OpenDirectory(target.Components, create: false);
+        root.OpenDirectory(target.Components, creatingMissing: false);
 
         var environment = new Dictionary<string, string>();
         if (Json.At(arguments, "env") is { } env)
@@ -413,11 +413,11 @@ internal sealed partial class ActionExecutor
             "Изменённых файлов слишком много, чтобы показать разницу. Сузьте задачу или посмотрите git status командой.");
         // Hidden paths leave the listing, and so do untracked files that the default exclusions
         // cover. Secret-looking paths stay listed, and Usable withholds only their content.
-        var files = GitDiff.ParseStatus(status).Where(file => !root.Ignore.IsHidden(file.Path) &&
+        var files = GitDiff.ParseStatus(status).Where(file => !root.Ignore.IsHidden(file.Path, false) &&
             !(file.Status == "added" && GitDiff.IsDefaultExcluded(file.Path))).ToList();
 
         // Hidden and secret paths never reach the model, not even as a diff block.
-        bool Usable(string path) => !root.Ignore.IsHidden(path) && !SecretFiles.LooksSecret(path);
+        bool Usable(string path) => !root.Ignore.IsHidden(path, false) && !SecretFiles.LooksSecret(path);
 
         var (tracked, _) = await RunGitAsync(git, root,
             ["diff", .. GitDiff.Flags, .. (baseline is null ? Array.Empty<string>() : new[] { baseline })])
@@ -468,7 +468,7 @@ internal sealed partial class ActionExecutor
             // An unreadable checkpoint record yields an empty diff rather than failing the call.
             try { changes = checkpoints.Changes(turn.Id); }
             catch (CheckpointException) { changes = Array.Empty<TurnFileChange>(); }
-            foreach (var change in changes.Where(change => !root.Ignore.IsHidden(change.Path)))
+            foreach (var change in changes.Where(change => !root.Ignore.IsHidden(change.Path, false)))
             {
                 files.Add(new JsonObject { ["path"] = change.Path, ["status"] = TurnFileStatuses.Wire(change.Status) });
                 // A secret's content never leaves the guest, even as a diff line — the same rule reads follow (`FTW-024`).

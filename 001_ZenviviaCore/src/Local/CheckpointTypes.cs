@@ -77,23 +77,23 @@ public sealed record CheckpointTurn
     /// "files" array is accepted and gives no files.
     /// </summary>
     internal static CheckpointTurn? FromJson(JsonNode? node) =>
-        Str(At(node, "id")) is { } id &&
-        Str(At(node, "call_id")) is { } callId &&
-        Str(At(node, "workspace_id")) is { } workspaceId &&
-        Str(At(node, "folder_path")) is { } folderPath &&
-        WireJson.Number(At(node, "created_at")) is { } createdAt &&
-        WireJson.Number(At(node, "updated_at")) is { } updatedAt &&
-        At(node, "files") is JsonArray files &&
-        files.All(file => Str(file) is not null) ? new CheckpointTurn
+        Zenvivia.Core.Json.Str(Zenvivia.Core.Json.At(node, "id")) is { } id &&
+        Zenvivia.Core.Json.Str(Zenvivia.Core.Json.At(node, "call_id")) is { } callId &&
+        Zenvivia.Core.Json.Str(Zenvivia.Core.Json.At(node, "workspace_id")) is { } workspaceId &&
+        Zenvivia.Core.Json.Str(Zenvivia.Core.Json.At(node, "folder_path")) is { } folderPath &&
+        WireJson.Number(Zenvivia.Core.Json.At(node, "created_at")) is { } createdAt &&
+        WireJson.Number(Zenvivia.Core.Json.At(node, "updated_at")) is { } updatedAt &&
+        Zenvivia.Core.Json.At(node, "files") is JsonArray files &&
+        files.All(file => Zenvivia.Core.Json.Str(file) is not null) ? new CheckpointTurn
         {
             Id = id,
-            TurnId = Str(At(node, "turn_id")),
+            TurnId = Zenvivia.Core.Json.Str(Zenvivia.Core.Json.At(node, "turn_id")),
             CallId = callId,
             WorkspaceId = workspaceId,
             FolderPath = folderPath,
             CreatedAt = UnixTime.From(createdAt),
             UpdatedAt = UnixTime.From(updatedAt),
-            Files = [.. files.Select(file => Str(file))],
+            Files = [.. files.Select(file => Zenvivia.Core.Json.Str(file))],
         } : null;
 }
 

@@ -153,7 +153,7 @@ public sealed class Checkpoints
                 if (Same(before, after)) continue;
                 // A missing copy marks a created file; missing current content marks a deleted
                 // one.
-                var status = before is null ? TurnFileStatus.Created : after is null ? TurnFileStatus.Deleted : TurnFileStatus.Edited;
+                var status = before is null ? TurnFileStatus.Added : after is null ? TurnFileStatus.Deleted : TurnFileStatus.Modified;
                 changes.Add(new TurnFileChange(entry.Path, status, before, after));
             }
             return changes;

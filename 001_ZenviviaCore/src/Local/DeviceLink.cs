@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Text.Json.Nodes;
 using System.Threading.Channels;
+using Zenvivia.Core.Chat;
 
 namespace Zenvivia.Core.Local;
 
@@ -116,7 +117,7 @@ public sealed class DeviceLink : IAsyncDisposable
         if (capabilities.SequenceEqual(device.Capabilities)) return;
         // The list is copied, so later changes to the caller's list do not alter what is
         // advertised.
-        device = device with { Capabilities = new([.. capabilities]) };
+        device = device with { Capabilities = [.. capabilities] };
         if (run is not null && state is LinkState.Online or LinkState.Connecting)
         {
             restartRequested = true;

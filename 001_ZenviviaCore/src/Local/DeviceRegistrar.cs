@@ -2,7 +2,6 @@ using System.Linq;
 using System.Net.Http;
 using System.Security.Cryptography;
 using System.Text.Json.Nodes;
-using Zenvivia.Core.Connect;
 
 namespace Zenvivia.Core.Local;
 

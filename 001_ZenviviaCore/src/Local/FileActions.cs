@@ -41,7 +41,7 @@ internal static class FileActions
     /// </summary>
     public static JsonObject Tree(WorkspaceRoot root, string path, int depth)
     {
-        var target = root.Resolve(path, requireExists: false);
+        var target = root.Resolve(path);
         // Example: depth 0 becomes 1 and depth 10 becomes 6, so a request always lists at least
         // the direct children and never goes more than six levels down.
         depth = Math.Clamp(depth, TreeDepthMinimum, TreeDepthMaximum);
@@ -313,7 +313,7 @@ internal static class FileActions
     {
         try
         {
-            var target = root.Resolve(path, requireExists: true);
+            var target = root.Resolve(path);
             return CurrentContent(root, target, limit);
         }
         catch (ActionException error)
@@ -367,14 +367,14 @@ internal static class FileActions
     /// <summary>Puts a file's contents back where they were; the rollback content is a verbatim byte snapshot.</summary>
     public static void Restore(WorkspaceRoot root, string path, byte[] content)
     {
-        var target = root.Resolve(path, requireExists: true);
+        var target = root.Resolve(path);
         Write(root, target, content);
     }
 
     /// <summary>Removes a file; <see langword="false"/> if it has already gone away.</summary>
     public static bool RemoveFile(WorkspaceRoot root, string path)
     {
-        var target = root.Resolve(path, requireExists: true);
+        var target = root.Resolve(path);
         var (parent, name) = OpenParent(root, target, missingIsNull: true);
         // A missing parent folder or entry counts as already removed.
         if (parent is null || name is null || Status(name, parent, root, target) is not { } status)
@@ -403,7 +403,7 @@ internal static class FileActions
         // Any path or file-system error is swallowed, so tidying never fails the caller.
         try
         {
-            var target = root.Resolve(path, requireExists: true);
+            var target = root.Resolve(path);
             var (parent, name) = OpenParent(root, target, missingIsNull: true);
             if (parent is null || name is null)
             {

@@ -309,7 +309,7 @@ public static class Sandbox
         }
 
         // Without Allow, "deny default" keeps sockets and the network services closed.
-        if (configuration.Network == NetworkPolicy.Allow)
+        if (configuration.Network == NetworkAccess.Open)
         {
             // сеть открывается только по политике
             lines.Add("(allow network*)");

@@ -20,9 +20,11 @@ internal sealed class SeatbeltSandbox : ISandbox
 
         // The with-copy keeps the caller's spec unchanged while the executable and arguments are
         // replaced.
-        var confined = command with { };
-        confined.Executable = Sandbox.Executable;
-        confined.Arguments = Sandbox.Arguments(configuration, new[] { command.Executable } .Concat(command.Arguments));
+        var confined = command with
+        {
+            Executable = Sandbox.Executable,
+            Arguments = Sandbox.Arguments(configuration, new[] { command.Executable } .Concat(command.Arguments)),
+        };
         // Nothing is held for the command, so the lease does nothing on Dispose.
         return new SandboxedCommand(confined, new NoLease());
     }

@@ -63,18 +63,18 @@ public sealed record WorkspaceFolder
 
     internal static WorkspaceFolder? FromJson(JsonNode node)
     {
-        if (Str(At(node, "workspace_id")) is not { } id
-            || Str(At(node, "name")) is not { } name
-            || Str(At(node, "path")) is not { } path
-            || FolderModes.Parse(Str(At(node, "mode"))) is not { } mode
-            || WireJson.Number(At(node, "added_at")) is not { } added)
+        if (Zenvivia.Core.Json.Str(Zenvivia.Core.Json.At(node, "workspace_id")) is not { } id
+            || Zenvivia.Core.Json.Str(Zenvivia.Core.Json.At(node, "name")) is not { } name
+            || Zenvivia.Core.Json.Str(Zenvivia.Core.Json.At(node, "path")) is not { } path
+            || FolderModes.Parse(Zenvivia.Core.Json.Str(Zenvivia.Core.Json.At(node, "mode"))) is not { } mode
+            || WireJson.Number(Zenvivia.Core.Json.At(node, "added_at")) is not { } added)
         {
             return null;
         }
-        JsonNode? networkNode = At(node, "network");
+        JsonNode? networkNode = Zenvivia.Core.Json.At(node, "network");
         // A network value that is present but unparseable rejects the whole record. Only an absent
         // field reads as null Network.
-        if (networkNode is not null && NetworkAccesses.Parse(Str(networkNode)) is null)
+        if (networkNode is not null && NetworkAccesses.Parse(Zenvivia.Core.Json.Str(networkNode)) is null)
         {
             return null;
         }
@@ -84,7 +84,7 @@ public sealed record WorkspaceFolder
             Name = name,
             Path = path,
             Mode = mode,
-            Network = NetworkAccesses.Parse(Str(networkNode)),
+            Network = NetworkAccesses.Parse(Zenvivia.Core.Json.Str(networkNode)),
             AddedAt = UnixTime.From(added),
         };
     }

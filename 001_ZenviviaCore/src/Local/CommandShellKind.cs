@@ -1,0 +1,4 @@
+namespace Zenvivia.Core.Local;
+
+/// <summary>The family of shell a command runs in.</summary>
+public enum CommandShellKind { Posix, PowerShell, Cmd }

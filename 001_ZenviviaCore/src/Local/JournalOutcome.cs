@@ -1,0 +1,4 @@
+namespace Zenvivia.Core.Local;
+
+/// <summary>How a journalled action ended.</summary>
+public enum JournalOutcome { Ok, Denied, Failed }

@@ -1,0 +1,4 @@
+namespace Zenvivia.Core.Local;
+
+/// <summary>Why the device link is offline.</summary>
+public enum OfflineReason { Unreachable, ServerError, Replaced }

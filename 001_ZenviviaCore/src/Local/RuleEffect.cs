@@ -1,0 +1,4 @@
+namespace Zenvivia.Core.Local;
+
+/// <summary>What a stored permission rule does.</summary>
+public enum RuleEffect { Allow, Ask, Deny }
