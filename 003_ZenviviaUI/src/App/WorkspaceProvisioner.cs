@@ -1,8 +1,8 @@
 using System.Net.Http;
 using System.Text.Json.Nodes;
 using Zenvivia.Core;
-using Zenvivia.Core.Chat;
 using Zenvivia.Core.Local;
+using InvalidIdentifierException = Zenvivia.Core.Chat.InvalidIdentifierException;
 
 namespace Zenvivia.UI.App;
 

@@ -1,0 +1,103 @@
+using Xunit;
+using Zenvivia.Core.Local;
+
+namespace Zenvivia.Tests.Local;
+
+/// <summary>The local engine as the program joins it, commanded through the stand-in's device link.</summary>
+public sealed class LocalWorkTests
+{
+    [Fact]
+    public async Task StartRegistersThisComputerAndLinksItOnline()
+    {
+        await using var session = await LocalSession.StartAsync();
+        var device = session.Engine.State.Device!;
+        lock (session.Stub.State.Gate)
+            Assert.Equal(device.RunnerId, session.Stub.State.Devices.Registered[device.Id].RunnerId);
+        Assert.IsType<LinkState.Online>(session.Engine.State.Link);
+    }
+
+    [Fact]
+    public async Task AddedFolderBecomesAWorkspaceAndTheFileToolsWorkInIt()
+    {
+        await using var session = await LocalSession.StartAsync();
+        var folder = await session.Engine.AddFolderAsync(session.Folder);
+        lock (session.Stub.State.Gate) Assert.Contains(folder.WorkspaceId, session.Stub.State.Devices.Workspaces.Keys);
+        await session.Engine.SetModeAsync(FolderMode.AutoEdit, folder.WorkspaceId);
+
+        Assert.Contains("\"bytes\": 12", await session.RunAsync("write_file notes.txt\nпривет", folder.WorkspaceId));
+        Assert.Equal("привет", await session.RunAsync("read_file /work/notes.txt", folder.WorkspaceId));
+        Assert.Contains("notes.txt", await session.RunAsync("tree", folder.WorkspaceId));
+        await LocalSession.Until(() => session.Engine.State.RecentJournal.Count == 3);
+        Assert.All(session.Engine.State.RecentJournal, entry => Assert.Equal(JournalOutcome.Ok, entry.Outcome));
+    }
+
+    [Fact]
+    public async Task ExecRunsInFullModeAndItsOutputComesBack()
+    {
+        await using var session = await LocalSession.StartAsync();
+        var folder = await session.Engine.AddFolderAsync(session.Folder);
+        await session.Engine.SetModeAsync(FolderMode.Full, folder.WorkspaceId);
+        var reply = await session.RunAsync("exec echo hi && echo oops >&2; exit 3", folder.WorkspaceId);
+        Assert.Equal("hi\noops\n\n(код выхода 3)", reply);
+    }
+
+    [Fact]
+    public async Task AskModeWaitsForThePersonAndTheAnswerDecides()
+    {
+        await using var session = await LocalSession.StartAsync();
+        var folder = await session.Engine.AddFolderAsync(session.Folder);
+
+        var always = session.RunAsync("write_file a.txt\nx", folder.WorkspaceId);
+        await LocalSession.Until(() => session.Engine.State.PendingRequests.Count == 1);
+        await session.Engine.AnswerAsync(session.Engine.State.PendingRequests[0].Id, ApprovalAnswer.AllowAlwaysInFolder);
+        Assert.Contains("\"bytes\": 1", await always);
+        var rule = Assert.Single(await session.Engine.RulesAsync(folder.WorkspaceId));
+        Assert.Equal(new RuleSubject.Write("/a.txt"), rule.Subject);
+        Assert.Contains("\"bytes\": 1", await session.RunAsync("write_file a.txt\ny", folder.WorkspaceId));
+
+        var refused = session.RunAsync("write_file b.txt\nx", folder.WorkspaceId);
+        await LocalSession.Until(() => session.Engine.State.PendingRequests.Count == 1);
+        await session.Engine.AnswerAsync(session.Engine.State.PendingRequests[0].Id, ApprovalAnswer.Deny);
+        Assert.StartsWith("Ошибка denied", await refused);
+        Assert.False(File.Exists(Path.Combine(session.Folder, "b.txt")));
+    }
+
+    [Fact]
+    public async Task RollbackRestoresWhatTheTurnChanged()
+    {
+        await using var session = await LocalSession.StartAsync();
+        var folder = await session.Engine.AddFolderAsync(session.Folder);
+        await session.Engine.SetModeAsync(FolderMode.AutoEdit, folder.WorkspaceId);
+        var state = session.Stub.State;
+        await Zenvivia.StubServer.DeviceEndpoints.TryRunAsync(state, session.DeviceId, "write_file a.txt\none", folder.WorkspaceId, "c", "t1");
+        await Zenvivia.StubServer.DeviceEndpoints.TryRunAsync(state, session.DeviceId, "write_file a.txt\ntwo", folder.WorkspaceId, "c", "t2");
+        await Zenvivia.StubServer.DeviceEndpoints.TryRunAsync(state, session.DeviceId, "write_file new/b.txt\nb", folder.WorkspaceId, "c", "t2");
+
+        var turn = (await session.Engine.TurnsAsync(folder.WorkspaceId)).Single(each => each.TurnId == "t2");
+        Assert.Equal(["a.txt", "new/b.txt"], (await session.Engine.ChangesAsync(turn.Id)).Select(change => change.Path).Order());
+        var report = await session.Engine.RollbackAsync(turn.Id);
+        Assert.Empty(report.Failed);
+        Assert.Equal("one", File.ReadAllText(Path.Combine(session.Folder, "a.txt")));
+        Assert.False(Directory.Exists(Path.Combine(session.Folder, "new")));
+    }
+
+    [Fact]
+    public async Task OrdinaryChatsUseTheDefaultFolderOnlyWhileCommandsAreOn()
+    {
+        await using var session = await LocalSession.StartAsync();
+        Assert.Contains("\"entries\"", await session.RunAsync("tree"));
+        Assert.True(Directory.Exists(Path.Combine(session.Home, "Zenvivia")));
+        await session.Engine.SetChatCommandsAsync(false);
+        Assert.StartsWith("Ошибка denied", await session.RunAsync("tree"));
+    }
+
+    [Fact]
+    public async Task ClosingTheNetworkIsRefusedWhereNothingCanIsolateIt()
+    {
+        await using var session = await LocalSession.StartAsync();
+        var folder = await session.Engine.AddFolderAsync(session.Folder);
+        var refusal = await Assert.ThrowsAsync<LocalEnvironmentException>(
+            () => session.Engine.SetNetworkAsync(NetworkAccess.Closed, folder.WorkspaceId));
+        Assert.Equal(LocalEnvironmentException.Failure.NetworkIsolationUnavailable, refusal.Kind);
+    }
+}
