@@ -23,7 +23,7 @@ public sealed record CreateMeetingForm
     public bool IncludeOrganizer { get; init; } = true;
     public string? RagCollectionId { get; init; }
     public string ParticipantNames { get; init; } = "";
-    public MeetingRepetition Repetition { get; init; } = MeetingRepetition.Single;
+    public MeetingRepetition Repetition { get; init; } = MeetingRepetition.None;
     public bool IsPickingRecipients { get; init; }
     public bool ShowsAdditional { get; init; }
 

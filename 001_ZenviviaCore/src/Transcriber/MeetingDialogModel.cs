@@ -163,6 +163,9 @@ public sealed class ValueArray<T> : IReadOnlyList<T>, IEquatable<ValueArray<T>>
     /// </summary>
     internal ValueArray(T[] items) => this.items = items;
 
+    /// <summary>An array is taken as a copy, as Create takes it.</summary>
+    public static implicit operator ValueArray<T>(T[] items) => ValueArray.Create<T>(items);
+
     public int Count => items.Length;
     public T this[int index] => items[index];
     public bool Contains(T item) => Array.IndexOf(items, item) >= 0;
@@ -201,7 +204,7 @@ public static class ValueArray
     /// <summary>
     /// Empty input always reuses the shared Empty instance. Other input is copied.
     /// </summary>
-    public static ValueArray<T> Create<T>(ReadOnlySpan<T> items) => items.IsEmpty ? ValueArray<T>.Empty : new(items.ToArray());
+    public static ValueArray<T> Create<T>(params ReadOnlySpan<T> items) => items.IsEmpty ? ValueArray<T>.Empty : new(items.ToArray());
 
     [return: System.Diagnostics.CodeAnalysis.NotNullIfNotNull(nameof(items))]
     public static ValueArray<T>? ToValueArray<T>(this IEnumerable<T>? items) => items switch { null => null, ValueArray<T> values => values, _ => Create<T>(items.ToArray()) };

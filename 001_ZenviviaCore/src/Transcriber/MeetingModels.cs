@@ -24,6 +24,8 @@ public static class MeetingRaw
     /// or just leaves one property null.
     /// </summary>
     internal static T? Parse<T>(JsonNode? node) where T : struct, Enum => Json.Str(node).Parse<T>();
+
+    internal static T? Parse<T>(this string? raw) where T : struct, Enum => RawValues.Parse<T>(raw);
 }
 
 // ---------------------------------------------------------------------------

@@ -1,5 +1,3 @@
-using Zenvivia.Core.RealtimeApi;
-
 namespace Zenvivia.Core.Transcriber;
 
 internal static class TranscriberPaths
