@@ -18,6 +18,8 @@ public static class StubServer
         var app = builder.Build();
         AuthEndpoints.Map(app, state);
         AccountEndpoints.Map(app, state);
+        KnowledgeEndpoints.Map(app, state);
+        TranscriberEndpoints.Map(app, state);
         return app;
     }
 }
