@@ -1,0 +1,39 @@
+using System.Net.Http;
+using Zenvivia.Core;
+
+namespace Zenvivia.Tests.Knowledge;
+
+/// <summary>The stand-in started in-process and an <see cref="ApiClient"/> signed in to it (no licence gate).</summary>
+public sealed class KnowledgeSession : IAsyncDisposable
+{
+    private readonly HttpClientTransport transport = new();
+    private readonly string folder = Directory.CreateTempSubdirectory().FullName;
+
+    private KnowledgeSession(StubServerFixture stub) => Stub = stub;
+
+    public StubServerFixture Stub { get; }
+
+    public ApiClient Api { get; private set; } = null!;
+
+    public static async Task<KnowledgeSession> StartAsync()
+    {
+        var session = new KnowledgeSession(await StubServerFixture.StartAsync());
+        var server = ServerAddress.FromUserInput(session.Stub.Address)!;
+        var auth = new Authenticator(new OAuthClient(server, session.transport), new FileSessionStore(session.folder, server),
+            new LoopbackSignInPresenter(page => _ = Task.Run(async () =>
+            {
+                using var browser = new HttpClient();
+                await browser.GetAsync(page);
+            })), () => DateTimeOffset.UtcNow);
+        await auth.SignInAsync(CancellationToken.None);
+        session.Api = new ApiClient(server, auth, session.transport);
+        return session;
+    }
+
+    public async ValueTask DisposeAsync()
+    {
+        transport.Dispose();
+        await Stub.DisposeAsync();
+        Directory.Delete(folder, true);
+    }
+}
