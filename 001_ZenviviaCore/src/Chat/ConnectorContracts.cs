@@ -22,7 +22,7 @@ internal readonly struct JsonContent : IEquatable<JsonContent> {
 }
 
 [CollectionBuilder(typeof(ValueList), nameof(ValueList.Create))]
-internal sealed class ValueList<T> : IReadOnlyList<T>, IEquatable<ValueList<T>> {
+public sealed class ValueList<T> : IReadOnlyList<T>, IEquatable<ValueList<T>> {
     public static readonly ValueList<T> Empty = new([]);
     /// <summary>
     /// Chosen once per T. JsonNode elements compare by content, and everything else uses default
@@ -55,7 +55,7 @@ internal sealed class ValueList<T> : IReadOnlyList<T>, IEquatable<ValueList<T>> 
     }
 }
 
-internal static class ValueList {
+public static class ValueList {
     /// <summary>
     /// An empty input always yields the shared Empty instance. Otherwise the span is copied, so
     /// later changes to the source do not show.
