@@ -20,6 +20,8 @@ public static class StubServer
         AccountEndpoints.Map(app, state);
         ChatEndpoints.Map(app, state);
         DeviceEndpoints.Map(app, state);
+        KnowledgeEndpoints.Map(app, state);
+        TranscriberEndpoints.Map(app, state);
         return app;
     }
 }
