@@ -19,7 +19,7 @@ public interface IIntegrationsService
     /// <summary>
     /// Both arguments are nullable, so one call can change the enabled flag, the name, or both.
     /// </summary>
-    Task<Integration> UpdateAsync(string id, bool? isEnabled, string? displayName, CancellationToken cancellation = default);
+    Task<Integration> UpdateAsync(string id, bool? isEnabled = null, string? displayName = null, CancellationToken cancellation = default);
 
     /// <summary>
     /// Secret values go in a call of their own, as a name-to-value map, apart from the other

@@ -163,10 +163,11 @@ public sealed class YandexAccountException : Exception
 public sealed class YandexAccountService : IYandexAccountResolver, IDisposable
 {
     private readonly HttpClient client;
+    private readonly Uri endpoint;
 
     public async Task<string> EmailAsync(string token, CancellationToken cancellation = default)
     {
-        using HttpRequestMessage request = new(HttpMethod.Get, Endpoint);
+        using HttpRequestMessage request = new(HttpMethod.Get, endpoint);
         request.Headers.TryAddWithoutValidation("Authorization", "OAuth " + token);
         try
         {
@@ -209,8 +210,12 @@ public sealed class YandexAccountService : IYandexAccountResolver, IDisposable
     }
 
     public void Dispose() => client.Dispose();
-    public YandexAccountService()
+    /// <param name="endpoint">The account-info address; without it, <c>ZENVIVIA_YANDEX_INFO_URL</c> when set
+    /// (so a run against the stand-in asks the stand-in), else login.yandex.ru.</param>
+    public YandexAccountService(Uri? endpoint = null)
     {
+        this.endpoint = endpoint
+            ?? (Uri.TryCreate(Environment.GetEnvironmentVariable("ZENVIVIA_YANDEX_INFO_URL"), UriKind.Absolute, out var configured) ? configured : Endpoint);
         // Redirects are not followed, so a 3xx response counts as a failure. With cookies off, no
         // state carries over between calls.
         client = new HttpClient(new SocketsHttpHandler { UseCookies = false, AllowAutoRedirect = false })

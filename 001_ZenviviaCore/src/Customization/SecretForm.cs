@@ -1,5 +1,3 @@
-using Zenvivia.Core.Text;
-
 namespace Zenvivia.Core.Customization;
 
 /// <summary>Служебный шаг подключения сервисов в форме секретов</summary>
@@ -80,7 +78,7 @@ public sealed record SecretForm(IReadOnlyList<SecretField> Fields, string Storag
 
     /// <summary>Форма входящего вебхука Bitrix24</summary>
     public static readonly SecretForm BitrixNative = new([
-        new("webhook_url", "Входящий вебхук", SecretFormat.BitrixWebhook, Placeholder: "https://ваш-портал/rest/номер/секрет/", Secret: true, Required: true, RequiredMessage: "Введите вебхук", InvalidMessage:"Введите HTTPS-вебхук вида https://портал/rest/номер/секрет/"),
+        new("webhook_url", "Входящий вебхук", SecretFormat.BitrixWebhook, Placeholder: "https://ваш-портал/rest/номер/секрет/", IsSecure: true, IsRequired: true, RequiredMessage: "Введите вебхук", InvalidMessage:"Введите HTTPS-вебхук вида https://портал/rest/номер/секрет/"),
     ], "Вебхук хранится в зашифрованном виде и виден только при создании.",
     Help: new("webhook_url", "Как создать вебхук",
     [
@@ -92,7 +90,7 @@ public sealed record SecretForm(IReadOnlyList<SecretField> Fields, string Storag
 
     /// <summary>Форма подключения Google Workspace по входу в аккаунт: обычная кнопка входа</summary>
     public static readonly SecretForm GoogleNative = new([
-        new("access", "Уровень доступа", SecretFormat.GoogleAccess, SecretControl.Choice([new("read", "Только чтение"), new("write", "Чтение и изменение")]), Required: true, DefaultValue: "write", RequiredMessage: "Выберите уровень доступа", InvalidMessage: "Выберите уровень доступа"),
+        new("access", "Уровень доступа", SecretFormat.GoogleAccess, SecretControl.Choice([new("read", "Только чтение"), new("write", "Чтение и изменение")]), IsRequired: true, InitialText: "write", RequiredMessage: "Выберите уровень доступа", InvalidMessage: "Выберите уровень доступа"),
         new("allow_send", "Разрешить агенту отправлять письма", SecretFormat.Flag, SecretControl.Toggle, Hint: "Без этого агент только создаёт черновики писем, а отправляете их вы."),
     ], "Вход выполняется на странице Google после нажатия «Подключить». Пароль от Google Нейроключ не получает.",
     Help: new("access", "Как подключить Google Workspace",
@@ -108,9 +106,9 @@ public sealed record SecretForm(IReadOnlyList<SecretField> Fields, string Storag
 
     /// <summary>Форма подключения Яндекса входом в аккаунт: адрес подсказывается по токену, а дальше два шага кнопок</summary>
     public static readonly SecretForm YandexNative = new([
-        new("email", "Email Яндекса", SecretFormat.YandexEmail, Placeholder: "name@yandex.ru", Required: true, AccountOfField: "oauth_token", RequiredMessage: "Введите email", InvalidMessage: "Введите адрес вида name@yandex.ru без пробелов"),
-        new("oauth_token", "OAuth-токен", SecretFormat.YandexOAuthToken, Placeholder: "Вставьте токен со страницы Яндекса", Secret: true, Required: true, RequiredMessage: "Введите токен", InvalidMessage: "Токен — от 20 до 512 латинских букв, цифр и символов . _ -", FetchLink: new("Получить токен вручную", ManualOnly: true)),
-        new("calendar_app_password", "Пароль приложения для Календаря", SecretFormat.YandexAppPassword, Placeholder: "Необязательно", Secret: true, RequiredMessage: "", InvalidMessage: "Пароль приложения — от 8 до 64 латинских букв и цифр", Hint: "Не пароль от аккаунта, а отдельный пароль приложения с типом «Календарь». Нужен только для Календаря. Новый пароль может заработать через 2–3 часа.", FetchLink: new("Создать пароль приложения", "https://id.yandex.ru/security/app-passwords"), ServiceStep: true, ServiceName: "Календарь"),
+        new("email", "Email Яндекса", SecretFormat.YandexEmail, Placeholder: "name@yandex.ru", IsRequired: true, AccountOfField: "oauth_token", RequiredMessage: "Введите email", InvalidMessage: "Введите адрес вида name@yandex.ru без пробелов"),
+        new("oauth_token", "OAuth-токен", SecretFormat.YandexOAuthToken, Placeholder: "Вставьте токен со страницы Яндекса", IsSecure: true, IsRequired: true, RequiredMessage: "Введите токен", InvalidMessage: "Токен — от 20 до 512 латинских букв, цифр и символов . _ -", Link: new("Получить токен вручную", UsesHelpUrl: true)),
+        new("calendar_app_password", "Пароль приложения для Календаря", SecretFormat.YandexAppPassword, Placeholder: "Необязательно", IsSecure: true, RequiredMessage: "", InvalidMessage: "Пароль приложения — от 8 до 64 латинских букв и цифр", Hint: "Не пароль от аккаунта, а отдельный пароль приложения с типом «Календарь». Нужен только для Календаря. Новый пароль может заработать через 2–3 часа.", Link: new("Создать пароль приложения", "https://id.yandex.ru/security/app-passwords"), IsServiceStep: true, ServiceName: "Календарь"),
         new("telemost_oauth_token", "OAuth-токен Телемоста", SecretFormat.YandexOAuthToken, null, "Необязательно", false, true, "", "Токен — от 20 до 512 латинских букв, цифр и символов . _ -", null, false, null, null, new("Получить токен"), null, true, true, "Телемост", null),
     ], "Токен хранится в зашифрованном виде и виден только при создании.",
     Help: new("oauth_token", "Как получить токен",
@@ -125,13 +123,13 @@ public sealed record SecretForm(IReadOnlyList<SecretField> Fields, string Storag
 
     /// <summary>Форма Яндекс Трекера: токен и ID организации</summary>
     public static readonly SecretForm YandexTracker = new([
-        new("oauth_token", "OAuth-токен", SecretFormat.YandexOAuthToken, Placeholder: "Вставьте токен со страницы Яндекса", Secret: true, Required: true, RequiredMessage: "Введите токен", InvalidMessage: "Токен — от 20 до 512 латинских букв, цифр и символов . _ -", FetchLink: new("Получить токен", ManualOnly: true)),
-        new("org_type", "Тип организации", SecretFormat.CatalogOption, Placeholder: "Выберите тип организации", Required: true, RequiredMessage: "Выберите тип организации", InvalidMessage: "Выберите тип организации из списка", Choice: new(new Dictionary<string, string>
+        new("oauth_token", "OAuth-токен", SecretFormat.YandexOAuthToken, Placeholder: "Вставьте токен со страницы Яндекса", IsSecure: true, IsRequired: true, RequiredMessage: "Введите токен", InvalidMessage: "Токен — от 20 до 512 латинских букв, цифр и символов . _ -", Link: new("Получить токен", UsesHelpUrl: true)),
+        new("org_type", "Тип организации", SecretFormat.CatalogOption, Placeholder: "Выберите тип организации", IsRequired: true, RequiredMessage: "Выберите тип организации", InvalidMessage: "Выберите тип организации из списка", OptionLabels: new(new Dictionary<string, string>
         {
             ["yandex_360"] = "Яндекс 360 для бизнеса",
             ["yandex_cloud"] = "Yandex Cloud Organization",
         })),
-        new("org_id", "ID организации", SecretFormat.YandexTrackerOrganization, Placeholder: "Например, 1234567", Required: true, RequiredMessage: "Введите ID организации", InvalidMessage: "ID организации — от 1 до 64 латинских букв и цифр", Hint: "В Трекере: «Администрирование» → «Организации», значение поля «Идентификатор».", FetchLink: new("Открыть список организаций")),
+        new("org_id", "ID организации", SecretFormat.YandexTrackerOrganization, Placeholder: "Например, 1234567", IsRequired: true, RequiredMessage: "Введите ID организации", InvalidMessage: "ID организации — от 1 до 64 латинских букв и цифр", Hint: "В Трекере: «Администрирование» → «Организации», значение поля «Идентификатор».", Link: new("Открыть список организаций")),
     ], "Токен хранится в зашифрованном виде. Удаление задач и массовые операции отключены.",
     Help: new("oauth_token", "Как подключить Трекер",
     [
@@ -144,7 +142,7 @@ public sealed record SecretForm(IReadOnlyList<SecretField> Fields, string Storag
 
     /// <summary>Форма встроенной интеграции yandex_oauth_stdio: один токен без дополнительных полей</summary>
     public static readonly SecretForm YandexOAuthStdio = new([
-        new("token", "OAuth-токен Яндекса", SecretFormat.YandexOAuthToken, Placeholder: "Вставьте токен со страницы Яндекса", Secret: true, Required: true, RequiredMessage: "Введите токен", InvalidMessage: "Токен — от 20 до 512 латинских букв, цифр и символов . _ -", FetchLink: new("Получить токен", ManualOnly: true)),
+        new("token", "OAuth-токен Яндекса", SecretFormat.YandexOAuthToken, Placeholder: "Вставьте токен со страницы Яндекса", IsSecure: true, IsRequired: true, RequiredMessage: "Введите токен", InvalidMessage: "Токен — от 20 до 512 латинских букв, цифр и символов . _ -", Link: new("Получить токен", UsesHelpUrl: true)),
     ], "Токен хранится в зашифрованном виде и виден только при создании.",
     Help: new("token", "Как получить токен",
     [
@@ -154,7 +152,7 @@ public sealed record SecretForm(IReadOnlyList<SecretField> Fields, string Storag
 
     /// <summary>Форма Telegram-бота: токен из @BotFather и проверка в формате API</summary>
     public static readonly SecretForm TelegramBot = new([
-        new("token", "Токен бота", SecretFormat.TelegramBotToken, Placeholder: "123456789:AA…", Secret: true, Required: true, RequiredMessage: "Введите токен бота", InvalidMessage: "Токен бота — это ID бота, двоеточие и не меньше 30 латинских букв, цифр, _ или -, например 123456789:AA… Скопируйте его из ответа @BotFather целиком"),
+        new("token", "Токен бота", SecretFormat.TelegramBotToken, Placeholder: "123456789:AA…", IsSecure: true, IsRequired: true, RequiredMessage: "Введите токен бота", InvalidMessage: "Токен бота — это ID бота, двоеточие и не меньше 30 латинских букв, цифр, _ или -, например 123456789:AA… Скопируйте его из ответа @BotFather целиком"),
     ], "Токен хранится в зашифрованном виде и виден только при создании.",
     Help: new("token", "Как получить токен бота",
     [
@@ -166,7 +164,7 @@ public sealed record SecretForm(IReadOnlyList<SecretField> Fields, string Storag
 
     /// <summary>Форма cloud:api-fns: ключ из личного кабинета сервиса</summary>
     public static readonly SecretForm Fns = new([
-        new("token", "API-ключ", SecretFormat.FnsApiKey, Placeholder: "", Secret: true, Required: true, RequiredMessage: "Введите API-ключ", InvalidMessage: "API-ключ — одна строка без пробелов. Скопируйте его из личного кабинета api-fns.ru целиком", Hint: "Ключ выдаётся в личном кабинете api-fns.ru", FetchLink: new("Открыть api-fns.ru", "https://api-fns.ru")),
+        new("token", "API-ключ", SecretFormat.FnsApiKey, Placeholder: "", IsSecure: true, IsRequired: true, RequiredMessage: "Введите API-ключ", InvalidMessage: "API-ключ — одна строка без пробелов. Скопируйте его из личного кабинета api-fns.ru целиком", Hint: "Ключ выдаётся в личном кабинете api-fns.ru", Link: new("Открыть api-fns.ru", "https://api-fns.ru")),
     ], "Ключ хранится в зашифрованном виде и виден только при создании.",
     Help: new("token", "Как получить API-ключ",
     [
@@ -176,8 +174,8 @@ public sealed record SecretForm(IReadOnlyList<SecretField> Fields, string Storag
 
     /// <summary>Форма cloud:consultantplus: учётные данные API v3.2 и проверка входа</summary>
     public static readonly SecretForm ConsultantPlus = new([
-        new("login", "Логин", SecretFormat.ConsultantPlusLogin, Placeholder: "", Required: true, RequiredMessage: "Введите логин", InvalidMessage: "Логин — одна строка без пробелов. Скопируйте его из договора целиком", Hint: "Логин и пароль для API выдаёт сервисный центр КонсультантПлюс по договору", FetchLink: new("Открыть consultant.ru", "https://www.consultant.ru")),
-        new("token", "Пароль", SecretFormat.ConsultantPlusPassword, Placeholder: "", Secret: true, Required: true, RequiredMessage: "Введите пароль", InvalidMessage: "Пароль — одна строка без пробелов, не длиннее 256 символов"),
+        new("login", "Логин", SecretFormat.ConsultantPlusLogin, Placeholder: "", IsRequired: true, RequiredMessage: "Введите логин", InvalidMessage: "Логин — одна строка без пробелов. Скопируйте его из договора целиком", Hint: "Логин и пароль для API выдаёт сервисный центр КонсультантПлюс по договору", Link: new("Открыть consultant.ru", "https://www.consultant.ru")),
+        new("token", "Пароль", SecretFormat.ConsultantPlusPassword, Placeholder: "", IsSecure: true, IsRequired: true, RequiredMessage: "Введите пароль", InvalidMessage: "Пароль — одна строка без пробелов, не длиннее 256 символов"),
     ], "Пароль хранится в зашифрованном виде и виден только при создании.",
     Help: new("login", "Где взять логин и пароль",
     [

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Zenvivia.Core;
-using Zenvivia.Core.Transport;
 
 namespace Zenvivia.Core.Customization;
 

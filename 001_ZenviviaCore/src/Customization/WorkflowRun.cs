@@ -4,7 +4,6 @@ using System.Globalization;
 using System.Linq;
 using System.Net.Http;
 using Zenvivia.Core;
-using Zenvivia.Core.Transport;
 
 namespace Zenvivia.Core.Customization;
 
