@@ -32,8 +32,8 @@ internal sealed partial class ScenarioAccessModel : Model
     /// <summary>Уровни для сценария, от слабого к сильному: запуск выше просмотра, редактирование выше запуска.</summary>
     public static readonly IReadOnlyList<(AccessLevel Level, string Title)> Levels =
     [
-        (AccessLevel.Starting, "Запуск"),
-        (AccessLevel.Editing, "Редактирование")
+        (AccessLevel.Reader, "Запуск"),
+        (AccessLevel.Editor, "Редактирование")
     ];
 
     /// <summary>
@@ -184,8 +184,8 @@ internal sealed partial class ScenarioAccessModel : Model
                     grant.SubjectKind switch
                     {
                         AccessSubjectKind.User => emails.GetValueOrDefault(grant.SubjectId),
-                        AccessSubjectKind.Team => "Команда",
-                        AccessSubjectKind.Workspace => "Вся компания",
+                        AccessSubjectKind.Company => "Команда",
+                        AccessSubjectKind.Organization => "Вся компания",
                         _ => null
                     },
                     grant.Level)));
@@ -247,14 +247,14 @@ internal sealed partial class ScenarioAccessModel : Model
         // Both requests start before the access list is awaited and run alongside it. Without
         // manage rights they resolve to null at once and nothing is fetched.
         var loadedCandidates = canManage
-            ? Quiet(() => access.CandidatesAsync(AccessResource.Scenario, ScenarioId))
+            ? Quiet(() => access.CandidatesAsync(AccessResource.WorkflowScenario, ScenarioId))
             : System.Threading.Tasks.Task.FromResult<AccessCandidates?>(null);
         var loadedAgents = canManage
             ? Quiet(() => context.Services.Workflows.AgentsAsync())
             : System.Threading.Tasks.Task.FromResult<IReadOnlyList<ResourceOption>?>(null);
         try
         {
-            var value = await access.AccessAsync(AccessResource.Scenario, ScenarioId);
+            var value = await access.AccessAsync(AccessResource.WorkflowScenario, ScenarioId);
             View = Loadable<ObjectAccess>.Loaded(value);
         }
         catch (Exception error)
@@ -296,7 +296,7 @@ internal sealed partial class ScenarioAccessModel : Model
             return;
         }
         await ChangeAsync(() => context.Services.Access.GrantAsync(
-            new AccessChange(target.SubjectKind, target.SubjectId, level), AccessResource.Scenario, ScenarioId));
+            new AccessChange(target.SubjectKind, target.SubjectId, level), AccessResource.WorkflowScenario, ScenarioId));
     }
 
     /// <summary>Текст диалога отзыва доступа.</summary>
@@ -311,7 +311,7 @@ internal sealed partial class ScenarioAccessModel : Model
             return;
         }
         await ChangeAsync(() => context.Services.Access.RevokeAsync(target.SubjectKind, target.SubjectId,
-            AccessResource.Scenario, ScenarioId));
+            AccessResource.WorkflowScenario, ScenarioId));
         // ChangeAsync reports failures through a notification instead of throwing, so the dialog
         // closes whether or not the revoke succeeded.
         Revoking = null;
@@ -356,7 +356,7 @@ internal sealed partial class ScenarioAccessModel : Model
             {
                 // Exceptions here are not caught, so they reach the add form and it stays open.
                 // AddForm is cleared only after a successful grant.
-                var access = await context.Services.Access.GrantAsync(change, AccessResource.Scenario, ScenarioId);
+                var access = await context.Services.Access.GrantAsync(change, AccessResource.WorkflowScenario, ScenarioId);
                 View = Loadable<ObjectAccess>.Loaded(access);
                 AddForm = null;
                 onChanged?.Invoke();
@@ -373,5 +373,5 @@ internal sealed partial class ScenarioAccessModel : Model
 internal static class AccessAddTitles
 {
     public static string Title(this AccessAddKind kind) => kind == AccessAddKind.Agent ? "Агенту" : "Оператору";
-    public static string Title(this AccessAddAudience audience) => audience == AccessAddAudience.User ? "Пользователи" : "Команды";
+    public static string Title(this AccessAddAudience audience) => audience == AccessAddAudience.People ? "Пользователи" : "Команды";
 }

@@ -1,3 +1,13 @@
+using Avalonia;
+using Avalonia.Automation;
+using Avalonia.Controls;
+using Avalonia.Input;
+using Avalonia.Layout;
+using Avalonia.Media;
+using Zenvivia.Core.Customization;
+using Zenvivia.UI.Design;
+using Zenvivia.UI.Kit;
+
 namespace Zenvivia.UI.Customization;
 
 /// <summary>Плавающие панели поверх холста схемы.</summary>

@@ -4,7 +4,6 @@ using Avalonia.Layout;
 using Zenvivia.Core.Customization;
 using Zenvivia.UI.Design;
 using Zenvivia.UI.Kit;
-using Zenvivia.UI.ViewModels;
 namespace Zenvivia.UI.Customization;
 
 internal static class CanvasTones
@@ -17,23 +16,23 @@ internal static class CanvasTones
 
     public static string Ink(this CanvasTone tone) => tone switch
     {
-        CanvasTone.Accent => "AccentText",
-        CanvasTone.Info => "Info",
-        CanvasTone.Warning => "Warning",
-        CanvasTone.Success => "Success",
+        CanvasTone.Input => "AccentText",
+        CanvasTone.Action => "Info",
+        CanvasTone.Branch => "Warning",
+        CanvasTone.Result => "Success",
         _ => "TextSecondary",
     };
 
     /// <summary>
-    /// Accent and the default use their own soft resources at full opacity; Info, Warning and
-    /// Success reuse the ink colour and rely on SoftOpacity.
+    /// Input and the default use their own soft resources at full opacity; Action, Branch and
+    /// Result reuse the ink colour and rely on SoftOpacity.
     /// </summary>
     public static (string, double) Soft(this CanvasTone tone) => tone switch
     {
-        CanvasTone.Accent => ("AccentSoft", 1.0),
-        CanvasTone.Info => ("Info", SoftOpacity),
-        CanvasTone.Warning => ("Warning", SoftOpacity),
-        CanvasTone.Success => ("Success", SoftOpacity),
+        CanvasTone.Input => ("AccentSoft", 1.0),
+        CanvasTone.Action => ("Info", SoftOpacity),
+        CanvasTone.Branch => ("Warning", SoftOpacity),
+        CanvasTone.Result => ("Success", SoftOpacity),
         _ => ("Selected", 1.0),
     };
 

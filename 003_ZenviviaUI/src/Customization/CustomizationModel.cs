@@ -245,8 +245,8 @@ internal static class LevelMenu
         // Callers can pass their own list; without one, the menu offers Edit first, then View.
         titles ??= new[]
         {
-            (AccessLevel.Edit, AccessLevels.Title(AccessLevel.Edit)),
-            (AccessLevel.View, AccessLevels.Title(AccessLevel.View)),
+            (AccessLevel.Editor, AccessLevels.Title(AccessLevel.Editor)),
+            (AccessLevel.Reader, AccessLevels.Title(AccessLevel.Reader)),
         };
 
         return new MenuField

@@ -4,7 +4,6 @@ using System.ComponentModel;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Zenvivia.Core.Customization;
-using Zenvivia.UI.Architecture;
 using Zenvivia.UI.Design;
 using Zenvivia.UI.Kit;
 

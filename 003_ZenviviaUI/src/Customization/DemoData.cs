@@ -55,7 +55,7 @@ internal static class DemoData
             UpdatedAt = Day(30),
             OwnerId = "user-2",
             OwnerName = "Анна Смирнова",
-            AccessLevel = AccessLevel.Manager,
+            AccessLevel = AccessLevel.Editor,
             FolderId = "folder-1",
         },
         new("skill-4", "otchet-po-vstreche")
@@ -127,9 +127,9 @@ internal static class DemoData
         // Grants already exist, so the panel shows the member list, not the first-grant confirmation.
         Grants =
         [
-            new AccessGrant(AccessSubjectKind.User, "user-2", "Анна Смирнова", AccessLevel.User),
-            new AccessGrant(AccessSubjectKind.Team, "team-1", "Юристы", AccessLevel.Manager),
-            new AccessGrant(AccessSubjectKind.Agent, "agent-1", "Юрист по договорам", AccessLevel.Manager),
+            new AccessGrant(AccessSubjectKind.User, "user-2", "Анна Смирнова", AccessLevel.Reader),
+            new AccessGrant(AccessSubjectKind.Company, "team-1", "Юристы", AccessLevel.Editor),
+            new AccessGrant(AccessSubjectKind.Agent, "agent-1", "Юрист по договорам", AccessLevel.Editor),
         ],
         CanManage = true,
     };

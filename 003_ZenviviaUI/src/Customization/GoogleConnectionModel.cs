@@ -1,7 +1,6 @@
 using Avalonia.Threading;
 using Zenvivia.Core.Customization;
 using Zenvivia.UI.Kit;
-using Zenvivia.UI.Platform;
 
 namespace Zenvivia.UI.Customization;
 

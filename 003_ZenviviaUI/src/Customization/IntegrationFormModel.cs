@@ -607,7 +607,7 @@ internal sealed class IntegrationFormModel: Model {
         foreach (var field in form.Fields) {
             // Boolean fields are always sent, defaulting to InitialFlag. Text fields go out only
             // when required or non-empty after normalizing, falling back to InitialText.
-            if (field.Format == SecretFormat.Boolean) {
+            if (field.Format == SecretFormat.Flag) {
                 result[field.Key] = Flag(field);
                 continue;
             }

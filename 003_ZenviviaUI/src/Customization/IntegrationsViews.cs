@@ -24,7 +24,7 @@ internal static partial class IntegrationsViews
         var toolbar = Parts.TabToolbar(
         [
             Ui.Tabs(model, () => model.Catalog, value => model.Catalog = value,
-                [(IntegrationCatalog.All, "Доступные"), (IntegrationCatalog.Installed, "Установленные")]),
+                [(IntegrationCatalog.Available, "Доступные"), (IntegrationCatalog.Installed, "Установленные")]),
             Reactive.Text(new SearchField { PlaceholderText = "Поиск интеграций" }, model, () => model.Query, value => model.Query = value),
         ]);
         var page = new DockPanel();
@@ -77,7 +77,7 @@ internal static partial class IntegrationsViews
     private static Control Content(IntegrationsModel model)
     {
         // The catalog failure only matters on the Доступные tab. The Installed tab never shows it.
-        var showCatalogError = model.Catalog == IntegrationCatalog.All && model.CatalogItems.Error is not null;
+        var showCatalogError = model.Catalog == IntegrationCatalog.Available && model.CatalogItems.Error is not null;
         if (model.IsLoading)
         {
             return new LoadingState();

@@ -1,7 +1,6 @@
 using System.Text.Json.Nodes;
 using Zenvivia.Core;
 using Zenvivia.Core.Customization;
-using Zenvivia.UI.Customization.Workflows;
 using Zenvivia.UI.Kit;
 
 namespace Zenvivia.UI.Customization;
@@ -13,7 +12,7 @@ internal static class NodeLibraryTabs
 {
     public static string Title(this NodeLibraryTab tab) => tab switch
     {
-        NodeLibraryTab.System => "Стандартные узлы",
+        NodeLibraryTab.Standard => "Стандартные узлы",
         _ => "Кастомные узлы"
     };
 }
@@ -82,7 +81,7 @@ internal sealed class NodeLibraryModel : Model
             var source = Nodes.Value ?? Array.Empty<WorkflowLibraryNode>();
             // Branch is always prepended to the system tab, even when loading failed, and it is
             // filtered by the search like any other tile.
-            var scoped = Tab == NodeLibraryTab.System
+            var scoped = Tab == NodeLibraryTab.Standard
                 ? new[] { WorkflowLibraryNode.Branch() }.Concat(source.Where(node => node.IsPreset))
                 : source.Where(node => !node.IsPreset);
             // A query that reduces to an empty key shows every tile. Both sides go through

@@ -9,7 +9,7 @@ using Avalonia.Media;
 using Zenvivia.Core.Customization;
 using Zenvivia.UI.Design;
 using Zenvivia.UI.Kit;
-using Parts = Zenvivia.UI.Customization.ScenarioParts;
+using Parts = Zenvivia.UI.Customization.Parts;
 
 namespace Zenvivia.UI.Customization;
 

@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 
 using Zenvivia.Core.Customization;
 using Zenvivia.UI.Kit;
-using Zenvivia.UI.Mvvm;
 
 namespace Zenvivia.UI.Customization;
 

@@ -8,7 +8,6 @@ using Avalonia.Threading;
 using Zenvivia.Core.Customization;
 using Zenvivia.UI.Design;
 using Zenvivia.UI.Kit;
-using Zenvivia.UI.Platform;
 using System.Text.Json;
 
 namespace Zenvivia.UI.Customization;

@@ -26,7 +26,7 @@ sealed class ScenarioAccessAddModel : Model
     {
         this.onAdd = onAdd;
         this.kind = kind;
-        level = AccessLevel.View;
+        level = AccessLevel.Reader;
         IsPublished = isPublished;
         Candidates = candidates;
         Agents = agents;
@@ -83,8 +83,8 @@ sealed class ScenarioAccessAddModel : Model
     public IReadOnlySet<string> GrantedAgents { get; init; }
 
     private AccessSubjectKind SubjectKind => Audience == AccessAddAudience.Teams
-        ? AccessSubjectKind.OperatorTeam
-        : AccessSubjectKind.OperatorUser;
+        ? AccessSubjectKind.Company
+        : AccessSubjectKind.User;
 
     /// <summary>
     /// Rebuilt on every read; SelectedSubjectLabel and SubmitAsync each build a fresh list.
@@ -127,7 +127,7 @@ sealed class ScenarioAccessAddModel : Model
         }
         Error = null;
         AccessChange change;
-        if (Kind == AccessAddKind.Subject)
+        if (Kind == AccessAddKind.Operator)
         {
             var subject = SubjectId;
             // An id absent from the current audience's options counts as no selection.
@@ -155,7 +155,7 @@ sealed class ScenarioAccessAddModel : Model
                 return;
             }
             // Agents always get View; Level is not used here.
-            change = new AccessChange(AccessSubjectKind.AgentViewer, agent, AccessLevel.View);
+            change = new AccessChange(AccessSubjectKind.Agent, agent, AccessLevel.Reader);
         }
 
         IsAdding = true;

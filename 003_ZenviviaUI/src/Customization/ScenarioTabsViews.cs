@@ -125,11 +125,11 @@ internal static class ScenarioTabsViews
             2));
         metrics.Children.Add(Ui.Column(
             ScenarioTabsViews.Metric(
-                Number(model.Count(WorkflowRunSeries.Failed)), "с ошибкой", KitTone.Danger),
+                Number(model.Count(WorkflowRunSeries.Error)), "с ошибкой", KitTone.Danger),
             4));
         metrics.Children.Add(Ui.Column(
             ScenarioTabsViews.Metric(
-                Number(model.Count(WorkflowRunSeries.Active)), "выполняются", KitTone.Warning),
+                Number(model.Count(WorkflowRunSeries.Running)), "выполняются", KitTone.Warning),
             6));
         return Ui.Stack(
             12,
@@ -528,7 +528,7 @@ internal static class ScenarioTabsViews
                     Symbol = "trash",
                     Help = "Отозвать доступ: " + agent.Label,
                     Command = new Command(() =>
-                        model.Revoking = new(AccessSubjectKind.Workflow, agent.SubjectId, agent.Label)),
+                        model.Revoking = new(AccessSubjectKind.Agent, agent.SubjectId, agent.Label)),
                 });
             }
             group.Items.Add(row);
@@ -546,11 +546,11 @@ internal static class ScenarioTabsViews
         {
             Options = new MenuOption[]
             {
-                new("person", AccessAddTitles.Title(AccessAddKind.Person)),
+                new("person", AccessAddTitles.Title(AccessAddKind.Operator)),
                 new("agent", AccessAddTitles.Title(AccessAddKind.Agent)),
             },
             AccessibilityLabel = "Кому выдать",
-            OnSelect = value => model.Kind = value == "agent" ? AccessAddKind.Agent : AccessAddKind.Person,
+            OnSelect = value => model.Kind = value == "agent" ? AccessAddKind.Agent : AccessAddKind.Operator,
         }, model, field => field.Selection = model.Kind == AccessAddKind.Agent ? "agent" : "person");
         // Keyed on kind and audience, so switching either one rebuilds the picker with fresh
         // options.
@@ -596,7 +596,7 @@ internal static class ScenarioTabsViews
                     }.Concat(ScenarioAccessModel.Levels.Select(item => new MenuOption(
                         RawEnum.Raw(item.Level), item.Title))).ToArray(),
                     AccessibilityLabel = "Роль нового оператора",
-                    OnSelect = value => model.Level = RawEnum.Parse<AccessLevel>(value) ?? AccessLevel.Edit,
+                    OnSelect = value => model.Level = RawEnum.Parse<AccessLevel>(value) ?? AccessLevel.Editor,
                 }, model, field => field.Selection = RawEnum.Raw(model.Level));
                 return Ui.Stack(
                     16,

@@ -11,5 +11,5 @@ internal static class ShareAudiences
     public static string Title(this ShareAudience audience) => audience == ShareAudience.People ? "Сотрудники" : "Команды";
 
     public static AccessSubjectKind SubjectKind(this ShareAudience audience) =>
-        audience == ShareAudience.People ? AccessSubjectKind.User : AccessSubjectKind.Team;
+        audience == ShareAudience.People ? AccessSubjectKind.User : AccessSubjectKind.Company;
 }

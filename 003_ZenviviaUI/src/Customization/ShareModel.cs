@@ -20,7 +20,7 @@ internal sealed class ShareModel : Model
     private ShareAudience audience;
     private string query = "";
     private string teamId = "";
-    private AccessLevel level = AccessLevel.Read;
+    private AccessLevel level = AccessLevel.Reader;
     private List<string> selected = [];
     private bool isSharing;
     private bool isChanging;

@@ -225,7 +225,7 @@ internal static class ShareSheet
     private static string KindLabel(AccessSubjectKind kind) => kind switch
     {
         AccessSubjectKind.User => "Пользователь",
-        AccessSubjectKind.Team => "Команда",
+        AccessSubjectKind.Company => "Команда",
         AccessSubjectKind.Organization => "на всю компанию (устарело)",
         _ => "Агент",
     };

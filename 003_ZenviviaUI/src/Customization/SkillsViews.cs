@@ -153,7 +153,7 @@ internal static class SkillsViews
                         Title = skill.Name,
                         Subtitle = skill.Description,
                         Leading = { Parts.SymbolAvatar("book.closed", 32) },
-                        Trailing = { new Badge { Text = SkillSources.Label(SkillSource.Native) } },
+                        Trailing = { new Badge { Text = SkillSources.Label(SkillSource.BuiltIn) } },
                         Command = new Command(() => model.Open(skill)),
                     });
                 }
@@ -218,7 +218,7 @@ internal static class SkillsViews
             item.Title = model.OpenedSkill?.Title ?? model.OpenedBuiltin?.Name ?? "Скилл";
             item.Subtitle = model.OpenedSkill is { } skill
                 ? SkillSources.Label(model.SourceOf(skill))
-                : model.OpenedBuiltin is null ? null : SkillSources.Label(SkillSource.Native);
+                : model.OpenedBuiltin is null ? null : SkillSources.Label(SkillSource.BuiltIn);
         });
         page.Actions.Add(Region.Of(model, () => CardActions(model)));
         // Precedence: user skill, then built-in skill. With neither open, the spinner follows the
@@ -287,7 +287,7 @@ internal static class SkillsViews
     }
 
     private static Control BuiltinBody(BuiltinSkill skill) => Ui.FormColumn(Ui.Stack(16d,
-        Purpose(skill.Description), Parts.FactList([("Источник", SkillSources.Label(SkillSource.Native))], 150)));
+        Purpose(skill.Description), Parts.FactList([("Источник", SkillSources.Label(SkillSource.BuiltIn))], 150)));
 
     private static Control Purpose(string description) => Ui.Stack(8d,
         Ui.GroupLabel("Назначение"),
@@ -343,11 +343,11 @@ internal static class SkillsViews
             var actions = new DockPanel();
             actions.Children.Add(Ui.Dock(Parts.LinkButton("Закрыть", model.DismissFailure), Dock.Right));
             var links = Ui.Line(12d);
-            if (shown.LeadsToPlugins)
+            if (shown.OpenPlugins)
             {
                 links.Children.Add(Parts.LinkButton("Перейти в «Плагины»", model.OpenPlugins));
             }
-            if (shown.OffersReupload)
+            if (shown.Reupload)
             {
                 links.Children.Add(Parts.LinkButton("Исправить и загрузить снова", model.ResetForReupload));
             }

@@ -1,6 +1,5 @@
 using Zenvivia.Core.Customization;
 using Zenvivia.UI.Kit;
-using Zenvivia.UI.Platform;
 using System.Text.RegularExpressions;
 
 namespace Zenvivia.UI.Customization;

@@ -5,6 +5,7 @@ using Avalonia.Controls.Primitives;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Media;
+using System.ComponentModel;
 using Zenvivia.UI.Design;
 using Zenvivia.UI.Kit;
 
