@@ -432,7 +432,7 @@ internal sealed class CanvasBoard : Control
                 lastStickyTap = null;
                 Focus();
                 // Dragging a note selects it alone.
-                canvas.SelectSticky(sticky.Id, keepSelection: false);
+                canvas.SelectSticky(sticky.Id, editing: false);
                 // The note is moved in screen space from its frame at press and only then turned
                 // into world coordinates.
                 canvas.StickyFrameChanged(sticky.Id, canvas.Viewport.World(sticky.RestFrame.OffsetBy(translation.Width, translation.Height)));
@@ -552,7 +552,7 @@ internal sealed class CanvasBoard : Control
                 else
                 {
                     lastStickyTap = (sticky.Id, now);
-                    canvas.SelectSticky(sticky.Id, keepSelection: false);
+                    canvas.SelectSticky(sticky.Id, editing: false);
                 }
 
                 break;

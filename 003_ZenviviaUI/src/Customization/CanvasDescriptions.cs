@@ -21,16 +21,16 @@ internal static class CanvasDescriptions
     /// Empty parts are dropped, so a valid node reads "Title, Kind" with no dangling separator.
     /// </summary>
     public static string AccessibilityLabel(CanvasNode node, bool isInvalid) =>
-        string.Join(", ", (string[])[node.DisplayTitle, node.KindLabel,
-            isInvalid ? "Нужна настройка" : ""]
+        string.Join(", ", ((string[])[node.DisplayTitle, node.KindLabel,
+            isInvalid ? "Нужна настройка" : ""])
             .Where(part => part.Length > 0));
 
     public static string AccessibilityValue(CanvasNode node, CanvasGraph graph)
     {
         var spec = graph.Outgoing(node.Id);
         // With no description and no outgoing links, the value is an empty string.
-        return string.Join(". ", (string[])[node.Description.Trim(),
-            spec.Count == 0 ? "" : "Далее: " + string.Join("; ", spec)]
+        return string.Join(". ", ((string[])[node.Description.Trim(),
+            spec.Count == 0 ? "" : "Далее: " + string.Join("; ", spec)])
             .Where(part => part.Length > 0));
     }
 }

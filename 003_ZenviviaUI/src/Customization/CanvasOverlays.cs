@@ -1,9 +1,11 @@
 using Avalonia;
 using Avalonia.Automation;
 using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
 using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
+using System.ComponentModel;
 using Zenvivia.Core.Customization;
 using Zenvivia.UI.Design;
 using Zenvivia.UI.Kit;
@@ -50,7 +52,7 @@ public static Panel Raised(Control content, Thickness padding) =>
     {
 	    var canvas = model.Canvas;
 	    // Buttons whose state reads both the model and the canvas watch both objects.
-	    var host = new[] { model, canvas };
+	    INotifyPropertyChanged[] host = [model, canvas];
 	    var panel = Ui.Line(2,
 		    Ui.Tip(Reactive.Watch(new IconButton { Symbol = "plus.square.on.square", Help = "Открыть библиотеку узлов", Command = new Command(() => model.OpenLibrary()) }, host, button =>
 		    {

@@ -267,7 +267,7 @@ internal static class DemoData
             SizeBytes = 184_320,
             Servers =
             [
-                new PluginServer("crm", new PluginBinding.Corporate("bitrix"), "Bitrix24 компании", true),
+                new PluginServer("crm", new PluginBinding.Corporate("bitrix"), "Bitrix24 компании", true, null),
                 new PluginServer("tasks", null, null, false, "unbound"),
             ],
             IsWorkflowEligible = true,

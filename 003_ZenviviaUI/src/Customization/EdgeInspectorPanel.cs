@@ -25,7 +25,7 @@ internal static partial class EdgeInspectorPanel
         header.VerticalAlignment = VerticalAlignment.Center;
         var clear = new IconButton { Symbol = "xmark", Help = "Закрыть настройки связи", Command = new Command(onClose) };
         var top = new DockPanel { Margin = new Thickness(16, 12) };
-        top.Children.Add(Ui.Margin(Ui.Dock(CanvasTones.Chip("arrow.triangle.branch"), Dock.Left), 0, 0, 12, 0));
+        top.Children.Add(Ui.Margin(Ui.Dock(CanvasTones.Chip("arrow.triangle.branch", null), Dock.Left), 0, 0, 12, 0));
         top.Children.Add(Ui.Margin(Ui.Dock(clear, Dock.Right), 8, 0, 0, 0));
         // Added last so the DockPanel gives the header the remaining width between chip and close
         // button.
@@ -40,21 +40,21 @@ internal static partial class EdgeInspectorPanel
 
         // Rebuilds key on each option's value and disabled flag, so either change, e.g. another
         // link taking a condition, yields a different key.
-        var port = Region.Keyed(model, () => string.Join("|", model.PortOptions(linkKey).Select(option => $"{option.Value}:{option.Disabled}")), _ => {
+        var port = Region.Keyed(model, () => string.Join("|", model.PortOptions(linkKey).Select(option => $"{option.Port}:{option.Taken}")), _ => {
             var options = model.PortOptions(linkKey);
             // With no options there is no condition to pick, so only a note is shown.
             if (options.Count == 0) {
                 return Parts.InlineNote("Следующий шаг выполняется после исходного.");
             }
             var select = new MenuField {
-                Options = [.. options.Select(option => new MenuOption(option.Value, option.Label, option.Disabled))],
+                Options = [.. options.Select(option => new MenuOption(option.Port, option.Name, option.Taken))],
                 AccessibilityLabel = "Условие связи",
                 OnSelect = value => model.SetPort(linkKey, value)
             };
             // Selection follows the link's stored port and becomes null once the link or graph is
             // gone.
             var field = Reactive.Watch(select, model, item => item.Selection = model.Graph?.Link(linkKey)?.Port);
-            if (options.Any(option => option.Disabled)) {
+            if (options.Any(option => option.Taken)) {
                 return Ui.Stack(16, new FormField { Label = "Условие связи", Content = field }, Parts.InlineNote("Условия, уже занятые другими связями, недоступны."));
             }
             return Ui.Stack(16, new FormField { Label = "Условие связи", Content = field });

@@ -48,7 +48,7 @@ internal static class IntegrationFormSheet
                 return Ui.Stack(16, Ui.GroupLabel("Аккаунт Google"), IntegrationsViews.GoogleConnection(google.Model));
             case IntegrationFormStage.Telegram telegram:
                 Detached.Run(telegram.Model.LoadAsync);
-                return Ui.Stack(16, Ui.GroupLabel("Аккаунт Telegram"), IntegrationsViews.TelegramLogin(telegram.Model, compact: true));
+                return Ui.Stack(16, Ui.GroupLabel("Аккаунт Telegram"), IntegrationsViews.TelegramLogin(telegram.Model, isPrimary: true));
         }
         return model.IsOnServicesStep ? ServicesStep(model) : MainStep(model);
     }

@@ -232,7 +232,7 @@ internal static partial class IntegrationsViews
             var rows = new RowGroup();
             foreach (var tool in groupTools)
             {
-                var toolName = Ui.Text(IntegrationToolLabels.Label(tool, model.Integration.Kind), "label", "Text", wrapping: true, maxLines: 2);
+                var toolName = Ui.Text(IntegrationToolLabels.Label(tool, model.Integration.Kind), "label", "Text", wrap: true, maxLines: 2);
                 toolName.Margin = new Thickness(16, 10);
                 rows.Items.Add(toolName);
             }
@@ -271,7 +271,7 @@ internal static partial class IntegrationsViews
                 var entry = Ui.Stack(2, Ui.Text(tool.Name, "codeSmall", "Text", selectable: true));
                 if (tool.Description.Length > 0)
                 {
-                    entry.Children.Add(Ui.Text(tool.Description, "caption", "TextSecondary", wrapping: true, selectable: true));
+                    entry.Children.Add(Ui.Text(tool.Description, "caption", "TextSecondary", wrap: true, selectable: true));
                 }
 
                 names.Children.Add(entry);
@@ -345,7 +345,7 @@ internal static partial class IntegrationsViews
         _ => Parts.InlineLoading("Загружаем данные интеграции…"),
     };
 
-    private static Border EmptyHintCard(string text) => Ui.Card(Ui.Text(text, "label", "TextSecondary", wrapping: true), 16);
+    private static Border EmptyHintCard(string text) => Ui.Card(Ui.Text(text, "label", "TextSecondary", wrap: true), 16);
 
     /// <summary>The Google sign-in status and its actions.</summary>
     public static Control GoogleConnection(GoogleConnectionModel model)
@@ -414,10 +414,10 @@ internal static partial class IntegrationsViews
                 TelegramStage.Loading => Parts.InlineNote("Проверяем вход в Telegram…", KitTone.Neutral),
                 TelegramStage.LoadFailed => Parts.InlineFailure("Не удалось получить статус входа в Telegram.", model.RefreshAsync),
                 TelegramStage.Active => Ui.Card(Ui.Stack(8,
-                    Ui.Text(model.Account is { } account ? $"Подключено: {account.Summary}" : "Аккаунт подключён", "labelStrong", wrapping: true),
+                    Ui.Text(model.Account is { } account ? $"Подключено: {account.Summary}" : "Аккаунт подключён", "labelStrong", wrap: true),
                     Parts.InlineNote("Нейроключ читает чаты аккаунта и может отправлять, пересылать, править и удалять ваши сообщения — каждое действие только после вашего подтверждения в чате. Закрыть доступ: удалите интеграцию или завершите сеанс в Telegram, «Настройки» → «Устройства».", KitTone.Neutral)), 16),
                 TelegramStage.Reauth => Ui.Card(Ui.Stack(12,
-                    Ui.Text("Telegram завершил сеанс Нейроключа. Чтобы агент снова читал чаты и мог писать от вашего имени после подтверждения, войдите заново.", "label", wrapping: true),
+                    Ui.Text("Telegram завершил сеанс Нейроключа. Чтобы агент снова читал чаты и мог писать от вашего имени после подтверждения, войдите заново.", "label", wrap: true),
                     Left(Ui.Button("Войти заново", "secondary", model.Restart))), 16),
                 TelegramStage.Phone => Ui.Stack(12,
                     Parts.Callout("Нейроключ получит доступ ко всем чатам, группам и каналам аккаунта. Отправлять, пересылать, править и удалять ваши сообщения он будет только после вашего подтверждения в чате. Сеанс появится в Telegram в «Настройки» → «Устройства»: завершите его там или удалите интеграцию, чтобы закрыть доступ.", KitTone.Warning, "Доступ ко всем чатам и отправка от вашего имени"),
@@ -468,7 +468,7 @@ internal static partial class IntegrationsViews
         send.IsDefault = isPrimary;
         var actions = Ui.Line(8, send, canChangePhone ? Reactive.Enabled(Ui.Button("Изменить номер", "secondary", model.Restart), model, () => !model.IsSubmitting) : null);
         var retry = Reactive.Watch(
-            Ui.Text(null, "caption", "TextSecondary", wrapping: true),
+            Ui.Text(null, "caption", "TextSecondary", wrap: true),
             model,
             block =>
             {

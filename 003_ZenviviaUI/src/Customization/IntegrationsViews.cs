@@ -215,7 +215,7 @@ internal static partial class IntegrationsViews
         if (actions.CanDelete)
         {
             entries.Add(MenuEntry.Divider);
-            entries.Add(new MenuEntry("Удалить", () => model.StartDelete(integration), destructive: true));
+            entries.Add(new MenuEntry("Удалить", () => model.StartDelete(integration), IsDestructive: true));
         }
 
         // With no allowed action, no menu button is shown at all.

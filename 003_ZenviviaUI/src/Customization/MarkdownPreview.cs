@@ -25,7 +25,7 @@ internal static class MarkdownPreview {
         Block.Bullet bullet => ListItem("•", bullet.Text),
         Block.Numbered numbered => ListItem(numbered.Marker, numbered.Text),
         Block.Quote quote => Ui.Res(new Border { BorderThickness = new(2, 0, 0, 0), Padding = new(10, 0, 0, 0), Child = Inline(quote.Text, "label", "TextSecondary") }, Border.BorderBrushProperty, "HairlineStrong"),
-        Block.Code code => Ui.Surface(Ui.Text(code.Text, "codeSmall", "Text", mono: true), 8, "SurfaceSunken", "Hairline", new(12)),
+        Block.Code code => Ui.Surface(Ui.Text(code.Text, "codeSmall", "Text"), 8, "SurfaceSunken", "Hairline", new(12)),
         _ => Ui.Res(new Border { Height = 1 }, Border.BackgroundProperty, "Hairline"),
     };
 
@@ -37,12 +37,12 @@ internal static class MarkdownPreview {
     }
 
     private static Control ListItem(string marker, string text) {
-        var label = Ui.Text(marker, "label", "TextSecondary", w: default);
+        var label = Ui.Text(marker, "label", "TextSecondary");
         // A right-aligned minimum width keeps "9." and "10." ending in the same column.
         label.MinWidth = 14;
         label.TextAlignment = TextAlignment.Right;
         label.Margin = new(0, 0, 8, 0);
-        return new DockPanel { Children = { Ui.Dock(label), Inline(text, "label", "Text").SpacedLines(3) } };
+        return new DockPanel { Children = { Ui.Dock(label, Dock.Left), Inline(text, "label", "Text").SpacedLines(3) } };
     }
 
     private static TextBlock Inline(string text, string style, string color) {

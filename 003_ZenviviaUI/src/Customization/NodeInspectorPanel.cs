@@ -160,7 +160,7 @@ internal static class NodeInspectorPanel
         // to force a rebuild.
         if (nodeId == "__workflow_scenario_entry__") return $"entry/{state}/{model.Variables.Count}";
         if (model.Steps.All(step => step.Id != nodeId)) return "missing";
-        return $"step/{state}/" + (model.StepError is { } error && error.StepId == nodeId ? error.Message : "");
+        return $"step/{state}/" + (model.StepError is { } error && error.Step == nodeId ? error.Message : "");
     }
 
     private static FormField Field(string label, Control content, string? hint = null) => new() { Label = label, Content = content, Hint = hint };
@@ -552,7 +552,7 @@ internal static class NodeInspectorPanel
         // captured step if it is gone.
         WorkflowStep current() => model.Steps.FirstOrDefault(item => item.Id == step.Id) ?? step;
 
-        if (model.StepError is { } stepError && stepError.StepId == step.Id)
+        if (model.StepError is { } stepError && stepError.Step == step.Id)
             column.Children.Add(Parts.Callout(stepError.Message, KitTone.Danger));
 
         column.Children.Add(Field("Название шага", Input(model, () => current().Title, value => model.UpdateStep(current() with { Title = value }), step.Id)));

@@ -198,7 +198,7 @@ internal static class NodeLibraryViews
             if (onEdit != null)
                 entries.Add(new MenuEntry("Редактировать", onEdit));
             if (onDelete != null)
-                entries.Add(new MenuEntry("Удалить", onDelete, Destructive: true));
+                entries.Add(new MenuEntry("Удалить", onDelete, IsDestructive: true));
             var menu = new RowMenu("Действия с шаблоном «" + node.Title + "»", [.. entries])
             {
                 VerticalAlignment = VerticalAlignment.Top

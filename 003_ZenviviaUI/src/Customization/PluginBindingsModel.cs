@@ -110,7 +110,7 @@ internal sealed class PluginBindingsModel(Plugin plugin, CustomizationContext co
             // turns a failure into null, so one failed list does not stop the other.
             var loadingPersonal = Quiet(() => integrations.ListAsync());
             var loadingCorporate = context.IsFeatureAllowed("mcp_corporate")
-                ? Quiet(() => integrations.CorporateConnectionsAsync(forceRefresh: false))
+                ? Quiet(() => integrations.CorporateConnectionsAsync(ownCatalog: false))
                 : Task.FromResult<IReadOnlyList<CorporateConnection>?>([]);
             var loadedPersonal = await loadingPersonal;
             var loadedCorporate = await loadingCorporate;

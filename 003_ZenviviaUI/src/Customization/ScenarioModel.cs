@@ -255,7 +255,7 @@ internal sealed class ScenarioModel(
         : WorkflowScenario.StatusLabel(Version?.Status ?? "");
     public string Subtitle =>
         Version is not { } version ? ""
-        : string.Join(" · ", (IReadOnlyList<string>)[$"Версия v{version.Number}", StatusLabel]
+        : string.Join(" · ", ((IReadOnlyList<string>)[$"Версия v{version.Number}", StatusLabel])
             .Where(part => part.Length > 0));
 
     /// <summary>Проверка, прошедшая по состоянию текущей версии; иначе считать схему заведомо рабочей — значит солгать.</summary>

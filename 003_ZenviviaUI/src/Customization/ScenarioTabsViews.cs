@@ -578,7 +578,7 @@ internal static class ScenarioTabsViews
                 {
                     Options = new MenuOption[]
                     {
-                    }.Concat(model.SubjectOptions.Select(item => new MenuOption(item.Id, item.Name, item.Granted))).ToArray(),
+                    }.Concat(model.SubjectOptions.Select(item => new MenuOption(item.Id, item.Label, item.Granted))).ToArray(),
                     Placeholder = team ? "Команда организации" : "Пользователь организации",
                     AccessibilityLabel = team ? "Команда" : "Пользователь",
                     OnSelect = value => model.SubjectId = value,
@@ -618,7 +618,7 @@ internal static class ScenarioTabsViews
         {
             Title = "Добавить доступ",
             Width = 500,
-            CloseCommand = new(() =>
+            CloseCommand = new Command(() =>
             {
                 // Closing is skipped while IsAdding is true.
                 if (!model.IsAdding)

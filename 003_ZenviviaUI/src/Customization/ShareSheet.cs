@@ -59,7 +59,7 @@ internal static class ShareSheet
                  Ui.Tabs(model, () => model.Audience, value => model.Audience = value,
                      (ShareAudience.People, ShareAudiences.Title(ShareAudience.People)),
                      (ShareAudience.Teams, ShareAudiences.Title(ShareAudience.Teams))),
-                 Ui.Sides(search, team, spacing: 12),
+                 Ui.Sides(search, team, gap: 12),
                  Region.Of(model, () => Candidates(model)),
                  Region.Keyed(model, () => model.Failure, failure => failure is null
                      ? null
@@ -113,7 +113,7 @@ internal static class ShareSheet
         level.IsEnabled = !model.IsBusy;
         var panel = Ui.Stack(spacing: 8, Ui.Sides(
              Ui.Text($"Можно выдать: {model.SelectableCandidates.Count}", "caption", "TextSecondary"),
-             level, spacing: 12));
+             level, gap: 12));
         switch (model.Candidates.State)
         {
             case LoadState.Idle:

@@ -206,7 +206,7 @@ internal static class SkillsViews
         new MenuEntry("Переименовать", () => model.StartRename(skill)),
         new MenuEntry("Поделиться", () => model.StartShare(skill)),
         MenuEntry.Divider,
-        new MenuEntry("Удалить", () => model.StartDelete(skill), destructive: true));
+        new MenuEntry("Удалить", () => model.StartDelete(skill), IsDestructive: true));
 
     public static Control Card(SkillsModel model)
     {
@@ -405,7 +405,7 @@ internal static class SkillsViews
             var stack = Ui.Stack(4d);
             foreach (var workflow in dependents.Workflows)
             {
-                stack.Children.Add(Ui.Text("• " + workflow.Name, "label", "Text", ellipsize: false));
+                stack.Children.Add(Ui.Text("• " + workflow.Name, "label", "Text"));
             }
             if (dependents.Hidden > 0)
             {
@@ -420,6 +420,6 @@ internal static class SkillsViews
                     ? $"Удалить скилл «{model.Skill.Title}»? Это действие нельзя отменить."
                     : "Скилл используется в воркфлоу, в том числе в черновиках. После удаления они не смогут его вызвать:",
                 model.ConfirmTitle, model.IsDeleting, model.Error),
-            () => Detached.Run(model.ConfirmAsync), onClose, content: dependents);
+            () => Detached.Run(model.ConfirmAsync), onClose, details: dependents);
     }
 }

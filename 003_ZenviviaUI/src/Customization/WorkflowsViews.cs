@@ -76,7 +76,7 @@ internal static class WorkflowsViews
                     Text = WorkflowScenario.StatusLabel(state),
                     Tone = state == "published" ? KitTone.Info : KitTone.Accent
                 });
-            var caption = Ui.Tip(Ui.Text(model.Caption(scenario), "caption", "TextSecondary", vertical: 1), "Автор и дата создания");
+            var caption = Ui.Tip(Ui.Text(model.Caption(scenario), "caption", "TextSecondary", maxLines: 1), "Автор и дата создания");
             caption.VerticalAlignment = VerticalAlignment.Center;
             row.Trailing.Add(caption);
             group.Items.Add(row);
