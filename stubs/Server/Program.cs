@@ -22,6 +22,7 @@ public static class StubServer
         DeviceEndpoints.Map(app, state);
         KnowledgeEndpoints.Map(app, state);
         TranscriberEndpoints.Map(app, state);
+        CustomizationEndpoints.Map(app, state);
         return app;
     }
 }
