@@ -33,6 +33,17 @@ public sealed record ChannelPeer(long ExternalChatId)
             return Username.Length > 0 ? "@" + Username : ExternalChatId.ToString(System.Globalization.CultureInfo.InvariantCulture);
         }
     }
+
+    /// <summary>A peer entry; one without an external chat id is dropped.</summary>
+    public static ChannelPeer? FromJson(JsonNode? json) =>
+        Json.Int(Json.At(json, "external_chat_id")) is not { } id ? null : new ChannelPeer(id)
+        {
+            Username = AgentsJson.Text(json, "username"),
+            DisplayName = AgentsJson.Text(json, "display_name"),
+            Role = AgentsJson.Enum<PeerRole>(json, "role") ?? PeerRole.Allowed,
+            ChatId = AgentsJson.Filled(json, "chat_id"),
+            IsRevoked = AgentsJson.Flag(json, "revoked"),
+        };
 }
 
 /// <summary>The workflow an agent wants to run (<c>RunWorkflow</c>).</summary>

@@ -70,7 +70,7 @@ public static class CatalogRules
         var marks = new List<AgentMark>();
         // Edit rights stand in for seeing the working revision.
         var hasRevision = viewer.CanEditAgent;
-        var unpublished = agent.Scope is AgentScope.Organization or AgentScope.Private;
+        var unpublished = agent.Scope is AgentScope.Organization or AgentScope.Personal;
         if (!hideScope)
         {
             if (agent.Scope.GetValueOrDefault() == AgentScope.Platform) marks.Add(new AgentMark("Системный", AgentTone.Accent));
@@ -96,7 +96,7 @@ public static class CatalogRules
     /// <summary>The server's “Бот подключён” / “Бот отключён” / “Ошибка подключения” summary.</summary>
     public static string ConnectionLabel(ChannelBot bot) => bot.Status switch
     {
-        BotStatus.Enabled => "Бот подключён",
+        BotStatus.Connected => "Бот подключён",
         BotStatus.Error => "Ошибка подключения",
         _ => "Бот отключён",
     };

@@ -5,11 +5,11 @@ using Zenvivia.Core.Chat;
 
 public sealed record AgentFormValues
 {
-    private readonly ValueList<string> starters = ValueList.Create<string>();
-    private readonly ValueList<string> toolsets = ValueList.Create<string>();
-    private readonly ValueList<string> skillIds = ValueList.Create<string>();
-    private readonly ValueList<string> pluginIds = ValueList.Create<string>();
-    private readonly ValueList<AgentIntegration> integrations = ValueList.Create<AgentIntegration>();
+    private readonly ValueList<string> starters = ValueList<string>.Empty;
+    private readonly ValueList<string> toolsets = ValueList<string>.Empty;
+    private readonly ValueList<string> skillIds = ValueList<string>.Empty;
+    private readonly ValueList<string> pluginIds = ValueList<string>.Empty;
+    private readonly ValueList<AgentIntegration> integrations = ValueList<AgentIntegration>.Empty;
     public string Name { get; init; } = "";
     public string Slug { get; init; } = "";
     public string Description { get; init; } = "";

@@ -63,7 +63,7 @@ public sealed record AccountPlugin(string Id, string Name)
         {
             DisplayName = AgentsJson.Text(json, "display_name"),
             Description = AgentsJson.Text(json, "description"),
-            Enabled = AgentsJson.Flag(json, "enabled", defaultTo: true),
+            Enabled = AgentsJson.Flag(json, "enabled", fallback: true),
         };
     }
 }
@@ -110,7 +110,7 @@ public sealed record AccountIntegration(string Id, string DisplayName)
             AgentsJson.Filled(json, "display_name") ??
                 AgentsJson.Filled(json, "name") ?? id)
         {
-            Enabled = AgentsJson.Flag(json, "enabled", defaultTo: true),
+            Enabled = AgentsJson.Flag(json, "enabled", fallback: true),
             Status = AgentsJson.Text(json, "status"),
             StatusDetail = AgentsJson.Text(json, "status_detail"),
             Usable = Json.Bool(Json.At(json, "usable")),
@@ -157,8 +157,8 @@ public sealed record WorkflowOption(string Id, string Name)
         return new(id, AgentsJson.Filled(json, "name") ?? id)
         {
             Description = AgentsJson.Text(json, "description"),
-            Published = AgentsJson.Flag(json, "published", defaultTo: false),
-            Own = AgentsJson.Flag(json, "own", defaultTo: true),
+            Published = AgentsJson.Flag(json, "published", fallback: false),
+            Own = AgentsJson.Flag(json, "own", fallback: true),
             OwnerName = AgentsJson.Text(json, "owner_name"),
         };
     }

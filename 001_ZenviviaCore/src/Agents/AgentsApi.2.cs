@@ -3,19 +3,6 @@ using Zenvivia.Core.Customization;
 
 namespace Zenvivia.Core.Agents;
 
-/// How far an agents list reaches.
-public enum AgentCatalogScope
-{
-    /// Agents the account owns — the private mode.
-    Mine,
-
-    /// Agents shared within the organization.
-    Shared,
-
-    /// Public system agents.
-    System,
-}
-
 /// Agent studio API. Creation accepts the combined field set; the agent profile accepts a patch of the
 /// same fields. The read model comes back as <see cref="AgentSummary"/> / <see cref="AgentDetail"/>.
 public interface IAgentsApi
@@ -42,7 +29,7 @@ public interface IAgentsApi
     Task<Agent> DuplicateAsync(string id, CancellationToken cancellation = default);
 
     /// Whether a slug is already taken.
-    Task<SlugCheck> SlugCheckAsync(string slug, string name, string agentId, CancellationToken cancellation = default);
+    Task<SlugCheck> SlugCheckAsync(string? slug, string? name = null, string? agentId = null, CancellationToken cancellation = default);
 
     /// Tool groups the agent can hold.
     Task<IReadOnlyList<Toolset>> ToolsetsAsync(CancellationToken cancellation = default);

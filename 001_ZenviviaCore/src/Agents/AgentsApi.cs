@@ -63,13 +63,13 @@ public sealed class AgentsApi(ApiClient api) : IAgentsApi
     public async Task<Agent> DuplicateAsync(string id, CancellationToken cancellation = default) =>
         AgentsPaths.Parsed(Agent.FromJson(await Send(HttpMethod.Post, Path(id, "/duplicate"), null, cancellation).ConfigureAwait(false)));
 
-    public async Task<SlugCheck> SlugCheckAsync(string slug, string? name, string? agentId, CancellationToken cancellation = default)
+    public async Task<SlugCheck> SlugCheckAsync(string? slug, string? name = null, string? agentId = null, CancellationToken cancellation = default)
     {
         // A null name or agent_id is left out of the query instead of being sent. The `!` only
         // lets the nulls reach this filter.
         var query = new[]
         {
-            new KeyValuePair<string, string>("slug", slug),
+            new KeyValuePair<string, string>("slug", slug!),
             new KeyValuePair<string, string>("name", name!),
             new KeyValuePair<string, string>("agent_id", agentId!),
         }.Where(pair => pair.Value is not null).ToArray();

@@ -1,7 +1,6 @@
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Zenvivia.Core.Chat;
-using static Zenvivia.Core.Chat.JsonWriting;
 
 namespace Zenvivia.Core.Agents;
 
@@ -41,12 +40,12 @@ public sealed record WorkflowBinding(string ScenarioId, string Name)
         return new WorkflowBinding(id, AgentsJson.Filled(json, "name") ?? id)
         {
             Description = AgentsJson.Text(json, "description"),
-            Enabled = AgentsJson.Flag(json, "enabled", defaultValue: true),
+            Enabled = AgentsJson.Flag(json, "enabled", fallback: true),
             WhenToUse = AgentsJson.Text(json, "when_to_use"),
             PinnedVersionId = AgentsJson.Filled(json, "pinned_version_id"),
             PinnedVersion = AgentsJson.Whole(json, "pinned_version"),
-            Published = AgentsJson.Flag(json, "published", defaultValue: false),
-            Available = AgentsJson.Flag(json, "available", defaultValue: true),
+            Published = AgentsJson.Flag(json, "published", fallback: false),
+            Available = AgentsJson.Flag(json, "available", fallback: true),
             Reason = AgentsJson.Filled(json, "reason"),
         };
     }

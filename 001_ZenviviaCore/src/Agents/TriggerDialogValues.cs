@@ -1,6 +1,5 @@
 using System;
 using System.Globalization;
-using Zenvivia.Core.Workflows;
 
 namespace Zenvivia.Core.Agents;
 
