@@ -18,6 +18,7 @@ public static class StubServer
         var app = builder.Build();
         AuthEndpoints.Map(app, state);
         AccountEndpoints.Map(app, state);
+        AgentsEndpoints.Map(app, state);
         return app;
     }
 }
