@@ -118,7 +118,7 @@ public static partial class AgentsEndpoints
                     ["peers"] = new JsonArray([.. entry.Bots.Values.SelectMany(bot => bot.Peers).Select(peer => peer.DeepClone())]),
                 };
                 foreach (var (key, value) in stand.Marks(entry, me, state))
-                    detail[key] = value;
+                    detail[key] = value?.DeepClone();
                 return Results.Json(detail);
             }
         });
@@ -157,7 +157,10 @@ public static partial class AgentsEndpoints
                 copy["name"] = $"{(string?)source.Agent["name"]} (копия)";
                 copy["slug"] = stand.FreeSlug((string?)source.Agent["slug"] ?? "agent", null);
                 copy["scope"] = "personal";
+                copy["status"] = "draft";
                 copy.Remove("current_version_id");
+                copy.Remove("id");
+                copy.Remove("user_id");
                 return Results.Json(stand.Add(me, copy).Agent.DeepClone());
             }
         });
@@ -401,7 +404,7 @@ public static partial class AgentsEndpoints
                 : Error(409, "pairing_unavailable", "Бот этого канала не подключён.")));
 
         app.MapDelete(Base + "/{id}/bots/{channel}/peers/{externalChatId}", (string id, string channel, long externalChatId) => stand.With(state, id, entry =>
-            entry.Bots.TryGetValue(channel, out var bot) && bot.Peers.RemoveAll(peer => (long?)peer["external_chat_id"] == externalChatId) > 0
+            entry.Bots.TryGetValue(channel, out var bot) && bot.Peers.RemoveAll(peer => peer["external_chat_id"]?.ToString() == externalChatId.ToString(System.Globalization.CultureInfo.InvariantCulture)) > 0
                 ? Results.NoContent()
                 : Error(404, "agent_peer_not_found", "Собеседник не найден.")));
     }
