@@ -99,6 +99,8 @@ public static class SkillAccessRules
             : access.PluginIds.Where(id => id != plugin.Id).ToList());
     }
 
+    public static bool IsEnabled(PluginChoice plugin, SkillAccess access) => access.PluginIds.Contains(plugin.Id);
+
     private static IReadOnlyList<string> Unique(IEnumerable<string> items)
     {
         var seen = new HashSet<string>(StringComparer.Ordinal);

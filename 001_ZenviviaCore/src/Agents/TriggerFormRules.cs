@@ -108,12 +108,12 @@ public static class TriggerFormRules
     };
 
     /// <summary>
-    /// Null means no fixed target. On Telegram that is a new chat each run or no chat chosen;
+    /// Null means no fixed target. On Web that is a new chat each run or no chat chosen;
     /// elsewhere it is no peer chosen.
     /// </summary>
     public static JsonNode? Target(TriggerFormValues values)
     {
-        if (values.Channel == AgentChannel.Telegram)
+        if (values.Channel == AgentChannel.Web)
         {
             if (values.NewChatEachRun || values.ChatId is not { } chatId)
                 return null;
@@ -156,7 +156,7 @@ public static class TriggerFormRules
             : new JsonObject();
         form["task"] = values.Task.Trim();
         form["target"] = Target(values);
-        form["chat_mode"] = values.Channel == AgentChannel.Telegram && values.NewChatEachRun
+        form["chat_mode"] = values.Channel == AgentChannel.Web && values.NewChatEachRun
             ? "new"
             : "single";
         form["allow_write_tools"] = values.AllowWriteTools;

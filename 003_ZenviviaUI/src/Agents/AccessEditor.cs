@@ -156,7 +156,7 @@ internal sealed class AccessEditor(AgentSettingsModel owner)
 	/// <c>false</c> before anything is known.</summary>
 	public bool OrganizationWide => OrganizationWideDraft ?? SavedOrganizationWide;
 
-	private bool SavedOrganizationWide => View?.Scope == AgentScope.OrganizationWide;
+	private bool SavedOrganizationWide => View?.Scope == AgentScope.Organization;
 
 	/// <summary>Every candidate not granted yet - what the picker offers.</summary>
 	public IReadOnlyList<AccessCandidate> Options =>
@@ -174,7 +174,7 @@ internal sealed class AccessEditor(AgentSettingsModel owner)
 	/// <summary>Whether opening it to the organization is out of reach: the owner may not open it
 	/// there and it is not open already.</summary>
 	public bool IsScopeLocked =>
-		View?.CanOpenToOrganization != true && View?.Scope != AgentScope.OrganizationWide;
+		View?.CanOpenToOrganization != true && View?.Scope != AgentScope.Organization;
 
 	/// <summary>Whether the viewer may change access - <c>false</c> until the state is loaded.</summary>
 	public bool IsManageable => View?.CanManage == true;
@@ -405,7 +405,7 @@ internal sealed class AccessEditor(AgentSettingsModel owner)
 			// A successful publish drops any earlier toolsets refusal.
 			ToolsetsRefusal = null;
 			owner.Sheet = null;
-			root.Notify($"Версия опубликована: v{version.Version}", AgentTone.Ok);
+			root.Notify($"Версия опубликована: v{version.Version}", AgentTone.Success);
 			// Everything shown about the agent is now out of date.
 			await RefreshAfterPublicationAsync();
 		}
@@ -454,7 +454,7 @@ internal sealed class AccessEditor(AgentSettingsModel owner)
 		{
 			await root.Services.Agents.ArchiveAsync(agentId);
 			owner.Sheet = null;
-			root.Notify("Агент отправлен в архив", AgentTone.Ok);
+			root.Notify("Агент отправлен в архив", AgentTone.Success);
 
 			// This is read before any reload, so it sees the detail as it was before archiving.
 			if (LosesAgentOnArchive)
@@ -471,7 +471,7 @@ internal sealed class AccessEditor(AgentSettingsModel owner)
 		catch (Exception error)
 		{
 			root.Notify(AccessRules.ErrorText(
-				ServerRefusal.From(error), "Не удалось отправить агента в архив."), AgentTone.Warn);
+				ServerRefusal.From(error), "Не удалось отправить агента в архив."), AgentTone.Warning);
 		}
 		finally
 		{
@@ -491,13 +491,13 @@ internal sealed class AccessEditor(AgentSettingsModel owner)
 		try
 		{
 			await root.Services.Agents.RestoreAsync(agentId);
-			root.Notify("Агент возвращён из архива", AgentTone.Ok);
+			root.Notify("Агент возвращён из архива", AgentTone.Success);
 			await RefreshAfterPublicationAsync();
 		}
 		catch (Exception error)
 		{
 			root.Notify(AccessRules.ErrorText(
-				ServerRefusal.From(error), "Не удалось вернуть агента из архива."), AgentTone.Warn);
+				ServerRefusal.From(error), "Не удалось вернуть агента из архива."), AgentTone.Warning);
 		}
 		finally
 		{

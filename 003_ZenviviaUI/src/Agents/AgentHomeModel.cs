@@ -118,7 +118,7 @@ internal sealed class AgentHomeModel
     /// <summary>
     /// The bots offered in the pairing block, leaving out any that was replaced.
     /// </summary>
-    public IReadOnlyList<BotConnection> PairingBots => [.. Bots.Where(connection => connection.Bot.Status != BotStatus.Replaced)];
+    public IReadOnlyList<BotConnection> PairingBots => [.. Bots.Where(connection => connection.Bot.Status != BotStatus.Disabled)];
 
     public async Task LoadAsync()
     {
@@ -132,7 +132,7 @@ internal sealed class AgentHomeModel
         {
             // Detail is cleared so a failed reload cannot leave an earlier agent on screen.
             Detail = null;
-            State = AgentErrorChecks.IsNotFound(exception) ? HomeState.NotFound : HomeState.Failed;
+            State = AgentErrorChecks.IsNotFound(exception) ? HomeState.Missing : HomeState.Failed;
             return;
         }
 
@@ -226,7 +226,7 @@ internal sealed class AgentHomeModel
     /// Test-role peers are left out, and a channel with no bot yields an empty list.
     /// </summary>
     public IReadOnlyList<ChannelPeer> OwnPairings(BotChannel channel) =>
-        [.. (Bots.FirstOrDefault(connection => connection.Bot.Channel == channel)?.ActivePeers ?? []).Where(peer => peer.Role != PeerRole.Test)];
+        [.. (Bots.FirstOrDefault(connection => connection.Bot.Channel == channel)?.ActivePeers ?? []).Where(peer => peer.Role != PeerRole.Group)];
 
     public int PairedCount(BotChannel channel) => OwnPairings(channel).Count;
 

@@ -331,7 +331,7 @@ internal sealed class AgentSettingsModel
     {
         switch (Section)
         {
-            case SettingsSection.Project:
+            case SettingsSection.Main:
                 await LoadProjectsAsync();
                 break;
             case SettingsSection.Skills:
@@ -341,12 +341,12 @@ internal sealed class AgentSettingsModel
                 await Task.WhenAll(LoadSkillsAsync(), LoadPluginsAsync());
                 break;
             case SettingsSection.Tools:
-            case SettingsSection.McpTools:
+            case SettingsSection.Integrations:
                 // Only the Tools section forces a fresh integration list. McpTools reuses whatever
                 // is already held.
                 await Task.WhenAll(LoadToolsetsAsync(), LoadIntegrationsAsync(force: Section == SettingsSection.Tools));
                 break;
-            case SettingsSection.Flow:
+            case SettingsSection.Workflows:
                 await Task.WhenAll(Workflows.LoadAsync(), Workflows.LoadOptionsAsync());
                 break;
             // Every section not listed above lands here.
@@ -414,11 +414,11 @@ internal sealed class AgentSettingsModel
             (old.Notes != values.Notes, AgentField.Notes),
             (!Equals(old.SkillIds, values.SkillIds), AgentField.Skills),
             (!Equals(old.PluginIds, values.PluginIds), AgentField.Plugins),
-            (!Equals(old.Integrations, values.Integrations), AgentField.Mcp),
+            (!Equals(old.Integrations, values.Integrations), AgentField.Integrations),
             (!Equals(old.Toolsets, values.Toolsets), AgentField.Access),
             (old.ProjectId != values.ProjectId, AgentField.Project),
-            (old.MaskingEnabled != values.MaskingEnabled, AgentField.Privacy),
-            (old.WorkflowMode != values.WorkflowMode, AgentField.Mode),
+            (old.MaskingEnabled != values.MaskingEnabled, AgentField.Masking),
+            (old.WorkflowMode != values.WorkflowMode, AgentField.WorkflowMode),
         })
         {
             if (changed)
@@ -455,7 +455,7 @@ internal sealed class AgentSettingsModel
             SlugCheck? result = null;
             try
             {
-                result = await Root.Services.Agents.SlugCheckAsync(candidate, kind: null, AgentId);
+                result = await Root.Services.Agents.SlugCheckAsync(candidate, name: null, AgentId);
             }
             catch (Exception)
             {
@@ -499,7 +499,7 @@ internal sealed class AgentSettingsModel
         {
             // While a check is running or the name is refused, the field's earlier server error is
             // hidden. A refusal surfaces through SlugIssue instead.
-            return SlugIssue?.Message ?? (SlugState.Kind is SlugCheckKind.Refused or SlugCheckKind.Checking
+            return SlugIssue?.Message ?? (SlugState.Kind is SlugCheckKind.Unavailable or SlugCheckKind.Checking
                 ? null
                 : Error(AgentField.Slug));
         }
@@ -519,7 +519,7 @@ internal sealed class AgentSettingsModel
 
     public AgentIssue? ValidationIssue => AgentFormRules.ValidationIssue(Values) ?? SlugIssue;
 
-    public bool CanSave => IsDirty && ValidationIssue == null && SlugState.Kind != SlugCheckKind.Refused && !IsSaving;
+    public bool CanSave => IsDirty && ValidationIssue == null && SlugState.Kind != SlugCheckKind.Unavailable && !IsSaving;
 
     /// <summary>The inline problem under a field, per field and server patch.</summary>
     public string? Error(AgentField field) => fieldErrors.GetValueOrDefault(field);
@@ -558,7 +558,7 @@ internal sealed class AgentSettingsModel
                 Section = SettingsSections.Section(field);
             }
 
-            Root.Notify(issue.Message, AgentTone.Error);
+            Root.Notify(issue.Message, AgentTone.Danger);
             return false;
         }
 
@@ -604,8 +604,8 @@ internal sealed class AgentSettingsModel
             }
             catch (Exception)
             {
-                Section = SettingsSection.Flow;
-                Root.Notify(Workflows.Issue?.Message ?? "Не удалось сохранить воркфлоу агента.", AgentTone.Error);
+                Section = SettingsSection.Workflows;
+                Root.Notify(Workflows.Issue?.Message ?? "Не удалось сохранить воркфлоу агента.", AgentTone.Danger);
                 return false;
             }
 
@@ -616,7 +616,7 @@ internal sealed class AgentSettingsModel
             catch (Exception)
             {
                 Section = SettingsSection.Access;
-                Root.Notify(Access.Issue?.Message ?? "Не удалось сохранить доступ к агенту.", AgentTone.Error);
+                Root.Notify(Access.Issue?.Message ?? "Не удалось сохранить доступ к агенту.", AgentTone.Danger);
                 return false;
             }
 
@@ -654,7 +654,7 @@ internal sealed class AgentSettingsModel
             FormError = message;
         }
 
-        Root.Notify(message, AgentTone.Error);
+        Root.Notify(message, AgentTone.Danger);
         return false;
     }
 
@@ -764,7 +764,7 @@ internal sealed class AgentSettingsModel
         }
         catch (Exception)
         {
-            Root.Notify("Не удалось изменить состояние агента", AgentTone.Error);
+            Root.Notify("Не удалось изменить состояние агента", AgentTone.Danger);
         }
         finally
         {
@@ -813,7 +813,7 @@ internal sealed class AgentSettingsModel
         }
         catch (Exception)
         {
-            Root.Notify("Не удалось удалить агента", AgentTone.Error);
+            Root.Notify("Не удалось удалить агента", AgentTone.Danger);
         }
         finally
         {
@@ -913,6 +913,8 @@ internal sealed class AgentSettingsModel
         Values = Values with { Toolsets = next.Toolsets, Integrations = next.Integrations };
     }
 
+    public bool IsToolsetEnabled(IReadOnlyList<string> names) => names.Any(ToolAccess.Toolsets.Contains);
+
     public bool CanDisableToolsets(IReadOnlyList<string> names) =>
         ToolAccessRules.CanApply(ToolAccessRules.SetToolsets(ToolAccess, names, false), ExactLists);
 
@@ -934,7 +936,7 @@ internal sealed class AgentSettingsModel
     /// <summary>Seeds the model as if the network had answered — for the mirrored-state tests.</summary>
     public void Seed(
         AgentDetail detail,
-        SettingsSection section = SettingsSection.Project,
+        SettingsSection section = SettingsSection.Main,
         IReadOnlyList<ProjectOption>? projects = null,
         IReadOnlyList<Toolset>? toolsets = null,
         IReadOnlyList<AgentSkill>? skills = null,

@@ -89,6 +89,8 @@ internal sealed class AgentTriggersModel
 
     public IReadOnlyList<AgentTrigger> List => State.Value ?? [];
 
+    public bool CanAdd => TriggerRules.DefaultPair(List, Root.IsAvailable) is not null;
+
     public bool HasTimed => TriggerRules.TimedCount(List) > 0;
 
     /// The server reports proactive launches as switched off.

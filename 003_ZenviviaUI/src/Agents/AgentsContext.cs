@@ -106,7 +106,7 @@ internal sealed class AgentsContext
     public bool CanDisableMasking => User?.CanDisableMasking ?? true;
 
     /// <summary>Is the channel available? Without known capabilities only the chat is.</summary>
-    public bool IsAvailable(AgentChannel channel) => Capabilities?.IsAvailable(channel) ?? channel == AgentChannel.Chat;
+    public bool IsAvailable(AgentChannel channel) => Capabilities?.IsAvailable(channel) ?? channel == AgentChannel.Web;
 
     /// <summary>The control panel the section lives inside.</summary>
     public IAgentsDesktop Desktop { get; set; } = NoDesktop.Instance;

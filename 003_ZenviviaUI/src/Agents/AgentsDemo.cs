@@ -25,7 +25,7 @@ internal static class AgentsDemo
         Channels = new Dictionary<BotChannel, bool>
         {
             [BotChannel.Telegram] = true,
-            [BotChannel.Bitrix24] = true,
+            [BotChannel.Max] = true,
         },
     };
 
@@ -64,8 +64,8 @@ internal static class AgentsDemo
         Description = "Проверяет договоры и готовит сводки по юридическим вопросам.",
         Icon = "shield",
         Starters = ["Проверь договор поставки", "Найди риски в доверенности", "Подготовь сводку по изменениям в ГК"],
-        Integrations = [new AgentIntegration("jira", IntegrationAccess.Act, IntegrationConnection.Org)],
-        WorkflowMode = AgentWorkflowMode.InlineChoice,
+        Integrations = [new AgentIntegration("jira", IntegrationAccess.Write, IntegrationConnection.Corporate)],
+        WorkflowMode = AgentWorkflowMode.Auto,
         Scope = AgentScope.Organization,
         Status = AgentStatus.Published,
         CurrentVersionId = "v2",
@@ -86,7 +86,7 @@ internal static class AgentsDemo
         Slug = "sales-analyst",
         Description = "Сводки по продажам каждое утро.",
         Icon = "chart",
-        Scope = AgentScope.Private,
+        Scope = AgentScope.Personal,
         ModelId = "anthropic/claude-sonnet",
     };
 
@@ -97,7 +97,7 @@ internal static class AgentsDemo
     {
         Slug = "secretary",
         Icon = "calendar",
-        Scope = AgentScope.Private,
+        Scope = AgentScope.Personal,
         Brief = "Ты личный секретарь. Веди календарь, напоминай о встречах и готовь повестку за день до каждой встречи.",
         ModelId = "auto",
         Enabled = false,
@@ -120,7 +120,7 @@ internal static class AgentsDemo
         Slug = "researcher",
         Description = "Ищет источники в интернете и собирает обзор с выводами.",
         Icon = "search-normal",
-        Scope = AgentScope.Public,
+        Scope = AgentScope.Platform,
         Status = AgentStatus.Published,
         CurrentVersionId = "v1",
         ModelId = "auto",
@@ -133,9 +133,9 @@ internal static class AgentsDemo
     /// </summary>
     public static readonly IReadOnlyList<AgentTrigger> Triggers =
     [
-        new("t1", AgentChannel.Telegram, TriggerKind.Schedule) { Timezone = "Europe/Moscow" },
-        new("t2", AgentChannel.Bitrix24, TriggerKind.Schedule) { Timezone = "Europe/Moscow" },
-        new("t3", AgentChannel.Telegram, TriggerKind.HeartbeatCron)
+        new("t1", AgentChannel.Telegram, TriggerKind.Message) { Timezone = "Europe/Moscow" },
+        new("t2", AgentChannel.Max, TriggerKind.Message) { Timezone = "Europe/Moscow" },
+        new("t3", AgentChannel.Telegram, TriggerKind.Cron)
         {
             Name = "Утренняя сводка",
             Cron = "0 9 * * 1-5",
@@ -145,7 +145,7 @@ internal static class AgentsDemo
             NextRunAt = Time(-4),
             LastStatus = "done",
         },
-        new("t4", AgentChannel.Bitrix24, TriggerKind.Heartbeat)
+        new("t4", AgentChannel.Max, TriggerKind.Heartbeat)
         {
             Name = "Просроченные согласования",
             Enabled = false,
@@ -180,7 +180,7 @@ internal static class AgentsDemo
     public static readonly AgentDetail SupportDetail = new(Support)
     {
         Bots = [new ChannelBot(BotChannel.Telegram) { BotId = "7002", Username = "support_demo_bot" }],
-        Level = AgentLevel.Member,
+        Level = AgentLevel.Use,
         CanEdit = false,
         OwnerName = "Илья Смирнов",
     };
@@ -213,7 +213,7 @@ internal static class AgentsDemo
             ChatId = "c2",
             Summary = "Нужен номер договора, чтобы продолжить.",
             StartedAt = Time(5),
-            Channel = AgentChannel.Bitrix24,
+            Channel = AgentChannel.Max,
             Route = "chat",
         },
         new("r3")
@@ -224,7 +224,7 @@ internal static class AgentsDemo
             Error = "Сервис согласований не ответил за 30 секунд.",
             StartedAt = Time(50),
             TriggerName = "Просроченные согласования",
-            Channel = AgentChannel.Bitrix24,
+            Channel = AgentChannel.Max,
             Route = "workflow",
             Workflow = new RunWorkflow("w1", "Проверка договора", 3),
         },
@@ -256,7 +256,7 @@ internal static class AgentsDemo
         {
             Title = "Telegram · Мария Орлова",
             UpdatedAt = Time(5),
-            Channel = AgentChannel.Bitrix24,
+            Channel = AgentChannel.Max,
         },
         new("c3")
         {
@@ -311,7 +311,7 @@ internal static class AgentsDemo
     /// </summary>
     public static readonly IReadOnlyList<IntegrationOption> Integrations =
     [
-        new("mcp:jira") { Title = "Jira", Description = "Задачи и проекты команды.", IntegrationId = "jira", Connection = IntegrationConnection.Org },
+        new("mcp:jira") { Title = "Jira", Description = "Задачи и проекты команды.", IntegrationId = "jira", Connection = IntegrationConnection.Corporate },
         new("mcp:user-1:gmail") { Title = "Почта", Description = "Личный почтовый ящик.", IntegrationId = "gmail", Connection = IntegrationConnection.User },
     ];
 
@@ -402,7 +402,7 @@ internal static class AgentsDemo
         [
             new ChannelPeer(101L) { Username = "maria_orlova", DisplayName = "Мария Орлова", Role = PeerRole.Owner },
             new ChannelPeer(-500L) { DisplayName = "Отдел закупок", Role = PeerRole.Allowed },
-            new ChannelPeer(102L) { Username = "ilya_s", DisplayName = "Илья Смирнов", Role = PeerRole.Denied },
+            new ChannelPeer(102L) { Username = "ilya_s", DisplayName = "Илья Смирнов", Role = PeerRole.Allowed, IsRevoked = true },
         ],
     };
 
@@ -450,7 +450,7 @@ internal static class AgentsDemo
                 },
                 new(Analyst)
                 {
-                    Bots = [new ChannelBot(BotChannel.Bitrix24)
+                    Bots = [new ChannelBot(BotChannel.Max)
                     {
                         // A bot in the error state with a message, next to the healthy Telegram
                         // bot.
@@ -466,21 +466,21 @@ internal static class AgentsDemo
                 },
                 new(Secretary) { Level = AgentLevel.Owner, CanEdit = true },
             ]),
-            [AgentCatalogScope.Organization] = Loadable<IReadOnlyList<AgentSummary>>.Loaded(
+            [AgentCatalogScope.Shared] = Loadable<IReadOnlyList<AgentSummary>>.Loaded(
             [
                 new AgentSummary(Support)
                 {
                     Bots = SupportDetail.Bots,
-                    Level = AgentLevel.Member,
+                    Level = AgentLevel.Use,
                     CanEdit = false,
                     OwnerName = "Илья Смирнов",
                 },
             ]),
-            [AgentCatalogScope.Public] = Loadable<IReadOnlyList<AgentSummary>>.Loaded(
+            [AgentCatalogScope.System] = Loadable<IReadOnlyList<AgentSummary>>.Loaded(
             [
                 new AgentSummary(Researcher)
                 {
-                    Level = AgentLevel.Member,
+                    Level = AgentLevel.Use,
                     CanEdit = false,
                 },
             ]),

@@ -31,7 +31,11 @@ public sealed class AgentsModel : IDisposable
         set => Context.OnAddIntegration = value;
     }
 
-    public IAgentsDesktop? Desktop { get; set; }
+    public IAgentsDesktop? Desktop
+    {
+        get => Context.Desktop;
+        set => Context.Desktop = value ?? NoDesktop.Instance;
+    }
 
     public event System.Action? Changed
     {

@@ -79,7 +79,7 @@ static class AgentsScreens
         home.Seed(HomeState.Loaded, AgentsDemo.SupportDetail, [], null, [new BotConnection(AgentsDemo.SupportDetail.Bots[0])],
             new Dictionary<BotChannel, IssuedLink>
             {
-                [BotChannel.Web] = new("https://t.me/support_demo_bot?start=pair", AgentsDemo.Now.AddSeconds(545), 0),
+                [BotChannel.Telegram] = new("https://t.me/support_demo_bot?start=pair", AgentsDemo.Now.AddSeconds(545), 0),
             });
         model.Present(home);
         return model;
@@ -92,7 +92,7 @@ static class AgentsScreens
         editor.Seed(AgentsDemo.LawyerDetail, section, AgentsDemo.Projects, AgentsDemo.Toolsets, AgentsDemo.Skills,
             AgentsDemo.Plugins, AgentsDemo.AccountPlugins, AgentsDemo.Integrations, AgentsDemo.AccountIntegrations);
         // Workflow "w1" has two versions, 3 marked active and 2 with an empty status.
-        editor.Workflows.Seed(AgentsDemo.Bindings, AgentsDemo.WorkflowOptions, new() { ["w1"] = [new("wv3", 3, "active"), new("wv2", 2, "")] });
+        editor.Workflows.Seed(AgentsDemo.Bindings, AgentsDemo.WorkflowOptions, new Dictionary<string, IReadOnlyList<WorkflowVersion>> { ["w1"] = [new("wv3", 3, "active"), new("wv2", 2, "")] });
         editor.Access.Seed(AgentsDemo.Access, AgentsDemo.Candidates, AgentsDemo.Versions);
         editor.Triggers.Seed(AgentsDemo.Triggers);
         // Opens the runs list with "r3" selected. Its detail is a copy of Runs[2] with Credits set
@@ -106,7 +106,7 @@ static class AgentsScreens
     {
         // The settings model opens on the Triggers tab so the form has a triggers editor to attach
         // to.
-        var model = Settings(SettingsSection.Settings, SettingsTab.Triggers);
+        var model = Settings(SettingsSection.Main, SettingsTab.Triggers);
         var form = Form(trigger, model, channel, bots);
         return Part(model, live => TriggerFormView.Build(form, live));
     }
@@ -131,27 +131,27 @@ static class AgentsScreens
         new GalleryScreen("agents-catalog-empty", () => Section(Root(new()
         {
             [AgentCatalogScope.Mine] = Loadable<IReadOnlyList<AgentSummary>>.Loaded([]),
-            [AgentCatalogScope.Platform] = Loadable<IReadOnlyList<AgentSummary>>.Loaded([]),
-            [AgentCatalogScope.Marketplace] = Loadable<IReadOnlyList<AgentSummary>>.Loaded([]),
+            [AgentCatalogScope.System] = Loadable<IReadOnlyList<AgentSummary>>.Loaded([]),
+            [AgentCatalogScope.Shared] = Loadable<IReadOnlyList<AgentSummary>>.Loaded([]),
         }))),
         new GalleryScreen("agents-catalog-error", () => Section(Root(new()
         {
             [AgentCatalogScope.Mine] = Loadable<IReadOnlyList<AgentSummary>>.Failed("Не удалось загрузить эту группу агентов"),
-            [AgentCatalogScope.Platform] = Loadable<IReadOnlyList<AgentSummary>>.Failed("Не удалось загрузить эту группу агентов"),
-            [AgentCatalogScope.Marketplace] = Loadable<IReadOnlyList<AgentSummary>>.Failed("Не удалось загрузить эту группу агентов"),
+            [AgentCatalogScope.System] = Loadable<IReadOnlyList<AgentSummary>>.Failed("Не удалось загрузить эту группу агентов"),
+            [AgentCatalogScope.Shared] = Loadable<IReadOnlyList<AgentSummary>>.Failed("Не удалось загрузить эту группу агентов"),
         }))),
         new GalleryScreen("agents-catalog-not-found", () =>
         {
             var model = Root();
             model.Query = "бухгалтер";
-            model.Filter = CatalogFilter.ServerAgents;
+            model.Filter = CatalogFilter.Scheduled;
             return Section(model);
         }),
         new GalleryScreen("agents-catalog-group-error", () =>
         {
             // Only the Platform group fails, and the other groups keep their demo data.
             var groups = AgentsDemo.Groups();
-            groups[AgentCatalogScope.Platform] = Loadable<IReadOnlyList<AgentSummary>>.Failed("Не удалось загрузить эту группу агентов");
+            groups[AgentCatalogScope.System] = Loadable<IReadOnlyList<AgentSummary>>.Failed("Не удалось загрузить эту группу агентов");
             return Section(Root(groups));
         }),
         new GalleryScreen("agents-create", new Size(520, 520), () =>
@@ -172,10 +172,10 @@ static class AgentsScreens
             model.Present(home);
             return Section(model);
         }),
-        new GalleryScreen("agents-settings-main", new Size(1000, 1500), () => Section(Settings(SettingsSection.Settings))),
+        new GalleryScreen("agents-settings-main", new Size(1000, 1500), () => Section(Settings(SettingsSection.Main))),
         new GalleryScreen("agents-settings-refusals", () =>
         {
-            var model = Settings(SettingsSection.Settings);
+            var model = Settings(SettingsSection.Main);
             // Combines an inline name error with a taken slug and its offered replacement.
             model.Settings.SeedErrors(new Dictionary<AgentField, string> { [AgentField.Name] = "Агент с таким именем у вас уже есть." },
                 SlugCheckState.Unavailable("Это кодовое имя уже занято.", "ai-lawyer-2"));
@@ -195,18 +195,18 @@ static class AgentsScreens
             model.Present(editor);
             return Section(model);
         }),
-        new GalleryScreen("agents-triggers", new Size(1000, 1000), () => Section(Settings(SettingsSection.Settings, SettingsTab.Triggers))),
-        new GalleryScreen("agents-runs", () => Section(Settings(SettingsSection.Settings, SettingsTab.Runs))),
+        new GalleryScreen("agents-triggers", new Size(1000, 1000), () => Section(Settings(SettingsSection.Main, SettingsTab.Triggers))),
+        new GalleryScreen("agents-runs", () => Section(Settings(SettingsSection.Main, SettingsTab.Runs))),
         new GalleryScreen("agents-trigger-cron", new Size(640, 1500), () => FormScreen(AgentsDemo.Triggers[2])),
         new GalleryScreen("agents-trigger-cron-window", Sheet, () => FormScreen(AgentsDemo.Triggers[2])),
         new GalleryScreen("agents-trigger-workflow", new Size(640, 1700), () => FormScreen(AgentsDemo.Triggers[3], bots: [AgentsDemo.BotConnection])),
         new GalleryScreen("agents-trigger-bot", new Size(640, 1150), () => FormScreen(AgentsDemo.Triggers[1], bots: [AgentsDemo.BotConnection])),
-        new GalleryScreen("agents-trigger-bot-connect", Sheet, () => FormScreen(null, AgentChannel.Bot)),
-        new GalleryScreen("agents-trigger-api", new Size(640, 1050), () => FormScreen(new("t5", AgentChannel.Execution, TriggerKind.Manual))),
+        new GalleryScreen("agents-trigger-bot-connect", Sheet, () => FormScreen(null, AgentChannel.Telegram)),
+        new GalleryScreen("agents-trigger-api", new Size(640, 1050), () => FormScreen(new("t5", AgentChannel.Api, TriggerKind.Message))),
         new GalleryScreen("agents-api-secret", new Size(600, 430), () =>
         {
-            var model = Settings(SettingsSection.Settings, SettingsTab.Triggers);
-            var form = Form(new AgentTrigger("t5", AgentChannel.Execution, TriggerKind.Manual), model);
+            var model = Settings(SettingsSection.Main, SettingsTab.Triggers);
+            var form = Form(new AgentTrigger("t5", AgentChannel.Api, TriggerKind.Message), model);
             var created = new AgentApiKeySecret(AgentsDemo.Keys[0], "nk_agent_4f2a9c1e7b3d5a8f0c2e4b6d8a1c3e5f");
             return Part(model, live => ChannelsView.SecretSheet(form.Api, created, live, () => { }));
         }),
@@ -217,11 +217,11 @@ static class AgentsScreens
         }),
         new GalleryScreen("agents-unsaved", new Size(460, 230), () =>
         {
-            var model = Settings(SettingsSection.Settings);
+            var model = Settings(SettingsSection.Main);
             return Part(model, live => SettingsView.UnsavedSheet(model.Settings, DraftQuestion.Leave, live));
         }),
         new GalleryScreen("agents-confirm-delete", new Size(460, 220), () =>
             Part(Root(), live => Ui.ConfirmSheet(live, "Удаление агента", "Удалить агента «ИИ Юрист»? Бот будет отключён, прогоны удалены, треды уйдут в архив чатов.",
-                "Удалить", () => false, () => { }, () => { }, cancel: "Отмена"))),
+                "Удалить", () => false, () => { }, () => { }, cancelTitle: "Отмена"))),
     ];
 }

@@ -183,7 +183,7 @@ internal sealed class ApiKeysModel
             await LoadKeysAsync(true);
             // The key list is reloaded before the sheet opens, so the new key is already listed
             // behind it.
-            owner.Sheet = new TriggerSheet(TriggerSheetKind.Secret, null, created);
+            owner.Sheet = new TriggerSheet(TriggerSheetKind.KeyNotice, null, created);
         }
         catch (Exception x)
         {
@@ -211,7 +211,7 @@ internal sealed class ApiKeysModel
             // The sheet closes on failure too. The error goes to a notification, not to Error,
             // which belongs to the Create form.
             owner.Sheet = null;
-            root.Notify(ApiRules.Refusal(x, "Не удалось отозвать ключ"), AgentTone.Error);
+            root.Notify(ApiRules.Refusal(x, "Не удалось отозвать ключ"), AgentTone.Danger);
         }
         finally
         {

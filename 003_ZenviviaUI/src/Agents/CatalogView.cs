@@ -3,7 +3,6 @@ using Avalonia.Controls;
 using Avalonia.Layout;
 using Zenvivia.Core.Agents;
 using Zenvivia.UI.Kit;
-using static Zenvivia.UI.Kit.Tokens;
 
 namespace Zenvivia.UI.Agents;
 
@@ -17,7 +16,7 @@ internal static class CatalogView
         var tabs = Ui.Tabs(live,
             () => System.Enum.GetValues<CatalogFilter>()
                 .Select(filter => new SegmentedTabs.Tab(filter, CatalogCopy.FilterTitle(filter),
-                    filter == CatalogFilter.MustView ? model.AttentionCount : null))
+                    filter == CatalogFilter.Attention ? model.AttentionCount : null))
                 .ToList(),
             () => model.Filter, filter => model.Filter = filter);
         var search = Ui.Input(new SearchField { PlaceholderText = "Поиск агентов", Width = 280 },
@@ -77,7 +76,7 @@ internal static class CatalogView
             failed ? Ui.Card(Ui.InlineError("Не удалось загрузить эту группу агентов",
                 () => Ui.Fire(model.RetryAsync(scope))))
             : Ui.Rows(new RowGroup(), rows, () => model.Shown(scope), item => item.Id,
-                (row, item) => Row(row, item, hideScope: scope == AgentCatalogScope.Global,
+                (row, item) => Row(row, item, hideScope: scope == AgentCatalogScope.System,
                     () => model.OpenAgent(item().Id))));
         return Ui.V(12, Ui.H(8, Ui.GroupLabel(CatalogCopy.GroupTitle(scope)), count), body);
     }
@@ -120,7 +119,7 @@ internal static class CatalogView
             () => model.SlugError, "Предлагается из имени. Используется в адресе API агента: латинские буквы в нижнем регистре, цифры и дефис, от 3 до 40 знаков.",
             model.UseSuggestion);
         var description = Ui.Field(live, "Описание", Ui.Area(live, () => model.Description,
-            text => model.Description = text.Prefix(500), "Коротко о том, что агент умеет. Описание видно в каталоге.", height: 72),
+            text => model.Description = text.Prefix(500), "Коротко о том, что агент умеет. Описание видно в каталоге.", minHeight: 72),
             error: () => model.FieldError(AgentField.Description));
         var systemHint = Ui.Visible(Ui.Hint("Системный агент станет доступен пользователям всех организаций после публикации. Менять его могут суперадмины платформы."),
             live, () => model.IsSystem);
@@ -128,7 +127,7 @@ internal static class CatalogView
         // Enter in the sheet presses Create, which still obeys CanSubmit.
         submit.IsDefault = true;
         var sheet = new SheetScaffold { Width = 520, MinHeight = 460, CloseCommand = new Design.Command(onClose),
-            Content = Ui.V(16, Ui.Hint(live, () => model.Error, AgentTone.Error), name, slug, description, systemHint,
+            Content = Ui.V(16, Ui.Hint(live, () => model.Error, AgentTone.Danger), name, slug, description, systemHint,
                 Ui.Hint("Системный промпт, средства и воркфлоу настраиваются после создания.")) };
         // Cancel stays disabled while a save is running.
         sheet.Footer.Add(Ui.Enabled(Ui.Press("Отмена", onClose, "secondary"), live, () => !model.IsSaving));

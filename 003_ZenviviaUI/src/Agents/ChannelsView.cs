@@ -102,7 +102,7 @@ static class ChannelsView
         ChannelBot Bot() => model.Connection?.Bot ?? new ChannelBot(channel);
         // Both lists are re-filtered on every call. Peers whose role is neither User nor Group
         // appear in neither list.
-        IReadOnlyList<ChannelPeer> Users() => (model.Connection?.ActivePeers ?? []).Where(peer => peer.Role == PeerRole.User).ToList();
+        IReadOnlyList<ChannelPeer> Users() => (model.Connection?.ActivePeers ?? []).Where(peer => peer.Role == PeerRole.Allowed).ToList();
         IReadOnlyList<ChannelPeer> GroupPeers() => (model.Connection?.ActivePeers ?? []).Where(peer => peer.Role == PeerRole.Group).ToList();
 
         var status = Ui.H(8.0,
@@ -110,7 +110,7 @@ static class ChannelsView
             Ui.Bind<ToneDot>(
                 new ToneDot(),
                 live,
-                dot => dot.Tone = Bot().Status == BotStatus.Active ? KitTone.Success : KitTone.Danger),
+                dot => dot.Tone = Bot().Status == BotStatus.Connected ? KitTone.Success : KitTone.Danger),
             Ui.Text(live, "caption", () => BotCopy.StatusTitle(Bot().Status), "Nk.TextSecondary"));
 
         var users = Ui.Visible(Ui.V(8.0,
@@ -203,7 +203,7 @@ static class ChannelsView
                                 : model.Link is null ? "Получить ссылку для привязки" : "Обновить ссылку";
                             // Links can be requested only while the bot is Active and no request
                             // is already running.
-                            button.IsEnabled = model.Connection?.Bot.Status == BotStatus.Active && !model.IsRequestingLink;
+                            button.IsEnabled = model.Connection?.Bot.Status == BotStatus.Connected && !model.IsRequestingLink;
                         }),
                     Ui.Bind<Button>(
                         Ui.Press("Проверить привязку", () => Ui.Fire(model.CheckOwnerAsync())),
@@ -218,7 +218,7 @@ static class ChannelsView
                 Ui.Visible(
                     Ui.Hint("Сначала восстановите подключение бота, затем получите ссылку."),
                     live,
-                    () => model.Connection?.Bot.Status != BotStatus.Active),
+                    () => model.Connection?.Bot.Status != BotStatus.Connected),
                 Ui.Visible(
                     Ui.Hint("Не удалось проверить привязку. Нажмите «Проверить привязку», чтобы повторить.", AgentTone.Danger),
                     live,
@@ -364,7 +364,7 @@ static class ChannelsView
                     {
                         var line = new ListRow();
                         line.Trailing.Add(Ui.Bind<Button>(
-                            Ui.Press("Отозвать", () => model.Sheet = new TriggerSheet(TriggerSheetKind.RevokeKey, key(), null)),
+                            Ui.Press("Отозвать", () => model.Sheet = new TriggerSheet(TriggerSheetKind.Key, key(), null)),
                             row,
                             button => Ui.Named(button, "Отозвать ключ «" + (key().Name.Length == 0 ? "Без названия" : key().Name) + "»")));
                         return Ui.Bind<ListRow>(line, row, value =>

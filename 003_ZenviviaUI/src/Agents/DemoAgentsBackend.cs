@@ -80,7 +80,7 @@ internal sealed class DemoAgentsBackend : IAgentsApi, IAgentsDirectory
     /// </summary>
     public JsonNode? LastBody(string call) => calls.LastOrDefault(item => item.Name == call)?.Body;
 
-    public void Add(AgentDetail detail, AgentCatalogScope scope = AgentCatalogScope.Actionable)
+    public void Add(AgentDetail detail, AgentCatalogScope scope = AgentCatalogScope.Mine)
     {
         Details[detail.Agent.Id] = detail;
         var summary = new AgentSummary(detail.Agent)
@@ -193,15 +193,15 @@ internal sealed class DemoAgentsBackend : IAgentsApi, IAgentsDirectory
         {
             // Scope falls back to Private when it is missing or unparsable. Status is always
             // Draft, whatever the form contains.
-            Scope = AgentsRaw.Parse<AgentScope>(Json.Str(Json.At(form, "scope"))) ?? AgentScope.Private,
+            Scope = AgentsRaw.Parse<AgentScope>(Json.Str(Json.At(form, "scope"))) ?? AgentScope.Personal,
             Status = AgentStatus.Draft,
         };
-        Add(new AgentDetail(agent) { Level = AgentLevel.None, CanEdit = true });
+        Add(new AgentDetail(agent) { Level = AgentLevel.Owner, CanEdit = true });
         // A new agent starts with exactly one manual API trigger. Add did not set a list here
         // because the detail has no triggers.
         TriggersByAgent[agent.Id] = new List<AgentTrigger>
         {
-            new(NextId("trigger"), AgentChannel.Api, TriggerKind.Manual),
+            new(NextId("trigger"), AgentChannel.Api, TriggerKind.Message),
         };
         return agent;
     }
@@ -234,11 +234,11 @@ internal sealed class DemoAgentsBackend : IAgentsApi, IAgentsDirectory
             Id = NextId("agent"),
             Name = Detail(id).Agent.Name + " (копия)",
             Slug = Detail(id).Agent.Slug + "-copy",
-            Scope = AgentScope.Private,
+            Scope = AgentScope.Personal,
             Status = AgentStatus.Draft,
             CurrentVersionId = null,
         };
-        Add(new AgentDetail(copy) { Level = AgentLevel.None, CanEdit = true });
+        Add(new AgentDetail(copy) { Level = AgentLevel.Owner, CanEdit = true });
         return copy;
     }
 
@@ -413,8 +413,8 @@ internal sealed class DemoAgentsBackend : IAgentsApi, IAgentsDirectory
         var triggers = ListOf(TriggersByAgent, agentId);
         // A manual trigger for the channel is added only if none exists, so reconnecting does not
         // duplicate it. DisconnectBotAsync leaves this trigger in place.
-        if (!triggers.Any(item => item.Channel == AgentChannels.Channel(channel) && item.Kind == TriggerKind.Manual))
-            triggers.Add(new AgentTrigger(NextId("trigger"), AgentChannels.Channel(channel), TriggerKind.Manual));
+        if (!triggers.Any(item => item.Channel == AgentChannels.Channel(channel) && item.Kind == TriggerKind.Message))
+            triggers.Add(new AgentTrigger(NextId("trigger"), AgentChannels.Channel(channel), TriggerKind.Message));
         return new BotConnectResult(bot, "https://t.me/zenvivia_demo_bot?start=pair");
     }
 
@@ -560,8 +560,8 @@ internal sealed class DemoAgentsBackend : IAgentsApi, IAgentsDirectory
         // Versions are stored even for an unknown agent. Only the agent record depends on the
         // detail existing.
         if (Details.TryGetValue(agentId, out var detail))
-            Store(detail.Agent with { CurrentVersionId = version.Id, Status = AgentStatus.Active });
-        SetAccessStatus(agentId, AgentStatus.Active);
+            Store(detail.Agent with { CurrentVersionId = version.Id, Status = AgentStatus.Published });
+        SetAccessStatus(agentId, AgentStatus.Published);
         return version;
     }
 
@@ -579,7 +579,7 @@ internal sealed class DemoAgentsBackend : IAgentsApi, IAgentsDirectory
         if (Details.TryGetValue(agentId, out var detail))
             Store(detail.Agent with
             {
-                Status = detail.Agent.CurrentVersionId is null ? AgentStatus.Draft : AgentStatus.Active,
+                Status = detail.Agent.CurrentVersionId is null ? AgentStatus.Draft : AgentStatus.Published,
             });
         SetAccessStatus(agentId, AgentStatus.Draft);
     }

@@ -45,11 +45,11 @@ internal static class HomeView
     private static Control Loaded(AgentHomeModel model, Live live)
     {
         var settings = Ui.Visible(
-            Ui.Press("Настройки", model.OpenSettings, variant: "secondary"),
+            Ui.Press("Настройки", model.OpenSettings, style: "secondary"),
             live, () => model.CanEdit);
         var copy = Ui.Bind(
             Ui.Tip(Ui.Press("Создать копию", () => Ui.Fire(model.CopyAgentAsync()),
-                    variant: "secondary"),
+                    style: "secondary"),
                 "Личная копия агента: в ней можно менять промпт, средства и воркфлоу"),
             live, button =>
             {
@@ -58,12 +58,12 @@ internal static class HomeView
                 button.IsEnabled = !model.IsCopying;
             });
         var chat = Ui.Visible(
-            Ui.Press("Новый чат", model.NewChat, variant: "primary"),
+            Ui.Press("Новый чат", model.NewChat, style: "primary"),
             live, () => !model.IsPlatformAdmin);
 
         var author = Ui.Visible(
             Ui.Text(live, "caption", () => "Автор: " + model.Detail?.OwnerName,
-                colorKey: "Nk.TextSecondary"),
+                tint: "Nk.TextSecondary"),
             live, () => model.Detail is { Viewer.IsForeign: true } detail
                         && AgentText.TrimmedSpaces(detail.OwnerName).Length > 0);
 
@@ -71,7 +71,7 @@ internal static class HomeView
             Ui.V(6, Ui.Marks(live, () => model.Marks), author));
 
         var notice = Ui.Visible(
-            Ui.Hint("Чаты суперадмину платформы закрыты. Настройте агента и опубликуйте версию — пользователи найдут его в группе «Системные».", AgentTone.Muted),
+            Ui.Hint("Чаты суперадмину платформы закрыты. Настройте агента и опубликуйте версию — пользователи найдут его в группе «Системные».", AgentTone.Neutral),
             live, () => model.IsPlatformAdmin);
 
         // Platform admins get the notice instead of starters, pairing and chats. The new-chat
@@ -131,7 +131,7 @@ internal static class HomeView
             (item, connection) => PairingCard(model, item, connection));
         // Pairing is offered only to viewers who can't edit the agent and only when it has bots.
         return Ui.Visible(Ui.V(12,
-            Ui.V(4, Ui.GroupLabel("Мессенджер"), Ui.Hint("Привяжите свой аккаунт к боту агента — бот будет отвечать вам от вашего имени.", AgentTone.Muted)),
+            Ui.V(4, Ui.GroupLabel("Мессенджер"), Ui.Hint("Привяжите свой аккаунт к боту агента — бот будет отвечать вам от вашего имени.", AgentTone.Neutral)),
             connections
         ), live, () => !model.CanEdit && model.PairingBots.Count > 0);
     }
@@ -142,11 +142,11 @@ internal static class HomeView
         // else is re-read through getters.
         var channel = connection().Bot.Channel;
         var issued = () => model.ActiveLink(channel);
-        var linked = () => connection().Bot.Status == BotStatus.Active;
+        var linked = () => connection().Bot.Status == BotStatus.Connected;
         var count = () => model.PairedCount(channel);
 
         var title = Ui.Visible(
-            Ui.Text(live, "labelStrong", () => connection().Bot.Handle, colorKey: "Nk.Text"),
+            Ui.Text(live, "labelStrong", () => connection().Bot.Handle, tint: "Nk.Text"),
             live, () => connection().Bot.Username.Length > 0);
         var summary = Ui.Bind(Ui.Mark("Привязан", AgentTone.Success), live, badge =>
         {
@@ -155,21 +155,21 @@ internal static class HomeView
         });
 
         var details = Ui.Visible(Ui.V(12,
-            Ui.Hint("Ссылка одноразовая и действует 10 минут. Откройте её со своего аккаунта и нажмите «Начать».", AgentTone.Muted),
+            Ui.Hint("Ссылка одноразовая и действует 10 минут. Откройте её со своего аккаунта и нажмите «Начать».", AgentTone.Neutral),
             Ui.Hint(live, () => issued() is { } link
                 ? "Действует ещё " + BotCopy.Remaining(link.SecondsLeft(model.Clock))
-                : null, AgentTone.Muted),
+                : null, AgentTone.Neutral),
             Ui.H(8,
                 Ui.Press("Открыть " + AgentChannels.Title(channel), () =>
                 {
                     // The link is looked up again at click time because it may have expired since
                     // the card was drawn; with no link the click does nothing.
                     if (issued() is { } link) model.OpenLink(link);
-                }, variant: "secondary"),
+                }, style: "secondary"),
                 Ui.Press("Скопировать ссылку", () =>
                 {
                     if (issued() is { } link) Ui.Fire(model.CopyAsync(link));
-                }, variant: "secondary"))
+                }, style: "secondary"))
         ), live, () => issued() is not null);
 
         // Only shown when no link is active, so it never appears alongside the link details.
@@ -177,7 +177,7 @@ internal static class HomeView
             Ui.Hint("Срок ссылки истёк. Получите новую ссылку и откройте её в мессенджере.", AgentTone.Warning),
             live, () => issued() is null && model.IsLinkExpired(channel));
         var button = Ui.Bind(Ui.Press("", () => Ui.Fire(model.RequestLinkAsync(channel)),
-                variant: "secondary"),
+                style: "secondary"),
             live, button =>
             {
                 // Label priority: an active link offers a refresh; otherwise an already paired
@@ -193,14 +193,14 @@ internal static class HomeView
                 button.IsEnabled = linked() && model.RequestingLink == null;
             });
         var unavailable = Ui.Visible(
-            Ui.Hint("Бот сейчас не подключён: привязка недоступна.", AgentTone.Muted),
+            Ui.Hint("Бот сейчас не подключён: привязка недоступна.", AgentTone.Neutral),
             live, () => !linked());
         // Errors are shown only on the card whose channel they belong to.
         var failure = Ui.Hint(live, () => model.PairingError is { } error && error.Channel == channel
             ? error.Message
-            : null, AgentTone.Error);
+            : null, AgentTone.Danger);
 
-        return Ui.Card(Ui.V(12, Ui.H(8, Ui.Mark(AgentChannels.Title(channel), AgentTone.Muted),
+        return Ui.Card(Ui.V(12, Ui.H(8, Ui.Mark(AgentChannels.Title(channel), AgentTone.Neutral),
                 title, summary),
             details, linkExpired, unavailable, button, failure));
     }
@@ -221,12 +221,12 @@ internal static class HomeView
                 HorizontalAlignment = HorizontalAlignment.Center },
             ChatsBody.Failed => Ui.Card(Ui.InlineError(model.Chats.Error ?? "",
                 () => Ui.Fire(model.LoadChatsAsync()))),
-            ChatsBody.Empty => Ui.Hint("Чатов пока нет. Начните новый чат — агент ответит в своей роли.", AgentTone.Muted),
+            ChatsBody.Empty => Ui.Hint("Чатов пока нет. Начните новый чат — агент ответит в своей роли.", AgentTone.Neutral),
             _ => Ui.Rows(Ui.Named(new RowGroup(), "Чаты агента"), scope,
                 () => model.Rows, row => row.Id, (item, row) =>
                 {
                     var updated = Ui.Text(item, "caption", () => AgentFormat.DateTime(row().Chat.UpdatedAt),
-                        colorKey: "Nk.TextSecondary");
+                        tint: "Nk.TextSecondary");
                     updated.VerticalAlignment = VerticalAlignment.Center;
                     var channel = Ui.Bind(new Badge(), item, badge => badge.Text = row().Channel);
                     var line = new ListRow { Command = new Command(() => model.Open(row().Chat)) };

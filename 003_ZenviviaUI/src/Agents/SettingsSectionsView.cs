@@ -156,7 +156,7 @@ internal static class SettingsSectionsView
             {
                 ListBody.Loading => Ui.Hint("Загружаем подключения…"),
                 ListBody.Failed => Ui.InlineError(model.IntegrationOptions.Error ?? "",
-                    () => Ui.Fire(model.LoadIntegrationsAsync(refresh: true))),
+                    () => Ui.Fire(model.LoadIntegrationsAsync(force: true))),
                 ListBody.Empty => Ui.Hint("Пока нет подключений. Добавьте сервис, с которым будет работать агент."),
                 _ => Ui.Rows(new RowGroup(), scope,
                     () => model.IntegrationRows
@@ -213,11 +213,11 @@ internal static class SettingsSectionsView
             () => model.Integration(row()) is not null,
             value => model.SetIntegration(row(), value),
             row().Description,
-            status: () => !row().Available
+            note: () => !row().Available
                 ? "Подключение сейчас недоступно: агент работает без него."
                 : IsLocked()
                     ? "Чтобы снять отметку, оставьте агенту другое средство."
-                    : row().Connection == IntegrationConnection.Account
+                    : row().Connection == IntegrationConnection.Corporate
                         ? "Подключение компании"
                         : "Личное подключение",
             disabled: () => !model.IsToolAccessReady || IsLocked() || !row().Available && model.Integration(row()) is null);
@@ -230,7 +230,7 @@ internal static class SettingsSectionsView
                 () => new[]
                 {
                     new SegmentedTabs.Tab(IntegrationAccess.Read, "Чтение"),
-                    new SegmentedTabs.Tab(IntegrationAccess.Write, "Запись", Disabled: !model.Values.AllowWriteTools || !model.IsToolAccessReady)
+                    new SegmentedTabs.Tab(IntegrationAccess.Write, "Запись", IsDisabled: !model.Values.AllowWriteTools || !model.IsToolAccessReady)
                 },
                 () => model.Values.AllowWriteTools ? model.Integration(row())?.Access ?? IntegrationAccess.Read : IntegrationAccess.Read,
                 level => model.SetIntegrationAccess(row(), level)),
@@ -271,7 +271,7 @@ internal static class SettingsSectionsView
                     return Ui.SwitchRow(row, "Поиск в интернете",
                         () => model.IsToolsetEnabled(WebToolsets()),
                         value => model.SetToolsets(WebToolsets(), value),
-                        status: () => model.Toolsets.IsPending
+                        note: () => model.Toolsets.IsPending
                             ? "Загружаем возможности…"
                             : WebToolsets().Count == 0
                                 ? "Поиск в интернете сейчас недоступен."
@@ -288,7 +288,7 @@ internal static class SettingsSectionsView
                     () => model.IsToolsetEnabled(names),
                     value => model.SetToolsets(names, value),
                     current.Description,
-                    status: () => model.IsToolsetEnabled(names) && !model.CanDisableToolsets(names)
+                    note: () => model.IsToolsetEnabled(names) && !model.CanDisableToolsets(names)
                         ? "Чтобы выключить эту возможность, оставьте включённой другую."
                         : null,
                     disabled: () => !model.IsToolAccessReady || model.IsToolsetEnabled(names) && !model.CanDisableToolsets(names));

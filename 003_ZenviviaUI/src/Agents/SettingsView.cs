@@ -146,7 +146,7 @@ internal static class SettingsView
         SheetScaffold sheet = new()
         {
             Title = "Публикация версии",
-            Subtitle = model.Agent?.Scope == AgentScope.Public
+            Subtitle = model.Agent?.Scope == AgentScope.Platform
                 ? "С этой версии начнут работать пользователи всех организаций."
                 : "С этой версии начнут работать все, кому агент доступен.",
             Width = 520,

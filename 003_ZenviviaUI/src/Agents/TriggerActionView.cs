@@ -31,16 +31,16 @@ internal static class TriggerActionView
             ? Workflow(model, scope)
             : Ui.Bind(Ui.Field(scope, "", Ui.Bind(Ui.Area(scope, () => model.Values.Task, text =>
                     model.Values = model.Values with { Task = text }, null, 88), scope,
-                    area => area.PlaceholderText = model.Values.Kind == TriggerKind.Watcher
+                    area => area.PlaceholderText = model.Values.Kind == TriggerKind.Heartbeat
                         ? "Что проверять при каждом пробуждении, по пунктам. Например:\n— новые тикеты с приоритетом High;\n— тикеты без ответа дольше 4 часов."
                         : "Например: «Собери сводку по открытым тикетам за сутки и отправь мне»"),
                 null, () => model.Message(TriggerField.Task)),
-                scope, field => field.Label = model.Values.Kind == TriggerKind.Watcher
+                scope, field => field.Label = model.Values.Kind == TriggerKind.Heartbeat
                     ? "Что проверять" : "Задание агенту"));
         return Ui.FormGroup("Что выполнять", null, new Control[]
         {
             tabs,
-            Ui.Hint(live, () => model.Message(TriggerField.Worker), AgentTone.Error),
+            Ui.Hint(live, () => model.Message(TriggerField.Action), AgentTone.Danger),
             body,
         });
     }
@@ -97,7 +97,7 @@ internal static class TriggerActionView
                             (row, field) => RunField(model, row, field()))),
                     _ => Ui.Hint("У воркфлоу нет полей запуска."),
                 }), null,
-                () => model.Issue?.FieldName != null ? null : model.Message(TriggerField.RunFields)),
+                () => model.Issue?.FieldName != null ? null : model.Message(TriggerField.Fields)),
             live, () => model.Values.ScenarioId != null);
 
         return Ui.V(16, picker, stale, staleHint, fields);
@@ -142,7 +142,7 @@ internal static class TriggerActionView
                         button.IsVisible = !model.IsUploading(field) && FileLoaded();
                         button.IsEnabled = !model.IsBusy;
                     }),
-                Ui.Visible(Ui.Hint("Не удалось загрузить файл", AgentTone.Error), live,
+                Ui.Visible(Ui.Hint("Не удалось загрузить файл", AgentTone.Danger), live,
                     () => model.UploadFailed(field)));
         }
         else if (field.Options.Count > 0 && field.Type == "list")
@@ -185,7 +185,7 @@ internal static class TriggerActionView
                     model.SetField(field.Name,
                         new JsonArray(TriggerFormRules.ParseList(text)
                             .Select(item => (JsonNode?)item).ToArray()));
-                }, placeholder: "Значения через запятую");
+                }, prompt: "Значения через запятую");
         }
         else
         {
@@ -196,6 +196,6 @@ internal static class TriggerActionView
         // Required fields get " *" after the title.
         return Ui.Field(live, field.Required ? field.Title + " *" : field.Title, editor,
             () => field.Description.Length == 0 ? null : field.Description,
-            () => model.Message(TriggerField.RunFields, field.Name));
+            () => model.Message(TriggerField.Fields, field.Name));
     }
 }

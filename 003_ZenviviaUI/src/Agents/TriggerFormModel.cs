@@ -21,7 +21,7 @@ internal sealed class TriggerFormModel
     /// </summary>
     private string? runFieldsScenario;
 
-    public TriggerFormModel(AgentTriggersModel triggers, AgentTrigger? trigger)
+    public TriggerFormModel(AgentTriggersModel triggers, AgentTrigger? trigger = null)
     {
         this.triggers = triggers;
         Trigger = trigger;
@@ -35,7 +35,7 @@ internal sealed class TriggerFormModel
         else
         {
             // Falls back to Telegram with a schedule when DefaultPair returns nothing.
-            var first = TriggerRules.DefaultPair(triggers.List, Root.IsAvailable) ?? (AgentChannel.Telegram, TriggerKind.Schedule);
+            var first = TriggerRules.DefaultPair(triggers.List, Root.IsAvailable) ?? (AgentChannel.Telegram, TriggerKind.Message);
             Values = new TriggerFormValues(first.Item1, first.Item2);
         }
 
@@ -361,7 +361,7 @@ internal sealed class TriggerFormModel
     /// <summary>
     /// A bot whose status is Invalid counts as not connected.
     /// </summary>
-    public bool IsBotConnected => Connection is { } connection && connection.Bot.Status != BotStatus.Invalid;
+    public bool IsBotConnected => Connection is { } connection && connection.Bot.Status != BotStatus.Error;
 
     public bool IsChannelAvailable(AgentChannel channel) => Root.IsAvailable(channel);
 
@@ -382,7 +382,7 @@ internal sealed class TriggerFormModel
                 result.Add(TriggerCopy.TimedLimit);
             if (TriggerRules.HasMessageTrigger(List, Values.Channel))
                 result.Add("Обычный триггер канала «" + ChannelCopy.Title(Values.Channel) + "» уже есть — второй создать нельзя.");
-            if (Values.Channel == AgentChannel.ApiService)
+            if (Values.Channel == AgentChannel.Api)
                 result.Add("В канале API запуска по времени пока нет.");
             // Lists every channel the server has switched off, not just the chosen one.
             var off = Enum.GetValues<AgentChannel>().Where(channel => !IsChannelAvailable(channel)).ToList();
@@ -415,7 +415,7 @@ internal sealed class TriggerFormModel
     /// <summary>Read only for the API channel, the one where keys are used.</summary>
     private async Task LoadApiAsync()
     {
-        if (Values.Channel == AgentChannel.ApiService) await Api.LoadAsync();
+        if (Values.Channel == AgentChannel.Api) await Api.LoadAsync();
     }
 
     public async Task LoadBotsAsync(bool force = false)
@@ -480,7 +480,7 @@ internal sealed class TriggerFormModel
     {
         // Loaded at most once per form. A failed read is turned into an empty list, which also
         // keeps it from being retried.
-        if (!IsTimed || Values.Channel != AgentChannel.Telegram || Chats.Value is not null) return;
+        if (!IsTimed || Values.Channel != AgentChannel.Web || Chats.Value is not null) return;
         Chats = Loadable<IReadOnlyList<AgentChat>>.Loading;
         try { Chats = Loadable<IReadOnlyList<AgentChat>>.Loaded(await Services.Agents.ChatsAsync(AgentId)); }
         catch (Exception) { Chats = Loadable<IReadOnlyList<AgentChat>>.Loaded([]); }
@@ -569,7 +569,7 @@ internal sealed class TriggerFormModel
             await triggers.ChannelsChangedAsync();
             triggers.CloseForm();
         }
-        catch (Exception failure) { Sheet = null; Root.Notify(AgentFormat.Message(failure, "Не удалось удалить триггер"), AgentTone.Error); }
+        catch (Exception failure) { Sheet = null; Root.Notify(AgentFormat.Message(failure, "Не удалось удалить триггер"), AgentTone.Danger); }
         finally { IsDeleting = false; }
     }
 
@@ -665,7 +665,7 @@ internal sealed class TriggerFormModel
             Root.Notify("Бот отключён", AgentTone.Success);
             await BotChangedAsync();
         }
-        catch (Exception) { Sheet = null; Root.Notify("Не удалось отключить бота", AgentTone.Error); }
+        catch (Exception) { Sheet = null; Root.Notify("Не удалось отключить бота", AgentTone.Danger); }
         finally { IsDisconnecting = false; }
     }
 
@@ -686,7 +686,7 @@ internal sealed class TriggerFormModel
             Root.Notify(mode == "all" ? "В группах бот отвечает всем участникам" : "В группах бот отвечает только владельцу", AgentTone.Success);
             await LoadBotsAsync(true);
         }
-        catch (Exception failure) { Root.Notify(AgentFormat.Message(failure, "Не удалось сохранить настройку"), AgentTone.Error); }
+        catch (Exception failure) { Root.Notify(AgentFormat.Message(failure, "Не удалось сохранить настройку"), AgentTone.Danger); }
         finally { IsUpdatingBot = false; }
     }
 
@@ -709,7 +709,7 @@ internal sealed class TriggerFormModel
             // An owner that could not be revoked is reported in the pairing section, not as a
             // notification.
             if (peer.Role == PeerRole.Owner) PairingError = "Не удалось отвязать владельца";
-            else Root.Notify(AgentFormat.Message(failure, "Не удалось отвязать участника"), AgentTone.Error);
+            else Root.Notify(AgentFormat.Message(failure, "Не удалось отвязать участника"), AgentTone.Danger);
         }
         finally { RevokingPeer = null; }
     }
@@ -792,7 +792,7 @@ internal sealed class TriggerFormModel
                 Clock = Root.Now();
                 // Rechecks on ticks 5, 10, 15 and so on, about every five seconds. It only does so
                 // while the connection is there, its bot is Active and it still has no owner.
-                if (++ticks % 5 != 0 || Connection is not { Owner: null, Bot.Status: BotStatus.Active }) continue;
+                if (++ticks % 5 != 0 || Connection is not { Owner: null, Bot.Status: BotStatus.Connected }) continue;
                 await LoadBotsAsync(true);
             }
         }

@@ -3,7 +3,7 @@ using Avalonia.Layout;
 using Zenvivia.Core.Agents;
 using Zenvivia.UI.Design;
 using Zenvivia.UI.Kit;
-using Zenvivia.UI.Kit.SegmentedTabs;
+using static Zenvivia.UI.Kit.SegmentedTabs;
 
 namespace Zenvivia.UI.Agents;
 
@@ -67,7 +67,7 @@ internal static class TriggerFormView
             () => model.IsDeleting, () => model.Sheet = null, () => Ui.Fire(model.DeleteAsync()), "Отмена"),
         TriggerSheetKind.DisconnectBot => Ui.ConfirmSheet(live, "Отключение бота", model.DisconnectMessage, "Отключить",
             () => model.IsDisconnecting, () => model.Sheet = null, () => Ui.Fire(model.DisconnectBotAsync()), "Отмена"),
-        TriggerSheetKind.RevokeKey when sheet.Key is { } key => Ui.ConfirmSheet(live, "Отзыв ключа",
+        TriggerSheetKind.Key when sheet.Key is { } key => Ui.ConfirmSheet(live, "Отзыв ключа",
             ApiRules.RevokeText(key.Name.Length == 0 ? "Без названия" : key.Name, ApiRules.Prefix(key)), "Отозвать",
             () => model.Api.IsRevoking, () => model.Sheet = null, () => Ui.Fire(model.Api.RevokeAsync(key)), "Отмена"),
         _ => ChannelsView.SecretSheet(model.Api, sheet.Created, live, () => model.Sheet = null),
@@ -93,16 +93,16 @@ internal static class TriggerFormView
                 : Ui.V(16,
                     Ui.Field(scope, "Канал", Ui.Tabs(scope,
                         () => [.. Enum.GetValues<AgentChannel>().Select(channel => new Tab(channel, ChannelCopy.Title(channel),
-                            Disabled: !model.CanChoose(channel) || model.IsBusy))],
+                            IsDisabled: !model.CanChoose(channel) || model.IsBusy))],
                         () => model.Values.Channel, model.SetChannel),
                         null, () => model.Message(TriggerField.Channel)),
                     Ui.Field(scope, "Тип запуска", Ui.Tabs(scope,
                         () => [.. Enum.GetValues<TriggerKind>().Select(kind => new Tab(kind, TriggerCopy.KindTitle(kind),
-                            Disabled: !model.CanChoose(kind) || model.IsBusy))],
+                            IsDisabled: !model.CanChoose(kind) || model.IsBusy))],
                         () => model.Values.Kind, (TriggerKind kind) => model.Values = model.Values with { Kind = kind }),
                         () => TriggerCopy.KindHint(model.Values.Kind), () => model.Message(TriggerField.Kind)),
                     Ui.Visible(Ui.Each(Ui.V(4), scope, () => model.PairNotes, note => note,
-                        (Live _, Func<string?> note) => Ui.Hint(note(), AgentTone.Muted)), scope, () => model.PairNotes.Count > 0)));
+                        (Live _, Func<string?> note) => Ui.Hint(note(), AgentTone.Neutral)), scope, () => model.PairNotes.Count > 0)));
         // Typed text is cut to its first 120 characters. Channel triggers use the pair label as
         // placeholder, timed ones an example name.
         var name = Ui.Field(live, "Название", Ui.Bind(Ui.Input(live, () => model.Values.Name,
@@ -185,19 +185,19 @@ internal static class TriggerFormView
                         () => model.Values.PeerId?.ToString(System.Globalization.CultureInfo.InvariantCulture) ?? DefaultTarget,
                         id => model.Values = model.Values with { PeerId = id == DefaultTarget || id is null ? null : long.Parse(id, System.Globalization.CultureInfo.InvariantCulture) },
                         "Получатель", "Выберите", () => "Получатель не привязан", false, () => model.IsBusy),
-                    () => "Получатель — тот, кто привязан к боту, или подключённая группа.", () => model.Message(TriggerField.Chat))
+                    () => "Получатель — тот, кто привязан к боту, или подключённая группа.", () => model.Message(TriggerField.Target))
                 : Ui.V(16,
                     Ui.Named(Ui.Tabs<bool>(scope,
                         () => [new Tab(false, "В один чат"), new Tab(true, "Каждый раз в новый")],
                         () => model.Values.NewChatEachRun, value => model.Values = model.Values with { NewChatEachRun = value }), "Куда писать"),
-                    Ui.Visible(Ui.Hint("Каждый запуск создаёт новый чат агента.", AgentTone.Muted), scope, () => model.Values.NewChatEachRun),
+                    Ui.Visible(Ui.Hint("Каждый запуск создаёт новый чат агента.", AgentTone.Neutral), scope, () => model.Values.NewChatEachRun),
                     Ui.Visible(Ui.Field(scope, "Чат",
                         SelectFields.Select(scope, () => [new SelectOption(DefaultTarget, "Журнал агента"),
                             .. (model.Chats.Value ?? []).Select(chat => new SelectOption(chat.Id, chat.Title.Length == 0 ? chat.Id : chat.Title))],
                         () => model.Values.ChatId ?? DefaultTarget,
                         id => model.Values = model.Values with { ChatId = id == DefaultTarget ? null : id },
                         "Чат", "Выберите", () => model.Values.ChatId, true, () => model.IsBusy),
-                        () => "Без выбранного чата результат пишется в журнал агента.", () => model.Message(TriggerField.Chat)), scope, () => !model.Values.NewChatEachRun)));
+                        () => "Без выбранного чата результат пишется в журнал агента.", () => model.Message(TriggerField.Target)), scope, () => !model.Values.NewChatEachRun)));
 
         // Разрешение на «рискованные» действия, которые триггер выполняет без подтверждения.
         var delivery = new RowGroup

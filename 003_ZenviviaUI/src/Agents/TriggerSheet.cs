@@ -12,6 +12,8 @@ internal enum TriggerSheetKind
     Form,
     Key,
     KeyNotice,
+    Delete,
+    DisconnectBot,
 }
 
 /// What the open panel needs. A freshly created secret travels with the sheet that

@@ -33,7 +33,7 @@ internal static class TriggersView
                 },
                 Body.Failed => Ui.Card(Ui.InlineError(model.State.Error ?? "",
                     () => Ui.Fire(model.LoadAsync(true)))),
-                Body.Empty => Ui.Hint("Триггеров пока нет. Добавьте первый, чтобы агент начал работать в канале.", AgentTone.Muted),
+                Body.Empty => Ui.Hint("Триггеров пока нет. Добавьте первый, чтобы агент начал работать в канале.", AgentTone.Neutral),
                 _ => Ui.Each<StackPanel, AgentTrigger>(
                     Ui.Named(Ui.V(12), "Триггеры агента"), scope, () => model.List, trigger => trigger.Id,
                     (card, trigger) => Card(model, card, trigger)),
@@ -43,7 +43,7 @@ internal static class TriggersView
         // needs Enabled to be false, so a missing agent shows nothing.
         Control body2 = Ui.FormColumn(
             Ui.V(12,
-                Ui.Hint("Триггер — пара «канал + тип запуска». Обычный триггер на канал один: агент либо отвечает в этом канале, либо нет. Триггеров по времени может быть несколько.", AgentTone.Muted),
+                Ui.Hint("Триггер — пара «канал + тип запуска». Обычный триггер на канал один: агент либо отвечает в этом канале, либо нет. Триггеров по времени может быть несколько.", AgentTone.Neutral),
                 Ui.Enabled(Ui.Press("Добавить триггер", model.StartCreating, "secondary"),
                     live, () => model.CanAdd)),
             Ui.Visible(Ui.Hint("Запуски по времени выключены на сервере: триггеры по расписанию и проактивные сохраняются, но не срабатывают.", AgentTone.Warning),

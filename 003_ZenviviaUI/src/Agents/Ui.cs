@@ -25,7 +25,7 @@ internal static class Ui
     public static DynamicResourceExtension Tint(string key) => new(key);
 
     /// <summary>Тон приложения – в тон переиспользуемого значка.</summary>
-    public static KitTone Kit(this AgentTone tone) => tone;
+    public static KitTone Kit(this AgentTone tone) => Enum.Parse<KitTone>(tone.ToString());
 
     /// <summary>Обновляет свойство элемента по мере живого состояния.</summary>
     public static T Bind<T>(this T control, Live live, Action<T> update) where T : Control
@@ -252,7 +252,7 @@ internal static class Ui
 
     static string HintTint(AgentTone tone) => tone switch
     {
-        AgentTone.Error => "Nk.DangerText",
+        AgentTone.Danger => "Nk.DangerText",
         AgentTone.Warning => "Nk.Warning",
         AgentTone.Success => "Nk.Success",
         _ => "Nk.TextSecondary",
@@ -496,7 +496,7 @@ internal static class Ui
     /// <summary>Ошибка в строке с необязательной кнопкой повтора.</summary>
     public static Control InlineError(string message, Action? retry = null)
     {
-        var text = Hint(message, AgentTone.Error);
+        var text = Hint(message, AgentTone.Danger);
         text.VerticalAlignment = VerticalAlignment.Center;
         return retry is null ? text : Split(text, Press("Повторить", retry), 12);
     }

@@ -318,13 +318,12 @@ internal sealed class WorkflowsEditor
             // item would change Saved too, and IsDirty would then see no difference.
             var edited = item with
             {
+                // A number from the loaded versions wins. If it is unknown, the old number is kept
+                // only when re-pinning the same version id; otherwise it is null. For example, pinning
+                // id "b" over "a" with versions not loaded gives a null number.
+                PinnedVersion = version ?? (versionId == item.PinnedVersionId ? item.PinnedVersion : null),
+                PinnedVersionId = versionId,
             };
-
-            // A number from the loaded versions wins. If it is unknown, the old number is kept
-            // only when re-pinning the same version id; otherwise it is null. For example, pinning
-            // id "b" over "a" with versions not loaded gives a null number.
-            edited.PinnedVersion = version ?? (versionId == item.PinnedVersionId ? item.PinnedVersion : null);
-            edited.PinnedVersionId = versionId;
 
             return edited;
         });

@@ -39,9 +39,9 @@ public sealed class AgentsRuleTests
     public void FormSendsAScheduleOnlyForTimedKindsAndTheTargetByChannel()
     {
         Assert.Equal(["channel", "kind", "name"], TriggerFormRules.CreateForm(new(AgentChannel.Api, TriggerKind.Message)).Select(pair => pair.Key));
-        var telegram = TriggerFormRules.CreateForm(Cron with { Channel = AgentChannel.Telegram, ChatId = "c1" });
-        Assert.Equal("c1", (string?)telegram["target"]!["chat_id"]);
-        Assert.Equal("new", (string?)TriggerFormRules.CreateForm(Cron with { Channel = AgentChannel.Telegram, NewChatEachRun = true })["chat_mode"]);
+        var web = TriggerFormRules.CreateForm(Cron with { ChatId = "c1" });
+        Assert.Equal("c1", (string?)web["target"]!["chat_id"]);
+        Assert.Equal("new", (string?)TriggerFormRules.CreateForm(Cron with { NewChatEachRun = true })["chat_mode"]);
         Assert.Equal(-5, (long?)TriggerFormRules.CreateForm(Cron with { Channel = AgentChannel.Max, PeerId = -5 })["target"]!["external_chat_id"]);
         Assert.Null(TriggerFormRules.CreateForm(Cron)["quiet_hours"]);
     }
