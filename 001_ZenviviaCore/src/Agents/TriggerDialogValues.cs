@@ -26,7 +26,7 @@ public sealed record TriggerFormValues(AgentChannel Channel, TriggerKind Kind)
     public JsonFields FieldValues { get; init; } = JsonFields.Empty;
     public string Task { get; init; } = "";
     public bool NewChatEachRun { get; init; }
-    public string ChatId { get; init; } = "";
+    public string? ChatId { get; init; }
     public long? PeerId { get; init; }
     public bool AllowWriteTools { get; init; }
     public string MaxRuns { get; init; } = 48.ToString(CultureInfo.InvariantCulture);

@@ -34,7 +34,7 @@ internal sealed class TriggerFormModel
         if (trigger is not null) Values = TriggerFormValues.From(trigger);
         else
         {
-            // Falls back to Telegram with a schedule when DefaultPair returns nothing.
+            // Falls back to Telegram messages when DefaultPair returns nothing.
             var first = TriggerRules.DefaultPair(triggers.List, Root.IsAvailable) ?? (AgentChannel.Telegram, TriggerKind.Message);
             Values = new TriggerFormValues(first.Item1, first.Item2);
         }
