@@ -23,6 +23,7 @@ public static class StubServer
         KnowledgeEndpoints.Map(app, state);
         TranscriberEndpoints.Map(app, state);
         CustomizationEndpoints.Map(app, state);
+        AgentsEndpoints.Map(app, state);
         return app;
     }
 }
