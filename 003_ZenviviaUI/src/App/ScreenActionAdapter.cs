@@ -70,19 +70,19 @@ public sealed class ScreenActionAdapter : IScreenActionPerformer
     };
 
     /// <summary>
-    /// Two codes change name: Decline becomes Declined and Expired becomes TimedOut. Any code not
-    /// listed falls back to Input.
+    /// Each code keeps its name. Any code not listed (Obscured) falls back to Input.
     /// </summary>
     internal static ActionErrorCode Code(ScreenErrorCode code) => code switch
     {
-        ScreenErrorCode.Transport =>  ActionErrorCode.Transport,
-        ScreenErrorCode.Service =>  ActionErrorCode.Service,
-        ScreenErrorCode.Setup =>  ActionErrorCode.Setup,
-        ScreenErrorCode.Decline =>  ActionErrorCode.Declined,
-        ScreenErrorCode.Expired =>  ActionErrorCode.TimedOut,
-        ScreenErrorCode.Disabled =>  ActionErrorCode.Disabled,
+        ScreenErrorCode.Unsupported =>  ActionErrorCode.Unsupported,
+        ScreenErrorCode.NotFound =>  ActionErrorCode.NotFound,
+        ScreenErrorCode.Denied =>  ActionErrorCode.Denied,
         ScreenErrorCode.Cancelled =>  ActionErrorCode.Cancelled,
-        ScreenErrorCode.Permission =>  ActionErrorCode.Permission,
+        ScreenErrorCode.Stale =>  ActionErrorCode.Stale,
+        ScreenErrorCode.Internal =>  ActionErrorCode.Internal,
+        ScreenErrorCode.Paused =>  ActionErrorCode.Paused,
+        ScreenErrorCode.PermissionRequired =>  ActionErrorCode.PermissionRequired,
+        ScreenErrorCode.ApprovalTimeout =>  ActionErrorCode.ApprovalTimeout,
         _ =>  ActionErrorCode.Input,
     };
 
@@ -97,9 +97,9 @@ public sealed class ScreenActionAdapter : IScreenActionPerformer
         Rung = report.Rung,
         ApprovedBy = report.ApprovedBy switch
         {
-            global::Zenvivia.Core.Screen.ScreenApprovalSource.Trusted =>  ApprovalSource.Trusted,
-            global::Zenvivia.Core.Screen.ScreenApprovalSource.Yes =>  ApprovalSource.Yes,
-            global::Zenvivia.Core.Screen.ScreenApprovalSource.Biometric =>  ApprovalSource.Biometric,
+            global::Zenvivia.Core.Screen.ScreenApprovalSource.User =>  ApprovalSource.User,
+            global::Zenvivia.Core.Screen.ScreenApprovalSource.Rule =>  ApprovalSource.Rule,
+            global::Zenvivia.Core.Screen.ScreenApprovalSource.Mode =>  ApprovalSource.Mode,
             _ =>  null,
         },
     };

@@ -91,9 +91,9 @@ public sealed class PointerTrailView : Control
         // point is ever filled.
         Ring(context, action, accent, filled: placement.DropPoint is null);
 
-        if (placement.Kind == PointerKind.DeepTap)
+        if (placement.Kind == PointerKind.DoubleClick)
         {
-            // A DeepTap adds a second, unfilled ring at radius 19 and 60% accent, outside the
+            // A double click adds a second, unfilled ring at radius 19 and 60% accent, outside the
             // halo's outer edge at 14.
             context.DrawEllipse(null, new Pen(Tint(0.6), 2), action, 19, 19);
         }

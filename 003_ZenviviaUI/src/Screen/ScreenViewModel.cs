@@ -54,9 +54,9 @@ public sealed record ScreenSettingsState
     public bool AllowsAllApps { get; init; }
 
     /// <summary>
-    /// Defaults to None, so a state built without this value grants all apps no access.
+    /// Defaults to View, so a state built without this value lets all apps only be looked at.
     /// </summary>
-    public ScreenAccessLevel AllAppsLevel { get; init; } = ScreenAccessLevel.None;
+    public ScreenAccessLevel AllAppsLevel { get; init; } = ScreenAccessLevel.View;
 
     /// <summary>
     /// Empty rather than null, so the page can enumerate the list without null checks.

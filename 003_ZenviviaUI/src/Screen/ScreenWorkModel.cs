@@ -479,8 +479,8 @@ public sealed class ScreenWorkModel : Observable
         {
             // A reason is given only when the settings switch is the one thing missing. With no
             // access, no device or the link gone, the reason is null.
-            var reason = Access is ScreenAccess.Allowed && hasDevice && !isLinkGone ? (ScreenOffReason?)ScreenOffReason.SwitchedOffInSettings : null;
-            return new ScreenChoice(ScreenChoiceState.Offline, false, reason);
+            var reason = Access is ScreenAccess.Allowed && hasDevice && !isLinkGone ? (ScreenOffReason?)ScreenOffReason.SettingsOff : null;
+            return new ScreenChoice(ScreenChoiceState.Hidden, false, reason);
         }
 
         // Link problems are checked before the device, so their message wins when both apply.
@@ -506,7 +506,7 @@ public sealed class ScreenWorkModel : Observable
         }
 
         var isOn = enabledChats.Contains(chat);
-        return new ScreenChoice(ScreenChoiceState.Enabled, isOn, isOn ? null : ScreenOffReason.SwitchedOffInChat);
+        return new ScreenChoice(ScreenChoiceState.Available, isOn, isOn ? null : ScreenOffReason.ChatOff);
     }
 
     public bool IsOn(string chat) => IsActive
