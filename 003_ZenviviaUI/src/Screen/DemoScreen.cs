@@ -20,19 +20,19 @@ public static class DemoScreen
 		IsEnabled = true,
 		Apps =
 		[
-			new ScreenAppRow("explorer.exe", "Проводник", ScreenAccessLevel.Allowed),
-			new ScreenAppRow("onenote.exe", "OneNote", ScreenAccessLevel.ViewOnly),
-			new ScreenAppRow("photos.exe", "Фотографии", ScreenAccessLevel.Forbidden),
-			new ScreenAppRow("reports.exe", "reports.exe", ScreenAccessLevel.ViewOnly, IsPresent: false),
+			new ScreenAppRow("explorer.exe", "Проводник", ScreenAccessLevel.Act),
+			new ScreenAppRow("onenote.exe", "OneNote", ScreenAccessLevel.View),
+			new ScreenAppRow("photos.exe", "Фотографии", ScreenAccessLevel.Ask),
+			new ScreenAppRow("reports.exe", "reports.exe", ScreenAccessLevel.View, IsInstalled: false),
 		],
 		Candidates =
 		[
 			new ScreenAppCandidate("outlook.exe", "Outlook"),
 			new ScreenAppCandidate("notepad.exe", "Блокнот"),
 			new ScreenAppCandidate(
-				"windowsterminal.exe", "Терминал", Explanation: ClosedReasons.Explanation(ClosedReason.Terminal)),
+				"windowsterminal.exe", "Терминал", ClosedReason: ClosedReasons.Explanation(ClosedReason.CommandLine)),
 			new ScreenAppCandidate(
-				"zenvivia.exe", "Нейроключ", Explanation: ClosedReasons.Explanation(ClosedReason.Self)),
+				"zenvivia.exe", "Нейроключ", ClosedReason: ClosedReasons.Explanation(ClosedReason.OwnApplication)),
 		],
 	};
 
@@ -62,7 +62,7 @@ public static class DemoScreen
 
 	/// <summary>Опция: нет активного окна — выключена с пояснением.</summary>
 	public static ScreenChoice ChoiceOff { get; } = new(
-		ScreenChoiceState.Available, false, ScreenOffReason.NoActiveWindow, null);
+		ScreenChoiceState.Available, false, ScreenOffReason.ChatOff, null);
 
 	/// <summary>Опция: можно начать управление активным окном.</summary>
 	public static ScreenChoice ChoiceOn { get; } = new(
@@ -72,7 +72,7 @@ public static class DemoScreen
 	public static ScreenChoice ChoiceUnavailable { get; } = ScreenChoice.Unavailable(
 		"В списке разрешённых программ пусто. Добавьте программы в настройках: "
 			+ "ассистент видит только их.",
-		ScreenOffReason.EmptyAllowlist);
+		ScreenOffReason.NoApps);
 
 	/// <summary>Просьба нажать кнопку «Отправить» в Outlook.</summary>
 	public static ScreenRequestRow Request { get; } = new(
@@ -83,7 +83,7 @@ public static class DemoScreen
 	/// <summary>Слой управления: работает — подписью снизу показано действие.</summary>
 	public static ControlSnapshot Working { get; } = new()
 	{
-		Phase = ControlPhase.Working,
+		Phase = ControlPhase.Controlling,
 		Target = new ControlTarget(
 			101, new ScreenRect(120, 120, 520, 300), "Проводник"),
 		Activity = "Нажимает кнопку «Создать папку»",
@@ -96,13 +96,13 @@ public static class DemoScreen
 	public static ControlSnapshot Paused { get; } = Working with
 	{
 		Phase = ControlPhase.Paused,
-		PauseCause = InterventionKind.UserMouse,
+		PauseCause = InterventionKind.Action,
 		Interventions = 1,
 	};
 
 	/// <summary>Трасса указателя: перемещение, действие и сдвиг.</summary>
 	public static PointerTrail Trail { get; } = new(
-		PointerKind.ThroughFrom,
+		PointerKind.Drag,
 		new ScreenPoint(90, 60),
 		new ScreenPoint(260, 150),
 		new ScreenPoint(420, 110));

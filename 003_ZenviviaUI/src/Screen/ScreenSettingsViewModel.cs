@@ -218,7 +218,7 @@ public sealed class ScreenSettingsViewModel : Observable
 
     /// <summary>Три варианта уровня, общего для всех программ.</summary>
     public IReadOnlyList<ScreenLevelOption> AllAppsLevels =>
-        new[] { ScreenAccessLevel.Full, ScreenAccessLevel.Interact, ScreenAccessLevel.Observe }
+        new[] { ScreenAccessLevel.Act, ScreenAccessLevel.Ask, ScreenAccessLevel.View }
             .Select(level => new ScreenLevelOption(level, level == State.AllAppsLevel, () => actions.SetAllAppsLevel!(level)))
             .ToArray();
 

@@ -344,7 +344,7 @@ public sealed class ScreenWorkModel : Observable
         Notice = null;
         Save(Policy with
         {
-            Apps = [.. Policy.Apps, new AppGrant(application.BundleId, ScreenAccessLevel.Tagging)],
+            Apps = [.. Policy.Apps, new AppGrant(application.BundleId, ScreenAccessLevel.Act)],
         });
     }
 
@@ -557,7 +557,7 @@ public sealed class ScreenWorkModel : Observable
     public IReadOnlyList<ScreenRequestRow> AllRequests => [.. Requests.Select(request => new ScreenRequestRow(request))];
 
     /// Решение человека по запросу подтверждения.
-    public void Answer(string requestId, bool allow) => bridge.Answer(requestId, allow ? ScreenApprovalAnswer.Allowed : ScreenApprovalAnswer.Refused);
+    public void Answer(string requestId, bool allow) => bridge.Answer(requestId, allow ? ScreenApprovalAnswer.Approve : ScreenApprovalAnswer.Deny);
 
     /// Кнопка «Остановить управление».
     public void Stop() => StopControl();
@@ -588,7 +588,7 @@ public sealed class ScreenWorkModel : Observable
         {
             // Locking counts as the person starting to type, so the session reacts before the
             // bridge learns of the lock.
-            parts?.Control.UserIntervened(InterventionKind.StartTyping);
+            parts?.Control.UserIntervened(InterventionKind.Action);
         }
 
         bridge.SetScreenLocked(locked);
@@ -610,7 +610,7 @@ public sealed class ScreenWorkModel : Observable
             var title = (Control.Phase is ControlPhase.Paused ? "На паузе: программа «" : "Работает с программой «") + target.ApplicationName + "»";
             return new ActionSummary("screen-session", ActionKind.Screen, title)
             {
-                State = busy ? ActionState.Waiting : ActionState.Running,
+                State = busy ? ActionState.WaitingForApproval : ActionState.Running,
             };
         }
     }
