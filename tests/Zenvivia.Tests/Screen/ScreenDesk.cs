@@ -24,11 +24,11 @@ internal sealed class ScreenDesk : IDisposable
         Apps = [new AppGrant("notepad.exe"), new AppGrant("explorer.exe"), new AppGrant("msedge.exe")],
     };
 
-    public ScreenDesk(ScreenExecutorConfiguration? configuration = null)
+    public ScreenDesk(ScreenExecutorConfiguration? configuration = null, Func<ScreenControl, IWindowSystem, IControlIndicating>? indicator = null)
     {
         Outbox = new ScreenshotOutbox(Folder, Folder);
         Runtime = ScreenRuntime.Create(Desktop.Systems(Outbox), () => Task.FromResult(Policy), Journal,
-            (_, _) => Indicator, Desktop, configuration: configuration ?? new ScreenExecutorConfiguration { Settle = TimeSpan.Zero });
+            indicator ?? ((_, _) => Indicator), Desktop, configuration: configuration ?? new ScreenExecutorConfiguration { Settle = TimeSpan.Zero });
         Runtime.Start();
         Chats.Update(true, [Chat]);
         Bridge = new ScreenBridge(Journal, Chats);
