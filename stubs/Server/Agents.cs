@@ -539,18 +539,6 @@ public static partial class AgentsEndpoints
                     ? Results.Json(new JsonObject { ["fields"] = scenario["fields"]!.DeepClone() })
                     : Error(404, "scenario_not_found", "Сценарий не найден.");
         });
-
-        app.MapPost("/api/v1/files/", async (HttpRequest request) =>
-        {
-            if (!request.HasFormContentType || (await request.ReadFormAsync()).Files["file"] is not { } file)
-                return Error(422, "file_required", "Файл не передан.", "file");
-            using var data = new MemoryStream();
-            await file.CopyToAsync(data);
-            var id = StubState.NewId();
-            lock (state.Gate)
-                stand.Files[id] = (file.FileName, data.ToArray());
-            return Results.Json(new JsonObject { ["id"] = id, ["filename"] = file.FileName });
-        });
     }
 
     internal static long Now() => DateTimeOffset.UtcNow.ToUnixTimeSeconds();
@@ -631,7 +619,6 @@ public sealed class AgentsStand
     }
 
     public Dictionary<string, Entry> Agents { get; } = [];
-    public Dictionary<string, (string Name, byte[] Data)> Files { get; } = [];
     public List<JsonObject> Models { get; } = [];
     public List<JsonObject> Projects { get; } = [];
     public List<JsonObject> Toolsets { get; } = [];

@@ -18,7 +18,6 @@ public static class ChatEndpoints
     public static void Map(WebApplication app, StubState state)
     {
         var chat = state.Chat;
-        app.UseWebSockets();
         MapChats(app, state, chat);
         MapTurns(app, state, chat);
         MapFiles(app, state, chat);
@@ -251,27 +250,6 @@ public static class ChatEndpoints
 
     private static void MapFiles(WebApplication app, StubState state, ChatStand chat)
     {
-        app.MapPost("/api/v1/files/", async (HttpRequest request) =>
-        {
-            if (!request.HasFormContentType || (await request.ReadFormAsync()).Files["file"] is not { } file)
-                return Error(422, "Файл не передан.");
-            using var data = new MemoryStream();
-            await file.CopyToAsync(data);
-            var id = StubState.NewId();
-            lock (state.Gate)
-                chat.Files[id] = new StoredFile(file.FileName, file.ContentType, data.ToArray());
-            return Results.Json(new JsonObject
-            {
-                ["id"] = id,
-                ["filename"] = file.FileName,
-                ["meta"] = new JsonObject { ["name"] = file.FileName, ["content_type"] = file.ContentType, ["size"] = data.Length },
-            });
-        }).WithOrder(1);
-
-        app.MapGet("/api/v1/files/{id}/content", (string id) => FileResult(state, chat, id));
-        app.MapGet("/api/v1/files/{id}/content/{name}", (string id) => FileResult(state, chat, id));
-        app.MapGet("/api/v1/files/{id}/thumbnail", (string id) => FileResult(state, chat, id));
-
         // A prediction is known once a reply has named it; it settles on the first poll after its time.
         app.MapGet("/api/v1/videos/predictions/{id}/status", (string id) =>
         {
@@ -290,7 +268,7 @@ public static class ChatEndpoints
     private static IResult FileResult(StubState state, ChatStand chat, string id)
     {
         lock (state.Gate)
-            return chat.Files.TryGetValue(id, out var file)
+            return state.Files.TryGetValue(id, out var file)
                 ? Results.Bytes(file.Data, file.ContentType)
                 : Error(404, "Файл не найден.");
     }
@@ -446,7 +424,6 @@ public sealed partial class StubState
 public sealed class ChatStand
 {
     public Dictionary<string, StandChat> Chats { get; } = [];
-    public Dictionary<string, StoredFile> Files { get; } = [];
     /// <summary>Video predictions a reply named, with the file each one makes.</summary>
     public Dictionary<string, string> Predictions { get; } = [];
     /// <summary>How long a turn takes between two of its frames (tests stretch it to catch a turn running).</summary>
@@ -463,7 +440,6 @@ public sealed class ChatStand
     }
 }
 
-public sealed record StoredFile(string Name, string ContentType, byte[] Data);
 
 public sealed class StandChat(string id)
 {

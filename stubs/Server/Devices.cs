@@ -179,7 +179,6 @@ public static class DeviceEndpoints
 
     public static void Map(WebApplication app, StubState state)
     {
-        app.UseWebSockets();
 
         app.MapPost("/api/v1/devices", async (HttpContext context) =>
         {

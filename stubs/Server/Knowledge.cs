@@ -11,11 +11,6 @@ namespace Zenvivia.StubServer;
 /// </summary>
 public static class KnowledgeEndpoints
 {
-    private sealed record StoredFile(string Id, string Name, string ContentType, byte[] Data, long CreatedAt, string? Error)
-    {
-        public string Text => Encoding.UTF8.GetString(Data);
-    }
-
     private sealed class Base
     {
         public required string Id { get; init; }
@@ -41,9 +36,9 @@ public static class KnowledgeEndpoints
 
     private sealed record Document(string Id, string CollectionId, StoredFile File);
 
-    private sealed class Store
+    private sealed class Store(Dictionary<string, StoredFile> files)
     {
-        public Dictionary<string, StoredFile> Files { get; } = [];
+        public Dictionary<string, StoredFile> Files { get; } = files;
         public Dictionary<string, Base> Bases { get; } = [];
         public Dictionary<string, Collection> Collections { get; } = [];
         public Dictionary<string, Document> Documents { get; } = [];
@@ -98,7 +93,7 @@ public static class KnowledgeEndpoints
             lock (state.Gate)
             {
                 if (!store.Bases.TryGetValue(id, out var found)) return Problem(404, "База знаний не найдена");
-                if (!store.Files.TryGetValue(fileId, out var file)) return Problem(404, "Файл не найден");
+                if (!state.Files.TryGetValue(fileId, out var file)) return Problem(404, "Файл не найден");
                 if (file.Error is not null) return Problem(400, file.Error);
                 if (found.FileIds.Contains(fileId)) return Problem(400, "Файл уже есть в базе знаний");
                 found.FileIds.Add(fileId);
@@ -114,42 +109,6 @@ public static class KnowledgeEndpoints
                 if (!store.Bases.TryGetValue(id, out var found)) return Problem(404, "База знаний не найдена");
                 if (!found.FileIds.Remove(fileId)) return Problem(404, "Файла нет в базе знаний");
                 return Results.Json(Details(store, found));
-            }
-        });
-
-        // ---- files (/api/v1/files/ may also be served by the chat and projects areas: the lead reconciles) ----
-
-        app.MapPost("/api/v1/files/", async (HttpRequest request) =>
-        {
-            var upload = await Upload(request);
-            if (upload is null) return Problem(400, "Нет файла в запросе");
-            var (name, type, data) = upload.Value;
-            // Processing reads the text out of the file; a file with none gets a processing error.
-            var error = data.Length == 0 || string.IsNullOrWhiteSpace(Encoding.UTF8.GetString(data))
-                ? $"Не удалось извлечь текст из файла «{name}»" : null;
-            lock (state.Gate)
-            {
-                var file = new StoredFile(StubState.NewId(), name, type, data, Now(), error);
-                store.Files[file.Id] = file;
-                var json = FileJson(file);
-                if (error is not null) json["error"] = error;
-                return Results.Json(json);
-            }
-        });
-
-        app.MapGet("/api/v1/files/{id}/content", (string id) =>
-        {
-            lock (state.Gate)
-                return store.Files.TryGetValue(id, out var file) ? Results.Bytes(file.Data, file.ContentType) : Problem(404, "Файл не найден");
-        });
-
-        app.MapDelete("/api/v1/files/{id}", (string id) =>
-        {
-            lock (state.Gate)
-            {
-                if (!store.Files.Remove(id)) return Problem(404, "Файл не найден");
-                foreach (var held in store.Bases.Values) held.FileIds.Remove(id);
-                return Results.Json(new { success = true });
             }
         });
 
@@ -360,7 +319,7 @@ public static class KnowledgeEndpoints
 
     private static Store Seed(StubState state)
     {
-        var store = new Store();
+        var store = new Store(state.Files);
         var data = state.Data["knowledge"];
         store.Users = data?["users"]?.DeepClone().AsArray() ?? [];
         store.Companies = data?["companies"]?.DeepClone().AsArray() ?? [];
@@ -413,18 +372,10 @@ public static class KnowledgeEndpoints
         ["updated_at"] = item.CreatedAt,
     };
 
-    private static JsonObject FileJson(StoredFile file) => new()
-    {
-        ["id"] = file.Id,
-        ["filename"] = file.Name,
-        ["meta"] = new JsonObject { ["name"] = file.Name, ["size"] = file.Data.Length, ["content_type"] = file.ContentType },
-        ["created_at"] = file.CreatedAt,
-    };
-
     private static JsonObject Details(Store store, Base item)
     {
         var json = BaseJson(item);
-        json["files"] = new JsonArray([.. item.FileIds.Select(id => store.Files.GetValueOrDefault(id)).OfType<StoredFile>().Select(file => (JsonNode)FileJson(file))]);
+        json["files"] = new JsonArray([.. item.FileIds.Select(id => store.Files.GetValueOrDefault(id)).OfType<StoredFile>().Select(file => (JsonNode)FilesEndpoints.Json(file))]);
         return json;
     }
 

@@ -16,8 +16,10 @@ public static class StubServer
         };
         builder.Services.AddSingleton(state);
         var app = builder.Build();
+        app.UseWebSockets();
         AuthEndpoints.Map(app, state);
         AccountEndpoints.Map(app, state);
+        FilesEndpoints.Map(app, state);
         ChatEndpoints.Map(app, state);
         DeviceEndpoints.Map(app, state);
         KnowledgeEndpoints.Map(app, state);
