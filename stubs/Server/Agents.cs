@@ -192,8 +192,10 @@ public static partial class AgentsEndpoints
             });
         });
 
+        // An agent's chats: those it started with, and those opened with it in the chat.
         app.MapGet(Base + "/{id}/chats", (string id) => stand.With(state, id, entry =>
-            Results.Json(new JsonArray([.. entry.Chats.Select(chat => chat.DeepClone())]))));
+            Results.Json(new JsonArray([.. entry.Chats.Select(chat => chat.DeepClone()),
+                .. state.Chat.Chats.Values.Where(chat => chat.AgentId == id).Select(chat => (JsonNode)chat.Info())]))));
 
         app.MapGet(Base + "/{id}/runs", (string id) => stand.With(state, id, entry =>
             Results.Json(new JsonArray([.. entry.Runs.Select(run => run.DeepClone())]))));
@@ -514,14 +516,7 @@ public static partial class AgentsEndpoints
 
     private static void MapDirectory(WebApplication app, StubState state, AgentsStand stand)
     {
-        app.MapGet("/api/models", () =>
-        {
-            lock (state.Gate)
-                return Results.Json(new JsonObject { ["data"] = new JsonArray([.. stand.Models.Select(model => model.DeepClone())]) });
-        });
         app.MapGet("/api/v1/projects", () => Listed(state, stand.Projects));
-        app.MapGet("/api/v1/plugins/", () => Listed(state, stand.AccountPlugins));
-        app.MapGet("/api/v1/mcp_servers/", () => Listed(state, stand.McpServers));
         app.MapGet("/api/v1/service-accounts", () => Listed(state, stand.ServiceAccounts));
 
         app.MapGet("/api/v1/workflow/scenarios/{sid}/versions", (string sid) =>

@@ -126,12 +126,6 @@ public static class ChatEndpoints
                 new JsonObject { ["id"] = "stand-in-chat", ["name"] = "Модель стенда", ["type"] = "chat", ["owned_by"] = "stand-in" },
                 new JsonObject { ["id"] = "stand-in-image", ["name"] = "Картинки стенда", ["type"] = "image", ["owned_by"] = "stand-in" }),
         })).WithOrder(1);
-        app.MapGet("/api/v1/agents", () => Results.Json(new JsonArray())).WithOrder(1);
-        app.MapGet("/api/v1/agents/{id}/chats", (string id) =>
-        {
-            lock (state.Gate)
-                return Results.Json(new JsonArray([.. chat.Chats.Values.Where(c => c.AgentId == id).Select(c => c.Info())]));
-        }).WithOrder(1);
 
         app.MapPut("/api/v1/users/me/chat-masking-preference", async (HttpContext context) =>
         {

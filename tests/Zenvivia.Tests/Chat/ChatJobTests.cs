@@ -1,3 +1,4 @@
+using System.Net.Http;
 using System.Text.Json.Nodes;
 using Xunit;
 using Zenvivia.Core;
@@ -175,9 +176,11 @@ public sealed class ChatJobTests : IAsyncLifetime
     public async Task AChatStartedWithAnAgentIsListedAmongTheAgentsChats()
     {
         using var library = new ChatLibraryModel(services);
-        var chat = await library.NewAgentChatAsync("agent-1");
-        Assert.Equal("agent-1", chat.AgentId);
-        Assert.Equal([chat.Id], (await library.ChatsOfAgentAsync("agent-1")).Select(found => found.Id));
+        var agent = (string)(await session.Api.SendAsync(ApiRequest.Json(HttpMethod.Post, "/api/v1/agents",
+            new JsonObject { ["name"] = "Помощник", ["slug"] = "helper" })))!["id"]!;
+        var chat = await library.NewAgentChatAsync(agent);
+        Assert.Equal(agent, chat.AgentId);
+        Assert.Contains(chat.Id, (await library.ChatsOfAgentAsync(agent)).Select(found => found.Id));
     }
 
     [Fact]
