@@ -15,7 +15,7 @@ public static class Palette
     public static IReadOnlyList<PaletteToken> Tokens { get; } =
     [
         new("Backdrop", new(0xF7F8FA, 0x25272F), new(0x2975F5, 0x2975F5)),
-        new("Surface", new(0xFFFFFF, 0x1C1E25), new(0x1C1E25, 0x1C1E25, 0.86, 0.86)),
+        new("Surface", new(0xFFFFFF, 0x1C1E25), new(0x1C1E25, 0x1C1E25, 0.96, 0.96)),
         new("SurfaceRaised", new(0xFFFFFF, 0x2A2C34), new(0xFFFFFF, 0xFFFFFF, 0.1, 0.1)),
         new("SurfaceSunken", new(0xF1F3F6, 0x17181E), new(0x000000, 0x000000, 0.2, 0.2)),
         new("Canvas", new(0xFAFAFA, 0x1A1C22)),
