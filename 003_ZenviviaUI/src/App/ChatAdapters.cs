@@ -89,7 +89,7 @@ internal static class ChatAdapters
 
         return new ConversationMessage(
             message.Id,
-            message.Role == ChatRole.User ? MessageRole.User : MessageRole.Assistant,
+            message.Role == ChatRole.User ? ChatRole.User : ChatRole.Assistant,
             text)
         {
             Attachments = new List<MessageAttachment>(message.Attachments.Select(file => new MessageAttachment(file.Id, file.Name, file.IsImage))),
@@ -201,7 +201,7 @@ internal static class ChatAdapters
         if (media.Kind == MediaPauseKind.ModelChoice)
         {
             var isVideo = MediaPauseContent.MediaType(media) == MediaKind.Video;
-            return new PendingQuestion(media.InterruptId, media.Prompt ?? "", isVideo ? QuestionKind.Video : QuestionKind.Image, attach)
+            return new PendingQuestion(media.InterruptId, media.Prompt ?? "", isVideo ? QuestionKind.VideoModel : QuestionKind.ImageModel, attach)
             {
                 Choices = new List<QuestionChoice>(MediaPauseContent.Models(media).Select(model => new QuestionChoice(model.Id, model.Label, answer)
                 {

@@ -1,5 +1,6 @@
 namespace Zenvivia.UI.Chat;
 
+using Zenvivia.Core.Chat;
 using Zenvivia.UI.Design;
 
 /// <summary>A file picked for the next message, with a way to read its bytes.</summary>
@@ -24,7 +25,7 @@ public sealed class ConversationMessage : Observable
     bool isStreaming;
 
     /// <summary>Creates a message with the given identity, role and starting text.</summary>
-    public ConversationMessage(string id, MessageRole role, string text)
+    public ConversationMessage(string id, ChatRole role, string text)
     {
         // Every list starts empty and never as null, so the Has flags and the SequenceEqual checks
         // in the setters always have a list to read.
@@ -40,7 +41,7 @@ public sealed class ConversationMessage : Observable
     /// <summary>Identity of the message inside its conversation.</summary>
     public string Id { get; }
     /// <summary>Who sent the message.</summary>
-    public MessageRole Role { get; }
+    public ChatRole Role { get; }
 
     /// <summary>Message body, the text being streamed while it is generated.</summary>
     public string Text
@@ -130,9 +131,9 @@ public sealed class ConversationMessage : Observable
     }
 
     /// <summary>True when the user sent the message.</summary>
-    public bool IsUser => Role == MessageRole.User;
+    public bool IsUser => Role == ChatRole.User;
     /// <summary>True when the assistant produced the message.</summary>
-    public bool IsAssistant => Role == MessageRole.Assistant;
+    public bool IsAssistant => Role == ChatRole.Assistant;
     /// <summary>True when the message carries actions.</summary>
     public bool HasActions => actions.Count > 0;
     /// <summary>True when the body has any text to show.</summary>

@@ -11,6 +11,7 @@ using Avalonia.Threading;
 using Zenvivia.Core.Chat;
 using Zenvivia.UI.Design;
 using Avalonia.Markup.Xaml;
+using Avalonia.Markup.Xaml.MarkupExtensions;
 
 namespace Zenvivia.UI.Chat;
 
@@ -143,7 +144,7 @@ public sealed class MarkdownView : UserControl
             text.LetterSpacing = -0.23;
         // The foreground is bound to the resource rather than read once, so a theme or palette
         // change recolours text that is already rendered.
-        text[!TextBlock.ForegroundProperty] = this.GetResourceObservable(ink);
+        text[!TextBlock.ForegroundProperty] = new DynamicResourceExtension(ink);
         text.Show(markdown, this);
         return text;
     }
@@ -174,12 +175,12 @@ public sealed class MarkdownView : UserControl
             FontSize = 12,
             VerticalAlignment = VerticalAlignment.Center
         };
-        language[!TextBlock.ForegroundProperty] = this.GetResourceObservable(Muted);
+        language[!TextBlock.ForegroundProperty] = new DynamicResourceExtension(Muted);
 
         var copyIcon = new Icon { Kind = IconKind.Copy, Size = 12 };
-        copyIcon[!Icon.ForegroundProperty] = this.GetResourceObservable(Muted);
+        copyIcon[!Icon.ForegroundProperty] = new DynamicResourceExtension(Muted);
         var copyLabel = new TextBlock { Text = "Копировать", FontSize = 12, VerticalAlignment = VerticalAlignment.Center };
-        copyLabel[!TextBlock.ForegroundProperty] = this.GetResourceObservable(Muted);
+        copyLabel[!TextBlock.ForegroundProperty] = new DynamicResourceExtension(Muted);
 
         var copy = new Button
         {
@@ -230,8 +231,8 @@ public sealed class MarkdownView : UserControl
             Margin = new Thickness(BlockSpacing, 4, BlockSpacing, BlockSpacing)
         };
         body.SpacedLines(4);
-        body[!TextBlock.FontFamilyProperty] = this.GetResourceObservable("Nk.FontMono");
-        body[!TextBlock.ForegroundProperty] = this.GetResourceObservable("Nk.Text");
+        body[!TextBlock.FontFamilyProperty] = new DynamicResourceExtension("Nk.FontMono");
+        body[!TextBlock.ForegroundProperty] = new DynamicResourceExtension("Nk.Text");
 
         var frame = new Border
         {
@@ -254,8 +255,8 @@ public sealed class MarkdownView : UserControl
                 }
             }
         };
-        frame[!Border.BackgroundProperty] = this.GetResourceObservable("Nk.SurfaceSunken");
-        frame[!Border.BorderBrushProperty] = this.GetResourceObservable("Nk.Hairline");
+        frame[!Border.BackgroundProperty] = new DynamicResourceExtension("Nk.SurfaceSunken");
+        frame[!Border.BorderBrushProperty] = new DynamicResourceExtension("Nk.Hairline");
         return frame;
     }
 
@@ -304,7 +305,7 @@ public sealed class MarkdownView : UserControl
                 Size = 15,
                 Margin = new Thickness(0, 1.5, 0, 0)
             };
-            box[!Icon.ForegroundProperty] = this.GetResourceObservable(
+            box[!Icon.ForegroundProperty] = new DynamicResourceExtension(
                 done ? "Nk.AccentText" : Muted);
             // The ballot box is an image to a screen reader until this
             // names it, and a checked task item is content.
@@ -319,21 +320,21 @@ public sealed class MarkdownView : UserControl
                 LetterSpacing = -0.23,
                 // tabular figures: the ordinal must hold the same width as it grows
                 FontFeatures = FontFeatureCollection.Parse("tnum"),
-                [!TextBlock.ForegroundProperty] = this.GetResourceObservable(Muted)
+                [!TextBlock.ForegroundProperty] = new DynamicResourceExtension(Muted)
             };
         return new Ellipse
         {
             Width = 4.5,
             Height = 4.5,
             Margin = new Thickness(0, 6, 0, 0),
-            [!Shape.FillProperty] = this.GetResourceObservable(Muted)
+            [!Shape.FillProperty] = new DynamicResourceExtension(Muted)
         };
     }
 
     private Grid Quote(MarkdownBlock.Quote quote)
     {
         var bar = new Border { Width = 3, CornerRadius = new CornerRadius(1.5) };
-        bar[!Border.BackgroundProperty] = this.GetResourceObservable("Nk.HairlineStrong");
+        bar[!Border.BackgroundProperty] = new DynamicResourceExtension("Nk.HairlineStrong");
         // Quoted content, including any nested lists or tables, is drawn in the muted ink instead
         // of the caller's ink.
         var content = Blocks(quote.Blocks, Muted);
@@ -359,7 +360,7 @@ public sealed class MarkdownView : UserControl
             if (isHeader)
             {
                 var fill = new Border();
-                fill[!Border.BackgroundProperty] = this.GetResourceObservable("Nk.Surface");
+                fill[!Border.BackgroundProperty] = new DynamicResourceExtension("Nk.Surface");
                 // ColumnSpan must be at least 1, so a table with no header cells still gets a span
                 // of 1. The fill sets no row, so it relies on the default row 0. That holds only
                 // because the header row is added first.
@@ -371,7 +372,7 @@ public sealed class MarkdownView : UserControl
                 // Each body row draws its hairline along its own top edge. The result is a
                 // separator under the header and between rows, and none below the last row.
                 var hairline = new Border { Height = 1, VerticalAlignment = VerticalAlignment.Top };
-                hairline[!Border.BackgroundProperty] = this.GetResourceObservable("Nk.Hairline");
+                hairline[!Border.BackgroundProperty] = new DynamicResourceExtension("Nk.Hairline");
                 Grid.SetRow(hairline, row);
                 Grid.SetColumnSpan(hairline, System.Math.Max(columns, 1));
                 grid.Children.Add(hairline);
@@ -398,7 +399,7 @@ public sealed class MarkdownView : UserControl
                     ? table.Alignments[column] switch
                     {
                         MarkdownAlignment.Center => HorizontalAlignment.Center,
-                        MarkdownAlignment.Right => HorizontalAlignment.Right,
+                        MarkdownAlignment.Trailing => HorizontalAlignment.Right,
                         _ => HorizontalAlignment.Left
                     }
                     : HorizontalAlignment.Left;
@@ -420,7 +421,7 @@ public sealed class MarkdownView : UserControl
             ClipToBounds = true,
             Child = grid
         };
-        frame[!Border.BorderBrushProperty] = this.GetResourceObservable("Nk.Hairline");
+        frame[!Border.BorderBrushProperty] = new DynamicResourceExtension("Nk.Hairline");
         // Tables commonly contain URLs, identifiers and comparison
         // columns. Keep the natural columns intact and give the user a
         // nearby horizontal reader instead of letting the table take the
@@ -443,15 +444,15 @@ public sealed class MarkdownView : UserControl
             TextWrapping = TextWrapping.Wrap,
             Margin = new Thickness(0, 4)
         };
-        text[!TextBlock.FontFamilyProperty] = this.GetResourceObservable("Nk.FontMono");
-        text[!TextBlock.ForegroundProperty] = this.GetResourceObservable(ink);
+        text[!TextBlock.FontFamilyProperty] = new DynamicResourceExtension("Nk.FontMono");
+        text[!TextBlock.ForegroundProperty] = new DynamicResourceExtension(ink);
         return text;
     }
 
     private Border Rule()
     {
         var rule = new Border { Height = 1, Margin = new Thickness(0, 4) };
-        rule[!Border.BackgroundProperty] = this.GetResourceObservable("Nk.Hairline");
+        rule[!Border.BackgroundProperty] = new DynamicResourceExtension("Nk.Hairline");
         return rule;
     }
 }

@@ -1,3 +1,4 @@
+using Zenvivia.Core.Chat;
 using Zenvivia.UI.Chat;
 using Zenvivia.UI.Shell;
 using System.Threading.Tasks;
@@ -67,9 +68,9 @@ public static class DemoMedia
 
     private static IReadOnlyList<ConversationMessage> Messages(DemoMediaStage stage)
     {
-        var request = new ConversationMessage("u1", MessageRole.User, "Нарисуй маяк на закате, в спокойных тонах");
-        var question = new ConversationMessage("a1", MessageRole.Assistant, "Выберите модель для генерации.");
-        var answer = new ConversationMessage("u2", MessageRole.User, "Nano Banana Pro (Google/Gemini)");
+        var request = new ConversationMessage("u1", ChatRole.User, "Нарисуй маяк на закате, в спокойных тонах");
+        var question = new ConversationMessage("a1", ChatRole.Assistant, "Выберите модель для генерации.");
+        var answer = new ConversationMessage("u2", ChatRole.User, "Nano Banana Pro (Google/Gemini)");
         // Choice, Progress and Result share one conversation. File has its own, with ids u1 and a1
         // reused. Any stage not listed falls into the Result branch.
         return stage switch
@@ -77,15 +78,15 @@ public static class DemoMedia
             DemoMediaStage.Choice => [request, question],
             DemoMediaStage.File =>
             [
-                new ConversationMessage("u1", MessageRole.User, "Сделай из этих картинок короткое видео"),
-                new ConversationMessage("a1", MessageRole.Assistant, "Какое изображение — первый кадр?"),
+                new ConversationMessage("u1", ChatRole.User, "Сделай из этих картинок короткое видео"),
+                new ConversationMessage("a1", ChatRole.Assistant, "Какое изображение — первый кадр?"),
             ],
             DemoMediaStage.Progress =>
             [
                 request,
                 question,
                 answer,
-                new ConversationMessage("a2", MessageRole.Assistant, "")
+                new ConversationMessage("a2", ChatRole.Assistant, "")
                 {
                     IsStreaming = true,
                     Media = [new MediaItem("m0", MediaItemKind.Image, MediaState.Generating)],
@@ -96,7 +97,7 @@ public static class DemoMedia
                 request,
                 question,
                 answer,
-                new ConversationMessage("a2", MessageRole.Assistant, "Готово. Если нужно, изменю ракурс или цвета.")
+                new ConversationMessage("a2", ChatRole.Assistant, "Готово. Если нужно, изменю ракурс или цвета.")
                 {
                     Media = [new MediaItem("m1", MediaItemKind.Image, MediaState.Ready)
                     {
@@ -104,8 +105,8 @@ public static class DemoMedia
                         Retry = new MediaCommand("again", () => { }),
                     }],
                 },
-                new ConversationMessage("u3", MessageRole.User, "Теперь то же, но с грозой"),
-                new ConversationMessage("a3", MessageRole.Assistant, "")
+                new ConversationMessage("u3", ChatRole.User, "Теперь то же, но с грозой"),
+                new ConversationMessage("a3", ChatRole.Assistant, "")
                 {
                     Media = [new MediaItem("m2", MediaItemKind.Image,
                                            MediaState.Failed("Сервис генерации перегружен. Попробуйте через несколько минут или выберите другую модель."))
