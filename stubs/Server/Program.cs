@@ -19,6 +19,11 @@ public static class StubServer
         AuthEndpoints.Map(app, state);
         AccountEndpoints.Map(app, state);
         ChatEndpoints.Map(app, state);
+        DeviceEndpoints.Map(app, state);
+        KnowledgeEndpoints.Map(app, state);
+        TranscriberEndpoints.Map(app, state);
+        CustomizationEndpoints.Map(app, state);
+        AgentsEndpoints.Map(app, state);
         return app;
     }
 }
