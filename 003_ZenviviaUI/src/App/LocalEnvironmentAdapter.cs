@@ -231,7 +231,7 @@ public sealed class LocalEnvironmentAdapter : Local.ILocalEnvironment, IAsyncDis
         }
         catch (Exception error) when (IsForThePerson(error))
         {
-            throw new LocalEngineException(error);
+            throw new Local.LocalEnvironmentException(error.Message);
         }
     }
 
@@ -247,7 +247,7 @@ public sealed class LocalEnvironmentAdapter : Local.ILocalEnvironment, IAsyncDis
         }
         catch (Exception error) when (IsForThePerson(error))
         {
-            throw new LocalEngineException(error);
+            throw new Local.LocalEnvironmentException(error.Message);
         }
         return translate(answer);
     }

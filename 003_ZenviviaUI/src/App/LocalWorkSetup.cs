@@ -106,9 +106,9 @@ public sealed class LocalWorkSetup
             }
             catch (LocalStorageException error)
             {
-                // Storage failures reach callers as LocalEngineException, wrapping the original
+                // Storage failures reach callers as the interface's LocalEnvironmentException, carrying the original's
                 // error.
-                throw new LocalEngineException(error);
+                throw new Zenvivia.UI.Local.LocalEnvironmentException(error.Message);
             }
         },
         services => Configuration(settings, services).StorageDirectory,

@@ -146,7 +146,7 @@ public sealed class ComposerLocalWork : Observable
                 entries.Add(new StripMenuEntry(
                     folder.Name + " — " + folder.Path,
                     () => ChooseFolder(folder),
-                    IsCurrent: folder.Id == selected?.Id));
+                    IsChecked: folder.Id == selected?.Id));
             // "No folder" is offered only when a folder is selected, since there is nothing to
             // drop otherwise.
             if (selected is not null)
@@ -181,7 +181,7 @@ public sealed class ComposerLocalWork : Observable
         .Select(mode => new StripMenuEntry(
             PermissionModes.Title(mode),
             () => ChooseMode(mode),
-            IsCurrent: mode == context.Mode,
+            IsChecked: mode == context.Mode,
             IconData: PermissionModes.IconData(mode)))];
 
     /// <summary>
@@ -207,7 +207,7 @@ public sealed class ComposerLocalWork : Observable
         // Turning full access on asks for the user's agreement first; agreeing proceeds to the choice.
         if (mode == PermissionMode.Full && context.Mode != PermissionMode.Full)
             FullAccessRequested?.Invoke(new FullAccessOffer(
-                IsDefault: context.CommandsFolderId == MachineLocalWork.ProjectMachineId,
+                IsDefault: context.CommandsFolderId == ComposerContext.DefaultFolderId,
                 () => Choose(context with { Mode = PermissionMode.Full })));
         else
             Choose(context with { Mode = mode });

@@ -14,7 +14,7 @@ namespace Zenvivia.UI.Local;
 public sealed record ComposerSituation
 {
     private readonly ValueList<ComposerContext.Folder> folders = ValueList.Create<ComposerContext.Folder>();
-    private readonly ValueMap<string, PermissionMode> modes = ValueMap<string, PermissionMode>.Empty;
+    private readonly Zenvivia.Core.Customization.ValueMap<PermissionMode> modes = Zenvivia.Core.Customization.ValueMap<PermissionMode>.Empty;
 
     /// <summary>This chat has begun.</summary>
     public bool IsStarted { get; init; }
@@ -50,7 +50,7 @@ public sealed record ComposerSituation
     public IReadOnlyDictionary<string, PermissionMode> Modes
     {
         get => modes;
-        init => modes = ValueMap<string, PermissionMode>.From(value);
+        init => modes = new Zenvivia.Core.Customization.ValueMap<PermissionMode>(value);
     }
 
     /// <summary>This computer's default folder.</summary>

@@ -1,0 +1,4 @@
+namespace Zenvivia.UI.Local;
+
+/// <summary>Кто разрешил действие.</summary>
+public enum ApprovalSource { User, Rule, Mode }

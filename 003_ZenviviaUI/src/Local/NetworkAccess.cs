@@ -1,0 +1,4 @@
+namespace Zenvivia.UI.Local;
+
+/// <summary>Открыта ли командам сеть.</summary>
+public enum NetworkAccess { Open, Closed }
