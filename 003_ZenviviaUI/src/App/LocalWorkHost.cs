@@ -9,6 +9,8 @@ using Zenvivia.UI.Screen;
 using Zenvivia.UI.Settings;
 using Zenvivia.UI.Settings.Tabs;
 using Zenvivia.UI.Shell;
+using LocalEnvironmentException = Zenvivia.UI.Local.LocalEnvironmentException;
+using LocalEnvironmentState = Zenvivia.UI.Local.LocalEnvironmentState;
 
 namespace Zenvivia.UI.App;
 
