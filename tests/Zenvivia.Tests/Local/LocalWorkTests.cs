@@ -92,12 +92,19 @@ public sealed class LocalWorkTests
     }
 
     [Fact]
-    public async Task ClosingTheNetworkIsRefusedWhereNothingCanIsolateIt()
+    public async Task TheWindowSeesTheEngineThroughTheAdapterAndItsFailuresAsItsOwn()
     {
         await using var session = await LocalSession.StartAsync();
-        var folder = await session.Engine.AddFolderAsync(session.Folder);
-        var refusal = await Assert.ThrowsAsync<LocalEnvironmentException>(
-            () => session.Engine.SetNetworkAsync(NetworkAccess.Closed, folder.WorkspaceId));
-        Assert.Equal(LocalEnvironmentException.Failure.NetworkIsolationUnavailable, refusal.Kind);
+        var adapter = new Zenvivia.UI.App.LocalEnvironmentAdapter(session.Engine, action => action());
+        Zenvivia.UI.Local.LocalEnvironmentState? delivered = null;
+        adapter.StateChanged += state => delivered = state;
+
+        var folder = await adapter.AddFolderAsync(session.Folder);
+        Assert.Equal(Zenvivia.UI.Local.LinkStateKind.Online, adapter.CurrentState.Link.Kind);
+        Assert.Equal(session.DeviceId, adapter.CurrentState.Device!.Id);
+        Assert.Equal(folder, Assert.Single(delivered!.Folders));
+        await Assert.ThrowsAsync<Zenvivia.UI.Local.LocalEnvironmentException>(
+            () => adapter.SetNetworkAsync(Zenvivia.UI.Local.NetworkAccess.Closed, folder.WorkspaceId));
+        await Assert.ThrowsAsync<Zenvivia.UI.Local.LocalEnvironmentException>(() => adapter.AddFolderAsync(session.Home));
     }
 }
