@@ -48,16 +48,22 @@ public sealed class LocalSession : IAsyncDisposable
             })));
         await Auth.SignInAsync();
         Api = new ApiClient(server, Auth, transport);
-        var configuration = LocalEnvironment.Configuration.Standard(server, "1.0.0") with
+        Engine = Create("storage");
+        await Engine.StartAsync();
+        await Until(() => Engine.State.Link is LinkState.Online && Engine.State.Device is not null);
+    }
+
+    /// <summary>An engine of this signed-in session on this computer's one key, keeping its files in <paramref name="storage"/>.</summary>
+    public LocalEnvironment Create(string storage)
+    {
+        var configuration = LocalEnvironment.Configuration.Standard(ServerAddress.FromUserInput(Stub.Address)!, "1.0.0") with
         {
-            StorageDirectory = Path.Combine(Root, "storage"),
+            StorageDirectory = Path.Combine(Root, storage),
             HomeDirectory = Home,
             Sandbox = SandboxDefaults.Standard(Home, Path.Combine(Root, "app")),
         };
-        Engine = new LocalEnvironment(configuration, Auth, DeviceKey.LoadOrCreate(new FileDeviceKeyStore(Root, "device-key.bin")),
+        return new LocalEnvironment(configuration, Auth, DeviceKey.LoadOrCreate(new FileDeviceKeyStore(Root, "device-key.bin")),
             new WorkspaceProvisioner(Api), null, null, transport);
-        await Engine.StartAsync();
-        await Until(() => Engine.State.Link is LinkState.Online && Engine.State.Device is not null);
     }
 
     /// <summary>Waits (up to ten seconds) until the engine's state satisfies <paramref name="condition"/>.</summary>

@@ -17,6 +17,17 @@ public sealed class LocalWorkTests
     }
 
     [Fact]
+    public async Task ASecondConnectionOfThisComputerReplacesTheFirst()
+    {
+        await using var session = await LocalSession.StartAsync();
+        await using var second = session.Create("second");
+        await second.StartAsync();
+        await LocalSession.Until(() => second.State.Link is LinkState.Online);
+        Assert.Equal(session.DeviceId, second.State.Device!.Id);
+        await LocalSession.Until(() => session.Engine.State.Link is LinkState.Offline { Reason: OfflineReason.Replaced });
+    }
+
+    [Fact]
     public async Task AddedFolderBecomesAWorkspaceAndTheFileToolsWorkInIt()
     {
         await using var session = await LocalSession.StartAsync();
