@@ -17,6 +17,17 @@ public sealed class LocalWorkTests
     }
 
     [Fact]
+    public async Task ASecondConnectionOfThisComputerReplacesTheFirst()
+    {
+        await using var session = await LocalSession.StartAsync();
+        await using var second = session.Create("second");
+        await second.StartAsync();
+        await LocalSession.Until(() => second.State.Link is LinkState.Online);
+        Assert.Equal(session.DeviceId, second.State.Device!.Id);
+        await LocalSession.Until(() => session.Engine.State.Link is LinkState.Offline { Reason: OfflineReason.Replaced });
+    }
+
+    [Fact]
     public async Task AddedFolderBecomesAWorkspaceAndTheFileToolsWorkInIt()
     {
         await using var session = await LocalSession.StartAsync();
@@ -92,12 +103,19 @@ public sealed class LocalWorkTests
     }
 
     [Fact]
-    public async Task ClosingTheNetworkIsRefusedWhereNothingCanIsolateIt()
+    public async Task TheWindowSeesTheEngineThroughTheAdapterAndItsFailuresAsItsOwn()
     {
         await using var session = await LocalSession.StartAsync();
-        var folder = await session.Engine.AddFolderAsync(session.Folder);
-        var refusal = await Assert.ThrowsAsync<LocalEnvironmentException>(
-            () => session.Engine.SetNetworkAsync(NetworkAccess.Closed, folder.WorkspaceId));
-        Assert.Equal(LocalEnvironmentException.Failure.NetworkIsolationUnavailable, refusal.Kind);
+        var adapter = new Zenvivia.UI.App.LocalEnvironmentAdapter(session.Engine, action => action());
+        Zenvivia.UI.Local.LocalEnvironmentState? delivered = null;
+        adapter.StateChanged += state => delivered = state;
+
+        var folder = await adapter.AddFolderAsync(session.Folder);
+        Assert.Equal(Zenvivia.UI.Local.LinkStateKind.Online, adapter.CurrentState.Link.Kind);
+        Assert.Equal(session.DeviceId, adapter.CurrentState.Device!.Id);
+        Assert.Equal(folder, Assert.Single(delivered!.Folders));
+        await Assert.ThrowsAsync<Zenvivia.UI.Local.LocalEnvironmentException>(
+            () => adapter.SetNetworkAsync(Zenvivia.UI.Local.NetworkAccess.Closed, folder.WorkspaceId));
+        await Assert.ThrowsAsync<Zenvivia.UI.Local.LocalEnvironmentException>(() => adapter.AddFolderAsync(session.Home));
     }
 }
