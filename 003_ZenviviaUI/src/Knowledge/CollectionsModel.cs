@@ -139,7 +139,7 @@ public sealed class CollectionTreeRow : TreeRow
     /// indicator, the attach button, drop highlighting and Drop all depend on this check.
     /// </summary>
     public bool CanUpload =>
-        Collection.Kind == RagCollectionKind.UserKnowledge &&
+        Collection.Kind == RagCollectionKind.Leaf &&
         Collection.Capabilities.Contribute;
 
     public bool IsUploading => CanUpload && State.IsUploading;
@@ -216,7 +216,7 @@ public sealed class NoteTreeRow : TreeRow
         // Retry reloads the collection this note belongs to, so note rows must always carry a
         // collection.
         RetryCommand = new Design.Command(() =>
-            Owner.LoadDocumentsAsync(State.Collection!.Id));
+            Owner.LoadDocumentsAsync([State.Collection!.Id]));
     }
 
     public bool IsFailed => State.Kind == TreeRowKind.Failed;

@@ -54,6 +54,6 @@ public sealed class FileRow
     public IReadOnlyList<KnowledgeMenuItem> Menu => [
         new("Просмотр", () => owner.PreviewAsync(File)),
         new("Скачать файл", () => owner.SaveAsync(File)),
-        new("Удалить", () => owner.FileToDelete = File, Destructive: true),
+        new("Удалить", () => owner.FileToDelete = File, IsDestructive: true),
         ];
 }

@@ -46,7 +46,7 @@ public sealed class GrantRow {
     /// <summary>
     /// Company-wide grants are shown with no level or revoke controls.
     /// </summary>
-    public bool IsFixed => Grant.SubjectType == RagSubjectType.EveryoneInCompany;
+    public bool IsFixed => Grant.SubjectType == RagSubjectType.Unknown;
     public bool IsAdjustable => !IsFixed;
     public string LevelTitle => RagAccessTexts.Title(Grant.Level);
     public RagGrantLevel Level {
@@ -179,7 +179,7 @@ public sealed class FolderAccessModel : Observable {
     }
     public IReadOnlyList<RagAccessCandidate> Teams => _candidates.Companies;
     private RagSubjectType SubjectType => _audience == AccessAudience.People
-        ? RagSubjectType.Person : RagSubjectType.Team;
+        ? RagSubjectType.User : RagSubjectType.Company;
 
     public IReadOnlyList<RagAccessCandidate> VisibleCandidates {
         get {

@@ -94,13 +94,13 @@ internal static class KnowledgeDemo
         new("work", "Рабочие материалы")
         {
             Description = "Регламенты и договоры для ответов о правилах работы с клиентами",
-            Path = "/work", Kind = RagCollectionKind.Custom,
+            Path = "/work", Kind = RagCollectionKind.Folder,
         },
         new("rules", "Регламенты") { ParentId = "work", Path = "/work/rules" },
-        new("contracts", "Договоры") { ParentId = "work", Path = "/work/contracts", Kind = RagCollectionKind.Custom },
+        new("contracts", "Договоры") { ParentId = "work", Path = "/work/contracts", Kind = RagCollectionKind.Folder },
         new("supply", "Поставка") { ParentId = "contracts", Path = "/work/contracts/supply" },
         new("notes", "Личные заметки") { Path = "/notes" },
-        new("meetings", "Транскрипты встреч") { Path = "/meetings", Kind = RagCollectionKind.Custom },
+        new("meetings", "Транскрипты встреч") { Path = "/meetings", Kind = RagCollectionKind.Folder },
         new("m-24", "2026-11-24") { ParentId = "meetings", Path = "/meetings/m-24" },
         new("m-17", "2026-11-17") { ParentId = "meetings", Path = "/meetings/m-17" },
     ];
@@ -147,7 +147,7 @@ internal static class KnowledgeDemo
             Scope = "team",
             TeamId = "all",
             Path = "/company",
-            Kind = RagCollectionKind.Custom,
+            Kind = RagCollectionKind.Folder,
             Capabilities = ReadOnly,
         },
         new("policies", "Политики и положения")
@@ -212,8 +212,8 @@ internal static class KnowledgeDemo
     /// </summary>
     public static IReadOnlyList<RagGrant> Grants { get; } =
     [
-        new(RagSubjectType.User, "u3", "Вера Соколова", RagGrantLevel.Write),
-        new(RagSubjectType.Team, "t1", "Отдел продаж", RagGrantLevel.Read),
+        new(RagSubjectType.User, "u3", "Вера Соколова", RagGrantLevel.Editor),
+        new(RagSubjectType.Company, "t1", "Отдел продаж", RagGrantLevel.Reader),
     ];
 
     public static SessionUser User { get; } = new("me", "me@dalnetra.example", "Мария Климова")

@@ -1,3 +1,4 @@
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
@@ -11,7 +12,26 @@ namespace Zenvivia.UI.Knowledge;
 // считает: счётчик символов описания приходит из модели листа.
 public partial class KnowledgeSheetView : UserControl
 {
-    public KnowledgeSheetView() => InitializeComponent();
+    public KnowledgeSheetView()
+    {
+        InitializeComponent();
+        // The collection form is drawn by its builder; the other sheets by the templates in the .axaml.
+        DataTemplates.Insert(0, new FuncDataTemplate<CollectionFormSheet>((_, _) => BuildCollectionFormSheet()));
+    }
+
+    private static Panel BuildHintsPanel() => new StackPanel { Spacing = 4 };
+
+    private static Control BuildHintRow()
+    {
+        var row = new DockPanel();
+        var bullet = new TextBlock { Classes = { "caption", "secondary" }, Text = "•", Margin = new Thickness(0, 0, 8, 0) };
+        DockPanel.SetDock(bullet, Dock.Left);
+        row.Children.Add(bullet);
+        var text = new TextBlock { Classes = { "caption", "secondary" }, TextWrapping = TextWrapping.Wrap };
+        text.Bind(TextBlock.TextProperty, new Binding());
+        row.Children.Add(text);
+        return row;
+    }
 
     /// <summary>
     /// Every binding here has no source, so it resolves against the DataContext the caller gives
@@ -27,20 +47,20 @@ public partial class KnowledgeSheetView : UserControl
         scaffold.Bind(SheetScaffold.CloseCommandProperty, new Binding("CloseCommand"));
 
         // Подвал: индикатор занятости, «Отмена» и основная кнопка.
-        var spinner = new KnowledgeSpinner();
-        spinner.Bind(IsVisibleProperty, new Binding("IsBusy"));
+        var spinner = new BusySpinner();
+        spinner.Bind(IsVisibleProperty, new Binding("IsSaving"));
         // Footer children are added in display order: spinner, Cancel, then submit.
         scaffold.Footer.Add(spinner);
 
         var cancel = new Button { Classes = { "secondary" }, Content = "Отмена" };
         cancel.Bind(Button.CommandProperty, new Binding("CloseCommand"));
-        cancel.Bind(IsEnabledProperty, new Binding("IsEditable"));
+        cancel.Bind(IsEnabledProperty, new Binding("IsIdle"));
         scaffold.Footer.Add(cancel);
 
         var submit = new Button { Classes = { "primary" } };
-        submit.Bind(ContentControl.ContentProperty, new Binding("SubmitText"));
+        submit.Bind(ContentControl.ContentProperty, new Binding("SubmitTitle"));
         submit.Bind(Button.CommandProperty, new Binding("SubmitCommand"));
-        submit.Bind(IsEnabledProperty, new Binding("IsEditable"));
+        submit.Bind(IsEnabledProperty, new Binding("IsIdle"));
         // Enter in the form activates submit through its bound command.
         submit.IsDefault = true;
         scaffold.Footer.Add(submit);
@@ -54,7 +74,7 @@ public partial class KnowledgeSheetView : UserControl
         var nameInput = new TextInput();
         nameInput.Bind(TextBox.TextProperty, new Binding("Name"));
         nameInput.PlaceholderText = "Регламенты отдела продаж";
-        nameInput.Bind(IsEnabledProperty, new Binding("IsEditable"));
+        nameInput.Bind(IsEnabledProperty, new Binding("IsIdle"));
         nameField.Content = nameInput;
         body.Children.Add(nameField);
 
@@ -66,12 +86,12 @@ public partial class KnowledgeSheetView : UserControl
         var descriptionInput = new TextArea();
         descriptionInput.Bind(TextBox.TextProperty, new Binding("Description"));
         descriptionInput.PlaceholderText = "Что внутри, когда обращаться, чего тут нет";
-        descriptionInput.Bind(IsEnabledProperty, new Binding("IsEditable"));
+        descriptionInput.Bind(IsEnabledProperty, new Binding("IsIdle"));
         descriptionField.Content = descriptionInput;
         descriptionBlock.Children.Add(descriptionField);
 
         var counter = new TextBlock { Classes = { "caption", "tertiary" } };
-        counter.Bind(TextBlock.TextProperty, new Binding("DescriptionCounter"));
+        counter.Bind(TextBlock.TextProperty, new Binding("Counter"));
         // Tabular figures keep every digit the same width, so the counter does not shift while its
         // number changes.
         counter.FontFeatures = new FontFeatureCollection { FontFeature.Parse("tnum") };

@@ -84,7 +84,7 @@ public partial class KnowledgeSheetView : UserControl
             personCount.Margin = new Thickness(8d, 0d, 0d, 0d);
             personCount.VerticalAlignment = VerticalAlignment.Center;
 
-            var spinner = new KnowledgeSpinner();
+            var spinner = new BusySpinner();
             sheet.Footer.Add(spinner);
             BindPath(spinner, Visual.IsVisibleProperty, "IsSharing");
 

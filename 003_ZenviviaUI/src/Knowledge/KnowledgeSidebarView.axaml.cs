@@ -3,7 +3,7 @@ using Avalonia.Markup.Xaml;
 
 namespace Zenvivia.UI.Knowledge;
 
-public class KnowledgeSidebarView : UserControl
+public partial class KnowledgeSidebarView : UserControl
 {
 	public KnowledgeSidebarView()
 	{

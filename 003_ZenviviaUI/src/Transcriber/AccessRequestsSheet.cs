@@ -17,7 +17,7 @@ internal sealed class AccessRequestsSheet: SheetView {
         // below the retry notice.
         if (Model.AccessRequestsPhase.Failure is { } failure) {
             state = Ui.InlineNotice(failure, MeetingTone.Danger, Ui.Button("Повторить", "secondary",
-                Model.RefreshAccessRequestsAsync, enabled: true));
+                Model.RefreshAccessRequestsAsync, isEnabled: true));
         } else if (Model.AccessRequests.Count == 0) {
             // The loading text appears only while no rows exist yet, so a reload keeps the old
             // list on screen.
@@ -81,7 +81,7 @@ internal sealed class ScheduledMeetingsSheet: SheetView {
                 // Toggle: Remove returns false when the id was absent, and then it is added.
                 if (!selection.Remove(meeting.Id)) selection.Add(meeting.Id);
                 Refresh();
-            }, Model.Format.DateAndTime(meeting.ScheduledFor), enabled: !isBusy));
+            }, Model.Format.DateAndTime(meeting.ScheduledFor), isEnabled: !isBusy));
         var content = new List<Control?> { Error() }; content.AddRange(rows);
         content.Add(meetings.Count == 0 ? Note("Нет записей, которые можно отменить.") : null);
         Show(content.ToArray());
@@ -146,7 +146,7 @@ internal static class RecipientRows {
         // replaces the text but the tone still follows the state.
         if (!recipient.AccessRevoked && recipient.PublishState is { } state &&
             MeetingStatusTexts.Title(state) is { } stateTitle)
-            row.Trailing.Add(new Badge { Text = recipient.ErrorText ?? stateTitle, Tone = state == PublishState.Failed ? KitTone.Danger : KitTone.Neutral });
+            row.Trailing.Add(new Badge { Text = recipient.ErrorText ?? stateTitle, Tone = state == PublishState.Error ? KitTone.Danger : KitTone.Neutral });
         // The caller's control goes after the status badge.
         if (trailing is not null) row.Trailing.Add(trailing);
         return row;
@@ -183,9 +183,9 @@ internal sealed class SummaryGenerateSheet: SheetView {
         Control? modelState = null;
         if (detail.SummaryModelsPhase.Failure is { } failure)
             modelState = Ui.InlineNotice(failure, MeetingTone.Danger, Ui.Button("Повторить", "secondary",
-                detail.LoadSummaryModelsAsync, enabled: true));
+                detail.LoadSummaryModelsAsync, isEnabled: true));
         else if (detail.SummaryModelsPhase.IsLoaded && detail.SummaryModels.Count == 0)
-            modelState = Ui.InlineNotice("Нет доступных моделей с оплатой токенами.", MeetingTone.Caution, []);
+            modelState = Ui.InlineNotice("Нет доступных моделей с оплатой токенами.", MeetingTone.Warning, []);
         Show(Error(), Field("Модель саммари", models), modelState);
         ShowFooter(Secondary("Отмена", () => Model.Sheet = null, !isBusy),
             Primary(Ui.Busy(replacing ? "Перегенерировать" : "Создать", isBusy), detail.ConfirmGenerationAsync, detail.CanGenerateSummary));
@@ -240,7 +240,7 @@ internal sealed class CalendarEventSheet: SheetView {
         if (pending && !calendar.IsCreating) {
             if (calendar.IsDiscardRequested)
                 discard = Ui.Column(16,
-                    Ui.InlineNotice("Отказ удалит только заявку из приложения. Событие и ссылка Телемоста могли уже создаться и не будут удалены. Проверьте Google Календарь: новая заявка может создать ещё одну встречу.", MeetingTone.Caution),
+                    Ui.InlineNotice("Отказ удалит только заявку из приложения. Событие и ссылка Телемоста могли уже создаться и не будут удалены. Проверьте Google Календарь: новая заявка может создать ещё одну встречу.", MeetingTone.Warning),
                     new WrapPanel { ItemSpacing = 8, LineSpacing = 8, Children = {
                         Secondary("Календарь проверен — начать новую заявку",
                             calendar.DiscardPendingEvent),
@@ -255,7 +255,7 @@ internal sealed class CalendarEventSheet: SheetView {
         // The toggle shows when a Telemost connection exists or it is already on, so it can still
         // be turned off; the manual link field hides while it is on.
         Show(
-            pending ? Ui.InlineNotice("Есть незавершённая заявка. Проверка или повтор использует её исходные параметры, даже после закрытия окна.", MeetingTone.Caution) : null,
+            pending ? Ui.InlineNotice("Есть незавершённая заявка. Проверка или повтор использует её исходные параметры, даже после закрытия окна.", MeetingTone.Warning) : null,
             calendar.EventError is { } error ? Ui.InlineNotice(error, MeetingTone.Danger) : null,
             Field("Название встречи", title), Ui.Row(0, startField, endField),
             Ui.Text($"Время указано в вашем часовом поясе: {Model.Environment.Calendar.TimeZoneIdentifier}.", "caption", "TextSecondary", true),

@@ -253,12 +253,12 @@ internal sealed class CalendarPage : ModelView
         if (item.TelemostUrl is { } meetingLink && MeetingRules.IsTelemostUrl(meetingLink) && Uri.TryCreate(meetingLink, UriKind.Absolute, out var address))
         {
             var open = Ui.Button(Ui.Text(meetingLink, "caption", "AccentText"), "trPlain",
-                () => Model.Environment.OpenLink?.Invoke(address), accessibilityName: meetingLink);
+                () => Model.Environment.OpenLink?.Invoke(address), help: meetingLink);
             open.HorizontalAlignment = HorizontalAlignment.Left;
             stack.Children.Add(open);
         }
         if (MeetingCalendarModel.CanAddLink(item)) AddLinkForm(stack, item, isFree);
-        return Ui.With(Ui.Card(stack), accessibilityName: "Выбранная встреча");
+        return Ui.With(Ui.Card(stack), name: "Выбранная встреча");
     }
 
     void AddLinkForm(StackPanel column, CalendarEvent item, bool isFree)
@@ -267,7 +267,7 @@ internal sealed class CalendarPage : ModelView
         // already holds that value.
         if (link.Text != calendar.LinkUrl) link.Text = calendar.LinkUrl;
         link.IsEnabled = isFree;
-        Ui.With(link, accessibilityName: $"Ссылка Телемоста для {item.Title}");
+        Ui.With(link, name: $"Ссылка Телемоста для {item.Title}");
         // The link input is one shared control that keeps its typed text between renders. A
         // control can have only one parent, so it is taken out of the previous card before being
         // added to the new one.

@@ -20,7 +20,7 @@ internal sealed class CreateMeetingSheet : SheetView
     private readonly TextInput title = new() { PlaceholderText = "Необязательно" };
     private readonly TextInput names = new() { PlaceholderText = "Иван Петров; Мария Иванова" };
     private readonly SegmentedTabs joinMode = Tabs(
-        (MeetingJoinMode.Immediate, "Сейчас"),
+        (MeetingJoinMode.Now, "Сейчас"),
         (MeetingJoinMode.Scheduled, "По расписанию"));
     private readonly SegmentedTabs recipientMode = Tabs(
         (MeetingRecipientMode.Organization, "Автоматически"),
@@ -187,7 +187,7 @@ internal sealed class CreateMeetingSheet : SheetView
                 "Часовой пояс", Note(Model.Environment.Calendar.TimeZoneIdentifier),
                 "Каждый повтор создаёт отдельную запись. Пропущенные во время простоя запуски не догоняются.") : null,
             Model.DirectoryPhase.Failure is { } directoryFailure
-                ? Ui.InlineNotice(directoryFailure, MeetingTone.Error,
+                ? Ui.InlineNotice(directoryFailure, MeetingTone.Danger,
                     Ui.Button("Повторить", "secondary", Model.LoadDirectoryAsync)) : null,
             Field("Получатели", recipientMode),
             recipients,
@@ -222,11 +222,14 @@ internal sealed class CreateMeetingSheet : SheetView
             Primary("Подтвердить", () =>
             {
                 // The copy is completed before assignment, so Model.CreateForm is set only once.
-                var form = Form with { SelectedUserIds = ValueArray.Create(pickedIds.ToArray()) };
                 // The organizer copy follows whether the actor's own id was picked; with no
                 // ActorId it is false.
-                form.IncludeOrganizer = Model.ActorId is { } actor && pickedIds.Contains(actor);
-                form.IsPickingRecipients = false;
+                var form = Form with
+                {
+                    SelectedUserIds = ValueArray.Create(pickedIds.ToArray()),
+                    IncludeOrganizer = Model.ActorId is { } actor && pickedIds.Contains(actor),
+                    IsPickingRecipients = false,
+                };
                 Model.CreateForm = form;
                 return Task.CompletedTask;
             }, pickedIds.Count > 0 && Model.DirectoryPhase.IsLoaded),
@@ -274,15 +277,15 @@ internal sealed class RecipientPicker : StackPanel
         if (needle.Length == 0 && users.Count > 0)
         {
             rows.Children.Add(Ui.CheckRow("Все пользователи",
-                allSelected ? CheckState.On : selection.Count == 0 ? CheckState.Off : CheckState.Mixed,
+                allSelected ? CheckState.Checked : selection.Count == 0 ? CheckState.Unchecked : CheckState.Mixed,
                 () => Changed?.Invoke(allSelected ? [] : [.. users.Select(user => user.Id)])));
         }
         foreach (var user in matched)
         {
             var isOn = selection.Contains(user.Id);
-            rows.Children.Add(Ui.CheckRow(user.Name, isOn ? CheckState.On : CheckState.Off,
+            rows.Children.Add(Ui.CheckRow(user.Name, isOn ? CheckState.Checked : CheckState.Unchecked,
                 () => Changed?.Invoke(isOn ? [.. selection.Where(id => id != user.Id)] : [.. selection, user.Id]),
-                user.Email, label: $"{user.Name}, {user.Email}"));
+                user.Email, name: $"{user.Name}, {user.Email}"));
         }
         if (matched.Count == 0)
         {
@@ -295,7 +298,7 @@ internal sealed class RecipientPicker : StackPanel
         }
         if (failure is not null)
         {
-            Children.Add(Ui.InlineNotice(failure, MeetingTone.Error,
+            Children.Add(Ui.InlineNotice(failure, MeetingTone.Danger,
                 retry is null ? null : Ui.Button("Повторить загрузку", "secondary", retry)));
         }
     }

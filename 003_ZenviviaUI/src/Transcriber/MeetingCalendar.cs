@@ -26,7 +26,7 @@ internal sealed class CalendarWeekGrid : Border
         BorderThickness = new Thickness(1);
         ClipToBounds = true;
         this[!BackgroundProperty] = Ui.Res("Canvas");
-        this[!BorderBrushProperty] = Ui.Res("Hairline");
+        this[!Border.BorderBrushProperty] = Ui.Res("Hairline");
         AutomationProperties.SetName(this, "Календарь на неделю");
 
         // Weekday headers with dates.
@@ -196,13 +196,13 @@ internal sealed class CalendarEventTile : Panel
             Padding = new Thickness(6 - 1, padV),
             Child = Ui.Column(gap, timeLine, title, status),
             [!BackgroundProperty] = Ui.Res(isActive ? "AccentSoft" : "SurfaceRaised"),
-            [!BorderBrushProperty] = Ui.Res(isActive ? "Accent" : "Hairline"),
+            [!Border.BorderBrushProperty] = Ui.Res(isActive ? "Accent" : "Hairline"),
         };
         var button = Ui.Button(body, "trPlain", () => calendar.Inspect(item.Id), !isBusy,
             $"{item.Title} · {CalendarLayout.EventTime(item, calendar.Format)} · {state}");
         button.HorizontalAlignment = HorizontalAlignment.Stretch;
         button.VerticalAlignment = VerticalAlignment.Stretch;
-        Ui.With(button, accessibleName: $"Открыть {item.Title}, {CalendarLayout.EventTime(item, calendar.Format)}, {state}");
+        Ui.With(button, name: $"Открыть {item.Title}, {CalendarLayout.EventTime(item, calendar.Format)}, {state}");
         Children.Add(button);
 
         // Only available, not-yet-handled events are selectable.
@@ -213,7 +213,7 @@ internal sealed class CalendarEventTile : Panel
                 "trPlain", () => calendar.SetSelected(item.Id, !isSelected), !isBusy);
             check.HorizontalAlignment = HorizontalAlignment.Right;
             check.VerticalAlignment = VerticalAlignment.Top;
-            Children.Add(Ui.With(check, accessibleName: $"Выбрать {item.Title}"));
+            Children.Add(Ui.With(check, name: $"Выбрать {item.Title}"));
         }
         // Events that are unavailable and not handled are dimmed. A handled event stays at full
         // opacity.

@@ -516,7 +516,7 @@ public sealed class MeetingCalendarModel
                   meeting.Status);
               // A Failed tone is still added to completed below. The event is marked handled and
               // is not reselected for retry.
-              if (tone is MeetingTone.Failed)
+              if (tone is MeetingTone.Danger)
                 failed.Add(id);
               if (tone is MeetingTone.Warning)
                 needsAttention++;
@@ -556,13 +556,13 @@ public sealed class MeetingCalendarModel
     feedback = notes.ToValueArray();
 
     owner.Touch();
-    await owner.RefreshMeetingsAsync(restoreSelection: false);
+    await owner.RefreshMeetingsAsync();
     await owner.RefreshAccessRequestsAsync();
     // The summary shows one message by priority: failures or rejections, then pending requests,
     // then required actions.
     if (failed.Count > 0 || rejected > 0)
       owner.Show("Не все встречи удалось поставить на запись. "
-          + "Подробности под календарём.", MeetingTone.Failed);
+          + "Подробности под календарём.", MeetingTone.Danger);
     else if (pending > 0)
       owner.Show("Запросы доступа ожидают создателя записи. "
           + "Подробности под календарём.", MeetingTone.Warning);

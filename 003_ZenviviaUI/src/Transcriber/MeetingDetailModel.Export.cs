@@ -26,7 +26,7 @@ public sealed partial class MeetingDetailModel
         }
     }
 
-    public async Task ExportAsync(MeetingFileFormat format, MeetingExportKind kind)
+    public async Task ExportAsync(MeetingExportFormat format, MeetingExportKind kind)
     {
         if (meeting is not { } exported) return;
         await owner.PerformAsync("export", "Не удалось скачать файл", async () =>
@@ -36,8 +36,8 @@ public sealed partial class MeetingDetailModel
             var name = ExportBaseName + suffix + "." + format.ToString().ToLowerInvariant();
             byte[] data = format switch
             {
-                MeetingFileFormat.Txt => Encoding.UTF8.GetBytes(TranscriptParser.PlainText(exported, TranscriptParser.Document(exported, []))),
-                MeetingFileFormat.Pdf => await Meetings.ExportAsync(MeetingId, MeetingExportFormat.Pdf, kind, Lifetime),
+                MeetingExportFormat.Txt => Encoding.UTF8.GetBytes(TranscriptParser.PlainText(exported, TranscriptParser.Document(exported, []))),
+                MeetingExportFormat.Pdf => await Meetings.ExportAsync(MeetingId, MeetingExportFormat.Pdf, kind, Lifetime),
                 _ => await Meetings.ExportAsync(MeetingId, MeetingExportFormat.Docx, kind, Lifetime)
             };
             await SaveAsync(data, name);

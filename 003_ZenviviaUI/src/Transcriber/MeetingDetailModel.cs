@@ -109,7 +109,7 @@ public sealed partial class MeetingDetailModel
     /// </summary>
     public bool NeedsPolling => meeting is not null
         && (MeetingRules.ActiveStatuses.Contains(meeting.Status)
-            || meeting.Status is MeetingStatus.WaitingHuman or MeetingStatus.Uploaded
+            || meeting.Status is MeetingStatus.HumanActionRequired or MeetingStatus.MediaReady
             || meeting.CanManage == false);
 
     public bool HasTranscript => meeting?.HasTranscript == true;

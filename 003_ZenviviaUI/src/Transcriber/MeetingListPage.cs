@@ -337,7 +337,7 @@ internal sealed class MeetingListPage : ModelView
         };
         if (openRequests > 0)
             row.Trailing.Add(Ui.Button($"Запросы · {openRequests}", "secondary", () => Model.OpenMeeting(meeting.Id, true)));
-        if (meeting.Status == MeetingStatus.Recording)
+        if (meeting.Status == MeetingStatus.RecordingStarted)
         {
             row.Trailing.Add(Ui.Row(6,
                 new ToneDot { Tone = KitTone.Danger },
@@ -347,7 +347,7 @@ internal sealed class MeetingListPage : ModelView
             if (telemost && Uri.TryCreate(meeting.TelemostUrl.Trim(), UriKind.Absolute, out var call))
                 row.Trailing.Add(Ui.Button("Присоединиться", "secondary", () => Model.Environment.OpenLink?.Invoke(call), true, "Открыть звонок в Телемосте"));
         }
-        else if (meeting.Status == MeetingStatus.Finished)
+        else if (meeting.Status == MeetingStatus.Published)
             row.Trailing.Add(Ui.Text(MeetingStatusTexts.RowTitle(meeting.Status), "label", "AccentText"));
         else
             row.Trailing.Add(new Badge { Text = MeetingStatusTexts.RowTitle(meeting.Status), Tone = Ui.Kit(MeetingStatusTexts.Tone(meeting.Status)) });

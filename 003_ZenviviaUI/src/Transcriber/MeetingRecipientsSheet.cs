@@ -119,7 +119,7 @@ internal sealed class MeetingRecipientsSheet : SheetView
         // survives; it is released from its previous spot first.
         SheetView.Release(search);
         Show(Error(), search, Model.DirectoryPhase.Failure is { } directoryFailure && detail.CanManage
-            ? Ui.InlineNotice(directoryFailure, MeetingTone.Failure,
+            ? Ui.InlineNotice(directoryFailure, MeetingTone.Danger,
                 Ui.Button("Повторить", "secondary", Model.LoadDirectoryAsync)) : null, Attention(), content);
         ShowFooter(Secondary("Закрыть", Close), detail.CanManage
             ? SheetView.Primary("Добавить получателей", () =>
@@ -233,7 +233,7 @@ internal sealed class MeetingRecipientsSheet : SheetView
         // where it would read as the last grant's failure.
         Control? directoryNotice = null;
         if (detail.ReaderDirectoryPhase.Failure is { } failure)
-            directoryNotice = Ui.InlineNotice(failure, MeetingTone.Failure,
+            directoryNotice = Ui.InlineNotice(failure, MeetingTone.Danger,
                 Ui.Button("Повторить", "secondary", detail.LoadReaderDirectoryAsync));
         else if (detail.ReaderDirectoryPhase.IsLoaded && candidates.Count == 0)
             directoryNotice = Note("Все пользователи организации уже добавлены");

@@ -80,7 +80,7 @@ internal sealed class MeetingSummaryCard : Border
         if (state is not null)
             body.Children.Add(Ui.InlineNotice(
                     state,
-                    MeetingTone.Failed, Ui.Button("Повторить", "secondary", detail.RefreshSummaryAsync)));
+                    MeetingTone.Danger, Ui.Button("Повторить", "secondary", detail.RefreshSummaryAsync)));
         else if (summary is null && detail.SummaryPhase.IsLoading) body.Children.Add(Note("Загружаем саммари…"));
 
         if (detail.IsSummaryGenerating)
@@ -88,7 +88,7 @@ internal sealed class MeetingSummaryCard : Border
                 Note("Готовим краткое содержание… Транскрипт уже доступен.")));
 
         string? summaryError = summary?.Error;
-        if (summaryError is not null) body.Children.Add(Ui.InlineNotice(summaryError, MeetingTone.Failed));
+        if (summaryError is not null) body.Children.Add(Ui.InlineNotice(summaryError, MeetingTone.Danger));
 
         if (summary?.SourceChanged == true) body.Children.Add(Note("Транскрипт изменился после создания саммари."));
         // An open draft replaces the read-only text. Both appear only while expanded.

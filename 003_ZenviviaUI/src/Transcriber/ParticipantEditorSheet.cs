@@ -75,7 +75,7 @@ internal sealed class ParticipantEditorSheet : SheetView
             var bots = MeetingRules.RecorderBotIds(meeting);
             var options = new List<PickerOption>();
             options.AddRange(meeting.Participants
-                .Where(person => person.Source == ParticipantSource.Zoom && !bots.Contains(person.Id))
+                .Where(person => person.Source == ParticipantSource.Telemost && !bots.Contains(person.Id))
                 .Select(person => new PickerOption($"id:{person.Id}", person.DisplayName)));
             options.AddRange(meeting.ParticipantNames
                 .Where(name => !MeetingRules.IsRecorderBotName(name))

@@ -33,7 +33,7 @@ internal sealed class RecordingPlayerBar : ContentControl
         AutomationProperties.SetName(this, "Запись встречи");
         toggle.Click += (_, _) => player?.Toggle();
         bar.Scrubbed = seconds => player?.Scrub(seconds);
-        controls = bar.With(margin: new(12, 0)).Dock(Ui.Row(12, toggle, current), total);
+        controls = Ui.Dock(bar.With(margin: new(12, 0)), Ui.Row(12, toggle, current), total);
         // Shows the play icon and zero times before any player exists.
         ShowPlayback();
     }
@@ -80,7 +80,7 @@ internal sealed class RecordingPlayerBar : ContentControl
                     break;
                 case RecordingState.Failed failed:
                     player?.Stop();
-                    Content = Ui.InlineNotice(failed.Message, MeetingTone.Failed,
+                    Content = Ui.InlineNotice(failed.Message, MeetingTone.Danger,
                         Ui.Button("Повторить", "secondary", detail.RetryRecordingAsync));
                     break;
                 default:

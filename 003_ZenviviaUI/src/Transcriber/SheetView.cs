@@ -79,7 +79,7 @@ internal abstract class SheetView : SheetScaffold
     protected Control? Error()
     {
         var error = Model.SheetError;
-        return error is null ? null : Ui.InlineNotice(error, Core.Transcriber.MeetingTone.Error);
+        return error is null ? null : Ui.InlineNotice(error, Core.Transcriber.MeetingTone.Danger);
     }
 
     protected static FormField Field(string label, Control input, string? hint = null, string? error = null)

@@ -31,12 +31,12 @@ internal sealed class StatusFilterList : StackPanel
         // them.
         Children.Add(Ui.CheckRow("Все встречи",
             model.StatusFilters.Count == 0 ? CheckState.Checked : CheckState.Unchecked,
-            model.ClearStatusFilters, count: Count(model.Count())));
+            model.ClearStatusFilters, trailing: Count(model.Count(null))));
         foreach (var filter in MeetingFilters.All)
         {
             Children.Add(Ui.CheckRow(MeetingFilters.Title(filter),
                 model.StatusFilters.Contains(filter) ? CheckState.Checked : CheckState.Unchecked,
-                () => model.Toggle(filter), count: Count(model.Count(filter))));
+                () => model.Toggle(filter), trailing: Count(model.Count(filter))));
         }
     }
 
@@ -80,7 +80,7 @@ internal sealed class ParticipantFilterList : StackPanel
             // Rows show a shortened name, and the full label stays reachable as the tooltip.
             rows.Children.Add(Ui.CheckRow(MeetingRules.ShortName(option.Label),
                 model.ParticipantFilters.Contains(option.Id) ? CheckState.Checked : CheckState.Unchecked,
-                () => model.ToggleParticipant(option.Id), leading: Ui.Avatar(option.Label, 22), toolTip: option.Label));
+                () => model.ToggleParticipant(option.Id), trailing: Ui.Avatar(option.Label, 22), name: option.Label));
         }
         if (options.Count == 0) rows.Children.Add(Ui.With(Ui.Text(
             "Участники не найдены", "label", "TextSecondary"), new Thickness(12)));

@@ -114,16 +114,16 @@ public static class TranscriberDemo
         [
                     Recipient(0, PublishState.Published),
                     Recipient(1, PublishState.Published),
-                    Recipient(2, PublishState.Failed),
+                    Recipient(2, PublishState.Error),
         ],
         Participants =
         [
-                    Person("t-1", "Анна Смирнова", ParticipantSource.Transcript, "Продакт-менеджер", ParticipantMatch.Exact, "u-anna"),
-                    Person("t-2", "Иван Петров", ParticipantSource.Transcript, "Разработчик", ParticipantMatch.Exact, "u-ivan"),
-                    Person("t-3", "Мария Иванова", ParticipantSource.Transcript, null, ParticipantMatch.Exact, "u-maria"),
-                    Person("SPEAKER_00", "Анна Смирнова", ParticipantSource.Bot, null, ParticipantMatch.Exact, "u-anna"),
-                    Person("SPEAKER_01", "Иван Петров", ParticipantSource.Bot, null, ParticipantMatch.Exact, "u-ivan"),
-                    Person("SPEAKER_02", "SPEAKER_02", ParticipantSource.Bot, null, ParticipantMatch.Unknown),
+                    Person("t-1", "Анна Смирнова", ParticipantSource.Telemost, "Продакт-менеджер", ParticipantMatch.Exact, "u-anna"),
+                    Person("t-2", "Иван Петров", ParticipantSource.Telemost, "Разработчик", ParticipantMatch.Exact, "u-ivan"),
+                    Person("t-3", "Мария Иванова", ParticipantSource.Telemost, null, ParticipantMatch.Exact, "u-maria"),
+                    Person("SPEAKER_00", "Анна Смирнова", ParticipantSource.Speaker, null, ParticipantMatch.Exact, "u-anna"),
+                    Person("SPEAKER_01", "Иван Петров", ParticipantSource.Speaker, null, ParticipantMatch.Exact, "u-ivan"),
+                    Person("SPEAKER_02", "SPEAKER_02", ParticipantSource.Speaker, null, ParticipantMatch.None),
         ],
         SpeakerMap = ValueMap.Of(
                 ("SPEAKER_00", "Анна Смирнова"),
@@ -143,7 +143,7 @@ public static class TranscriberDemo
     /// No EndedAt or DurationLabel while recording. The second participant has no match or user.
     /// </summary>
     public static Meeting Recording { get; } = new("m-recording", "u-anna", "Синк с подрядчиком",
-                Date(2026, 11, 24, 12, 0), MeetingStatus.Recording)
+                Date(2026, 11, 24, 12, 0), MeetingStatus.RecordingStarted)
     {
         OrganizationId = "org-1",
         TelemostUrl = Telemost,
@@ -152,8 +152,8 @@ public static class TranscriberDemo
         CanManage = true,
         CanDelete = false,
         Recipients = [Recipient(0, PublishState.Pending)],
-        Participants = [Person("t-10", "Анна Смирнова", ParticipantSource.Transcript, null, ParticipantMatch.Exact, "u-anna"), Person("t-11", "Bot Talrizo", ParticipantSource.Transcript)],
-        StatusHistory = [new MeetingStatusEvent(MeetingStatus.Recording, Date(2026, 11, 24, 12, 1))],
+        Participants = [Person("t-10", "Анна Смирнова", ParticipantSource.Telemost, null, ParticipantMatch.Exact, "u-anna"), Person("t-11", "Bot Talrizo", ParticipantSource.Telemost)],
+        StatusHistory = [new MeetingStatusEvent(MeetingStatus.RecordingStarted, Date(2026, 11, 24, 12, 1))],
     };
 
     /// <summary>
@@ -191,7 +191,7 @@ public static class TranscriberDemo
     {
         OrganizationId = "org-1",
         TelemostUrl = Telemost,
-        JoinMode = MeetingJoinMode.IxvolinBot,
+        JoinMode = MeetingJoinMode.Auto,
         CanManage = true,
         CanDelete = true,
         Recipients = [Recipient(0, PublishState.Pending), Recipient(1, PublishState.Pending)],
@@ -204,7 +204,7 @@ public static class TranscriberDemo
     Date(2026, 11, 27, 15, 0), MeetingStatus.Scheduled)
     {
         TelemostUrl = Telemost,
-        JoinMode = MeetingJoinMode.IxvolinBot,
+        JoinMode = MeetingJoinMode.Auto,
         CanManage = true,
         CanDelete = true,
         Recipients = [Recipient(0, PublishState.Pending)],
@@ -214,7 +214,7 @@ public static class TranscriberDemo
     Date(2027, 1, 18, 10, 0), MeetingStatus.Scheduled)
     {
         TelemostUrl = Telemost,
-        JoinMode = MeetingJoinMode.IxvolinBot,
+        JoinMode = MeetingJoinMode.Auto,
         CanManage = true,
         CanDelete = true,
         Recipients = [Recipient(0, PublishState.Pending)],
@@ -315,9 +315,9 @@ public static class TranscriberDemo
     /// </summary>
     public static IReadOnlyList<CalendarConnection> Connections { get; } =
                 [
-                    new("g-1", CalendarConnectionKind.Google, "Google Workspace"),
-                    new("y-1", CalendarConnectionKind.Yandex, "Яндекс 360"),
-                    new("g-2", CalendarConnectionKind.GooglePersonal, "Личный Google") { Status = "needs_auth" },
+                    new("g-1", CalendarConnectionKind.GoogleWorkspace, "Google Workspace"),
+                    new("y-1", CalendarConnectionKind.Yandex360, "Яндекс 360"),
+                    new("g-2", CalendarConnectionKind.GoogleNative, "Личный Google") { Status = "needs_auth" },
                 ];
 
     public static IReadOnlyList<CalendarOption> Calendars { get; } =

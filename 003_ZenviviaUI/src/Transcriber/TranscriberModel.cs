@@ -592,7 +592,7 @@ public sealed class TranscriberModel : IDisposable
             statusFilters.Add(filter);
             // Adding the Upcoming filter also turns ShowsUpcoming on. Removing it leaves
             // ShowsUpcoming as it was.
-            if (filter == MeetingFilter.Upcoming)
+            if (filter == MeetingFilter.Scheduled)
             {
                 showsUpcoming = true;
             }
@@ -715,7 +715,7 @@ public sealed class TranscriberModel : IDisposable
         await LoadRagCollectionsAsync();
     }
 
-    public void Show(string text, MeetingTone tone = MeetingTone.Positive)
+    public void Show(string text, MeetingTone tone = MeetingTone.Success)
     {
         if (isDisposed)
         {
@@ -735,7 +735,7 @@ public sealed class TranscriberModel : IDisposable
     {
         try
         {
-            await Environment.Sleep(TimeSpan.FromSeconds(shown.Tone == MeetingTone.Failure ? 8 : 5), cancellation);
+            await Environment.Sleep(TimeSpan.FromSeconds(shown.Tone == MeetingTone.Danger ? 8 : 5), cancellation);
         }
         catch (OperationCanceledException)
         {
@@ -765,7 +765,7 @@ public sealed class TranscriberModel : IDisposable
             Set(ref sheetError, text);
             return;
         }
-        Show(text, MeetingTone.Failure);
+        Show(text, MeetingTone.Danger);
     }
 
     public void ClearSheetError() => Set(ref sheetError, null);
@@ -806,7 +806,7 @@ public sealed class TranscriberModel : IDisposable
             }
             if (success is not null)
             {
-                Show(success, MeetingTone.Positive);
+                Show(success, MeetingTone.Success);
             }
             return true;
         }
@@ -894,7 +894,7 @@ public sealed class TranscriberModel : IDisposable
             }
             Apply(saved);
             Sheet = null;
-            Show("Встреча обновлена", MeetingTone.Positive);
+            Show("Встреча обновлена", MeetingTone.Success);
         }
         catch (OperationCanceledException)
         {
@@ -977,7 +977,7 @@ public sealed class TranscriberModel : IDisposable
         if (failed.Count == 0)
         {
             Sheet = null;
-            Show("Записи отменены", MeetingTone.Positive);
+            Show("Записи отменены", MeetingTone.Success);
         }
         else
         {
@@ -1115,16 +1115,16 @@ public sealed class TranscriberModel : IDisposable
                 switch (receipt.Status)
                 {
                     case AccessRequestStatus.Approved:
-                        Show("Доступ к записи разрешён", MeetingTone.Positive);
+                        Show("Доступ к записи разрешён", MeetingTone.Success);
                         // Only an approved request opens the meeting.
                         OpenMeeting(receipt.MeetingId);
                         break;
                     case AccessRequestStatus.Rejected:
-                        Show("Запрос на доступ отклонён", MeetingTone.Failure);
+                        Show("Запрос на доступ отклонён", MeetingTone.Danger);
                         break;
                     default:
                         Show("Ожидаем подтверждения создателя записи"
-                            + (receipt.OrganizerName is { } name ? ": " + name : ""), MeetingTone.Positive);
+                            + (receipt.OrganizerName is { } name ? ": " + name : ""), MeetingTone.Success);
                         break;
                 }
                 break;
@@ -1141,15 +1141,15 @@ public sealed class TranscriberModel : IDisposable
             if (mine.JoinedExisting)
             {
                 Show("Запись встречи уже организована. Вы добавлены к получателям записи и транскрипта.",
-                    MeetingTone.Positive);
+                    MeetingTone.Success);
             }
             else if (mine.JoinMode == MeetingJoinMode.Auto)
             {
-                Show("Бот подключается к «" + mine.Title + "»", MeetingTone.Positive);
+                Show("Бот подключается к «" + mine.Title + "»", MeetingTone.Success);
             }
             else
             {
-                Show("Встреча «" + mine.Title + "» запланирована", MeetingTone.Positive);
+                Show("Встреча «" + mine.Title + "» запланирована", MeetingTone.Success);
             }
             // OpenMeeting seeds the detail from the list card, then Accept hands it the full
             // meeting from the reply.

@@ -31,7 +31,7 @@ internal static class Ui
     public static KitTone Kit(MeetingTone tone) => tone switch
     {
         MeetingTone.Accent => KitTone.Accent,
-        MeetingTone.Positive => KitTone.Success,
+        MeetingTone.Success => KitTone.Success,
         MeetingTone.Warning => KitTone.Warning,
         MeetingTone.Danger => KitTone.Danger,
         _ => KitTone.Neutral,
@@ -352,7 +352,7 @@ internal static class Ui
         {
             MeetingTone.Danger => ("exclamationmark.triangle", "Danger"),
             MeetingTone.Warning => ("exclamationmark.triangle", "Warning"),
-            MeetingTone.Positive => ("M2 12a10 10 0 1 0 20 0a10 10 0 1 0-20 0 M8 12.5l2.7 2.7L16 9.5", "Success"),
+            MeetingTone.Success => ("M2 12a10 10 0 1 0 20 0a10 10 0 1 0-20 0 M8 12.5l2.7 2.7L16 9.5", "Success"),
             MeetingTone.Accent => ("info.circle", "AccentText"),
             _ => ("info.circle", "TextSecondary"),
         };
