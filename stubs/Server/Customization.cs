@@ -472,8 +472,11 @@ public static class CustomizationEndpoints
             if (type == "agent" && Target(resource, id)!.Value.Scenario is { } scenario && (string?)scenario.Row["status"] != "published")
                 return Detail(400, "Агентам доступна только опубликованная версия", "WORKFLOW_NOT_PUBLISHED");
             var grants = data.Grants.TryGetValue(Key(resource, id), out var list) ? list : data.Grants[Key(resource, id)] = [];
-            grants.RemoveAll(grant => (string?)grant["subject_type"] == type && (string?)grant["subject_id"] == subject);
-            grants.Add(new JsonObject { ["subject_type"] = type, ["subject_id"] = subject, ["label"] = Label(type, subject), ["level"] = level });
+            // A changed level keeps the grant in its place.
+            var row = new JsonObject { ["subject_type"] = type, ["subject_id"] = subject, ["label"] = Label(type, subject), ["level"] = level };
+            var index = grants.FindIndex(grant => (string?)grant["subject_type"] == type && (string?)grant["subject_id"] == subject);
+            if (index >= 0) grants[index] = row;
+            else grants.Add(row);
             return null;
         }
 

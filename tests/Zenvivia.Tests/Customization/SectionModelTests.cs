@@ -1,0 +1,180 @@
+using System.Text;
+using System.Text.Json.Nodes;
+using Xunit;
+using Zenvivia.Core;
+using Zenvivia.Core.Customization;
+using Zenvivia.UI.Customization;
+
+namespace Zenvivia.Tests.Customization;
+
+/// <summary>The section's models over CustomizationServices against the stand-in: gates, skills,
+/// sharing in batches, plugins, Telegram login and the workflow list.</summary>
+public sealed class SectionModelTests
+{
+    private const string Markdown = "---\nname: razbor\ndescription: Проверяет договор\n---\n";
+
+    private static CustomizationContext Context(CustomizationSession session, FeatureAccess? access = null, FeatureFlags? flags = null) =>
+        new(session.Services, access, flags, session.UserId);
+
+    private static async Task Until(Func<bool> condition)
+    {
+        for (var wait = 0; wait < 200 && !condition(); wait++) await Task.Delay(25);
+        Assert.True(condition());
+    }
+
+    [Fact]
+    public async Task TabsFollowTheFlagAndTheFeatureGates()
+    {
+        await using var session = await CustomizationSession.StartAsync();
+        var denied = new FeatureAccess { Features = new Dictionary<string, FeatureDecision> { ["plugins"] = new(false) } };
+        var model = new CustomizationModel(Context(session, denied));
+        model.Select(CustomizationTab.Skills);
+        Assert.Equal(CustomizationTab.Integrations, model.ActiveTab);
+        model.Flags = new FeatureFlags { Enabled = new HashSet<string> { "user-skills" } };
+        Assert.Equal(CustomizationTab.Skills, model.ActiveTab);
+        model.Select(CustomizationTab.Plugins);
+        Assert.Equal(CustomizationTab.Integrations, model.ActiveTab);
+    }
+
+    [Fact]
+    public async Task SkillIsUploadedAndItsDeleteAsksAgainWhenWorkflowsUseIt()
+    {
+        await using var session = await CustomizationSession.StartAsync();
+        var skills = new SkillsModel(Context(session));
+        string? deleted = null;
+        skills.OnSkillDeleted = id => deleted = id;
+        skills.StartUpload();
+        var upload = Assert.IsType<SkillsSheet.Upload>(skills.Sheet).Model;
+        upload.Select("SKILL.md", Encoding.UTF8.GetBytes(Markdown));
+        await upload.SubmitAsync();
+        Assert.Null(upload.Failure);
+        upload.Select("SKILL.md", Encoding.UTF8.GetBytes(Markdown));
+        await upload.SubmitAsync();
+        Assert.True(upload.Failure!.Reupload);
+        Assert.True(SkillUploadFailure.Validate("plugin.zip", 10)!.OpenPlugins);
+
+        await skills.LoadSkillsAsync();
+        var skill = Assert.Single(skills.Skills.Value!);
+        var scenario = await session.Services.Workflows.CreateAsync("Договоры", "");
+        var detail = await session.Services.Workflows.DetailAsync(scenario.Id);
+        await session.Services.Workflows.SaveGraphAsync(scenario.Id, detail.Version!.Graph!.Add(
+            new WorkflowNode(new JsonObject { ["id"] = "a", ["kind"] = "action", ["title"] = "Разбор", ["config"] = new JsonObject { ["skills"] = new JsonArray(skill.Id) } })), detail.Version.Id, false);
+
+        skills.StartDelete(skill);
+        var delete = Assert.IsType<SkillsSheet.Delete>(skills.Sheet).Model;
+        await delete.ConfirmAsync();
+        Assert.Equal("Договоры", Assert.Single(delete.Dependents!.Workflows).Name);
+        Assert.Equal("Удалить всё равно", delete.ConfirmTitle);
+        await delete.ConfirmAsync();
+        Assert.Equal(skill.Id, deleted);
+        Assert.Empty(skills.Skills.Value!);
+    }
+
+    [Fact]
+    public async Task SharingWithEveryoneGoesOutInBatchesOfFiveHundred()
+    {
+        await using var session = await CustomizationSession.StartAsync();
+        var skill = await session.Services.Skills.UploadAsync("SKILL.md", Encoding.UTF8.GetBytes(Markdown));
+        lock (session.Stub.State.Gate)
+            for (var index = 0; index < 1201; index++)
+                session.Data.Users.Add(new JsonObject { ["id"] = $"u{index}", ["name"] = $"Сотрудник {index}", ["email"] = $"u{index}@localhost", ["team_ids"] = new JsonArray() });
+        var share = ShareModel.Skill(skill, Context(session), () => { });
+        await share.LoadAsync();
+        share.ToggleEveryone();
+        await share.RequestShareAsync();
+        Assert.True(share.IsConfirmingEveryone);
+        await share.ShareAsync();
+        Assert.Null(share.Failure);
+        Assert.Equal(1203, share.Grants.Count);
+        Assert.Empty(share.Selected);
+
+        await share.ChangeLevelAsync(share.Grants[0], AccessLevel.Editor);
+        Assert.Equal(AccessLevel.Editor, share.Grants[0].Level);
+        await share.RevokeAsync(share.Grants[0]);
+        Assert.Equal(1202, share.Grants.Count);
+    }
+
+    [Fact]
+    public async Task PluginDeleteTurnsForcedWhenDependentsAppearMeanwhile()
+    {
+        await using var session = await CustomizationSession.StartAsync();
+        var plugin = await session.Services.Plugins.UploadAsync("crm.zip", SkillsTests.Zip((".claude-plugin/plugin.json", """{"name":"crm"}""")));
+        var plugins = new PluginsModel(Context(session));
+        await plugins.ReloadAsync();
+        await plugins.RequestDeleteAsync(plugin);
+        var target = Assert.IsType<PluginsSheet.Delete>(plugins.Sheet).Target;
+        Assert.False(target.IsForced);
+        lock (session.Stub.State.Gate)
+            session.Data.PluginProjects[plugin.Id] = [new JsonObject { ["id"] = "p1", ["name"] = "Продажи" }];
+        await plugins.ConfirmDeleteAsync(target);
+        var forced = Assert.IsType<PluginsSheet.Delete>(plugins.Sheet).Target;
+        Assert.True(forced.IsForced);
+        Assert.Equal("Продажи", Assert.Single(forced.Dependents.Projects).Name);
+        await plugins.ConfirmDeleteAsync(forced);
+        Assert.Null(plugins.Sheet);
+        Assert.Empty(plugins.Plugins.Value!);
+    }
+
+    [Fact]
+    public async Task TelegramLoginCountsTheFloodWaitDownOnTheClock()
+    {
+        await using var session = await CustomizationSession.StartAsync();
+        var id = (await session.Services.Integrations.CreateAsync(new JsonObject
+        {
+            ["transport"] = "http", ["kind"] = "telegram_native", ["display_name"] = "Telegram", ["operation_id"] = Guid.NewGuid().ToString(),
+        })).Integration.Id;
+        var clock = DateTimeOffset.UtcNow;
+        var context = new CustomizationContext(session.Services, currentUserId: session.UserId)
+        {
+            Now = () => clock,
+            Sleep = (time, _) => { clock += time; return Task.Delay(1); },
+        };
+        var login = new TelegramLoginModel(id, context);
+        await login.LoadAsync();
+        Assert.Equal(TelegramStage.Phone, login.Stage);
+        login.Phone = "+7 999 123-45-67";
+        await login.SubmitPhoneAsync();
+        Assert.Equal(TelegramStage.Code, login.Stage);
+        login.Code = "34567";
+        await login.SubmitCodeAsync();
+        Assert.Equal(TelegramStage.Active, login.Stage);
+
+        var other = (await session.Services.Integrations.CreateAsync(new JsonObject
+        {
+            ["transport"] = "http", ["kind"] = "telegram_native", ["display_name"] = "Telegram 2", ["operation_id"] = Guid.NewGuid().ToString(),
+        })).Integration.Id;
+        var flooded = new TelegramLoginModel(other, context);
+        await flooded.LoadAsync();
+        flooded.Phone = "+79990000001";
+        for (var attempt = 0; attempt < 4; attempt++)
+        {
+            await flooded.SubmitPhoneAsync();
+            if (flooded.RetryIn > 0) break;
+            flooded.Restart();
+        }
+        Assert.True(flooded.IsBlocked);
+        await Until(() => flooded.RetryIn == 0);
+        Assert.Null(flooded.Error);
+    }
+
+    [Fact]
+    public async Task WorkflowIsCreatedFromTheListAndNamingRefusalsShown()
+    {
+        await using var session = await CustomizationSession.StartAsync();
+        var access = new FeatureAccess { Features = new Dictionary<string, FeatureDecision> { ["workflow_graph"] = new(true) } };
+        var workflows = new WorkflowsModel(Context(session, access));
+        await workflows.ActivateAsync();
+        workflows.StartCreate();
+        workflows.CreateForm.Name = "Счета";
+        workflows.CreateForm.Description = "Согласование счетов";
+        await workflows.CreateForm.SubmitAsync();
+        Assert.NotNull(workflows.Scenario);
+        await Until(() => workflows.Scenarios.Value?.Count == 1);
+
+        workflows.StartCreate();
+        workflows.CreateForm.Name = "Счета";
+        workflows.CreateForm.Description = "Ещё раз";
+        await workflows.CreateForm.SubmitAsync();
+        Assert.Equal("Сценарий с таким названием уже есть", workflows.CreateForm.Error);
+    }
+}
