@@ -1,0 +1,100 @@
+using System.Text.Json.Nodes;
+using Xunit;
+using Zenvivia.Core.Customization;
+using Zenvivia.UI.Customization;
+
+namespace Zenvivia.Tests.Customization;
+
+/// <summary>The scenario editor's models over CustomizationServices against the stand-in: graph edits
+/// with undo, the save conflict, publishing, the runs chart and the library.</summary>
+public sealed class ScenarioModelTests
+{
+    private static async Task<(CustomizationSession Session, ScenarioModel Model, CustomizationContext Context)> OpenAsync(WorkflowGraph graph)
+    {
+        var session = await CustomizationSession.StartAsync();
+        var id = (await session.Services.Workflows.CreateAsync("Счета", "")).Id;
+        await session.Services.Workflows.SaveGraphAsync(id, graph, (await session.Services.Workflows.DetailAsync(id)).Version!.Id, false);
+        var context = new CustomizationContext(session.Services, currentUserId: session.UserId);
+        var model = new ScenarioModel(id, context);
+        await model.LoadAsync();
+        return (session, model, context);
+    }
+
+    [Fact]
+    public async Task EditsUndoAndAStaleSaveIsOverwritten()
+    {
+        var (session, model, _) = await OpenAsync(WorkflowsTests.Graph());
+        await using var _ = session;
+        Assert.True(model.IsGraphModel);
+        model.AddNode(WorkflowLibraryNode.Branch());
+        Assert.Equal(5, model.Graph!.Nodes.Count);
+        Assert.True(model.IsDirty);
+        model.Undo();
+        Assert.Equal(4, model.Graph!.Nodes.Count);
+        model.Redo();
+        Assert.Equal(5, model.Graph!.Nodes.Count);
+        Assert.False(model.Connect("big", "out", "start"));
+
+        // Someone else saves meanwhile: the editor's base is stale.
+        var other = await session.Services.Workflows.DetailAsync(model.ScenarioId);
+        await session.Services.Workflows.SaveGraphAsync(model.ScenarioId, WorkflowsTests.Graph("Чужая правка"), other.Version!.Id, false);
+        Assert.False(await model.SaveAsync());
+        Assert.True(model.HasConflict);
+        Assert.True(await model.OverwriteAsync());
+        Assert.False(model.HasConflict);
+        Assert.Equal(5, (await session.Services.Workflows.DetailAsync(model.ScenarioId)).Version!.Graph!.Nodes.Count);
+    }
+
+    [Fact]
+    public async Task PublishingARefusedGraphListsItsProblems()
+    {
+        var (session, model, _) = await OpenAsync(WorkflowsTests.Graph("").RemoveLink("e3"));
+        await using var _ = session;
+        Assert.Equal(2, model.Problems!.Count);
+        model.RequestPublish();
+        Assert.True(model.Canvas.ShowsProblems);
+        await model.PublishAsync();
+        Assert.Contains("small", model.InvalidNodeIds);
+        Assert.Equal("draft", (await session.Services.Workflows.DetailAsync(model.ScenarioId)).Scenario.Status);
+    }
+
+    [Fact]
+    public async Task RunsAreCountedByDayAndFiltered()
+    {
+        var (session, model, context) = await OpenAsync(WorkflowsTests.Graph());
+        await using var _ = session;
+        var now = DateTimeOffset.UtcNow;
+        lock (session.Stub.State.Gate)
+        {
+            session.Data.Run(model.ScenarioId, session.UserId, "chat", new JsonObject { ["sum"] = "500" }, now.AddMinutes(-5));
+            session.Data.Run(model.ScenarioId, session.UserId, "agent", new JsonObject { ["sum"] = "5" }, now.AddMinutes(-4), fails: true);
+            session.Data.Run(model.ScenarioId, "user-2", "chat", new JsonObject { ["sum"] = "5" }, now.AddDays(-2));
+            session.Data.Run(model.ScenarioId, "user-2", "chat", new JsonObject { ["sum"] = "5" }, now.AddDays(-12));
+        }
+        var runs = new ScenarioRunsModel(model.ScenarioId, context) { TimeZone = TimeZoneInfo.Utc };
+        await runs.ReloadAsync();
+        Assert.Equal((4, 3, 1), (runs.List.Count, runs.Count(WorkflowRunSeries.Success), runs.Count(WorkflowRunSeries.Error)));
+        var days = runs.Activity;
+        Assert.Equal(30, days.Count);
+        Assert.Equal((1, 1), (days[^1].Success, days[^1].Error));
+        Assert.Equal(1, days[^3].Success);
+        Assert.Equal(75, runs.SuccessShare);
+
+        runs.SetDays(7);
+        await Until(() => runs.Rows.IsLoaded && runs.List.Count == 3);
+        Assert.Equal(7, runs.Activity.Count);
+        runs.SetUser("user-2");
+        await Until(() => runs.Rows.IsLoaded && runs.List.Count == 1);
+        Assert.Contains(runs.UserOptions, option => option.Id == session.UserId);
+
+        runs.Open(runs.List[0]);
+        await runs.Opened!.LoadAsync();
+        Assert.Equal("Старт → Проверка → Мелкая", runs.Opened!.Card.Value!.PathLabel);
+    }
+
+    private static async Task Until(Func<bool> condition)
+    {
+        for (var wait = 0; wait < 200 && !condition(); wait++) await Task.Delay(25);
+        Assert.True(condition());
+    }
+}
