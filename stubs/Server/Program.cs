@@ -18,7 +18,12 @@ public static class StubServer
         var app = builder.Build();
         AuthEndpoints.Map(app, state);
         AccountEndpoints.Map(app, state);
+        ChatEndpoints.Map(app, state);
+        DeviceEndpoints.Map(app, state);
+        KnowledgeEndpoints.Map(app, state);
+        TranscriberEndpoints.Map(app, state);
         CustomizationEndpoints.Map(app, state);
+        AgentsEndpoints.Map(app, state);
         return app;
     }
 }
