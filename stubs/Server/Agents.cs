@@ -520,8 +520,6 @@ public static partial class AgentsEndpoints
                 return Results.Json(new JsonObject { ["data"] = new JsonArray([.. stand.Models.Select(model => model.DeepClone())]) });
         });
         app.MapGet("/api/v1/projects", () => Listed(state, stand.Projects));
-        app.MapGet("/api/v1/plugins/", () => Listed(state, stand.AccountPlugins));
-        app.MapGet("/api/v1/mcp_servers/", () => Listed(state, stand.McpServers));
         app.MapGet("/api/v1/service-accounts", () => Listed(state, stand.ServiceAccounts));
 
         app.MapGet("/api/v1/workflow/scenarios/{sid}/versions", (string sid) =>
