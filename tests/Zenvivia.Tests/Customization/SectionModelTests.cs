@@ -177,4 +177,28 @@ public sealed class SectionModelTests
         await workflows.CreateForm.SubmitAsync();
         Assert.Equal("Сценарий с таким названием уже есть", workflows.CreateForm.Error);
     }
+
+    [Fact]
+    public async Task YandexWizardFindsTheAccountByTokenThenCreatesAndVerifies()
+    {
+        await using var session = await CustomizationSession.StartAsync();
+        var token = new string('y', 32);
+        lock (session.Stub.State.Gate) session.Data.YandexAccounts[token] = "me@yandex.ru";
+        var integrations = new IntegrationsModel(Context(session));
+        await integrations.ActivateAsync();
+        integrations.StartConnect(integrations.Products.Single(product => product.Kind == "yandex_native"));
+        var form = Assert.IsType<IntegrationsSheet.Form>(integrations.Sheet).Model;
+        var tokenField = form.SecretForm!.Fields.Single(field => field.Key == "oauth_token");
+        form.SetText("OAuth " + new string('x', 32), tokenField);
+        await form.GoToServicesAsync();
+        Assert.NotNull(form.Error(IntegrationFormField.Secret("oauth_token")));
+        form.SetText("OAuth " + token, tokenField);
+        await form.GoToServicesAsync();
+        Assert.Equal(("me@yandex.ru", IntegrationFormStep.Services), (form.AccountEmail, form.Step));
+        await form.SubmitAsync();
+        Assert.Null(form.ErrorMessage);
+        var created = Assert.Single(await session.Services.Integrations.ListAsync());
+        Assert.Equal(("yandex_native", "connected"), (created.Kind, created.Status));
+        Assert.Contains("me@yandex.ru", created.DisplayName);
+    }
 }
