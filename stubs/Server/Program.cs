@@ -19,6 +19,7 @@ public static class StubServer
         AuthEndpoints.Map(app, state);
         AccountEndpoints.Map(app, state);
         AgentsEndpoints.Map(app, state);
+        ChatEndpoints.Map(app, state);
         return app;
     }
 }
