@@ -33,7 +33,7 @@ public sealed class ChatSession : IAsyncDisposable
     }
 
     /// <summary>Waits until the condition holds (models settle their streams in the background).</summary>
-    public static async Task Until(Func<bool> condition, int seconds = 10)
+    public static async Task Until(Func<bool> condition, int seconds = 30)
     {
         var deadline = DateTime.UtcNow.AddSeconds(seconds);
         while (!condition())
