@@ -192,8 +192,10 @@ public static partial class AgentsEndpoints
             });
         });
 
+        // An agent's chats: those it started with, and those opened with it in the chat.
         app.MapGet(Base + "/{id}/chats", (string id) => stand.With(state, id, entry =>
-            Results.Json(new JsonArray([.. entry.Chats.Select(chat => chat.DeepClone())]))));
+            Results.Json(new JsonArray([.. entry.Chats.Select(chat => chat.DeepClone()),
+                .. state.Chat.Chats.Values.Where(chat => chat.AgentId == id).Select(chat => (JsonNode)chat.Info())]))));
 
         app.MapGet(Base + "/{id}/runs", (string id) => stand.With(state, id, entry =>
             Results.Json(new JsonArray([.. entry.Runs.Select(run => run.DeepClone())]))));
@@ -514,14 +516,7 @@ public static partial class AgentsEndpoints
 
     private static void MapDirectory(WebApplication app, StubState state, AgentsStand stand)
     {
-        app.MapGet("/api/models", () =>
-        {
-            lock (state.Gate)
-                return Results.Json(new JsonObject { ["data"] = new JsonArray([.. stand.Models.Select(model => model.DeepClone())]) });
-        });
         app.MapGet("/api/v1/projects", () => Listed(state, stand.Projects));
-        app.MapGet("/api/v1/plugins/", () => Listed(state, stand.AccountPlugins));
-        app.MapGet("/api/v1/mcp_servers/", () => Listed(state, stand.McpServers));
         app.MapGet("/api/v1/service-accounts", () => Listed(state, stand.ServiceAccounts));
 
         app.MapGet("/api/v1/workflow/scenarios/{sid}/versions", (string sid) =>
@@ -538,18 +533,6 @@ public static partial class AgentsEndpoints
                 return stand.Scenario(sid) is { } scenario
                     ? Results.Json(new JsonObject { ["fields"] = scenario["fields"]!.DeepClone() })
                     : Error(404, "scenario_not_found", "Сценарий не найден.");
-        });
-
-        app.MapPost("/api/v1/files/", async (HttpRequest request) =>
-        {
-            if (!request.HasFormContentType || (await request.ReadFormAsync()).Files["file"] is not { } file)
-                return Error(422, "file_required", "Файл не передан.", "file");
-            using var data = new MemoryStream();
-            await file.CopyToAsync(data);
-            var id = StubState.NewId();
-            lock (state.Gate)
-                stand.Files[id] = (file.FileName, data.ToArray());
-            return Results.Json(new JsonObject { ["id"] = id, ["filename"] = file.FileName });
         });
     }
 
@@ -631,7 +614,6 @@ public sealed class AgentsStand
     }
 
     public Dictionary<string, Entry> Agents { get; } = [];
-    public Dictionary<string, (string Name, byte[] Data)> Files { get; } = [];
     public List<JsonObject> Models { get; } = [];
     public List<JsonObject> Projects { get; } = [];
     public List<JsonObject> Toolsets { get; } = [];
