@@ -108,9 +108,14 @@ public sealed class ScreenJobTests
         var shot = await desk.DataAsync("screen_command", new() { ["app"] = "notepad.exe", ["name"] = "screenshot",
             ["params"] = new JsonObject { ["windows"] = desk.Notepad } });
         Assert.Contains("В чат снимок не загрузился", shot["output"]!.GetValue<string>());
+        // Uploaded into the chat the way the app wires it: through the files service of the signed-in client.
+        await using var server = await Zenvivia.Tests.Chat.ChatSession.StartAsync();
+        var uploads = new Zenvivia.Core.Chat.FilesService(server.Api);
+        desk.Outbox.SetUpload(async (name, png, cancellation) => (await uploads.UploadAsync(name, "image/png", png, cancellation)).Id);
         await Task.Delay(5);
-        await desk.DataAsync("screen_command", new() { ["app"] = "notepad.exe", ["name"] = "screenshot",
+        var uploaded = await desk.DataAsync("screen_command", new() { ["app"] = "notepad.exe", ["name"] = "screenshot",
             ["params"] = new JsonObject { ["windows"] = desk.Notepad } });
+        Assert.Matches(@"\[Снимок экрана\]\(/api/v1/files/[\w-]+/content/zenvivia-screenshot-[\d-]+\.png\)", uploaded["output"]!.GetValue<string>());
         var files = Directory.GetFiles(desk.Folder, "*.png").Select(Path.GetFileName).ToList();
         Assert.Equal(2, files.Count);
 
