@@ -15,7 +15,7 @@ public partial class ScreenSettingsView
     /// Строка кандидата на захват: иконка окна, название и причина; кнопка «Добавить», если добавить можно,
     /// иначе — замок.
     /// </summary>
-    internal static readonly FuncDataTemplate<ScreenCandidateRowModel> CandidateRowTemplate =
+    public static readonly FuncDataTemplate<ScreenCandidateRowModel> CandidateRowTemplate =
         new((_, _) => BuildCandidateRow());
 
     /// <summary>
@@ -44,7 +44,7 @@ public partial class ScreenSettingsView
         add.Classes.Add("secondary");
         add.Bind(Visual.IsVisibleProperty, new Binding("Candidate.CanAdd"));
         add.Bind(Button.CommandProperty, new Binding("AddCommand"));
-        add.Bind(AutomationProperties.NameProperty, new Binding("AddAutomationName"));
+        add.Bind(AutomationProperties.NameProperty, new Binding("AddHelp"));
         dock.Children.Add(add);
 
         // Замок вместо кнопки, когда добавить нельзя.
@@ -56,10 +56,10 @@ public partial class ScreenSettingsView
             VerticalAlignment = VerticalAlignment.Center,
         };
         // Docked right after the button, so it sits to the button's left. Only one should show,
-        // since CanAdd and CannotAdd are expected to be opposites.
+        // since CanAdd and IsClosed are opposites.
         DockPanel.SetDock(locked, Dock.Right);
         BindResource(locked, Icon.ForegroundProperty, "Nk.TextTertiary");
-        locked.Bind(Visual.IsVisibleProperty, new Binding("Candidate.CannotAdd"));
+        locked.Bind(Visual.IsVisibleProperty, new Binding("Candidate.IsClosed"));
         // The lock has no text, so screen readers get this fixed name.
         AutomationProperties.SetName(locked, "Добавить нельзя");
         dock.Children.Add(locked);
@@ -71,7 +71,7 @@ public partial class ScreenSettingsView
             VerticalAlignment = VerticalAlignment.Center,
         };
         // Both icons overlap in one Panel and the visible one is chosen by binding. If CanAdd and
-        // CannotAdd were ever both true, both would draw on top of each other.
+        // IsClosed were ever both true, both would draw on top of each other.
         DockPanel.SetDock(iconPanel, Dock.Left);
         var activeIcon = new Icon { Kind = IconKind.Window, Size = 17 };
         BindResource(activeIcon, Icon.ForegroundProperty, "Nk.TextSecondary");
@@ -79,7 +79,7 @@ public partial class ScreenSettingsView
         iconPanel.Children.Add(activeIcon);
         var mutedIcon = new Icon { Kind = IconKind.Window, Size = 17 };
         BindResource(mutedIcon, Icon.ForegroundProperty, "Nk.TextTertiary");
-        mutedIcon.Bind(Visual.IsVisibleProperty, new Binding("Candidate.CannotAdd"));
+        mutedIcon.Bind(Visual.IsVisibleProperty, new Binding("Candidate.IsClosed"));
         iconPanel.Children.Add(mutedIcon);
         dock.Children.Add(iconPanel);
 
@@ -92,15 +92,15 @@ public partial class ScreenSettingsView
         var titlePanel = new Panel();
         var strongTitle = new TextBlock { TextTrimming = TextTrimming.CharacterEllipsis };
         strongTitle.Classes.Add("labelStrong");
-        strongTitle.Bind(TextBlock.TextProperty, new Binding("Candidate.Title"));
+        strongTitle.Bind(TextBlock.TextProperty, new Binding("Candidate.Name"));
         BindResource(strongTitle, TextBlock.ForegroundProperty, "Nk.TextStrong");
         strongTitle.Bind(Visual.IsVisibleProperty, new Binding("Candidate.CanAdd"));
         titlePanel.Children.Add(strongTitle);
         var mutedTitle = new TextBlock { TextTrimming = TextTrimming.CharacterEllipsis };
         mutedTitle.Classes.Add("label");
-        mutedTitle.Bind(TextBlock.TextProperty, new Binding("Candidate.Title"));
+        mutedTitle.Bind(TextBlock.TextProperty, new Binding("Candidate.Name"));
         BindResource(mutedTitle, TextBlock.ForegroundProperty, "Nk.TextTertiary");
-        mutedTitle.Bind(Visual.IsVisibleProperty, new Binding("Candidate.CannotAdd"));
+        mutedTitle.Bind(Visual.IsVisibleProperty, new Binding("Candidate.IsClosed"));
         titlePanel.Children.Add(mutedTitle);
         texts.Children.Add(titlePanel);
 
@@ -108,8 +108,8 @@ public partial class ScreenSettingsView
         var reason = new TextBlock { TextWrapping = TextWrapping.Wrap };
         reason.Classes.Add("caption");
         reason.Classes.Add("tertiary");
-        reason.Bind(TextBlock.TextProperty, new Binding("Candidate.Reason"));
-        reason.Bind(Visual.IsVisibleProperty, new Binding("Candidate.CannotAdd"));
+        reason.Bind(TextBlock.TextProperty, new Binding("Candidate.Remark"));
+        reason.Bind(Visual.IsVisibleProperty, new Binding("Candidate.IsClosed"));
         texts.Children.Add(reason);
         // Texts must be the last child, because DockPanel's last child fills whatever the docked
         // items leave. The add button and lock, both docked right before it, keep their width

@@ -18,7 +18,7 @@ public partial class ScreenSettingsView : UserControl
         InitializeComponent();
     }
 
-    private void OnMenuRowClick(object? sender, RoutedEventArgs e)
+    private static void OnMenuRowClick(object? sender, RoutedEventArgs e)
     {
         // Only Button senders are handled; any other sender returns without touching the event.
         if (sender is not Button row) return;

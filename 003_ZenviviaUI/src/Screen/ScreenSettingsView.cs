@@ -12,17 +12,20 @@ namespace Zenvivia.UI.Screen;
 
 public partial class ScreenSettingsView : UserControl
 {
-  private IDataTemplate CreateLevelOptionTemplate()
+  /// <summary>A level menu row: the level's title with a check on the chosen one.</summary>
+  public static readonly IDataTemplate LevelOptionTemplate = CreateLevelOptionTemplate();
+
+  private static IDataTemplate CreateLevelOptionTemplate()
   {
     return new FuncDataTemplate<ScreenLevelOption>((option, _) =>
     {
       Button button = new Button();
       button.Classes.Add("ghost");
       button.Classes.Add("menuRow");
-      button.Bind(Button.CommandProperty, new Binding("Command"));
+      button.Bind(Button.CommandProperty, new Binding("ChooseCommand"));
       button.Click += OnMenuRowClick;
       // The content is a panel rather than text, so the accessible name has to be set explicitly.
-      button.Bind(AutomationProperties.NameProperty, new Binding("Label"));
+      button.Bind(AutomationProperties.NameProperty, new Binding("Title"));
 
       DockPanel panel = new DockPanel();
       button.Content = panel;
@@ -42,7 +45,7 @@ public partial class ScreenSettingsView : UserControl
       TextBlock label = new TextBlock();
       panel.Children.Add(label);
       label.Classes.Add("label");
-      label.Bind(TextBlock.TextProperty, new Binding("Label"));
+      label.Bind(TextBlock.TextProperty, new Binding("Title"));
       label.VerticalAlignment = VerticalAlignment.Center;
 
       return button;
