@@ -119,7 +119,8 @@ public static class ChatEndpoints
             }
         });
 
-        // The agents' own area serves these when it is there; these answers stand in otherwise.
+        // The agents' own area serves these when it is there (so do other areas for files below);
+        // these answers stand in otherwise.
         app.MapGet("/api/models", () => Results.Json(new JsonObject
         {
             ["data"] = new JsonArray(
@@ -268,9 +269,9 @@ public static class ChatEndpoints
             });
         }).WithOrder(1);
 
-        app.MapGet("/api/v1/files/{id}/content", (string id) => FileResult(state, chat, id));
-        app.MapGet("/api/v1/files/{id}/content/{name}", (string id) => FileResult(state, chat, id));
-        app.MapGet("/api/v1/files/{id}/thumbnail", (string id) => FileResult(state, chat, id));
+        app.MapGet("/api/v1/files/{id}/content", (string id) => FileResult(state, chat, id)).WithOrder(1);
+        app.MapGet("/api/v1/files/{id}/content/{name}", (string id) => FileResult(state, chat, id)).WithOrder(1);
+        app.MapGet("/api/v1/files/{id}/thumbnail", (string id) => FileResult(state, chat, id)).WithOrder(1);
 
         // A prediction is known once a reply has named it; it settles on the first poll after its time.
         app.MapGet("/api/v1/videos/predictions/{id}/status", (string id) =>

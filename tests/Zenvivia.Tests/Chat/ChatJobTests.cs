@@ -3,6 +3,8 @@ using Xunit;
 using Zenvivia.Core;
 using Zenvivia.Core.Chat;
 using Zenvivia.StubServer;
+using Zenvivia.UI.App;
+using Zenvivia.UI.Voice;
 
 namespace Zenvivia.Tests.Chat;
 
@@ -10,12 +12,14 @@ namespace Zenvivia.Tests.Chat;
 public sealed class ChatJobTests : IAsyncLifetime
 {
     private ChatSession session = null!;
+    private ChatStack stack = null!;
     private ChatLibraryServices services = null!;
 
     public async ValueTask InitializeAsync()
     {
         session = await ChatSession.StartAsync();
-        services = ChatLibraryServices.Over(session.Api);
+        stack = ChatStack.Over(session.Api);
+        services = stack.Library;
     }
 
     public async ValueTask DisposeAsync() => await session.DisposeAsync();
@@ -23,7 +27,7 @@ public sealed class ChatJobTests : IAsyncLifetime
     private ChatStand Stand => session.Stub.State.Chat;
 
     private ConversationModel Conversation(string chatId, bool isNew = false, bool needsTitle = false) =>
-        new(chatId, services.Chats, new TurnService(session.Api), new SendContext(), isNew, needsTitle);
+        new(chatId, stack.Chats, stack.Turns, new SendContext(), isNew, needsTitle);
 
     private static Task Settled(ConversationModel model) => ChatSession.Until(() => model.Phase == ConversationPhase.Idle && model.Messages.Count > 0);
 
@@ -124,7 +128,7 @@ public sealed class ChatJobTests : IAsyncLifetime
     [Fact]
     public async Task AnAttachedFileIsUploadedAndSentWithTheMessage()
     {
-        var file = await new FilesService(session.Api).UploadAsync("notes.txt", "text/plain", "заметки"u8.ToArray());
+        var file = await stack.Files.UploadAsync("notes.txt", "text/plain", "заметки"u8.ToArray());
         using var model = Conversation("files", isNew: true);
         await model.LoadAsync();
         model.Send("Посмотри файл", [file]);
@@ -133,17 +137,16 @@ public sealed class ChatJobTests : IAsyncLifetime
         using var reopened = Conversation("files");
         await reopened.LoadAsync();
         Assert.Equal("notes.txt", reopened.Messages[0].Attachments.Single().Name);
-        Assert.Equal("заметки"u8.ToArray(), await new FilesService(session.Api).ContentAsync(file.Id));
+        Assert.Equal("заметки"u8.ToArray(), await stack.Files.ContentAsync(file.Id));
     }
 
     [Fact]
     public async Task AGeneratedVideoIsPolledUntilReadyAndAForgottenOneReadsAsExpired()
     {
         lock (session.Stub.State.Gate) Stand.Predictions["p1"] = "f1";
-        var media = new MediaService(session.Api);
-        var ready = await media.VideoStatusAsync("p1");
+        var ready = await stack.Media.VideoStatusAsync("p1");
         Assert.Equal((MediaStatus.Succeeded, "f1"), (ready.Status, ready.FileId));
-        var gone = await media.VideoStatusAsync("p2");
+        var gone = await stack.Media.VideoStatusAsync("p2");
         Assert.Equal((MediaStatus.Failed, MediaFailureClass.Expired), (gone.Status, gone.FailureClass));
     }
 
@@ -151,14 +154,16 @@ public sealed class ChatJobTests : IAsyncLifetime
     public async Task TheChosenModelIsRememberedForTheNextStart()
     {
         var store = new MemoryModelPreference();
+        string chosen;
         using (var library = new ChatLibraryModel(services, store))
         {
             await library.LoadAsync();
-            library.RememberModel("stand-in-chat");
+            chosen = library.ChatModels.First(model => !model.IsAuto).Id;
+            library.RememberModel(chosen);
         }
         using var next = new ChatLibraryModel(services, store);
         await next.LoadAsync();
-        Assert.Equal("stand-in-chat", next.DefaultModelId);
+        Assert.Equal(chosen, next.DefaultModelId);
     }
 
     [Fact]
@@ -172,43 +177,48 @@ public sealed class ChatJobTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task AChatStartedWithAnAgentIsListedAmongTheAgentsChats()
+    public async Task AChatStartedWithAnAgentIsListedWithItsAgent()
     {
         using var library = new ChatLibraryModel(services);
         var chat = await library.NewAgentChatAsync("agent-1");
-        Assert.Equal("agent-1", chat.AgentId);
-        Assert.Equal([chat.Id], (await library.ChatsOfAgentAsync("agent-1")).Select(found => found.Id));
+        await library.LoadAsync();
+        Assert.Equal("agent-1", library.Chats.Single(listed => listed.Id == chat.Id).AgentId);
     }
 
     [Fact]
-    public async Task DictationStreamsAudioAndEndsWithTheFinalTranscription()
+    public async Task DictationStreamsAudioAndSendsTheFinalTranscription()
     {
         var audio = new ScriptedVoiceAudio();
-        var model = new DictationModel(new DictationService(session.Api, session.Auth), audio.Dictation());
-        await model.StartAsync();
-        await ChatSession.Until(() => model.IsRecording && audio.DictationMicrophone.IsOpen);
+        var sent = new List<string>();
+        using var voice = VoiceStack.Over(session.Api, session.Auth, audio, session.Responder).Compose(sent.Add, () => true, () => "chat", () => { });
+        await voice.StartDictationAsync();
+        await ChatSession.Until(() => voice.Dictation.IsRecording && audio.DictationMicrophone.IsOpen);
         audio.DictationMicrophone.Feed(0.5, 0.3f);
         await Task.Delay(200);
-        var text = await model.StopAsync();
-        Assert.Equal("Услышано 500 мс речи", text);
+        await voice.FinishDictationAsync();
+        Assert.Equal(["Услышано 500 мс речи"], sent);
     }
 
     [Fact]
     public async Task VoiceModeGreetsRepliesAloudAndAnswersTheCapabilityQuestionLocally()
     {
-        var audio = new ScriptedVoiceAudio().Conversation();
-        var model = new VoiceModeModel(new VoiceModeService(session.Api, session.Responder), audio.Microphone, audio.Player);
-        var player = (ScriptedSpeechPlayer)audio.Player;
-        model.Start();
+        var audio = new ScriptedVoiceAudio();
+        using var voice = VoiceStack.Over(session.Api, session.Auth, audio, session.Responder).Compose(_ => { }, () => true, () => "", () => { });
+        voice.OpenVoiceMode();
+        var model = voice.VoiceMode!.Model;
+        var player = audio.Player;
         await ChatSession.Until(() => model.Reply == "Здравствуйте! Я слушаю." && model.Phase != VoicePhase.Connecting);
 
+        await ChatSession.Until(() => model.Phase == VoicePhase.Speaking);
+        var spoken = player.Played.Count;
         model.Send("Привет");
         await ChatSession.Until(() => model.Reply == "Вы сказали: «Привет».");
-        await ChatSession.Until(() => player.Played.Count >= 3);
+        await ChatSession.Until(() => player.Played.Count > spoken);
 
         model.Send("Что ты умеешь?");
         await ChatSession.Until(() => model.Reply.StartsWith("Я голосовой помощник стенда"));
-        model.Stop();
+        voice.CloseVoiceMode();
+        Assert.Equal(VoicePhase.Idle, model.Phase);
         lock (session.Stub.State.Gate) Assert.Equal(["Привет", "Что ты умеешь?"], Stand.VoiceTurns);
     }
 
