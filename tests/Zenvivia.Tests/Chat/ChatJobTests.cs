@@ -1,3 +1,4 @@
+using System.Net.Http;
 using System.Text.Json.Nodes;
 using Xunit;
 using Zenvivia.Core;
@@ -177,12 +178,14 @@ public sealed class ChatJobTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task AChatStartedWithAnAgentIsListedWithItsAgent()
+    public async Task AChatStartedWithAnAgentIsListedAmongTheAgentsChats()
     {
         using var library = new ChatLibraryModel(services);
-        var chat = await library.NewAgentChatAsync("agent-1");
-        await library.LoadAsync();
-        Assert.Equal("agent-1", library.Chats.Single(listed => listed.Id == chat.Id).AgentId);
+        var agent = (string)(await session.Api.SendAsync(ApiRequest.Json(HttpMethod.Post, "/api/v1/agents",
+            new JsonObject { ["name"] = "Помощник", ["slug"] = "helper" })))!["id"]!;
+        var chat = await library.NewAgentChatAsync(agent);
+        Assert.Equal(agent, chat.AgentId);
+        Assert.Contains(chat.Id, (await library.ChatsOfAgentAsync(agent)).Select(found => found.Id));
     }
 
     [Fact]
