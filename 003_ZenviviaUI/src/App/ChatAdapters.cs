@@ -1,4 +1,5 @@
 using Zenvivia.Core.Chat;
+using Zenvivia.Core.ToolActions;
 using Zenvivia.UI.Chat;
 using Zenvivia.UI.Shell;
 
@@ -24,7 +25,7 @@ internal static class ChatAdapters
         // Only plain models are offered. Arena entries are excluded whether marked by id or by
         // owner.
         choices.AddRange(from model in models
-            where model.Kind == ChatModelKind.Model && model.Id != "arena-model" && model.OwnedBy != "arena"
+            where model.Kind == ChatModelKind.Chat && model.Id != "arena-model" && model.OwnedBy != "arena"
             select new ModelChoice(model.Id, DisplayName(model), PriceTier(model.PriceTier)));
         return choices;
     }
@@ -54,7 +55,7 @@ internal static class ChatAdapters
 
         var footnote = message.State.Kind switch
         {
-            MessageStateKind.Stopped => "Остановлено",
+            MessageStateKind.Cancelled => "Остановлено",
             MessageStateKind.Failed => message.State.Failure ?? "Не удалось получить ответ",
             _ => (string?)null
         };
@@ -167,16 +168,16 @@ internal static class ChatAdapters
 
     public static string MediaHint(MediaFailureClass? failure) => failure switch
     {
-        MediaFailureClass.Safety => "Запрос отклонён из-за содержания. Измените описание или выберите другую модель.",
-        MediaFailureClass.ModelMismatch => "Модель не смогла выполнить этот запрос. Выберите другую модель или измените описание.",
-        MediaFailureClass.ModelFailure => "Эта модель больше недоступна. Выберите другую модель.",
-        MediaFailureClass.NoCapacity => "Сервис генерации перегружен. Попробуйте через несколько минут или выберите другую модель.",
-        MediaFailureClass.ProviderFailure or MediaFailureClass.ProviderCancelled => "Сервис генерации вернул ошибку. Попробуйте ещё раз или выберите другую модель.",
-        MediaFailureClass.TimedOut => "Генерация заняла слишком много времени. Попробуйте ещё раз или выберите другую модель.",
-        MediaFailureClass.InputMissing => "Не удалось получить исходный файл. Приложите его заново и повторите запрос.",
+        MediaFailureClass.Moderation => "Запрос отклонён из-за содержания. Измените описание или выберите другую модель.",
+        MediaFailureClass.ModelRefused => "Модель не смогла выполнить этот запрос. Выберите другую модель или измените описание.",
+        MediaFailureClass.ModelUnavailable => "Эта модель больше недоступна. Выберите другую модель.",
+        MediaFailureClass.ProviderOverloaded => "Сервис генерации перегружен. Попробуйте через несколько минут или выберите другую модель.",
+        MediaFailureClass.ProviderInternal or MediaFailureClass.ProviderUnreadable => "Сервис генерации вернул ошибку. Попробуйте ещё раз или выберите другую модель.",
+        MediaFailureClass.Timeout => "Генерация заняла слишком много времени. Попробуйте ещё раз или выберите другую модель.",
+        MediaFailureClass.InputUnavailable => "Не удалось получить исходный файл. Приложите его заново и повторите запрос.",
         MediaFailureClass.StatusUnknown => "Не удалось узнать результат генерации. Загляните в чат позже.",
-        MediaFailureClass.Gone => "Результат больше недоступен. Запустите генерацию заново.",
-        MediaFailureClass.ResultMissing => "Генерация завершилась, но результат не удалось сохранить. Попробуйте ещё раз.",
+        MediaFailureClass.Expired => "Результат больше недоступен. Запустите генерацию заново.",
+        MediaFailureClass.ResultUnusable => "Генерация завершилась, но результат не удалось сохранить. Попробуйте ещё раз.",
         _ => "Попробуйте ещё раз или измените описание."
     };
 
@@ -198,7 +199,7 @@ internal static class ChatAdapters
 
         // Only model-choice pauses become model pickers. Every other pause kind is treated as a
         // request for a file.
-        if (media.Kind == MediaPauseKind.ModelChoice)
+        if (media.Kind == MediaPauseKind.MediaModelSelect)
         {
             var isVideo = MediaPauseContent.MediaType(media) == MediaKind.Video;
             return new PendingQuestion(media.InterruptId, media.Prompt ?? "", isVideo ? QuestionKind.VideoModel : QuestionKind.ImageModel, attach)
@@ -268,7 +269,7 @@ internal static class ChatAdapters
         var detail = action.Detail;
         // Failed counts as done here, so read, write, edit and search titles use past tense even
         // when the tool failed. Any other status uses the present tense.
-        var done = action.Status is ToolActionStatus.Succeeded or ToolActionStatus.Failed;
+        var done = action.Status is ToolActionStatus.Done or ToolActionStatus.Error;
         var path = detail?.Path;
         var fileName = path is { Length: > 0 } ? FileName(path) : null;
         var kind = ActionKind.Other;
@@ -352,16 +353,16 @@ internal static class ChatAdapters
                     kind = ActionKind.Connector;
                 break;
         }
-        // Any status other than queued, running, succeeded or failed is shown as denied.
+        // Any status other than pending, running, done or error is shown as denied.
         return new ActionSummary(action.Id, kind, title)
         {
             IsCode = isCode,
             Detail = summary,
             State = action.Status switch
             {
-                ToolActionStatus.Queued or ToolActionStatus.Running => ActionState.Running,
-                ToolActionStatus.Succeeded => ActionState.Done,
-                ToolActionStatus.Failed => ActionState.Failed,
+                ToolActionStatus.Pending or ToolActionStatus.Running => ActionState.Running,
+                ToolActionStatus.Done => ActionState.Done,
+                ToolActionStatus.Error => ActionState.Failed,
                 _ => ActionState.Denied
             }
         };
@@ -375,11 +376,11 @@ internal static class ChatAdapters
         var id = activity.Id;
         var kind = activity.Kind switch
         {
-            ActivityKind.RunningCommand => ActionKind.Command,
-            ActivityKind.ReadingText => ActionKind.Read,
-            ActivityKind.EditingText => ActionKind.Edit,
-            ActivityKind.Searching or ActivityKind.BrowsingWeb => ActionKind.Search,
-            ActivityKind.UsingConnector or ActivityKind.CallingModel or ActivityKind.CheckingDry => ActionKind.Connector,
+            ActivityKind.CommandRun => ActionKind.Command,
+            ActivityKind.FileRead => ActionKind.Read,
+            ActivityKind.FileWritten => ActionKind.Edit,
+            ActivityKind.WebSearch or ActivityKind.SourcesFound => ActionKind.Search,
+            ActivityKind.IntegrationUsed or ActivityKind.ToolCall or ActivityKind.ToolLoaded => ActionKind.Connector,
             _ => ActionKind.Other
         };
         return new ActionSummary(id, kind, activity.Title)
@@ -387,9 +388,9 @@ internal static class ChatAdapters
             Detail = activity.Description,
             State = activity.Status switch
             {
-                ActivityStatus.Started or ActivityStatus.Running => ActionState.Running,
-                ActivityStatus.Completed => ActionState.Done,
-                ActivityStatus.Failed => ActionState.Failed,
+                ActivityStatus.Pending or ActivityStatus.Running => ActionState.Running,
+                ActivityStatus.Done => ActionState.Done,
+                ActivityStatus.Error => ActionState.Failed,
                 ActivityStatus.Cancelled => ActionState.Denied,
                 _ => ActionState.WaitingForApproval
             }
@@ -426,8 +427,8 @@ internal static class ChatAdapters
 
     static string Phrase(ToolActionStatus status, string running, string done, string failed) => status switch
     {
-        ToolActionStatus.Queued or ToolActionStatus.Running => running,
-        ToolActionStatus.Succeeded => done,
+        ToolActionStatus.Pending or ToolActionStatus.Running => running,
+        ToolActionStatus.Done => done,
         _ => failed
     };
 
