@@ -250,7 +250,7 @@ public sealed partial class ChatController : IDisposable
         LeaveAgent();
         work?.NewChatStarted();
         var context = library.DefaultContext() with { ProjectId = projectId, WorkspaceId = workspaceId };
-        Attach(new ConversationModel(library.NewChatId(), stack.Chats, stack.Turns, context, true));
+        Attach(new ConversationModel(library.NewChatId(), stack.Chats, stack.Turns, context, isNew: true, needsTitle: true));
         shell.FocusComposer();
     }
 
@@ -946,7 +946,7 @@ public sealed partial class ChatController : IDisposable
         pendingAgentId = null;
         selectedChatId = created.Id;
         var model = new ConversationModel(
-            created.Id, stack.Chats, stack.Turns, library.DefaultContext(created), onChatCreated: true);
+            created.Id, stack.Chats, stack.Turns, library.DefaultContext(created), isNew: true, needsTitle: true);
         Attach(model);
         work?.ScreenChatCreated?.Invoke(agentId, created.Id);
         if (isDictated)
@@ -969,6 +969,17 @@ public sealed partial class ChatController : IDisposable
         SyncTurnMarks(open);
         open.Answer(option, null);
     }
+
+    /// <summary>
+    /// Медиа открытого разговора: файлы из общей галереи, статус видео с сервера и повтор,
+    /// привязанный к этому разговору.
+    /// </summary>
+    private MediaBridge MediaBridgeFor(ConversationModel open) =>
+        new((fileId, contentType) => stack.MediaLibrary.Content(fileId, contentType), stack.Media.VideoStatusAsync)
+        {
+            Retry = (messageId, failedModelId) =>
+                new MediaCommand($"{messageId}:{failedModelId}", () => RetryMedia(open, messageId, failedModelId)),
+        };
 
     /// <summary>
     /// Повтор неудавшегося медиа: если окно уже показывает другой разговор, повтор не запускается.
