@@ -1,3 +1,5 @@
+using System.Runtime.InteropServices;
+
 namespace Zenvivia.Core.Local;
 
 /// <summary>What one directory entry is, read without following a link.</summary>
@@ -7,7 +9,7 @@ internal readonly record struct EntryStatus(bool IsDirectory, bool IsRegularFile
 /// An open directory that works with its entries by name and never follows a link: an entry that is a
 /// link is reported as one, and opening it as a file or a directory fails with <see cref="FileFault.Link"/>.
 /// </summary>
-internal sealed class Descriptor
+internal sealed partial class Descriptor
 {
     private readonly string path;
 
@@ -33,7 +35,7 @@ internal sealed class Descriptor
         }
         if (info.LinkTarget is not null) return new EntryStatus(false, false, true, 0);
         var isDirectory = info.Attributes.HasFlag(FileAttributes.Directory);
-        var isRegular = !isDirectory && !info.Attributes.HasFlag(FileAttributes.Device) && IsPlainFile(absolutePath);
+        var isRegular = !isDirectory && IsPlainFile(absolutePath);
         return new EntryStatus(isDirectory, isRegular, false, info is FileInfo file && !isDirectory ? file.Length : 0);
     });
 
@@ -94,22 +96,27 @@ internal sealed class Descriptor
         return Path.Combine(path, name);
     }
 
-    private static bool IsPlainFile(string path) =>
-        OperatingSystem.IsWindows() || (File.GetUnixFileMode(path) is var _ && !IsSpecial(path));
-
-    /// <summary>FIFOs, sockets and devices: .NET shows them as files, their type bits tell them apart.</summary>
-    private static bool IsSpecial(string path)
+    /// <summary>
+    /// FIFOs, sockets and devices show in .NET as files; their type bits (lstat's st_mode) tell them
+    /// apart, so that nothing ever opens a FIFO and waits on it. Where the layout of lstat is not known
+    /// here, a file counts as regular.
+    /// </summary>
+    private static unsafe bool IsPlainFile(string path)
     {
-        try
-        {
-            var info = new FileInfo(path);
-            return info.Exists && (info.Attributes.HasFlag(FileAttributes.Device) || (info.Length == 0 && !File.Exists(path)));
-        }
-        catch (Exception error) when (FileFaultException.IsFileSystem(error))
-        {
-            return true;
-        }
+        if (OperatingSystem.IsWindows()) return true;
+        var offset = OperatingSystem.IsMacOS() ? 4
+            : RuntimeInformation.ProcessArchitecture == Architecture.X64 ? 24
+            : RuntimeInformation.ProcessArchitecture == Architecture.Arm64 ? 16
+            : -1;
+        if (offset < 0) return true;
+        var buffer = stackalloc byte[256];
+        if (lstat(path, buffer) != 0) throw new FileFaultException(FileFault.NotFound, "нет такого файла или каталога");
+        var mode = OperatingSystem.IsMacOS() ? *(ushort*)(buffer + offset) : *(uint*)(buffer + offset);
+        return (mode & 0xF000) == 0x8000;
     }
+
+    [LibraryImport("libc", StringMarshalling = StringMarshalling.Utf8, SetLastError = true)]
+    private static unsafe partial int lstat(string path, byte* buffer);
 
     private static T Guard<T>(Func<T> work)
     {

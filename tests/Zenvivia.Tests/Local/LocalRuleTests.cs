@@ -35,6 +35,11 @@ public sealed class LocalRuleTests : IDisposable
         // Traversal itself never follows a link, even one that stays inside.
         Assert.Equal(ActionErrorCode.PathInvalid, Refusal(() => workspace.OpenDirectory(["in"])));
         Assert.Equal(ActionErrorCode.NotFound, Refusal(() => workspace.OpenDirectory(["missing"])));
+        // A FIFO is no regular file: it is never opened, so reading it cannot hang.
+        System.Diagnostics.Process.Start("mkfifo", Path.Combine(Folder, "pipe"))!.WaitForExit();
+        Assert.Equal(ActionErrorCode.NotFound, Refusal(() => FileActions.Load(workspace, workspace.Resolve("pipe"))));
+        File.WriteAllText(Path.Combine(Folder, "plain.txt"), "x");
+        Assert.Equal(1, FileActions.Load(workspace, workspace.Resolve("plain.txt")).Size);
     }
 
     [Fact]
