@@ -371,6 +371,11 @@ public sealed class LocalEnvironment : IAsyncDisposable
             {
                 (data, entry) = await ScreenAsync(call, arguments, entry).ConfigureAwait(false);
             }
+            else if (call.Action == "capacity" && call.WorkspaceId == DefaultFolder.WorkspaceId)
+            {
+                // The device's own report needs no folder; without one the network reads as open.
+                data = executor.Capacity(null);
+            }
             else
             {
                 var folder = FolderFor(call);

@@ -93,6 +93,18 @@ public sealed class LocalWorkTests
     }
 
     [Fact]
+    public async Task TheDeviceReportsWhatItIsAndHowMuchItsFolderHolds()
+    {
+        await using var session = await LocalSession.StartAsync();
+        var capacity = System.Text.Json.Nodes.JsonNode.Parse((await session.RunAsync("capacity"))!)!;
+        Assert.Equal(("device", "linux", "none"), ((string?)capacity["kind"], (string?)capacity["platform"], (string?)capacity["sandbox"]));
+        var folder = await session.Engine.AddFolderAsync(session.Folder);
+        File.WriteAllBytes(Path.Combine(session.Folder, "data.bin"), new byte[5000]);
+        var usage = System.Text.Json.Nodes.JsonNode.Parse((await session.RunAsync("usage", folder.WorkspaceId))!)!;
+        Assert.True((long)usage["disk_bytes"]! >= 5000);
+    }
+
+    [Fact]
     public async Task OrdinaryChatsUseTheDefaultFolderOnlyWhileCommandsAreOn()
     {
         await using var session = await LocalSession.StartAsync();
