@@ -516,7 +516,7 @@ public static partial class AgentsEndpoints
 
     private static void MapDirectory(WebApplication app, StubState state, AgentsStand stand)
     {
-        app.MapGet("/api/v1/projects", () => Listed(state, stand.Projects));
+        // GET /api/v1/projects (the project picker) is served by the projects area (Projects.cs).
         app.MapGet("/api/v1/service-accounts", () => Listed(state, stand.ServiceAccounts));
 
         app.MapGet("/api/v1/workflow/scenarios/{sid}/versions", (string sid) =>

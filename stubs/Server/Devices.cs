@@ -227,29 +227,8 @@ public static class DeviceEndpoints
             await ServeAsync(state, device, new DeviceSocket(webSocket));
         });
 
-        // Minimal workspaces for work folders; if the projects area serves these routes too, the lead keeps one.
-        app.MapPost("/api/v1/neurocode/workspaces", async (HttpContext context) =>
-        {
-            var body = await JsonNode.ParseAsync(context.Request.Body) as JsonObject;
-            var name = body?["name"]?.GetValue<string>();
-            if (string.IsNullOrWhiteSpace(name))
-                return Results.Json(new { detail = "name is required" }, statusCode: 422);
-            var workspace = new JsonObject
-            {
-                ["id"] = StubState.NewId(), ["name"] = name, ["runner_id"] = body?["runner_id"]?.GetValue<string>(),
-                ["user_id"] = AuthEndpoints.UserOf(context),
-            };
-            lock (state.Gate) state.Devices.Workspaces[workspace["id"]!.GetValue<string>()] = workspace;
-            return Results.Json(workspace, statusCode: 201);
-        });
-
-        app.MapDelete("/api/v1/neurocode/workspaces/{id}", (string id) =>
-        {
-            lock (state.Gate)
-                return state.Devices.Workspaces.Remove(id)
-                    ? Results.NoContent()
-                    : Results.Json(new { detail = "Workspace not found" }, statusCode: 404);
-        });
+        // Workspaces for work folders (POST/DELETE /api/v1/neurocode/workspaces) are served by the projects area
+        // (Projects.cs), which takes this device's runner id.
     }
 
     /// <summary>Challenge, signed hello, ready; then pings, reports and call answers until the socket closes.</summary>

@@ -26,6 +26,7 @@ public static class StubServer
         TranscriberEndpoints.Map(app, state);
         CustomizationEndpoints.Map(app, state);
         AgentsEndpoints.Map(app, state);
+        ProjectsEndpoints.Map(app, state);
         return app;
     }
 }

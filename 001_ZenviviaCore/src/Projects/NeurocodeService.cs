@@ -185,7 +185,7 @@ public sealed class NeurocodeService : INeurocodeApi
         => ProjectService.List(await Send(
             Slow(ApiRequest.Get(WorkspacePath(workspaceId, "/services")), Timeouts.Services), cancellation));
 
-    public async Task<IReadOnlyList<ProjectService>> StartServicesAsync(string workspaceId, string composeFile,
+    public async Task<IReadOnlyList<ProjectService>> StartServicesAsync(string workspaceId, string? composeFile,
         CancellationToken cancellation = default)
     {
         // "build" is always sent as true. Together with the 960-second limit, this gives each
@@ -203,7 +203,7 @@ public sealed class NeurocodeService : INeurocodeApi
                 Timeouts.StopServices),
             cancellation);
 
-    public async Task<string> ServiceLogsAsync(string workspaceId, string service, int tail,
+    public async Task<string> ServiceLogsAsync(string workspaceId, string? service, int tail,
         CancellationToken cancellation = default)
     {
         // tail is always sent. service is added only when it is non-empty, so null or "" leaves

@@ -86,14 +86,14 @@ public sealed record ProjectSettingsDraft
       {
          Name = Name.Trim() != project.Name ? Name.Trim() : null,
          Description = Description.Trim() != project.Description ? Description.Trim() : null,
-         Instructions = Instructions.Trim() != project.Instructions ? Instructions.Trim() : null
+         Instructions = Instructions.Trim() != project.Instructions ? Instructions.Trim() : null,
+         UsesMemory = UsesMemory != project.UsesMemory ? UsesMemory : null,
+         // KnowledgeIds also counts as changed when the counts differ, even if the sets match, so
+         // ["a","a"] against stored ["a"] is sent.
+         KnowledgeIds = !ResourceSelection.SameSet(KnowledgeIds, project.KnowledgeIds)
+                        || KnowledgeIds.Count != project.KnowledgeIds.Count ? KnowledgeIds : null,
+         WebSearch = WebSearch != project.WebSearch ? WebSearch : null
       };
-      patch.UsesMemory = UsesMemory != project.UsesMemory ? UsesMemory : null;
-      // KnowledgeIds also counts as changed when the counts differ, even if the sets match, so
-      // ["a","a"] against stored ["a"] is sent.
-      patch.KnowledgeIds = !ResourceSelection.SameSet(KnowledgeIds, project.KnowledgeIds)
-                           || KnowledgeIds.Count != project.KnowledgeIds.Count ? KnowledgeIds : null;
-      patch.WebSearch = WebSearch != project.WebSearch ? WebSearch : null;
       return patch;
    }
 }

@@ -54,7 +54,7 @@ public sealed record RunnerDraft
         Name: Name.Trim(),
         BaseUrl: BaseUrl.Trim(),
         Token: Token.Trim(),
-        Certificate: Certificate.Trim());
+        TlsCertificate: Certificate.Trim());
 
     /// <summary>
     /// An empty Token, or a BaseUrl without http or https, puts placeholders in the command.

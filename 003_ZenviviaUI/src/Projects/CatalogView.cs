@@ -211,7 +211,7 @@ internal static class CatalogView
 
         if (ProjectAccess.CanDelete(entry.AccessLevel))
             actions.Add(new MenuAction("Удалить проект", "trash", () => model.PresentDelete(entry),
-                Destructive: true, Disabled: entry.IsBusy));
+                IsDestructive: true, IsDisabled: entry.IsBusy));
 
         return actions;
     }

@@ -157,7 +157,7 @@ public sealed class DemoBackend : IProjectsApi, IProjectFilesApi, IProjectChatsA
 
     public Task<AccessCandidates> AccessCandidatesAsync(
         string projectId, CancellationToken cancellation = default) =>
-        Respond(Candidates, new AccessCandidates(), cancellation);
+        Respond(Candidates, new AccessCandidates { Users = [], Companies = [] }, cancellation);
 
     public Task<IReadOnlyList<AccessGrant>> GrantAsync(
         string projectId, AccessChange change, CancellationToken cancellation = default) =>
@@ -387,7 +387,7 @@ public sealed class DemoBackend : IProjectsApi, IProjectFilesApi, IProjectChatsA
             {
                 Files = Files.Take(2).ToList(),
                 Knowledge = Array.Empty<ProjectKnowledge>(),
-                AccessLevel = ProjectAccessLevel.Read,
+                AccessLevel = ProjectAccessLevel.Reader,
                 Owner = Owner
             };
         return new ProjectDetail(project);
@@ -461,7 +461,7 @@ public sealed class DemoBackend : IProjectsApi, IProjectFilesApi, IProjectChatsA
     {
         new ProjectSummary(Contracts) { ChatCount = 12, FileCount = 3 },
         new ProjectSummary(Site) { ChatCount = 7, FileCount = 0 },
-        new ProjectSummary(Analytics) { ChatCount = 4, FileCount = 2, AccessLevel = ProjectAccessLevel.Read, Owner = Owner }
+        new ProjectSummary(Analytics) { ChatCount = 4, FileCount = 2, AccessLevel = ProjectAccessLevel.Reader, Owner = Owner }
     };
 
     public static IReadOnlyList<ProjectFile> Files { get; } = new[]
@@ -478,7 +478,7 @@ public sealed class DemoBackend : IProjectsApi, IProjectFilesApi, IProjectChatsA
 
     public static IReadOnlyList<KnowledgeCollection> Collections { get; } = new[]
     {
-        new KnowledgeCollection("kb-legal", "Юридический отдел") { IsPublic = true },
+        new KnowledgeCollection("kb-legal", "Юридический отдел", IsFolder: true),
         new KnowledgeCollection("kb-templates", "Шаблоны договоров", ParentId: "kb-legal"),
         new KnowledgeCollection("kb-regulations", "Регламенты закупок", ParentId: "kb-legal"),
         new KnowledgeCollection("kb-faq", "Ответы поддержки")
@@ -885,8 +885,8 @@ public sealed class DemoBackend : IProjectsApi, IProjectFilesApi, IProjectChatsA
     /// </summary>
     public static IReadOnlyList<AccessGrant> Grants { get; } = new[]
     {
-        new AccessGrant(AccessSubjectType.User, "u-ivan", "Иван Соколов", AccessGrantLevel.Write),
-        new AccessGrant(AccessSubjectType.Company, "t-legal", "Юридический отдел", AccessGrantLevel.Read)
+        new AccessGrant(AccessSubjectType.User, "u-ivan", "Иван Соколов", AccessGrantLevel.Editor),
+        new AccessGrant(AccessSubjectType.Company, "t-legal", "Юридический отдел", AccessGrantLevel.Reader)
     };
 
     public static AccessCandidates Candidates { get; } = new()

@@ -62,7 +62,7 @@ public abstract record Destination
     public sealed record Services : Destination;
 
     /// <summary>A single managed service within its group.</summary>
-    public sealed record Service(Core.Projects.ServiceGroup Group, string ServiceName) : Destination;
+    public sealed record Service(Core.Projects.ServiceGroup Group, string? ServiceName) : Destination;
 
     /// <summary>A project opened on one of its tabs.</summary>
     public sealed record Project(string Id, ProjectTab Tab = ProjectTab.Chats) : Destination;

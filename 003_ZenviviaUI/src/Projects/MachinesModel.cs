@@ -179,7 +179,7 @@ public sealed class MachinesModel : ProjectsObservable
         }
         catch (Exception e) when (e is not OperationCanceledException)
         {
-            Hub.Show(new Notice(ProjectsFailures.FailureText(e, "Не удалось проверить раннер"), StatusTone.Red));
+            Hub.Show(new Notice(ProjectsFailures.FailureText(e, "Не удалось проверить раннер"), StatusTone.Danger));
         }
         finally
         {
@@ -219,7 +219,7 @@ public sealed class MachinesModel : ProjectsObservable
         RunnerDraftMode mode = Draft.Mode;
         try
         {
-            Runner runner = mode == RunnerDraftMode.SshVm
+            Runner runner = mode == RunnerDraftMode.Ssh
                 ? await Code.CreateRunnerAsync(Draft.SshForm)
                 : await Code.CreateRunnerAsync(Draft.AddressForm);
             // The new runner enters the list at once; the reload that follows brings the rest of
@@ -235,7 +235,7 @@ public sealed class MachinesModel : ProjectsObservable
         catch (Exception e) when (e is not OperationCanceledException)
         {
             SheetError = ProjectsFailures.FailureText(e,
-                mode == RunnerDraftMode.SshVm
+                mode == RunnerDraftMode.Ssh
                     ? "Не удалось добавить ВМ"
                     : "Не удалось добавить раннер");
         }
@@ -365,7 +365,7 @@ public sealed class MachinesModel : ProjectsObservable
         }
         catch (Exception e) when (e is not OperationCanceledException)
         {
-            Hub.Show(new Notice(ProjectsFailures.FailureText(e, "Не удалось запустить установку"), StatusTone.Red));
+            Hub.Show(new Notice(ProjectsFailures.FailureText(e, "Не удалось запустить установку"), StatusTone.Danger));
         }
         finally
         {

@@ -112,7 +112,7 @@ static class MachinesSheets
 		{
 			Label = "Способ входа",
 			Content = Ui.Align(Ui.Tabs(() => model.Draft.Auth, auth => model.Draft = model.Draft with { Auth = auth },
-				(RunnerDraftAuth.Password, "Пароль"), (RunnerDraftAuth.PrivateKey, "SSH-ключ")), HorizontalAlignment.Left),
+				(RunnerDraftAuth.Password, "Пароль"), (RunnerDraftAuth.Key, "SSH-ключ")), HorizontalAlignment.Left),
 		};
 		// Only the chosen auth field is built. The other secret stays in the draft, since each
 		// setter changes just its own property through `with`.
@@ -199,7 +199,7 @@ static class MachinesSheets
 					Step(3, "Выполните команду на ВМ. Она сохранит токен в env-file с правами 600 и выпустит сертификат. Откройте порт 8090 для сервера Jalnezoа."),
 					Step(4, "Вставьте выведенный сертификат в поле выше и подключите машину.")),
 				copy,
-				Parts.CodeBlock(() => model.Draft.InstallCommand, height: 200));
+				Parts.CodeBlock(() => model.Draft.InstallCommand, maxHeight: 200));
 		});
 
 		return Ui.Column(16f, endpoint, token, certificate, Ui.Column(12f, manual, details));

@@ -533,7 +533,7 @@ internal static class ProjectPageView
             KnowledgeState.Empty => Parts.HintText("Доступных баз знаний пока нет."),
             _ => Ui.Each(new RowGroup(),
                 () => model.UnlistedKnowledge
-                    .Select(item => new KnowledgeRow(item.KnowledgeId, item.Name, "нет в списке баз — можно только отключить", false))
+                    .Select(item => new KnowledgeRow(item.Id, item.Name, "нет в списке баз — можно только отключить", false))
                     .Concat(model.KnowledgeOptions
                         .Select(option => new KnowledgeRow(option.Id, option.Label, null, model.IsKnowledgeLocked(option)))),
                 row => row.Id, row => Parts.CheckRow(row.Title,

@@ -73,7 +73,7 @@ public sealed partial class ProjectScreenModel : ProjectsObservable
     /// <summary>
     /// Before the detail loads, access falls back to Viewer, so editing stays off.
     /// </summary>
-    public ProjectAccessLevel AccessLevel => Detail?.AccessLevel ?? ProjectAccessLevel.Viewer;
+    public ProjectAccessLevel AccessLevel => Detail?.AccessLevel ?? ProjectAccessLevel.Reader;
     public bool CanEdit => ProjectAccess.CanEdit(AccessLevel);
     /// <summary>
     /// Sharing also needs the detail to be loaded.
@@ -103,8 +103,8 @@ public sealed partial class ProjectScreenModel : ProjectsObservable
     public IReadOnlyList<MachineOption> MachineOptions =>
         MachineOption.Build(
             Hub.Runners, Hub.Workspaces, ProjectId, Hub.Capabilities,
-            deviceFolderRunnerId: Hub.DeviceFolders?.RunnerId(),
-            folderChosenFor: id => Hub.DeviceFolders?.HasFolder(id) ?? false);
+            deviceRunnerId: Hub.DeviceFolders?.RunnerId(),
+            hasFolder: id => Hub.DeviceFolders?.HasFolder(id) ?? false);
 
     public async Task LoadAsync()
     {
@@ -493,7 +493,7 @@ public sealed partial class ProjectScreenModel : ProjectsObservable
                     MachineRules.WorkspaceName(runner.Name, Project?.Name, attempt),
                     ProjectId,
                     runner.Id == "default" ? null : runner.Id,
-                    IsolationMode: "sandbox"));
+                    Runtime: "sandbox"));
                 Hub.Replace(created);
                 return created;
             }
@@ -740,7 +740,7 @@ public sealed partial class ProjectScreenModel : ProjectsObservable
         foreach (PickedFile picked in files) await UploadAsync(picked);
     }
 
-    public static string ContentType(string fileName) => ContentTypes.For(fileName);
+    public static string ContentType(string fileName) => Zenvivia.Core.ContentTypes.For(fileName);
 
     public Task<byte[]> ContentAsync(ProjectFile file) => Services.Files.ContentAsync(file.Id);
 

@@ -450,7 +450,7 @@ public sealed class ProjectsHub : ProjectsObservable
     // Группа кодирована в цель.
     public void OpenServices() => Navigate(new Destination.Services());
 
-    public void OpenService(ServiceGroup group, string service) => Navigate(new Destination.Service(group, service));
+    public void OpenService(ServiceGroup group, string? service = null) => Navigate(new Destination.Service(group, service));
 
     // Для тестов: задает состояние раздела без загрузки.
     public void Seed(

@@ -150,10 +150,10 @@ public sealed class WorkspaceServicesModel:ProjectsObservable
             // The start call returns the service list, which is shown at once and then replaced by
             // the reload.
             Services=loaded;Error=null;HasLoaded=true;
-            hub.Show(new Notice(startedText,StatusTone.Rich));
+            hub.Show(new Notice(startedText,StatusTone.Success));
         }
         catch(Exception failure) when(failure is not OperationCanceledException)
-        {hub.Show(new Notice(ProjectsFailures.FailureText(failure,"Не удалось изменить состояние сервисов"),StatusTone.Fail));}
+        {hub.Show(new Notice(ProjectsFailures.FailureText(failure,"Не удалось изменить состояние сервисов"),StatusTone.Danger));}
         // The reload runs even when the start failed, so the list shows the real state. IsStarting
         // is cleared only after it, so polling stays paused until then.
         try{await ReloadAfterChangeAsync();}finally{IsStarting=false;}
@@ -165,10 +165,10 @@ public sealed class WorkspaceServicesModel:ProjectsObservable
         {
             // Stop returns nothing, so the new state comes only from the reload below.
             await hub.Services.Code.StopServicesAsync(WorkspaceId);
-            hub.Show(new Notice(stoppedText,StatusTone.Rich));
+            hub.Show(new Notice(stoppedText,StatusTone.Success));
         }
         catch(Exception failure) when(failure is not OperationCanceledException)
-        {hub.Show(new Notice(ProjectsFailures.FailureText(failure,"Не удалось изменить состояние сервисов"),StatusTone.Fail));}
+        {hub.Show(new Notice(ProjectsFailures.FailureText(failure,"Не удалось изменить состояние сервисов"),StatusTone.Danger));}
         try{await ReloadAfterChangeAsync();}finally{IsStopping=false;}
     }
     private async Task ReloadAfterChangeAsync()

@@ -99,17 +99,17 @@ internal static class ServicesViews
     {
         // Groups without a preview are split into two exclusive sets. "ready" has no error and at
         // least one service. "attention" has an error or no services, so every group in
-        // split.Without lands in exactly one of them.
+        // split.Groups lands in exactly one of them.
         var split = ServiceRules.Split(groups);
-        var ready = split.Without.Where(group => group.Error is null && group.Services.Count > 0).ToList();
-        var attention = split.Without.Where(group => group.Error is not null || group.Services.Count == 0).ToList();
+        var ready = split.Groups.Where(group => group.Error is null && group.Services.Count > 0).ToList();
+        var attention = split.Groups.Where(group => group.Error is not null || group.Services.Count == 0).ToList();
         var column = Ui.Column(24);
-        if (split.With.Count > 0)
-            column.Children.Add(Section("С превью", split.With.Count,
-                Parts.Group(split.With.Select(item => Row(model, item.Group, item.Service)).ToArray())));
+        if (split.Tabs.Count > 0)
+            column.Children.Add(Section("С превью", split.Tabs.Count,
+                Parts.Group(split.Tabs.Select(item => Row(model, item.Group, item.Service)).ToArray())));
         // The count covers services of ready groups only. Attention groups appear as one row per
         // project and add nothing to it.
-        if (split.Without.Count > 0)
+        if (split.Groups.Count > 0)
             column.Children.Add(Section("Без превью", ready.Sum(group => group.Services.Count),
                 ready.Count > 0
                     ? Parts.Group(ready.SelectMany(group =>
@@ -295,7 +295,7 @@ internal static class ServicesViews
         var details = Ui.Column(12,
             Parts.GroupLabel("Состояние сервиса"),
             Parts.Group(
-                Parts.FactRow("Состояние", service is null ? "Сервисы ещё не запущены" : ServiceRules.Status(service).Title),
+                Parts.FactRow("Состояние", service is null ? "Сервисы ещё не запущены" : ServiceRules.Status(service).Label),
                 Parts.FactRow("Проверка работоспособности", ServiceRules.HealthLabel(service?.Health ?? "")),
                 Parts.FactRow("Последний статус", string.IsNullOrEmpty(service?.Status) ? "Нет данных" : service!.Status),
                 Parts.FactRow("Порты", ports)));
@@ -408,7 +408,7 @@ internal static class ServicesViews
         {
             // Only a failed save is reported; a successful one shows no notice.
             if (!await FilePanels.SaveAsync(save, System.Text.Encoding.UTF8.GetBytes(model.Text ?? ""), model.FileName))
-                hub.Show(new Notice("Не удалось сохранить логи", StatusTone.Critical));
+                hub.Show(new Notice("Не удалось сохранить логи", StatusTone.Danger));
         });
         var bar = Ui.Spread(Ui.Row(8, service, lines, search),
             Ui.Enabled(Ui.IconButton("arrow.clockwise", "Обновить логи", model.LoadAsync), () => !model.IsLoading),

@@ -13,7 +13,7 @@ public sealed class ShareModel : ProjectsObservable
     private bool isAllChosen, isConfirmingAll, isLoadingGrants;
     private string? grantsError;
     private IReadOnlyList<AccessGrant> grants = [];
-    private AccessCandidates candidates = new();
+    private AccessCandidates candidates = new() { Users = [], Companies = [] };
     private bool isLoadingCandidates;
     private string? candidatesError;
     private bool isSharing, isChanging;
@@ -48,7 +48,7 @@ public sealed class ShareModel : ProjectsObservable
     private IProjectsApi Api => hub.Services.Projects;
 
     private AccessSubjectType SubjectType =>
-        Audience == ShareAudience.Users ? AccessSubjectType.User : AccessSubjectType.Team;
+        Audience == ShareAudience.Users ? AccessSubjectType.User : AccessSubjectType.Company;
 
     public bool IsBusy => IsSharing || IsChanging;
     public IReadOnlyList<AccessCandidate> Teams => Candidates.Companies;
@@ -203,7 +203,7 @@ public sealed class ShareModel : ProjectsObservable
         catch (Exception error) when (error is not OperationCanceledException) { hub.Show(ChangeFailure(error)); }
         finally { IsChanging = false; }
     }
-    private static Notice ChangeFailure(Exception error) => new(ProjectsFailures.FailureText(error, "Не удалось изменить доступ. Обновите данные и повторите."), StatusTone.Bad);
+    private static Notice ChangeFailure(Exception error) => new(ProjectsFailures.FailureText(error, "Не удалось изменить доступ. Обновите данные и повторите."), StatusTone.Danger);
     /// <summary>
     /// Sets state directly without calling the API; a null selection means nothing is selected.
     /// </summary>

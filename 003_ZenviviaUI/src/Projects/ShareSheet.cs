@@ -180,9 +180,9 @@ internal static class ShareSheet
     {
         var row = new ListRow { Title = grant.Label, Subtitle = AccessLabels.Label(grant.SubjectType) };
         row.Leading.Add(new LetterAvatar { Text = grant.Label, Size = 28 });
-        // Project grants get a fixed badge. Other subjects get a level selector that changes the
+        // Legacy company-wide (organization) grants get a fixed badge. Other subjects get a level selector that changes the
         // grant on pick. Every grant can be revoked.
-        if (grant.SubjectType == AccessSubjectType.Project)
+        if (grant.SubjectType == AccessSubjectType.Organization)
             row.Trailing.Add(new Badge { Text = AccessLabels.Label(grant.Level) });
         else
             row.Trailing.Add(Ui.Width(Parts.Select($"Уровень доступа: {grant.Label}", () => Levels,

@@ -9,7 +9,6 @@ using Avalonia.Media;
 using Zenvivia.Core.Projects;
 using Zenvivia.UI.Design;
 using Zenvivia.UI.Kit;
-using static Zenvivia.UI.Ui;
 
 namespace Zenvivia.UI.Projects;
 
@@ -125,8 +124,8 @@ internal static class WorkspacePageView
                             item => item.Chat.Id,
                             item => ProjectPageView.ChatRow(
                                 item.Chat,
-                                active: true,
-                                latest: item.Task is { } task
+                                hasMachine: true,
+                                detail: item.Task is { } task
                                     ? (WorkspaceRules.TaskSummary(task), WorkspaceRules.TaskStatusTone(task.Status))
                                     : null,
                                 () => model.BusyChatId == item.Chat.Id,
@@ -479,7 +478,7 @@ internal static class WorkspacePageView
             "Инструкции для кода");
 
         // The instructions counter uses ProjectsText.CharacterCount against
-        // WorkspaceRules.MaximumInstructions, not string.Length.
+        // WorkspaceRules.InstructionsLimit, not string.Length.
         return Ui.Column(
             16,
             new FormField
@@ -500,7 +499,7 @@ internal static class WorkspacePageView
             Ui.Column(
                 6,
                 instructions,
-                Ui.Text(() => $"{ProjectsText.CharacterCount(model.Draft?.Instructions ?? "")} / {WorkspaceRules.MaximumInstructions}", "caption secondary")));
+                Ui.Text(() => $"{ProjectsText.CharacterCount(model.Draft?.Instructions ?? "")} / {WorkspaceRules.InstructionsLimit}", "caption secondary")));
     }
 
     /// <summary>

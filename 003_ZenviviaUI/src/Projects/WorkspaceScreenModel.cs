@@ -581,7 +581,7 @@ public sealed class WorkspaceScreenModel : ProjectsObservable
         {
             // No sheet is open for pinning, so the failure goes to a hub notice instead of
             // SheetError.
-            Hub.Show(new Notice("Не удалось изменить закрепление чата. Попробуйте ещё раз.", StatusTone.Error));
+            Hub.Show(new Notice("Не удалось изменить закрепление чата. Попробуйте ещё раз.", StatusTone.Danger));
         }
         finally
         {
@@ -786,7 +786,7 @@ public sealed class WorkspaceScreenModel : ProjectsObservable
         }
         catch (Exception error) when (error is not OperationCanceledException)
         {
-            Hub.Show(new Notice(ProjectsFailures.FailureText(error, "Не удалось остановить среду"), StatusTone.Error));
+            Hub.Show(new Notice(ProjectsFailures.FailureText(error, "Не удалось остановить среду"), StatusTone.Danger));
         }
         finally
         {

@@ -361,7 +361,7 @@ internal static class WorkspaceTools
             bool saved = await FilePanels.SaveAsync(origin, bytes, WorkspaceRules.BaseName(path));
             if (!saved)
             {
-                hub.Show(new Notice("Не удалось сохранить файл", StatusTone.Failed));
+                hub.Show(new Notice("Не удалось сохранить файл", StatusTone.Danger));
             }
         }
     }
@@ -640,7 +640,7 @@ internal static class WorkspaceTools
             Padding = new Thickness(8, 0),
             FontSize = 12,
         }, TextBlock.FontFamilyProperty, "Nk.FontMono");
-        return Ui.Brush(block, TextBlock.ForegroundProperty, kind is DiffRowKind.Meta or DiffRowKind.Hunk ? "Nk.TextSecondary" : "Nk.Text");
+        return Ui.Brush(block, TextBlock.ForegroundProperty, kind is DiffRowKind.Header or DiffRowKind.Hunk ? "Nk.TextSecondary" : "Nk.Text");
     }
 
     /// <summary>
@@ -701,7 +701,7 @@ internal static class WorkspaceTools
         for (int index = 0; index < rows.Count; index++)
         {
             DiffRow row = rows[index];
-            bool quiet = row.Kind is DiffRowKind.Meta or DiffRowKind.Hunk;
+            bool quiet = row.Kind is DiffRowKind.Header or DiffRowKind.Hunk;
             // A change of colour closes the current run. For example, the kinds Hunk, Added,
             // Context, Added give two runs: the hunk line in the secondary colour, then the other
             // three lines together.

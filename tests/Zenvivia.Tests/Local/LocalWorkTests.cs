@@ -32,7 +32,7 @@ public sealed class LocalWorkTests
     {
         await using var session = await LocalSession.StartAsync();
         var folder = await session.Engine.AddFolderAsync(session.Folder);
-        lock (session.Stub.State.Gate) Assert.Contains(folder.WorkspaceId, session.Stub.State.Devices.Workspaces.Keys);
+        lock (session.Stub.State.Gate) Assert.Contains(folder.WorkspaceId, session.Stub.State.Projects.Workspaces.Keys);
         await session.Engine.SetModeAsync(FolderMode.AutoEdit, folder.WorkspaceId);
 
         Assert.Contains("\"bytes\": 12", await session.RunAsync("write_file notes.txt\nпривет", folder.WorkspaceId));
