@@ -79,6 +79,40 @@ public sealed class ProjectsModelTests
     }
 
     [Fact]
+    public async Task NewSandboxTakesTheNextNameWhenItsNameIsTaken()
+    {
+        await using var session = await ProjectsSession.StartAsync();
+        var project = await session.Services.Projects.CreateAsync("Бот", "", "");
+        var model = session.Model();
+        await model.ActivateAsync();
+        var runner = model.Hub.Runners.Single(item => item.Id == "default");
+        await session.Services.Code.CreateWorkspaceAsync(new WorkspaceForm(MachineRules.WorkspaceName(runner.Name, project.Name)));
+        model.ShowProject(project.Id);
+        var screen = Assert.IsType<ProjectScreenModel>(model.Screen);
+        await screen.LoadAsync();
+
+        await screen.StartChatAsync(screen.MachineOptions.First(option => option.Runner.Id == "default"));
+        Assert.Null(screen.MachineError);
+        var linked = Assert.Single(await session.Services.Code.WorkspacesAsync(), summary => summary.Workspace.ProjectId == project.Id);
+        Assert.Equal(MachineRules.WorkspaceName(runner.Name, project.Name, 1), linked.Workspace.Name);
+    }
+
+    [Fact]
+    public async Task DismissingAnOlderToastLeavesTheNewerOne()
+    {
+        await using var session = await ProjectsSession.StartAsync();
+        var hub = session.Model().Hub;
+        var first = new Notice("Файл удалён из проекта");
+        var second = new Notice("Файл удалён из проекта");
+        hub.Show(first);
+        hub.Show(second);
+        hub.DismissNotice(first.Id);
+        Assert.Same(second, hub.Notice);
+        hub.DismissNotice(second.Id);
+        Assert.Null(hub.Notice);
+    }
+
+    [Fact]
     public async Task SettingsSaveAsTypedAndFilesUploadAndProjectIsDeleted()
     {
         await using var session = await ProjectsSession.StartAsync();

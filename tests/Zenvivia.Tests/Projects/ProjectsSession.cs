@@ -31,11 +31,11 @@ internal sealed class ProjectsSession : IAsyncDisposable
         return session;
     }
 
-    /// <summary>The section's model over the session, its waits returning at once (or, for views that start
+    /// <summary>The section's model over the session, its waits lasting a millisecond (or, for views that start
     /// their polling, never ending).</summary>
     public ProjectsModel Model(bool waitsForever = false) => new(Services, new ModelEnvironment
     {
-        Sleep = waitsForever ? (_, cancellation) => Task.Delay(Timeout.Infinite, cancellation) : (_, _) => Task.CompletedTask,
+        Sleep = (_, cancellation) => Task.Delay(waitsForever ? Timeout.Infinite : 1, cancellation),
     });
 
     /// <summary>A chat of the stand-in user in the chat area, linked to a project and/or a workspace.</summary>
