@@ -112,9 +112,9 @@ public static class TranscriberEndpoints
             {
                 Advance(store, Now());
                 var me = Me(context);
-                var shown = store.Meetings.Values.Where(m => scope == "shared"
-                    ? m.UserId != me && (m.RecipientIds.Contains(me) || m.JoinRequests.GetValueOrDefault(me).Status == "approved")
-                    : m.UserId == me);
+                // The plain list holds the caller's own meetings and those shared with them; scope=shared only the latter.
+                bool Shared(Meeting m) => m.UserId != me && (m.RecipientIds.Contains(me) || m.JoinRequests.GetValueOrDefault(me).Status == "approved");
+                var shown = store.Meetings.Values.Where(m => scope == "shared" ? Shared(m) : m.UserId == me || Shared(m));
                 return Results.Json(new JsonArray([.. shown.OrderByDescending(m => m.ScheduledFor).Select(m => (JsonNode)Card(store, m, me, Now()))]));
             }
         });
@@ -830,14 +830,13 @@ public static class TranscriberEndpoints
 
         var now = state.TranscriberClock();
         var me = state.User["id"]?.GetValue<string>() ?? "";
-        var today = new DateTimeOffset(now.UtcDateTime.Date, TimeSpan.Zero);
-        // One calendar week around today: events with a link, without one, and one already over.
+        // Events around now: one soon with a link, one tomorrow without one, and one already over.
         foreach (var calendar in store.Calendars)
             store.Events[Text(calendar?["id"]) ?? ""] =
             [
-                EventJson(StubState.NewId(), "Планёрка", today.AddDays(1).AddHours(7), today.AddDays(1).AddHours(8), NewLink()),
-                EventJson(StubState.NewId(), "Обзор квартала", today.AddDays(2).AddHours(11), today.AddDays(2).AddHours(12), null),
-                EventJson(StubState.NewId(), "Созвон с клиентом", today.AddHours(-20), today.AddHours(-19), NewLink()),
+                EventJson(StubState.NewId(), "Планёрка", now.AddHours(2), now.AddHours(3), NewLink()),
+                EventJson(StubState.NewId(), "Обзор квартала", now.AddDays(1), now.AddDays(1).AddHours(1), null),
+                EventJson(StubState.NewId(), "Созвон с клиентом", now.AddHours(-20), now.AddHours(-19), NewLink()),
             ];
         // Seeded meetings: one of mine already recorded yesterday, and one someone else recorded and shared with me.
         foreach (var seeded in data?["meetings"]?.AsArray() ?? [])

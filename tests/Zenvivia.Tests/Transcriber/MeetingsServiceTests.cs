@@ -142,7 +142,7 @@ public sealed class MeetingsServiceTests
         await using var session = await KnowledgeSession.StartAsync();
         var clock = new Clock(session);
         var meetings = TranscriberServices.Over(session.Api).Meetings;
-        var published = (await meetings.ListAsync(MeetingScope.Mine, Token)).Single(m => m.Status == MeetingStatus.Published);
+        var published = (await meetings.ListAsync(MeetingScope.Mine, Token)).Single(m => m.Id == "meeting-weekly");
         Assert.Equal(SummaryStatus.NotRequested, (await meetings.SummaryAsync(published.Id, Token)).Status);
         var model = (await meetings.SummaryModelsAsync(published.Id, Token))[0];
         Assert.Equal(SummaryStatus.Pending, await meetings.GenerateSummaryAsync(published.Id, false, new SummaryModelChoice.Model(model.Id), Token));
@@ -162,7 +162,7 @@ public sealed class MeetingsServiceTests
     {
         await using var session = await KnowledgeSession.StartAsync();
         var meetings = TranscriberServices.Over(session.Api).Meetings;
-        var published = (await meetings.ListAsync(MeetingScope.Mine, Token)).Single(m => m.Status == MeetingStatus.Published);
+        var published = (await meetings.ListAsync(MeetingScope.Mine, Token)).Single(m => m.Id == "meeting-weekly");
         var named = await meetings.NameSpeakerAsync(published.Id, "SPEAKER_02", new SpeakerNameSelection.DisplayName("Мария Иванова"), Token);
         Assert.Equal("Мария Иванова", named.SpeakerMap["SPEAKER_02"]);
         var telemost = named.Participants.First(p => p.Source == ParticipantSource.Telemost);
