@@ -152,7 +152,7 @@ internal static class Ui
     }
 
     public static Button Button(object content, string classes, Func<Task> onClick, bool isEnabled = true, string? help = null) =>
-        Button(content, classes, () => onClick(), isEnabled, help);
+        Button(content, classes, () => { onClick(); }, isEnabled, help);
 
     public static IconButton IconButton(string symbol, string help, Action onClick, bool isEnabled = true)
     {
