@@ -1,12 +1,13 @@
 using Avalonia;
 using Avalonia.Headless;
 using Avalonia.Themes.Fluent;
+using Zenvivia.UI.Design;
 
 [assembly: AvaloniaTestApplication(typeof(Zenvivia.Tests.TestApp))]
 
 namespace Zenvivia.Tests;
 
-/// <summary>The headless application the view tests run in: Fluent and the app's own theme.</summary>
+/// <summary>The headless application the UI tests run in: Fluent under the app's own theme.</summary>
 public sealed class TestApp : Application
 {
     public static AppBuilder BuildAvaloniaApp() =>
@@ -15,6 +16,6 @@ public sealed class TestApp : Application
     public override void Initialize()
     {
         Styles.Add(new FluentTheme());
-        Styles.Add(new Zenvivia.UI.Design.Theme());
+        Styles.Add(new Theme());
     }
 }
