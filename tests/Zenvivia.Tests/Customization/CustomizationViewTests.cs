@@ -73,11 +73,16 @@ public sealed class CustomizationViewTests
         window.Show();
         var context = model.Context;
 
-        await Show(window, new CustomizationSidebarView(model) { Width = 260 });
+        // The section frame with its sidebar, on each tab.
+        var section = new CustomizationSectionView(model);
+        var frame = new DockPanel { Children = { new CustomizationSidebarView(model) { Width = 260, [DockPanel.DockProperty] = Dock.Left }, section } };
+        await Show(window, frame);
         foreach (var tab in Enum.GetValues<CustomizationTab>())
         {
             model.Select(tab);
             await model.ActivateAsync();
+            await Settle();
+            Assert.Equal(tab, model.ActiveTab);
         }
 
         // Skills: the tab, the card and each sheet.
@@ -85,6 +90,16 @@ public sealed class CustomizationViewTests
         await Show(window, SkillsViews.Tab(skills));
         skills.Open(skills.Skills.Value!.Single());
         await Show(window, SkillsViews.Card(skills));
+        // The skill editor: the file tree, a script and the draft.
+        model.Select(CustomizationTab.Skills);
+        skills.OpenEditor(skill);
+        await Show(window, frame);
+        await Settle();
+        Assert.Equal(2, skills.Editor.Files.Count);
+        await skills.Editor.SelectAsync("scripts/run.py");
+        await Settle();
+        skills.RequestCloseEditor();
+        skills.CloseCard();
         foreach (Action start in new Action[] { skills.StartUpload, () => skills.StartRename(skill), () => skills.StartShare(skill), () => skills.StartDelete(skill) })
         {
             start();
