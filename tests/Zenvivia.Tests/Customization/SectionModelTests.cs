@@ -201,4 +201,24 @@ public sealed class SectionModelTests
         Assert.Equal(("yandex_native", "connected"), (created.Kind, created.Status));
         Assert.Contains("me@yandex.ru", created.DisplayName);
     }
+
+    [Fact]
+    public async Task SkillEditorSavesTheDraftAndExportsTheFolder()
+    {
+        await using var session = await CustomizationSession.StartAsync();
+        var skill = await session.Services.Skills.UploadAsync("razbor.zip", SkillsTests.Zip(("razbor/SKILL.md", Markdown), ("razbor/scripts/run.py", "print(1)")));
+        var editor = new SkillEditorModel(skill.Id, skill.Title, Context(session));
+        await editor.LoadAsync();
+        Assert.Equal(["scripts", "SKILL.md"], editor.Files.Select(node => node.Name));
+        await editor.SelectAsync("scripts/run.py");
+        Assert.Equal("print(1)", editor.DisplayedText);
+        var file = await editor.ExportSelectedFileAsync();
+        Assert.Equal(("run.py", "print(1)"), (file!.Name, Encoding.UTF8.GetString(file.Data)));
+        await editor.SelectAsync(SkillEditorModel.MainFile);
+        editor.Draft = Markdown + "\nНовый раздел\n";
+        Assert.True(await editor.SaveAsync());
+        Assert.False(editor.IsDirty);
+        Assert.Contains("Новый раздел", (await session.Services.Skills.ContentAsync(skill.Id)).RawMarkdown);
+        Assert.Equal("razbor.zip", (await editor.ExportArchiveAsync())!.Name);
+    }
 }
