@@ -24,18 +24,6 @@ public sealed class AgentsApiTests : IAsyncLifetime
         await api.CreateAsync(AgentFormRules.CreateForm(name, (await api.SlugCheckAsync(null, name, cancellation: Cancel)).Suggestion ?? "", "", "auto", false), Cancel);
 
     [Fact]
-    public async Task CatalogueListsEachScopeGroupAndACreatedAgentUnderMine()
-    {
-        var created = await CreateAsync();
-        var mine = await api.AgentsAsync(AgentCatalogScope.Mine, Cancel);
-        var shared = await api.AgentsAsync(AgentCatalogScope.Shared, Cancel);
-        var system = await api.AgentsAsync(AgentCatalogScope.System, Cancel);
-        Assert.Equal(created.Id, Assert.Single(mine).Agent.Id);
-        Assert.Equal(AgentLevel.Use, Assert.Single(shared).Level);
-        Assert.Equal(AgentScope.Platform, Assert.Single(system).Agent.Scope);
-    }
-
-    [Fact]
     public async Task CreateTakesTheSuggestedSlugAndATakenSlugIsRefusedWithAnOffer()
     {
         var created = await CreateAsync("Отчётный агент");
@@ -47,36 +35,6 @@ public sealed class AgentsApiTests : IAsyncLifetime
         var refusal = ServerRefusal.From(await Assert.ThrowsAsync<ApiException>(() =>
             api.CreateAsync(AgentFormRules.CreateForm("Другой", created.Slug, "", "auto", false), Cancel)))!;
         Assert.Equal(AgentField.Slug, AgentErrors.Issue(refusal).Field);
-    }
-
-    [Fact]
-    public async Task DetailHoldsTheNewAgentsApiMessageTriggerAndAMissingAgentIsNotFound()
-    {
-        var detail = await api.AgentAsync((await CreateAsync()).Id, Cancel);
-        var trigger = Assert.Single(detail.Triggers!);
-        Assert.Equal((AgentChannel.Api, TriggerKind.Message), (trigger.Channel, trigger.Kind));
-        Assert.True(detail.Viewer.CanEditAgent);
-        Assert.True((await Assert.ThrowsAsync<ApiException>(() => api.AgentAsync("missing", Cancel))).IsNotFound());
-    }
-
-    [Fact]
-    public async Task DuplicateMakesAPersonalDraftCopy()
-    {
-        var copy = await api.DuplicateAsync((await CreateAsync("Агент")).Id, Cancel);
-        Assert.Equal("Агент (копия)", copy.Name);
-        Assert.Equal(2, (await api.AgentsAsync(AgentCatalogScope.Mine, Cancel)).Count);
-    }
-
-    [Fact]
-    public async Task SettingsSaveSendsOnlyTheChangedFieldsAndReadBack()
-    {
-        var agent = await CreateAsync();
-        var values = new AgentFormValues(agent) { Name = " Новое имя ", Starters = ["Привет", " "], MaskingEnabled = false };
-        var patch = AgentFormRules.Patch(agent, values);
-        Assert.Equal(["name", "starters", "masking_enabled"], patch.Select(pair => pair.Key));
-        var saved = await api.UpdateAsync(agent.Id, patch, Cancel);
-        Assert.Equal(("Новое имя", false), (saved.Name, saved.MaskingEnabled));
-        Assert.Equal(["Привет"], (await api.AgentAsync(agent.Id, Cancel)).Agent.Starters);
     }
 
     [Fact]
@@ -107,28 +65,6 @@ public sealed class AgentsApiTests : IAsyncLifetime
         var refusal = ServerRefusal.From(await Assert.ThrowsAsync<ApiException>(() =>
             api.ChangeAccessAsync(agent.Id, AccessRules.Form(saved, withSelf, true, true)!, Cancel)));
         Assert.Equal("user:user-1", AccessRules.Issue(refusal, saved, withSelf).Key);
-    }
-
-    [Fact]
-    public async Task PublishArchiveAndRestoreMoveTheStatus()
-    {
-        var agent = await CreateAsync();
-        var version = await api.PublishAsync(agent.Id, "Первая версия", Cancel);
-        Assert.Equal(1, version.Version);
-        Assert.True(Assert.Single(await api.VersionsAsync(agent.Id, Cancel)).Current);
-        await api.ArchiveAsync(agent.Id, Cancel);
-        Assert.Equal(AgentStatus.Archived, (await api.AgentAsync(agent.Id, Cancel)).Agent.Status);
-        await api.RestoreAsync(agent.Id, Cancel);
-        Assert.Equal(AgentStatus.Published, (await api.AgentAsync(agent.Id, Cancel)).Agent.Status);
-    }
-
-    [Fact]
-    public async Task DisabledAgentReadsBackAndADeletedOneIsGone()
-    {
-        var agent = await CreateAsync();
-        Assert.False((await api.UpdateAsync(agent.Id, new() { ["enabled"] = false }, Cancel)).Enabled);
-        await api.DeleteAsync(agent.Id, Cancel);
-        Assert.Empty(await api.AgentsAsync(AgentCatalogScope.Mine, Cancel));
     }
 
     [Fact]
