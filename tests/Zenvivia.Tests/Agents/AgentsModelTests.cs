@@ -71,7 +71,7 @@ public sealed class AgentsModelTests : IAsyncLifetime
         await model.ActivateAsync();
         Assert.True(model.Capabilities.Proactive);
         Assert.Equal("user-1", model.User.Id);
-        Assert.Equal(["auto", "gpt-large"], model.Models.Select(option => option.Id));
+        Assert.Equal(["auto", "stand-in-chat"], model.Models.Select(option => option.Id));
         Assert.Equal(3, model.AllAgents.Count);
         Assert.Equal(1, model.AttentionCount);
         model.Filter = CatalogFilter.Attention;
@@ -247,7 +247,7 @@ public sealed class AgentsModelTests : IAsyncLifetime
         await form.SaveAsync();
         var saved = (await api.TriggersAsync(id, Cancel)).Single(trigger => trigger.Kind == TriggerKind.Heartbeat);
         Assert.Equal("неделя", saved.FieldValues["period"]!.ToString());
-        Assert.True(session.Stub.State.Agents.Files.ContainsKey(saved.FieldValues["source"]!.ToString()));
+        Assert.True(session.Stub.State.Files.ContainsKey(saved.FieldValues["source"]!.ToString()));
     }
 
     [Fact]
