@@ -5,8 +5,8 @@ using System.Text.RegularExpressions;
 namespace Zenvivia.StubServer;
 
 /// <summary>
-/// The agents studio under <c>/api/v1/agents</c> and the lookups it needs (models, projects, scenarios,
-/// plugins, MCP servers, service accounts, file upload). Wire conventions: lowercase enum strings,
+/// The agents studio under <c>/api/v1/agents</c> and the lookups it needs (projects, scenarios,
+/// service accounts). Wire conventions: lowercase enum strings,
 /// epoch-second times, bare arrays, <c>{"detail": …}</c> errors. A run answers from its input (the
 /// trigger's task), never with a fixed text; messengers are not reached.
 /// </summary>
@@ -614,15 +614,12 @@ public sealed class AgentsStand
     }
 
     public Dictionary<string, Entry> Agents { get; } = [];
-    public List<JsonObject> Models { get; } = [];
     public List<JsonObject> Projects { get; } = [];
     public List<JsonObject> Toolsets { get; } = [];
     public List<JsonObject> Skills { get; } = [];
     public List<JsonObject> Plugins { get; } = [];
     public List<JsonObject> Integrations { get; } = [];
     public List<JsonObject> Scenarios { get; } = [];
-    public List<JsonObject> AccountPlugins { get; } = [];
-    public List<JsonObject> McpServers { get; } = [];
     public List<JsonObject> ServiceAccounts { get; } = [];
     public List<JsonObject> Users { get; } = [];
     public List<JsonObject> Companies { get; } = [];
@@ -635,15 +632,12 @@ public sealed class AgentsStand
         var data = state.Data["agents"]?.AsObject() ?? Defaults();
         void Fill(List<JsonObject> list, string key) =>
             list.AddRange((data[key]?.AsArray() ?? []).Select(item => item!.DeepClone().AsObject()));
-        Fill(Models, "models");
         Fill(Projects, "projects");
         Fill(Toolsets, "toolsets");
         Fill(Skills, "skills");
         Fill(Plugins, "plugins");
         Fill(Integrations, "integrations");
         Fill(Scenarios, "scenarios");
-        Fill(AccountPlugins, "account_plugins");
-        Fill(McpServers, "mcp_servers");
         Fill(ServiceAccounts, "service_accounts");
         Fill(Users, "users");
         Fill(Companies, "companies");
@@ -818,10 +812,6 @@ public sealed class AgentsStand
         };
         return new JsonObject
         {
-            ["models"] = new JsonArray(
-                new JsonObject { ["id"] = "auto", ["name"] = "Автовыбор" },
-                new JsonObject { ["id"] = "gpt-large", ["name"] = "Большая модель", ["type"] = "chat" },
-                new JsonObject { ["id"] = "embedder", ["name"] = "Эмбеддинги", ["type"] = "embedding" }),
             ["projects"] = new JsonArray(new JsonObject { ["id"] = "project-1", ["name"] = "Отчёты" }),
             ["toolsets"] = new JsonArray(
                 new JsonObject { ["name"] = "web_search", ["title"] = "Поиск в интернете", ["description"] = "Ищет страницы и читает их." },
@@ -850,10 +840,6 @@ public sealed class AgentsStand
                     ["id"] = "wf-draft", ["name"] = "Черновой сценарий", ["description"] = "Ещё не опубликован.", ["published"] = false,
                     ["versions"] = new JsonArray(), ["fields"] = new JsonArray(),
                 }),
-            ["account_plugins"] = new JsonArray(new JsonObject { ["id"] = "reports", ["name"] = "reports", ["display_name"] = "Отчёты", ["description"] = "Шаблоны отчётов.", ["enabled"] = true }),
-            ["mcp_servers"] = new JsonArray(
-                new JsonObject { ["id"] = "mcp-1", ["display_name"] = "Трекер задач", ["name"] = "tracker", ["enabled"] = true, ["status"] = "connected", ["usable"] = true },
-                new JsonObject { ["id"] = "mcp-2", ["display_name"] = "Почта", ["name"] = "mail", ["enabled"] = true, ["status"] = "needs_auth", ["status_detail"] = "Войдите в почту", ["usable"] = false }),
             ["service_accounts"] = new JsonArray(
                 new JsonObject { ["id"] = "sa-1", ["name"] = "Интеграция CRM", ["is_active"] = true },
                 new JsonObject { ["id"] = "sa-2", ["name"] = "Старый бот", ["is_active"] = false }),
