@@ -1,11 +1,11 @@
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
-using Avalonia.Markup.Xaml.Styling;
 using Avalonia.Themes.Fluent;
 using Avalonia.Threading;
 using Zenvivia.Core;
 using Zenvivia.UI.App;
+using Zenvivia.UI.Design;
 using Zenvivia.UI.Local;
 using Zenvivia.UI.MenuBar;
 using Zenvivia.UI.QuickInput;
@@ -26,11 +26,9 @@ internal sealed class App(ServerAddress? launchServer, SingleInstance? instance)
     public override void Initialize()
     {
         Styles.Add(new FluentTheme());
-        Resources.MergedDictionaries.Add(new ResourceInclude(new Uri("avares://Zenvivia.App/")) { Source = new Uri(ThemeSource) });
+        // The UI kit's theme: every Nk.* resource for Light, Dark and Glass, and the style classes.
+        Styles.Add(new Theme());
     }
-
-    /// <summary>The UI kit's theme dictionary: every Nk.* resource for the three themes.</summary>
-    public const string ThemeSource = "avares://Zenvivia.UI/src/Design/Theme.axaml";
 
     public override void OnFrameworkInitializationCompleted()
     {
