@@ -81,6 +81,23 @@ public sealed class ScreenViewTests
         Assert.Empty(errors.Seen);
     }
 
+    [Fact]
+    public void TheOverlayLabelGoesAboveThenBelowThenInsideAndTheTrailIsInItsOwnFrame()
+    {
+        ScreenArea[] screen = [new(new ScreenRect(0, 0, 1920, 1080), new ScreenRect(0, 0, 1920, 1040))];
+        var label = new ScreenSize(200, 30);
+        Assert.Equal(OverlayLabelPosition.Above, ControlOverlayLayout.Placement(new ScreenRect(100, 200, 800, 600), label, screen).LabelPosition);
+        var below = ControlOverlayLayout.Placement(new ScreenRect(100, 10, 800, 600), label, screen);
+        Assert.Equal((OverlayLabelPosition.Below, 623.0), (below.LabelPosition, below.Label.Y));
+        var inside = ControlOverlayLayout.Placement(new ScreenRect(1800, 0, 400, 1040), label, screen);
+        Assert.Equal((OverlayLabelPosition.Inside, 1712.0), (inside.LabelPosition, inside.Label.X));
+
+        var trail = ControlOverlayLayout.Trail(new PointerTrail(PointerKind.Drag, new ScreenPoint(100, 100), new ScreenPoint(200, 150), new ScreenPoint(300, 120)));
+        Assert.Equal(new ScreenRect(60, 60, 280, 130), trail.Frame);
+        Assert.Equal((new ScreenPoint(140, 90), (ScreenPoint?)new ScreenPoint(240, 60)), (trail.ActionPoint, trail.DropPoint));
+        Assert.False(ControlOverlayLayout.Trail(new PointerTrail(PointerKind.Click, null, new ScreenPoint(5, 5))).HasTravel);
+    }
+
     [AvaloniaFact]
     public void TheStripShowsTheChoiceAndAsksToToggleIt()
     {
