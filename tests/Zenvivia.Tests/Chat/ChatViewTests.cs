@@ -6,6 +6,7 @@ using Avalonia.VisualTree;
 using Xunit;
 using Zenvivia.Core.Chat;
 using Zenvivia.UI.Chat;
+using Zenvivia.UI.Design;
 using Zenvivia.UI.Voice;
 
 namespace Zenvivia.Tests.Chat;
@@ -92,6 +93,33 @@ public sealed class ChatViewTests
         Open(view);
         Assert.Contains(view.GetVisualDescendants().OfType<ProseText>(), text => text.Inlines?.Any(inline => inline is Avalonia.Controls.Documents.Run { Text: "жирным" }) == true);
         Assert.Contains(view.GetVisualDescendants().OfType<SelectableTextBlock>(), text => text.Text == "var x = 1;");
+    }
+
+    [AvaloniaFact]
+    public void TheComposerSendsOnEnterRemovesAFileAndAsksToDictate()
+    {
+        var state = new ComposerState { IsDictationAvailable = true };
+        var sent = 0;
+        var dictate = 0;
+        MessageAttachment? removed = null;
+        state.SendRequested += () => sent++;
+        state.Voice.DictateRequested += () => dictate++;
+        state.AttachmentRemoved += attachment => removed = attachment;
+        state.Attachments.Add(new MessageAttachment("f1", "notes.txt"));
+        var view = new ComposerView();
+        var window = Open(view, state);
+
+        var field = view.GetVisualDescendants().OfType<TextBox>().Single();
+        field.Text = "Привет";
+        field.RaiseEvent(new Avalonia.Input.KeyEventArgs { RoutedEvent = Avalonia.Input.InputElement.KeyDownEvent, Key = Avalonia.Input.Key.Enter });
+        Assert.Equal(("Привет", 1), (state.Text, sent));
+
+        var buttons = view.GetVisualDescendants().OfType<Button>().Where(button => button.IsEffectivelyVisible).ToList();
+        buttons.Single(button => Avalonia.Automation.AutomationProperties.GetName(button) == "Диктовать").Command!.Execute(null);
+        Assert.Equal(1, dictate);
+        buttons.First(button => button.Content is Icon { Kind: IconKind.Cross }).RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+        Assert.Equal("f1", removed?.Id);
+        window.Close();
     }
 
     private sealed class BindingLog : ILogSink
