@@ -10,7 +10,7 @@ namespace Zenvivia.StubServer;
 /// video predictions, dictation (config, audio socket, final transcription) and voice mode. Where the
 /// real server runs a model, the answer quotes what it was given: a turn replies with the user's last
 /// message (a step, a reasoning block and the quoted text), a question mark in it makes the turn ask a
-/// clarification first, a transcription tells how much audio it heard, and speech is silence as long as
+/// clarification first, a request for a video starts one, a transcription tells how much audio it heard, and speech is silence as long as
 /// the text.
 /// </summary>
 public static class ChatEndpoints
@@ -244,7 +244,7 @@ public static class ChatEndpoints
 
     private static void MapFiles(WebApplication app, StubState state, ChatStand chat)
     {
-        // A prediction is known once a reply has named it; it settles on the first poll after its time.
+        // A prediction is known once a reply has started it; it has settled by the first poll.
         app.MapGet("/api/v1/videos/predictions/{id}/status", (string id) =>
         {
             lock (state.Gate)
@@ -500,6 +500,18 @@ public sealed class TurnRun(StandChat chat, string requestId, string messageId)
         {
             frames.Add(Delta("Вы написали: "));
             frames.Add(Delta($"«{said}»"));
+            // Asked for a video, the reply starts one: a generation the client polls until its file is ready.
+            if (said.Contains("видео", StringComparison.OrdinalIgnoreCase))
+            {
+                var prediction = StubState.NewId();
+                var file = new StoredFile(StubState.NewId(), "video.mp4", "video/mp4", Encoding.UTF8.GetBytes($"Видео: {said}"), ChatEndpoints.Now(), null);
+                lock (state.Gate)
+                {
+                    state.Files[file.Id] = file;
+                    state.Chat.Predictions[prediction] = file.Id;
+                }
+                frames.Add(Delta($"\n\n```video\n{new JsonObject { ["status"] = "pending", ["prediction_id"] = prediction, ["media_type"] = "video" }.ToJsonString()}\n```"));
+            }
         }
         frames.Add(new() { ["done"] = true });
 

@@ -142,13 +142,19 @@ public sealed class ChatJobTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task AGeneratedVideoIsPolledUntilReadyAndAForgottenOneReadsAsExpired()
+    public async Task AnAskedForVideoIsPolledUntilReadyAndItsFileLoads()
     {
-        lock (session.Stub.State.Gate) Stand.Predictions["p1"] = "f1";
-        var ready = await stack.Media.VideoStatusAsync("p1");
-        Assert.Equal((MediaStatus.Succeeded, "f1"), (ready.Status, ready.FileId));
-        var gone = await stack.Media.VideoStatusAsync("p2");
-        Assert.Equal((MediaStatus.Failed, MediaFailureClass.Expired), (gone.Status, gone.FailureClass));
+        using var model = Conversation("video", isNew: true);
+        await model.LoadAsync();
+        model.Send("Сделай видео про море");
+        await ChatSession.Until(() => model.Phase == ConversationPhase.Idle && model.Messages.Count == 2 && model.Messages[1].Media.Count == 1);
+        var pending = model.Messages[1].Media.Single();
+        Assert.True(pending.IsPending);
+
+        var ready = await stack.Media.VideoStatusAsync(pending.PredictionId!);
+        Assert.Equal(MediaStatus.Succeeded, ready.Status);
+        Assert.Equal("Видео: Сделай видео про море"u8.ToArray(), await stack.MediaLibrary.Content(ready.FileId!).Load(default));
+        Assert.Equal(MediaFailureClass.Expired, (await stack.Media.VideoStatusAsync("forgotten")).FailureClass);
     }
 
     [Fact]
