@@ -1,4 +1,5 @@
 using System.Text;
+using Zenvivia.Core.ToolActions;
 using Zenvivia.UI.Activity;
 using Zenvivia.UI.Chat;
 using Zenvivia.UI.MenuBar;
