@@ -106,8 +106,8 @@ public sealed class LocalWorkSetup
             }
             catch (LocalStorageException error)
             {
-                // Storage failures reach callers as the interface's LocalEnvironmentException, carrying the original's
-                // error.
+                // Storage failures reach callers as the interface's LocalEnvironmentException, with the
+                // original error's message.
                 throw new Zenvivia.UI.Local.LocalEnvironmentException(error.Message);
             }
         },
