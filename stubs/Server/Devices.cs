@@ -30,9 +30,6 @@ public sealed class DeviceHub
 
     public Dictionary<string, StubDevice> Registered { get; } = [];
 
-    /// <summary>Workspaces made for work folders, by id.</summary>
-    public Dictionary<string, JsonObject> Workspaces { get; } = [];
-
     /// <summary>Journal entries the devices sent, newest last.</summary>
     public List<JsonObject> Journal { get; } = [];
 
