@@ -18,6 +18,7 @@ internal sealed class MeetingDetailPage : ModelView
     readonly SectionPage page;
     readonly SearchField search = new() { PlaceholderText = "Поиск по расшифровке", Width = 280 };
     readonly RecordingPlayerBar player;
+    readonly MeetingSummaryCard summaryCard;
     readonly StackPanel body = new() { Spacing = 16, Margin = new Thickness(32, 0, 32, 24) };
     readonly StackPanel top = new() { Spacing = 16 };
     readonly StackPanel middle = new() { Spacing = 16 };
@@ -32,6 +33,7 @@ internal sealed class MeetingDetailPage : ModelView
     {
         this.detail = detail;
         player = new RecordingPlayerBar(model, detail);
+        summaryCard = new MeetingSummaryCard(detail);
         search.Text = detail.TranscriptQuery;
         search.PropertyChanged += (_, change) =>
         {
@@ -47,7 +49,7 @@ internal sealed class MeetingDetailPage : ModelView
         transcriptCard = Ui.Card(Ui.Column(8, Ui.Dock(Ui.Text("Расшифровка", "labelStrong", "TextStrong"), right: search), segmentsColumn));
         // The player, the search box and the folder picker stay in place across renders, so
         // playback and typing are not interrupted; the rest is rebuilt.
-        body.Children.AddRange([top, player, middle, folderRow, transcriptCard]);
+        body.Children.AddRange([top, player, summaryCard, middle, folderRow, transcriptCard]);
         page = new SectionPage { BackCommand = new Command(Model.ShowList), Content = new SectionScroll { Content = body } };
         Content = page;
     }
@@ -63,7 +65,7 @@ internal sealed class MeetingDetailPage : ModelView
         top.Children.Clear();
         middle.Children.Clear();
         segmentsColumn.Children.Clear();
-        player.IsVisible = folderRow.IsVisible = transcriptCard.IsVisible = false;
+        player.IsVisible = summaryCard.IsVisible = folderRow.IsVisible = transcriptCard.IsVisible = false;
         if (detail.IsMissing)
         {
             top.Children.Add(new EmptyState { Symbol = "magnifyingglass", Title = "Встреча не найдена", Message = "Её удалили, или у вас больше нет к ней доступа." });
@@ -80,7 +82,7 @@ internal sealed class MeetingDetailPage : ModelView
         if (meeting.ErrorText is { } error) top.Children.Add(Ui.InlineNotice(error));
         player.IsVisible = detail.HasRecording;
         player.Render();
-        if (detail.ShowsSummary) middle.Children.Add(Summary());
+        summaryCard.Render();
         middle.Children.Add(People());
         Folder();
         transcriptCard.IsVisible = true;
@@ -109,18 +111,6 @@ internal sealed class MeetingDetailPage : ModelView
         }
         if (detail.HasRecording) exports.Add(new("Аудиозапись", () => _ = detail.DownloadRecordingAsync(), !detail.IsExporting));
         page.Actions.Add(Ui.MoreMenu("Скачать", [.. exports]));
-    }
-
-    Control Summary()
-    {
-        var summary = detail.Summary;
-        var column = Ui.Column(8, Ui.Text("Саммари встречи", "labelStrong", "TextStrong"));
-        if (detail.SummaryPhase.Failure is { } failure) column.Children.Add(Ui.InlineNotice(failure));
-        else if (detail.IsSummaryGenerating) column.Children.Add(Ui.Text("Саммари готовится…", "label", "TextSecondary"));
-        else if (summary?.HasText == true) column.Children.Add(Ui.Text(summary.Text, "label", "Text", true));
-        if (detail.CanManage && detail.CanGenerateSummary)
-            column.Children.Add(Ui.Button(detail.GenerationLabel, "secondary", detail.RequestGenerationAsync).With(margin: new Thickness(0, 4, 0, 0)));
-        return Ui.Card(column);
     }
 
     Control People()

@@ -72,7 +72,7 @@ internal sealed class MeetingSummaryCard : Border
                     ? null
                     : new MenuAction(detail.GenerationLabel,
                         () => detail.RequestGenerationAsync(), actionsEnabled)).With(margin: new(0, 0, 8, 0));
-            headerRow = Ui.Dock(header, trailing: overflow);
+            headerRow = Ui.Dock(header, right: overflow);
         }
         StackPanel body = new() { Spacing = 12 };
         // A load failure takes precedence over the loading note.

@@ -33,7 +33,7 @@ internal sealed class RecordingPlayerBar : ContentControl
         AutomationProperties.SetName(this, "Запись встречи");
         toggle.Click += (_, _) => player?.Toggle();
         bar.Scrubbed = seconds => player?.Scrub(seconds);
-        controls = Ui.Dock(bar.With(margin: new(12, 0)), Ui.Row(12, toggle, current), total);
+        controls = bar.With(margin: new(12, 0)).Dock(Ui.Row(12, toggle, current), total);
         // Shows the play icon and zero times before any player exists.
         ShowPlayback();
     }

@@ -76,7 +76,7 @@ internal static class Ui
         return panel;
     }
 
-    public static DockPanel Dock(Control fill, Control? left = null, Control? right = null)
+    public static DockPanel Dock(this Control fill, Control? left = null, Control? right = null)
     {
         var dock = new DockPanel();
         if (left is not null) { DockPanel.SetDock(left, Avalonia.Controls.Dock.Left); dock.Children.Add(left); }
