@@ -74,6 +74,26 @@ public sealed class TranscriberModelTests
     }
 
     [Fact]
+    public async Task LivePollingFollowsARecordingMeetingEveryThirdTick()
+    {
+        await using var session = await KnowledgeSession.StartAsync();
+        var (model, _) = Section(session);
+        var clock = DateTimeOffset.UtcNow;
+        session.Stub.State.TranscriberClock = () => clock;
+        await model.ActivateAsync();
+        model.CreateForm = model.CreateForm with { Url = Link, Title = "Созвон" };
+        await model.SubmitCreateAsync();
+        MeetingStatus Status() => model.Meetings.Single(m => m.Title == "Созвон").Status;
+        Assert.Equal(MeetingStatus.Joining, Status());
+
+        clock = clock.AddSeconds(10);
+        await model.PollAsync(1);
+        Assert.Equal(MeetingStatus.Joining, Status());
+        await model.PollAsync(3);
+        Assert.Equal(MeetingStatus.RecordingStarted, Status());
+    }
+
+    [Fact]
     public async Task AnIncomingAccessRequestIsApproved()
     {
         await using var session = await KnowledgeSession.StartAsync();
