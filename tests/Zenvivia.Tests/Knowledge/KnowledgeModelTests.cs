@@ -27,6 +27,12 @@ public sealed class KnowledgeModelTests
         }
     }
 
+    /// <summary>Waits until the documents the tree reads on its own have landed.</summary>
+    private static async Task SettledAsync(RagCollectionsModel collections)
+    {
+        for (var wait = 0; wait < 100 && collections.LoadingDocuments.Count > 0; wait++) await Task.Delay(20);
+    }
+
     private static LocalItem Item(string name, string text) => new(name, _ => Task.FromResult(Encoding.UTF8.GetBytes(text)));
 
     private static (KnowledgeModel Model, Panels Panels) Section(KnowledgeSession session, Func<TimeSpan, CancellationToken, Task>? sleep = null)
@@ -132,6 +138,7 @@ public sealed class KnowledgeModelTests
         Assert.Equal([projects.Id], RagTree.Find(notes.Id, collections.Roots)!.Children.Select(child => child.Id));
 
         panels.Chosen = [Item("итоги.md", "Бюджет утверждён")];
+        await SettledAsync(collections);
         await collections.ChooseFilesAsync(projects);
         Assert.Equal("итоги.md", Assert.Single(collections.Documents[projects.Id]).Name);
 
@@ -158,6 +165,7 @@ public sealed class KnowledgeModelTests
         var collections = model.Collections;
         var notes = collections.Collections.Single(c => c.Name == "Заметки");
         panels.Chosen = [Item("протокол.txt", "Согласовали бюджет квартала")];
+        await SettledAsync(collections);
         await collections.ChooseFilesAsync(notes);
 
         collections.Query = "бюдж";
