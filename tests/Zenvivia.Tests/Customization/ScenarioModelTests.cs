@@ -92,6 +92,78 @@ public sealed class ScenarioModelTests
         Assert.Equal("Старт → Проверка → Мелкая", runs.Opened!.Card.Value!.PathLabel);
     }
 
+    [Fact]
+    public async Task OwnTemplatesAreMadeEditedRemovedAndAddedToTheGraph()
+    {
+        var (session, model, _) = await OpenAsync(WorkflowsTests.Graph());
+        await using var _ = session;
+        var library = model.Library;
+        await library.LoadAsync();
+        Assert.Contains(library.Tiles, tile => tile.Id == WorkflowLibraryNode.Branch().Id);
+        library.StartTemplate(model.Graph!.Node("big")!);
+        await library.SaveDraftAsync();
+        library.Tab = NodeLibraryTab.Custom;
+        var template = Assert.Single(library.Tiles);
+        library.StartEditing(template);
+        library.UpdateDraft(library.Draft!.Node with { Title = "Согласование суммы" });
+        await library.SaveDraftAsync();
+        Assert.Equal("Согласование суммы", Assert.Single(library.Tiles).Title);
+
+        model.AddNode(library.Tiles[0]);
+        Assert.Contains(model.Graph!.Nodes, node => node.Title == "Согласование суммы");
+        library.RequestDeletion(library.Tiles[0]);
+        await library.ConfirmDeletionAsync();
+        Assert.Empty(library.Tiles);
+    }
+
+    [Fact]
+    public async Task LegacyStepsAreEditedAndSaved()
+    {
+        await using var session = await CustomizationSession.StartAsync();
+        var id = (await session.Services.Workflows.CreateAsync("Шаги", "")).Id;
+        var step = new WorkflowStep(JsonNode.Parse("""{"id":"s1","title":"Собери данные","type":"task","prompt":"Собери","depends_on":[],"toolsets":[],"plugins":[]}""")!);
+        await session.Services.Workflows.SaveStepsAsync(id, [step], []);
+        lock (session.Stub.State.Gate) session.Data.Scenario(id)!.Current["graph"] = null;
+        var model = new ScenarioModel(id, new CustomizationContext(session.Services, currentUserId: session.UserId));
+        await model.LoadAsync();
+        Assert.False(model.IsGraphModel);
+        model.UpdateStep(model.Steps[0] with { Title = "Собери договоры" });
+        Assert.True(await model.SaveAsync());
+        Assert.Equal("Собери договоры", (await session.Services.Workflows.DetailAsync(id)).Version!.Steps[0].Title);
+    }
+
+    [Fact]
+    public async Task OperatorsAreGrantedChangedAndRevokedAndAgentsWaitForAPublishedVersion()
+    {
+        var (session, model, _) = await OpenAsync(WorkflowsTests.Graph());
+        await using var _ = session;
+        model.SelectTab(ScenarioTab.Access);
+        await model.LoadTabAsync();
+        var access = model.Access;
+        Assert.False(access.IsPublished);
+        access.StartAdd(false);
+        var form = access.AddForm!;
+        form.SubjectId = "user-2";
+        form.Level = AccessLevel.Editor;
+        await form.SubmitAsync();
+        Assert.Null(access.AddForm);
+        var granted = access.Operators.Single(item => item.SubjectId == "user-2");
+        Assert.Equal(AccessLevel.Editor, granted.Level);
+        await access.ChangeLevelAsync(granted, AccessLevel.Reader);
+        Assert.Equal(AccessLevel.Reader, access.Operators.Single(item => item.SubjectId == "user-2").Level);
+        access.Revoking = new AccessRevokeTarget(AccessSubjectKind.User, "user-2", granted.Name);
+        await access.ConfirmRevokeAsync();
+        Assert.DoesNotContain(access.Operators, item => item.SubjectId == "user-2");
+
+        var refused = await Assert.ThrowsAsync<Zenvivia.Core.ApiException>(() => session.Services.Access.GrantAsync(
+            new AccessChange(AccessSubjectKind.Agent, "a1", AccessLevel.Reader), AccessResource.WorkflowScenario, model.ScenarioId));
+        Assert.Equal("WORKFLOW_NOT_PUBLISHED", refused.Server!.Code);
+        Assert.Equal("published", (await session.Services.Workflows.PublishAsync(model.ScenarioId)).Status);
+        await model.ReloadAsync();
+        await model.LoadTabAsync();
+        Assert.True(model.Access.IsPublished);
+    }
+
     private static async Task Until(Func<bool> condition)
     {
         for (var wait = 0; wait < 200 && !condition(); wait++) await Task.Delay(25);
