@@ -221,4 +221,32 @@ public sealed class SectionModelTests
         Assert.Contains("Новый раздел", (await session.Services.Skills.ContentAsync(skill.Id)).RawMarkdown);
         Assert.Equal("razbor.zip", (await editor.ExportArchiveAsync())!.Name);
     }
+
+    [Fact]
+    public async Task GoogleSignInIsAwaitedUntilActiveOrTheFiveMinutesPass()
+    {
+        await using var session = await CustomizationSession.StartAsync();
+        var created = await session.Services.Integrations.CreateAsync(new JsonObject
+        {
+            ["transport"] = "http", ["kind"] = "google_native", ["display_name"] = "Google", ["operation_id"] = Guid.NewGuid().ToString(),
+            ["secret"] = new JsonObject { ["access"] = "read" },
+        });
+        var clock = DateTimeOffset.UtcNow;
+        var context = new CustomizationContext(session.Services, currentUserId: session.UserId)
+        {
+            Now = () => clock,
+            Sleep = (time, _) => { clock += time; return Task.Delay(5); },
+        };
+        var google = new GoogleConnectionModel(created.Integration.Id, context, () => { });
+        google.Begin(created.AuthorizeUrl!);
+        Assert.Equal(created.AuthorizeUrl, google.UnopenedUrl);
+        await Until(() => !google.IsWaiting);
+        Assert.True(google.IsTimedOut);
+
+        lock (session.Stub.State.Gate) session.Data.Integrations.Single()["google_state"] = "active";
+        google.Begin(created.AuthorizeUrl!);
+        await Until(() => !google.IsWaiting);
+        Assert.False(google.IsTimedOut);
+        Assert.Equal("connected", (await session.Services.Integrations.ListAsync()).Single().Status);
+    }
 }
