@@ -17,11 +17,22 @@ public sealed class LocalWorkTests
     }
 
     [Fact]
+    public async Task ASecondConnectionOfThisComputerReplacesTheFirst()
+    {
+        await using var session = await LocalSession.StartAsync();
+        await using var second = session.Create("second");
+        await second.StartAsync();
+        await LocalSession.Until(() => second.State.Link is LinkState.Online);
+        Assert.Equal(session.DeviceId, second.State.Device!.Id);
+        await LocalSession.Until(() => session.Engine.State.Link is LinkState.Offline { Reason: OfflineReason.Replaced });
+    }
+
+    [Fact]
     public async Task AddedFolderBecomesAWorkspaceAndTheFileToolsWorkInIt()
     {
         await using var session = await LocalSession.StartAsync();
         var folder = await session.Engine.AddFolderAsync(session.Folder);
-        lock (session.Stub.State.Gate) Assert.Contains(folder.WorkspaceId, session.Stub.State.Devices.Workspaces.Keys);
+        lock (session.Stub.State.Gate) Assert.Contains(folder.WorkspaceId, session.Stub.State.Projects.Workspaces.Keys);
         await session.Engine.SetModeAsync(FolderMode.AutoEdit, folder.WorkspaceId);
 
         Assert.Contains("\"bytes\": 12", await session.RunAsync("write_file notes.txt\nпривет", folder.WorkspaceId));
@@ -82,6 +93,18 @@ public sealed class LocalWorkTests
     }
 
     [Fact]
+    public async Task TheDeviceReportsWhatItIsAndHowMuchItsFolderHolds()
+    {
+        await using var session = await LocalSession.StartAsync();
+        var capacity = System.Text.Json.Nodes.JsonNode.Parse((await session.RunAsync("capacity"))!)!;
+        Assert.Equal(("device", "linux", "none"), ((string?)capacity["kind"], (string?)capacity["platform"], (string?)capacity["sandbox"]));
+        var folder = await session.Engine.AddFolderAsync(session.Folder);
+        File.WriteAllBytes(Path.Combine(session.Folder, "data.bin"), new byte[5000]);
+        var usage = System.Text.Json.Nodes.JsonNode.Parse((await session.RunAsync("usage", folder.WorkspaceId))!)!;
+        Assert.True((long)usage["disk_bytes"]! >= 5000);
+    }
+
+    [Fact]
     public async Task OrdinaryChatsUseTheDefaultFolderOnlyWhileCommandsAreOn()
     {
         await using var session = await LocalSession.StartAsync();
@@ -92,12 +115,19 @@ public sealed class LocalWorkTests
     }
 
     [Fact]
-    public async Task ClosingTheNetworkIsRefusedWhereNothingCanIsolateIt()
+    public async Task TheWindowSeesTheEngineThroughTheAdapterAndItsFailuresAsItsOwn()
     {
         await using var session = await LocalSession.StartAsync();
-        var folder = await session.Engine.AddFolderAsync(session.Folder);
-        var refusal = await Assert.ThrowsAsync<LocalEnvironmentException>(
-            () => session.Engine.SetNetworkAsync(NetworkAccess.Closed, folder.WorkspaceId));
-        Assert.Equal(LocalEnvironmentException.Failure.NetworkIsolationUnavailable, refusal.Kind);
+        var adapter = new Zenvivia.UI.App.LocalEnvironmentAdapter(session.Engine, action => action());
+        Zenvivia.UI.Local.LocalEnvironmentState? delivered = null;
+        adapter.StateChanged += state => delivered = state;
+
+        var folder = await adapter.AddFolderAsync(session.Folder);
+        Assert.Equal(Zenvivia.UI.Local.LinkStateKind.Online, adapter.CurrentState.Link.Kind);
+        Assert.Equal(session.DeviceId, adapter.CurrentState.Device!.Id);
+        Assert.Equal(folder, Assert.Single(delivered!.Folders));
+        await Assert.ThrowsAsync<Zenvivia.UI.Local.LocalEnvironmentException>(
+            () => adapter.SetNetworkAsync(Zenvivia.UI.Local.NetworkAccess.Closed, folder.WorkspaceId));
+        await Assert.ThrowsAsync<Zenvivia.UI.Local.LocalEnvironmentException>(() => adapter.AddFolderAsync(session.Home));
     }
 }
