@@ -119,6 +119,29 @@ public sealed class CustomizationViewTests
         await Show(window, IntegrationsViews.SecretEditSheet(Assert.IsType<IntegrationsSheet.Secret>(integrations.Sheet).Model, () => { }));
         await Show(window, IntegrationsViews.DeleteSheet(tracker.DisplayName, () => { }, () => { }));
 
+        // The Google and Telegram sign-in parts of the wizard and the detail.
+        foreach (var kind in new[] { "google_native", "telegram_native" })
+        {
+            var made = await services.Integrations.CreateAsync(new JsonObject
+            {
+                ["transport"] = "http", ["kind"] = kind, ["display_name"] = kind, ["operation_id"] = Guid.NewGuid().ToString(), ["secret"] = new JsonObject { ["access"] = "read" },
+            });
+            if (kind == "google_native")
+            {
+                var google = new GoogleConnectionModel(made.Integration.Id, context, () => { });
+                await Show(window, IntegrationsViews.GoogleConnection(google));
+                await google.LoadAsync();
+                await Settle();
+            }
+            else
+            {
+                var telegram = new TelegramLoginModel(made.Integration.Id, context);
+                await Show(window, IntegrationsViews.TelegramLogin(telegram, isPrimary: true));
+                await telegram.LoadAsync();
+                await Settle();
+            }
+        }
+
         // Plugins: the tab, the card with its bindings, and the sheets.
         var plugins = model.Plugins;
         await Show(window, PluginsViews.Tab(plugins));
@@ -159,6 +182,36 @@ public sealed class CustomizationViewTests
         await Show(window, ScenarioTabsViews.Runs(scenario.Runs));
         scenario.Access.StartAdd(false);
         await Show(window, ScenarioTabsViews.AccessAddSheet(scenario.Access.AddForm!, () => { }));
+        scenario.Access.AddForm = null;
+        scenario.CloseLibrary();
+
+        // The editor with each of its sheets over it.
+        var editor = ScenarioViews.Scenario(scenario, context, () => { });
+        await Show(window, editor);
+        scenario.SelectTab(ScenarioTab.Runs);
+        await Settle();
+        scenario.SelectTab(ScenarioTab.Access);
+        scenario.Access.Revoking = new AccessRevokeTarget(AccessSubjectKind.Agent, "a1", "Бухгалтер");
+        await Settle();
+        scenario.Access.Revoking = null;
+        scenario.SelectTab(ScenarioTab.Schema);
+        scenario.Library.StartTemplate(scenario.Graph!.Node("big")!);
+        await Settle();
+        scenario.Library.CancelDraft();
+        foreach (Action<bool> flag in new Action<bool>[] { on => scenario.IsShowingHelp = on, on => scenario.IsConfirmingUnpublish = on })
+        {
+            flag(true);
+            await Settle();
+            flag(false);
+        }
+        scenario.RequestRestore(scenario.Detail.Value!.Versions[^1].Id);
+        await Settle();
+        scenario.CancelRestore();
+        scenario.AddNode(WorkflowLibraryNode.Branch());
+        scenario.RequestLeave(() => { });
+        await Settle();
+        Assert.True(scenario.IsConfirmingLeave);
+        scenario.Stay();
 
         window.Close();
         Assert.Empty(log.Errors);
