@@ -55,6 +55,19 @@ public sealed class SectionModelTests
 
         await skills.LoadSkillsAsync();
         var skill = Assert.Single(skills.Skills.Value!);
+        Assert.Equal(SkillSource.Personal, skills.SourceOf(skill));
+        await skills.SetEnabledAsync(skill, false);
+        skills.StatusFilter = SkillStatusFilter.Enabled;
+        Assert.Empty(skills.FilteredSkills);
+        skills.StatusFilter = SkillStatusFilter.Disabled;
+        Assert.Single(skills.FilteredSkills);
+        skills.SourceFilter = SkillSource.Team;
+        Assert.Empty(skills.FilteredSkills);
+        await skills.LoadBuiltinAsync();
+        Assert.False(skills.ShowsBuiltinSection);
+        skills.SourceFilter = SkillSource.BuiltIn;
+        skills.StatusFilter = SkillStatusFilter.All;
+        Assert.Equal(["docx", "xlsx"], skills.FilteredBuiltin.Select(item => item.Name));
         var scenario = await session.Services.Workflows.CreateAsync("Договоры", "");
         var detail = await session.Services.Workflows.DetailAsync(scenario.Id);
         await session.Services.Workflows.SaveGraphAsync(scenario.Id, detail.Version!.Graph!.Add(
