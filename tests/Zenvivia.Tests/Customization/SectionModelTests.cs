@@ -55,6 +55,19 @@ public sealed class SectionModelTests
 
         await skills.LoadSkillsAsync();
         var skill = Assert.Single(skills.Skills.Value!);
+        Assert.Equal(SkillSource.Personal, skills.SourceOf(skill));
+        await skills.SetEnabledAsync(skill, false);
+        skills.StatusFilter = SkillStatusFilter.Enabled;
+        Assert.Empty(skills.FilteredSkills);
+        skills.StatusFilter = SkillStatusFilter.Disabled;
+        Assert.Single(skills.FilteredSkills);
+        skills.SourceFilter = SkillSource.Team;
+        Assert.Empty(skills.FilteredSkills);
+        await skills.LoadBuiltinAsync();
+        Assert.False(skills.ShowsBuiltinSection);
+        skills.SourceFilter = SkillSource.BuiltIn;
+        skills.StatusFilter = SkillStatusFilter.All;
+        Assert.Equal(["docx", "xlsx"], skills.FilteredBuiltin.Select(item => item.Name));
         var scenario = await session.Services.Workflows.CreateAsync("Договоры", "");
         var detail = await session.Services.Workflows.DetailAsync(scenario.Id);
         await session.Services.Workflows.SaveGraphAsync(scenario.Id, detail.Version!.Graph!.Add(
@@ -220,5 +233,33 @@ public sealed class SectionModelTests
         Assert.False(editor.IsDirty);
         Assert.Contains("Новый раздел", (await session.Services.Skills.ContentAsync(skill.Id)).RawMarkdown);
         Assert.Equal("razbor.zip", (await editor.ExportArchiveAsync())!.Name);
+    }
+
+    [Fact]
+    public async Task GoogleSignInIsAwaitedUntilActiveOrTheFiveMinutesPass()
+    {
+        await using var session = await CustomizationSession.StartAsync();
+        var created = await session.Services.Integrations.CreateAsync(new JsonObject
+        {
+            ["transport"] = "http", ["kind"] = "google_native", ["display_name"] = "Google", ["operation_id"] = Guid.NewGuid().ToString(),
+            ["secret"] = new JsonObject { ["access"] = "read" },
+        });
+        var clock = DateTimeOffset.UtcNow;
+        var context = new CustomizationContext(session.Services, currentUserId: session.UserId)
+        {
+            Now = () => clock,
+            Sleep = (time, _) => { clock += time; return Task.Delay(5); },
+        };
+        var google = new GoogleConnectionModel(created.Integration.Id, context, () => { });
+        google.Begin(created.AuthorizeUrl!);
+        Assert.Equal(created.AuthorizeUrl, google.UnopenedUrl);
+        await Until(() => !google.IsWaiting);
+        Assert.True(google.IsTimedOut);
+
+        lock (session.Stub.State.Gate) session.Data.Integrations.Single()["google_state"] = "active";
+        google.Begin(created.AuthorizeUrl!);
+        await Until(() => !google.IsWaiting);
+        Assert.False(google.IsTimedOut);
+        Assert.Equal("connected", (await session.Services.Integrations.ListAsync()).Single().Status);
     }
 }
