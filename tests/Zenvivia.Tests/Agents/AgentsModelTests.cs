@@ -174,8 +174,15 @@ public sealed class AgentsModelTests : IAsyncLifetime
         settings.Select(SettingsSection.Skills);
         await Until(() => settings.Skills.Kind == LoadKind.Loaded);
         settings.SetSkill("skill-summary", true);
+        settings.Select(SettingsSection.Integrations);
+        await Until(() => settings.IntegrationOptions.Kind == LoadKind.Loaded);
+        // With nothing stored every integration starts at write; one is turned off, the other set to read.
+        settings.SetIntegration(settings.IntegrationRows.Single(row => row.IntegrationId == "mcp-2"), false);
+        settings.SetIntegrationAccess(settings.IntegrationRows.Single(row => row.IntegrationId == "mcp-1"), IntegrationAccess.Read);
         await settings.SaveAsync();
-        Assert.Contains("skill-summary", (await api.AgentAsync(id, Cancel)).Agent.SkillIds);
+        var agent = (await api.AgentAsync(id, Cancel)).Agent;
+        Assert.Contains("skill-summary", agent.SkillIds);
+        Assert.Equal(new AgentIntegration("mcp-1", IntegrationAccess.Read, IntegrationConnection.Corporate), Assert.Single(agent.Integrations));
 
         var workflows = settings.Workflows;
         await workflows.LoadOptionsAsync();
