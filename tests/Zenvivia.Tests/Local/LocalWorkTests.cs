@@ -32,7 +32,7 @@ public sealed class LocalWorkTests
     {
         await using var session = await LocalSession.StartAsync();
         var folder = await session.Engine.AddFolderAsync(session.Folder);
-        lock (session.Stub.State.Gate) Assert.Contains(folder.WorkspaceId, session.Stub.State.Devices.Workspaces.Keys);
+        lock (session.Stub.State.Gate) Assert.Contains(folder.WorkspaceId, session.Stub.State.Projects.Workspaces.Keys);
         await session.Engine.SetModeAsync(FolderMode.AutoEdit, folder.WorkspaceId);
 
         Assert.Contains("\"bytes\": 12", await session.RunAsync("write_file notes.txt\nпривет", folder.WorkspaceId));
@@ -90,6 +90,18 @@ public sealed class LocalWorkTests
         Assert.Empty(report.Failed);
         Assert.Equal("one", File.ReadAllText(Path.Combine(session.Folder, "a.txt")));
         Assert.False(Directory.Exists(Path.Combine(session.Folder, "new")));
+    }
+
+    [Fact]
+    public async Task TheDeviceReportsWhatItIsAndHowMuchItsFolderHolds()
+    {
+        await using var session = await LocalSession.StartAsync();
+        var capacity = System.Text.Json.Nodes.JsonNode.Parse((await session.RunAsync("capacity"))!)!;
+        Assert.Equal(("device", "linux", "none"), ((string?)capacity["kind"], (string?)capacity["platform"], (string?)capacity["sandbox"]));
+        var folder = await session.Engine.AddFolderAsync(session.Folder);
+        File.WriteAllBytes(Path.Combine(session.Folder, "data.bin"), new byte[5000]);
+        var usage = System.Text.Json.Nodes.JsonNode.Parse((await session.RunAsync("usage", folder.WorkspaceId))!)!;
+        Assert.True((long)usage["disk_bytes"]! >= 5000);
     }
 
     [Fact]
