@@ -9,7 +9,7 @@ namespace Zenvivia.StubServer;
 /// </summary>
 public static class AccountEndpoints
 {
-    private static readonly string[] Features = ["agents", "neuroclaw", "transcriber", "desktop_files", "desktop_screen"];
+    private static readonly string[] Features = ["agents", "neuroclaw", "transcriber", "desktop_files", "desktop_screen", "workflow_graph", "user-skills"];
 
     public static void Map(WebApplication app, StubState state)
     {
@@ -31,7 +31,7 @@ public static class AccountEndpoints
                 {
                     ["organization_id"] = state.User["organization"]?["id"]?.DeepClone(),
                     ["features"] = features,
-                    ["permissions"] = new JsonObject(),
+                    ["permissions"] = new JsonObject { ["workflow.create"] = new JsonObject { ["effective"] = true } },
                 };
         });
 
