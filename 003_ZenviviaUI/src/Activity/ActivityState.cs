@@ -1,3 +1,4 @@
+using Zenvivia.Core.ToolActions;
 using Zenvivia.UI.Chat;
 
 namespace Zenvivia.UI.Activity;
