@@ -36,14 +36,14 @@ internal sealed class App(ServerAddress? launchServer, SingleInstance? instance)
         var settings = new AppSettings(AppSettings.DefaultPath(), launchServer);
         var window = new AppWindow();
         var screen = ScreenLive.Dependencies(() => window, () => window.ActualThemeVariant);
-        var local = LocalWorkSetup.Standard(settings, Dispatcher.UIThread.Post);
+        var local = LocalWorkSetup.Standard(settings, action => Dispatcher.UIThread.Post(action));
         model = new AppModel(settings, server => AppServices.Live(server, settings, local), post: null, screen)
         {
             FolderPicker = new StorageFolderPicker(() => window),
             FolderRevealer = new LauncherFolderRevealer(() => window),
             LaunchAtLogin = Platform.LaunchAtLogin.ForThisSystem(),
         };
-        if (OperatingSystem.IsWindows()) model.VoiceAudio = Platform.WindowsVoiceAudio.Create(Dispatcher.UIThread.Post);
+        if (OperatingSystem.IsWindows()) model.VoiceAudio = Platform.WindowsVoiceAudio.Create(action => Dispatcher.UIThread.Post(action));
 
         var quickInput = new QuickInputWindow(new QuickInputViewModel(), [], "", "");
         quickInput.Model.Submitted += request =>

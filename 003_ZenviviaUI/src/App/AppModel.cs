@@ -386,8 +386,7 @@ public sealed class AppModel : Observable, IDisposable
 		MenuBar = local.MenuBar;
 		controller = new ChatController(
 			opened, ChatStack.Over(services.Api), new SettingsModelPreference(settings),
-			selection: null,
-			canSend: delegate { return License.Refusal; },
+			refusal: delegate { return License.Refusal; },
 			voice: VoiceAudio is not null
 				? VoiceStack.Over(services.Api, services.Auth, VoiceAudio, ApiResponses.Over(services.Server, services.Auth, services.Transport, services.Gate))
 				: null,
@@ -618,7 +617,7 @@ public sealed class AppServices : IDisposable
 			new OAuthClient(server, transport),
 			sessions,
 			signIn,
-			device: local is { HasDeviceKey: true } ? new DeviceSigner(local.Sign) : null);
+			deviceSigner: local is { HasDeviceKey: true } ? new DeviceSigner(local.Sign) : null);
 		Gate = new LicenseGate();
 		// Without licence setup the runtime is built from LicenseSetup.NotRequired.
 		License = (license ?? LicenseSetup.NotRequired).Runtime(server, transport);

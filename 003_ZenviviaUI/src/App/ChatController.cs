@@ -164,11 +164,11 @@ public sealed partial class ChatController : IDisposable
         stepsOf = last;
         IReadOnlyList<Zenvivia.UI.Chat.ActionSummary> built =
             last is null ? [] : [.. last.Actions.Select(ChatAdapters.Action).OfType<Zenvivia.UI.Chat.ActionSummary>()];
-        // Activities are a fallback, used only when no action maps to a summary. Note activities
+        // Activities are a fallback, used only when no action maps to a summary. Summary notes
         // are always left out.
         if (built.Count == 0 && last is not null)
         {
-            built = [.. last.Activities.Where(item => item.Kind is not ActivityKind.Note)
+            built = [.. last.Activities.Where(item => item.Kind is not ActivityKind.Summary)
                 .Select(ChatAdapters.Step)];
         }
 

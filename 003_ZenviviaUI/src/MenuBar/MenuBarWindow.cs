@@ -127,7 +127,7 @@ MenuBarWindow : Window
 
    void Place()
    {
-      Screen?
+      Avalonia.Platform.Screen?
       screen
       = Screens
       .ScreenFromWindow

@@ -173,7 +173,7 @@ public sealed class QuickInputWindow : Window
     /// </summary>
     private void Place()
     {
-        Screen? screen = Screens.ScreenFromWindow(this) ?? Screens.Primary;
+        Avalonia.Platform.Screen? screen = Screens.ScreenFromWindow(this) ?? Screens.Primary;
         // With no screen at all, the window keeps whatever position it already had.
         if (screen is null)
         {

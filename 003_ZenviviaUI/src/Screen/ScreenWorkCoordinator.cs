@@ -1,3 +1,4 @@
+using Zenvivia.Core.ToolActions;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using System.ComponentModel;

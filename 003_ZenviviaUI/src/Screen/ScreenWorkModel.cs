@@ -1,3 +1,4 @@
+using Zenvivia.Core.ToolActions;
 using Zenvivia.Core.Chat;
 using Zenvivia.Core.Screen;
 using Zenvivia.UI.Chat;

@@ -1,3 +1,4 @@
+using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Controls;
 using Avalonia.Controls.Chrome;
 using Avalonia.Media;
@@ -74,7 +75,7 @@ public sealed class AppWindow : Window
             TransparencyLevelHint = [WindowTransparencyLevel.None];
             // A resource binding, not a one-time lookup, so the backdrop follows later theme
             // changes.
-            this[!BackgroundProperty] = GetResourceObservable("Nk.Backdrop");
+            this[!BackgroundProperty] = new DynamicResourceExtension("Nk.Backdrop");
         }
     }
 }
