@@ -126,4 +126,26 @@ public sealed class KitTests
         Assert.DoesNotContain("invalid", field.Classes);
         Assert.Null(DateTimeField.Parse("завтра", calendar));
     }
+
+    [AvaloniaFact]
+    public void SymbolNamesPickTheGlyph()
+    {
+        Assert.Equal((IconKind.Folder, null), KitIcons.Resolve("folder"));
+        Assert.Equal((IconKind.Check, null), KitIcons.Resolve("Check"));
+        Assert.Equal((IconKind.None, "M5 12h14"), KitIcons.Resolve("M5 12h14"));
+        Assert.Equal((IconKind.None, null), KitIcons.Resolve(null));
+
+        var icon = new Icon();
+        Symbol.SetName(icon, "xmark");
+        Assert.Equal(IconKind.Cross, icon.Kind);
+        Assert.Null(icon.Data);
+
+        // An IconButton without content of its own shows the glyph its Symbol names.
+        var button = new IconButton { Symbol = "magnifyingglass", Help = "Поиск" };
+        var window = new Window { Content = button };
+        window.Show();
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal(IconKind.Search, Assert.IsType<Icon>(button.Content).Kind);
+        window.Close();
+    }
 }
