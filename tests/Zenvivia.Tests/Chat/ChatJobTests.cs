@@ -226,9 +226,11 @@ public sealed class ChatJobTests : IAsyncLifetime
 
         model.Send("Что ты умеешь?");
         await ChatSession.Until(() => model.Reply.StartsWith("Я голосовой помощник стенда"));
+        model.Send("Сделай окно побольше");
+        await ChatSession.Until(() => model.Reply == "Окно не открыто.");
         voice.CloseVoiceMode();
         Assert.Equal(VoicePhase.Idle, model.Phase);
-        lock (session.Stub.State.Gate) Assert.Equal(["Привет", "Что ты умеешь?"], Stand.VoiceTurns);
+        lock (session.Stub.State.Gate) Assert.Equal(["Привет", "Что ты умеешь?", "Сделай окно побольше"], Stand.VoiceTurns);
     }
 
     [Fact]
