@@ -1,4 +1,5 @@
 using System.Runtime.Versioning;
+using Avalonia.Threading;
 using Zenvivia.Core.Chat;
 
 namespace Zenvivia.App.Platform;
@@ -13,7 +14,8 @@ internal sealed class WindowsVoiceAudio(Action<Action> post) : IVoiceAudio
 {
     private readonly WindowsMicrophone dictation = new();
 
-    public static IVoiceAudio Create(Action<Action> post) => new WindowsVoiceAudio(post);
+    /// <summary>Takes the dispatcher's own <c>Post</c> (<c>Dispatcher.UIThread.Post</c>), at its default priority.</summary>
+    public static IVoiceAudio Create(Action<Action, DispatcherPriority> post) => new WindowsVoiceAudio(action => post(action, default));
 
     public IMicrophoneCapture Dictation() => dictation;
 
