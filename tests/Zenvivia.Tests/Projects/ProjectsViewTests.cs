@@ -11,8 +11,14 @@ using Zenvivia.UI.Projects;
 
 namespace Zenvivia.Tests.Projects;
 
+/// <summary>Runs alone: opened while the chat area's voice-mode test runs, a headless view test makes that test miss
+/// its played clips.</summary>
+[CollectionDefinition(nameof(ProjectsViewTests), DisableParallelization = true)]
+public sealed class ProjectsViewCollection;
+
 /// <summary>The section, its sidebar, every page with each tab and every sheet opened headless on loaded models,
 /// with no binding error logged.</summary>
+[Collection(nameof(ProjectsViewTests))]
 public sealed class ProjectsViewTests
 {
     private sealed class BindingLog : ILogSink
