@@ -1,5 +1,4 @@
 using System.Runtime.Versioning;
-using Avalonia.Threading;
 using Zenvivia.Core.Chat;
 
 namespace Zenvivia.App.Platform;
@@ -15,7 +14,7 @@ internal sealed class WindowsVoiceAudio(Action<Action> post) : IVoiceAudio
     private readonly WindowsMicrophone dictation = new();
 
     /// <summary>Takes the dispatcher's own <c>Post</c> (<c>Dispatcher.UIThread.Post</c>), at its default priority.</summary>
-    public static IVoiceAudio Create(Action<Action, DispatcherPriority> post) => new WindowsVoiceAudio(action => post(action, default));
+    public static IVoiceAudio Create(Action<Action> post) => new WindowsVoiceAudio(post);
 
     public IMicrophoneCapture Dictation() => dictation;
 
