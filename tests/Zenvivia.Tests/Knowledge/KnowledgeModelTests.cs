@@ -1,3 +1,4 @@
+using Avalonia.Headless.XUnit;
 using System.Text;
 using Xunit;
 using Zenvivia.Core.Knowledge;
@@ -41,7 +42,7 @@ public sealed class KnowledgeModelTests
         return (new KnowledgeModel(KnowledgeServices.Over(session.Api), sleep ?? ((_, _) => Task.CompletedTask), filePanels: panels), panels);
     }
 
-    [Fact]
+    [AvaloniaFact]
     public async Task TheSectionLoadsBasesAndSwitchesToTheCollectionTree()
     {
         await using var session = await KnowledgeSession.StartAsync();
@@ -54,7 +55,7 @@ public sealed class KnowledgeModelTests
         Assert.True(model.ShowsContours);
     }
 
-    [Fact]
+    [AvaloniaFact]
     public async Task BasesAreCreatedFilteredSortedAndDeleted()
     {
         await using var session = await KnowledgeSession.StartAsync();
@@ -77,7 +78,7 @@ public sealed class KnowledgeModelTests
         Assert.DoesNotContain(model.Bases.Bases, b => b.Id == lawyers.Id);
     }
 
-    [Fact]
+    [AvaloniaFact]
     public async Task FilesUploadThroughIndexingIntoTheBaseArePreviewedSavedAndRemoved()
     {
         await using var session = await KnowledgeSession.StartAsync();
@@ -114,7 +115,7 @@ public sealed class KnowledgeModelTests
         Assert.Null(files.DeleteSheet);
     }
 
-    [Fact]
+    [AvaloniaFact]
     public async Task FoldersAreCreatedRenamedMovedFilledAndDeleted()
     {
         await using var session = await KnowledgeSession.StartAsync();
@@ -147,7 +148,7 @@ public sealed class KnowledgeModelTests
         Assert.DoesNotContain(collections.Collections, c => c.Id == projects.Id);
     }
 
-    [Fact]
+    [AvaloniaFact]
     public async Task SearchWaitsForThePauseDropsAnEarlierQueryAndMergesServerHits()
     {
         await using var session = await KnowledgeSession.StartAsync();
@@ -181,7 +182,7 @@ public sealed class KnowledgeModelTests
         Assert.Equal([notes.Id], collections.VisibleRoots.Select(root => root.Id));
     }
 
-    [Fact]
+    [AvaloniaFact]
     public async Task FolderAccessIsSharedWithEveryoneAfterConfirmationChangedAndRevoked()
     {
         await using var session = await KnowledgeSession.StartAsync();
