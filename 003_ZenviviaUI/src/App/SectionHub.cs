@@ -164,6 +164,8 @@ internal sealed class SectionHub
         // Read live on every visit: both change while the app is running.
         customization.Access = sections.Access;
         customization.Flags = sections.Flags;
+        // A skill is called in the chat by writing «скилл <название>»: adding one to the chat puts that in the draft.
+        customization.OnAddSkillToChat = skill => sections.ShowChats($"скилл {skill.Title} ");
         // Null while the library has no user loaded.
         customization.CurrentUserId = chats.Library.User?.Id;
         return customization;

@@ -210,6 +210,16 @@ public sealed class SectionsController : IDisposable
     }
 
     /// <summary>
+    /// Shows the chats pane with the text added to the composer's draft, unsent.
+    /// </summary>
+    public void ShowChats(string draft)
+    {
+        ShowChats();
+        shell.Composer.Text = string.IsNullOrWhiteSpace(shell.Composer.Text) ? draft : shell.Composer.Text.TrimEnd() + " " + draft;
+        shell.FocusComposer();
+    }
+
+    /// <summary>
     /// Opens the chat on the section's chat host; ignored unless that section
     /// is open.
     /// </summary>
