@@ -6,6 +6,8 @@ using Xunit;
 using Zenvivia.Core.Screen;
 using Zenvivia.StubDesktop;
 using Zenvivia.Tests.Knowledge;
+using Zenvivia.Tests.Local;
+using Zenvivia.UI.Local;
 using Zenvivia.UI.Screen;
 
 namespace Zenvivia.Tests.Screen;
@@ -33,6 +35,12 @@ public sealed class ScreenSettingsViewTests
         var model = new ScreenWorkModel(dependencies, action => action());
         await model.ConfigureAsync(folder, new ScreenAccess.Allowed());
         return model;
+    }
+
+    private sealed class Folders : IFolderPicker, IFolderRevealer
+    {
+        public Task<string?> PickFolderAsync(string message) => Task.FromResult<string?>(null);
+        public void Reveal(string directory) { }
     }
 
     private static T Named<T>(Control view, string name) where T : Control => view.FindControl<T>(name)!;
@@ -89,10 +97,12 @@ public sealed class ScreenSettingsViewTests
         model.Refresh();
         model.AddCandidate("notepad.exe");
 
-        var strip = new ScreenStripState();
-        void Sync() => strip.Choice = model.Choice(Chat, false, ScreenLinkState.Usable, hasDevice: true);
-        strip.ToggleRequested += on => { model.SetOn(on, Chat); Sync(); };
-        Sync();
+        await using var session = await LocalSession.StartAsync();
+        var local = new LocalWorkModel(new Folders(), new Folders(), action => action());
+        using var work = new LocalWorkCoordinator(local, () => new OpenChat { ChatId = Chat, IsStarted = true });
+        await work.StartAsync(new Zenvivia.UI.App.LocalEnvironmentAdapter(session.Engine, action => action()), Path.Combine(session.Root, "ui"));
+        using var coordinator = new ScreenWorkCoordinator(model, work, () => new OpenChat { ChatId = Chat, IsStarted = true });
+        var strip = coordinator.Strip;
         var stripView = new ScreenStripControl { DataContext = strip };
         var window = new Window { Content = stripView };
         window.Show();
@@ -100,6 +110,11 @@ public sealed class ScreenSettingsViewTests
         strip.ToggleCommand.Execute(null);
         Assert.True(model.IsOn(Chat));
         Assert.Equal(ScreenStripState.TitleOn, strip.Title);
+        Assert.Equal(session.DeviceId, coordinator.Mark.DeviceId);
+        var toSettings = 0;
+        coordinator.SettingsRequested += () => toSettings++;
+        strip.SettingsCommand.Execute(null);
+        Assert.Equal(1, toSettings);
 
         var described = await model.Bridge.PerformAsync(new ScreenActionCall("call-1", "screen_describe",
             new JsonObject { ["window"] = "w" + desktop.WindowOf("notepad.exe").Id }, Chat) { TurnId = "turn-1" }, _ => Task.CompletedTask);
