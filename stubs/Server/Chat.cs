@@ -10,7 +10,8 @@ namespace Zenvivia.StubServer;
 /// video predictions, dictation (config, audio socket, final transcription) and voice mode. Where the
 /// real server runs a model, the answer quotes what it was given: a turn replies with the user's last
 /// message (a step, a reasoning block and the quoted text), a question mark in it makes the turn ask a
-/// clarification first, a request for a video starts one, a transcription tells how much audio it heard, and speech is silence as long as
+/// clarification first, a request for a video starts one, a device action in a turn from a device runs there and
+/// its result is the reply, a transcription tells how much audio it heard, and speech is silence as long as
 /// the text.
 /// </summary>
 public static class ChatEndpoints
@@ -152,6 +153,9 @@ public static class ChatEndpoints
             var chatId = body["chat_id"]?.GetValue<string>() ?? StubState.NewId();
             var requestId = body["request_id"]?.GetValue<string>() ?? StubState.NewId();
             var interruptId = body["metadata"]?["interrupt_id"]?.GetValue<string>();
+            var deviceId = body["metadata"]?["device_id"]?.GetValue<string>();
+            var projectId = body["metadata"]?["project_id"]?.GetValue<string>();
+            var workspaceId = body["metadata"]?["workspace_id"]?.GetValue<string>();
             var said = body["messages"]?.AsArray().LastOrDefault(m => (string?)m?["role"] == "user")?["content"]?.GetValue<string>() ?? "";
             TurnRun run;
             lock (state.Gate)
@@ -170,13 +174,15 @@ public static class ChatEndpoints
                 if (interruptId is not null && interruptId != entry.PendingInterrupt)
                     return Results.Json(new JsonObject { ["detail"] = new JsonObject { ["code"] = "interrupt_not_found", ["message"] = "Вопрос не найден." } }, statusCode: 409);
                 entry.PendingInterrupt = null;
+                // A chat started from a project or workspace is listed in its history.
+                if (projectId is not null || workspaceId is not null) state.Projects.Link(chatId, projectId, workspaceId);
                 entry.Messages.Add(new JsonObject { ["id"] = StubState.NewId(), ["role"] = "user", ["content"] = said, ["timestamp"] = Now() });
                 run = new TurnRun(entry, requestId, StubState.NewId());
                 entry.Run = run;
                 entry.Messages.Add(run.Stored);
                 entry.UpdatedAt = Now();
             }
-            _ = Task.Run(() => run.PlayAsync(state, said, asking: interruptId is null && said.TrimEnd().EndsWith('?'), chat.FrameDelay));
+            _ = Task.Run(() => run.PlayAsync(state, said, asking: interruptId is null && said.TrimEnd().EndsWith('?'), chat.FrameDelay, deviceId, workspaceId));
             return Sse(context, state, run, "0");
         });
 
@@ -479,9 +485,12 @@ public sealed class TurnRun(StandChat chat, string requestId, string messageId)
         return run;
     }
 
-    public async Task PlayAsync(StubState state, string said, bool asking, TimeSpan delay)
+    public async Task PlayAsync(StubState state, string said, bool asking, TimeSpan delay, string? deviceId = null, string? workspaceId = null)
     {
         lock (state.Gate) { chat.RunStatus = "running"; chat.Display = "in_progress"; }
+        // A turn from a device whose message names a device action replies with what the device answered.
+        var ran = deviceId is null ? null : await DeviceEndpoints.TryRunAsync(state, deviceId, said, workspaceId, chat.Id, MessageId, CancellationToken.None);
+        if (ran is not null) asking = false;
         var words = said.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries).Length;
         var interrupt = StubState.NewId();
         List<JsonObject> frames =
@@ -496,6 +505,8 @@ public sealed class TurnRun(StandChat chat, string requestId, string messageId)
                 ["type"] = "clarification_request", ["interrupt_id"] = interrupt, ["turn_id"] = MessageId,
                 ["question"] = $"Уточните, что ответить на «{said}»?", ["options"] = new JsonArray("Кратко", "Подробно"), ["allow_free_text"] = true,
             });
+        else if (ran is not null)
+            frames.Add(Delta(ran));
         else
         {
             frames.Add(Delta("Вы написали: "));

@@ -632,9 +632,8 @@ public sealed class ProjectsData
     public Dictionary<string, StubProject> Projects { get; } = [];
 
     /// <summary>
-    /// Which project and workspace each chat of the chat area belongs to. NOTE for the merge: the chat area's
-    /// stand-in does not yet record the <c>project_id</c>/<c>workspace_id</c> a turn carries; where it does,
-    /// it calls <see cref="Link"/>.
+    /// Which project and workspace each chat of the chat area belongs to: a turn carrying a
+    /// <c>project_id</c>/<c>workspace_id</c> records its chat through <see cref="Link"/>.
     /// </summary>
     public Dictionary<string, ChatLink> ChatLinks { get; } = [];
 
