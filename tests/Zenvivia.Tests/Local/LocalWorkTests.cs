@@ -1,5 +1,7 @@
 using Xunit;
+using Zenvivia.Core.Chat;
 using Zenvivia.Core.Local;
+using Zenvivia.UI.App;
 
 namespace Zenvivia.Tests.Local;
 
@@ -50,6 +52,21 @@ public sealed class LocalWorkTests
         await session.Engine.SetModeAsync(FolderMode.Full, folder.WorkspaceId);
         var reply = await session.RunAsync("exec echo hi && echo oops >&2; exit 3", folder.WorkspaceId);
         Assert.Equal("hi\noops\n\n(код выхода 3)", reply);
+    }
+
+    [Fact]
+    public async Task AChatTurnFromThisComputerNamingAnActionRepliesWithItsResult()
+    {
+        await using var session = await LocalSession.StartAsync();
+        var folder = await session.Engine.AddFolderAsync(session.Folder);
+        await session.Engine.SetModeAsync(FolderMode.Full, folder.WorkspaceId);
+        var stack = ChatStack.Over(session.Api);
+        using var chat = new ConversationModel("device-chat", stack.Chats, stack.Turns,
+            new SendContext { ScreenDeviceId = session.DeviceId, WorkspaceId = folder.WorkspaceId }, isNew: true, needsTitle: false);
+        await chat.LoadAsync();
+        chat.Send("exec echo hi");
+        await LocalSession.Until(() => chat.Messages.Count == 2 && chat.Messages[1].State == MessageState.Complete);
+        Assert.Equal("hi\n\n(код выхода 0)", chat.Messages[1].Text);
     }
 
     [Fact]
