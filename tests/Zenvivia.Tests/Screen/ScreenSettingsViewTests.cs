@@ -106,7 +106,8 @@ public sealed class ScreenSettingsViewTests
         var stripView = new ScreenStripControl { DataContext = strip };
         var window = new Window { Content = stripView };
         window.Show();
-        Assert.Equal(ScreenStripState.TurnOn, Named<Button>(stripView, "AvailableButton").IsVisible ? strip.ToggleTitle : null);
+        Assert.True(Named<Button>(stripView, "AvailableButton").IsVisible);
+        Assert.Equal(ScreenStripState.TurnOn, strip.ToggleTitle);
         strip.ToggleCommand.Execute(null);
         Assert.True(model.IsOn(Chat));
         Assert.Equal(ScreenStripState.TitleOn, strip.Title);
