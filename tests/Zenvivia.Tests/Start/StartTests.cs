@@ -95,8 +95,9 @@ public sealed class StartTests
 		var shell = app.Model.Shell!;
 		foreach (var id in shell.Sections.Select(item => item.Id).Where(id => id != "chats").ToList())
 		{
+			var before = shell.SectionContent;
 			shell.SelectRail(shell.Sections.Single(item => item.Id == id));
-			await StartedApp.Until(() => shell.SectionContent is not null && shell.Sections.Single(item => item.Id == id).IsSelected);
+			await StartedApp.Until(() => shell.SectionContent is { } shown && shown != before && shell.Sections.Single(item => item.Id == id).IsSelected);
 		}
 	}
 
@@ -136,6 +137,8 @@ public sealed class StartTests
 	{
 		await using var app = await StartedApp.StartAsync(state => state.Chat.Open(StubState.NewId(), null).Title = "Квартальный отчёт");
 		await app.SignInAsync();
+		var shell = app.Model.Shell!;
+		await StartedApp.Until(() => shell.Groups.SelectMany(group => group.Items).Any(entry => entry.Title == "Квартальный отчёт"));
 		app.Model.Shell!.OpenSearchCommand.Execute(null);
 		await StartedApp.Until(() => app.Model.Shell.Search is { IsLoading: false });
 		app.Model.Shell.Search!.Query = "квартальный";
