@@ -25,8 +25,9 @@ public sealed class StartedApp : IAsyncDisposable
 	public AppWindow Window { get; private set; } = null!;
 	public string SettingsPath => Path.Combine(folder, "settings.json");
 
-	/// <summary>Starts the app; behind <see cref="LicenseSetup.NotRequired"/>, since the stand-in grants no licence and writes would be refused.</summary>
-	public static async Task<StartedApp> StartAsync(Action<StubState>? seed = null)
+	/// <summary>Starts the app; behind <see cref="LicenseSetup.NotRequired"/> unless <paramref name="standardLicence"/>, since the
+	/// stand-in grants no licence and the program's own setup refuses writes.</summary>
+	public static async Task<StartedApp> StartAsync(Action<StubState>? seed = null, bool standardLicence = false)
 	{
 		var app = new StartedApp(await StubServerFixture.StartAsync());
 		seed?.Invoke(app.Stub.State);
@@ -37,7 +38,7 @@ public sealed class StartedApp : IAsyncDisposable
 			new FileSessionStore(app.folder, server),
 			new LoopbackSignInPresenter(page => _ = Task.Run(async () => { using var browser = new HttpClient(); await browser.GetAsync(page); })),
 			ownsTransport: true,
-			LicenseSetup.NotRequired), post: null, screen: null);
+			standardLicence ? LicenseSetup.Standard(new SettingsLicenseStore(settings)) : LicenseSetup.NotRequired), post: null, screen: null);
 		app.Window = new AppWindow();
 		app.Window.Show(app.Model);
 		app.Window.Show();
@@ -85,6 +86,18 @@ public sealed class StartTests
 		await StartedApp.Until(() => app.Window.GetVisualDescendants().OfType<MainWindowView>().Any());
 		Assert.Contains(app.Model.Shell!.Sections, item => item.Id == "agents");
 		Assert.Contains(app.Model.Shell.Sections, item => item.Id == "transcriber");
+	}
+
+	[AvaloniaFact]
+	public async Task WithoutAServerLicenceTheBannerBlocksAndNothingIsSent()
+	{
+		await using var app = await StartedApp.StartAsync(standardLicence: true);
+		await app.SignInAsync();
+		await StartedApp.Until(() => app.Model.License.Notice is { IsBlocking: true });
+		app.Model.Ask(new QuickInputRequest("Привет", null, []));
+		Assert.NotNull(app.Model.Shell!.Notice);
+		Assert.Equal((app.Model.License.Refusal, "Привет"), (app.Model.Shell!.Notice, app.Model.Shell.Composer.Text));
+		lock (app.Stub.State.Gate) Assert.Empty(app.Stub.State.Chat.Chats);
 	}
 
 	[AvaloniaFact]
