@@ -80,12 +80,15 @@ public sealed class StartTests
 	[AvaloniaFact]
 	public async Task SignInThroughTheBrowserOpensTheShellWithTheRail()
 	{
+		using var log = new Knowledge.BindingLog();
 		await using var app = await StartedApp.StartAsync();
 		await StartedApp.Until(() => app.Window.GetVisualDescendants().OfType<SignInView>().Any());
 		await app.SignInAsync();
 		await StartedApp.Until(() => app.Window.GetVisualDescendants().OfType<MainWindowView>().Any());
 		Assert.Contains(app.Model.Shell!.Sections, item => item.Id == "agents");
 		Assert.Contains(app.Model.Shell.Sections, item => item.Id == "transcriber");
+		// A view may bind through a value that is still null (no notice, no confirmation); no binding may name a member its model lacks.
+		Assert.Empty(log.Messages.Where(message => !message.Contains("Value is null")));
 	}
 
 	[AvaloniaFact]
