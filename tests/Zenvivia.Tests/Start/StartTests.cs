@@ -166,6 +166,17 @@ public sealed class StartTests
 public sealed class StartRuleTests
 {
 	[Fact]
+	public async Task ASecondLaunchHandsItsArgumentsToTheFirst()
+	{
+		var name = "Zenvivia-test-" + Guid.NewGuid().ToString("N")[..8];
+		using var first = SingleInstance.Acquire([], name)!;
+		var handed = new TaskCompletionSource<string[]>();
+		first.Activated += arguments => handed.TrySetResult(arguments);
+		Assert.Null(await Task.Run(() => SingleInstance.Acquire(["--zenvivia-server", "http://localhost:1"], name)));
+		Assert.Equal(["--zenvivia-server", "http://localhost:1"], await handed.Task.WaitAsync(TimeSpan.FromSeconds(10)));
+	}
+
+	[Fact]
 	public void SettingsStoreTheThemeLowerCaseAndTheServerAcrossRuns()
 	{
 		var path = Path.Combine(Directory.CreateTempSubdirectory().FullName, "settings.json");
