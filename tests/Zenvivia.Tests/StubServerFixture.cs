@@ -1,3 +1,5 @@
+using System.Net.Http;
+using Zenvivia.Core;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.DependencyInjection;
 using Xunit;
@@ -38,6 +40,21 @@ public sealed class StubServerFixture : IAsyncLifetime
     {
         await app.StartAsync();
         Uri = new UriBuilder(app.Urls.Single()) { Host = "localhost" }.Uri;
+    }
+
+    /// <summary>
+    /// Signs in to the stand-in as the app does, the browser stand-in fetching the sign-in page so its
+    /// redirect reaches the loopback listener; the session is stored in the folder.
+    /// </summary>
+    public async Task<Authenticator> SignInAsync(ServerAddress server, IHttpTransport transport, string folder)
+    {
+        var auth = new Authenticator(new OAuthClient(server, transport), new FileSessionStore(folder, server), new LoopbackSignInPresenter(page => _ = Task.Run(async () =>
+        {
+            using var browser = new HttpClient();
+            await browser.GetAsync(page);
+        })), () => DateTimeOffset.UtcNow);
+        await auth.SignInAsync();
+        return auth;
     }
 
     public async ValueTask DisposeAsync()

@@ -19,18 +19,11 @@ public sealed class AgentsSession : IAsyncDisposable
     {
         var session = new AgentsSession(await StubServerFixture.StartAsync());
         var server = ServerAddress.FromUserInput(session.Stub.Address)!;
-        var auth = new Authenticator(new OAuthClient(server, session.transport), new FileSessionStore(session.folder, server),
-            new LoopbackSignInPresenter(Browser), () => DateTimeOffset.UtcNow);
-        await auth.SignInAsync(TestContext.Current.CancellationToken);
+        var auth = await session.Stub.SignInAsync(server, session.transport, session.folder);
         session.Api = new ApiClient(server, auth, session.transport);
         return session;
     }
 
-    private static void Browser(Uri page) => _ = Task.Run(async () =>
-    {
-        using var browser = new HttpClient();
-        await browser.GetAsync(page);
-    });
 
     public async ValueTask DisposeAsync()
     {

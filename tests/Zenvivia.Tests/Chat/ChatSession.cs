@@ -22,10 +22,7 @@ public sealed class ChatSession : IAsyncDisposable
     {
         var session = new ChatSession(await StubServerFixture.StartAsync());
         var server = ServerAddress.FromUserInput(session.Stub.Address)!;
-        session.Auth = new Authenticator(new OAuthClient(server, session.transport), new FileSessionStore(session.folder, server),
-            new LoopbackSignInPresenter(page => _ = Task.Run(async () => { using var browser = new HttpClient(); await browser.GetAsync(page); })),
-            () => DateTimeOffset.UtcNow);
-        await session.Auth.SignInAsync();
+        session.Auth = await session.Stub.SignInAsync(server, session.transport, session.folder);
         var licence = await LicenseSetup.NotRequired.Runtime(server, session.transport).RefreshAsync(() => DateTimeOffset.UtcNow);
         session.Gate = new LicenseGate { AllowsWork = licence.AllowsWork };
         session.Api = new ApiClient(server, session.Auth, session.transport, session.Gate);

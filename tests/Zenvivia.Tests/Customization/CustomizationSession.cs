@@ -1,4 +1,3 @@
-using System.Net.Http;
 using Xunit;
 using Zenvivia.Core;
 using Zenvivia.Core.Customization;
@@ -22,10 +21,7 @@ public sealed class CustomizationSession : IAsyncDisposable
     {
         var session = new CustomizationSession(await StubServerFixture.StartAsync());
         var server = ServerAddress.FromUserInput(session.Stub.Address)!;
-        var auth = new Authenticator(new OAuthClient(server, session.transport), new FileSessionStore(session.folder, server),
-            new LoopbackSignInPresenter(page => _ = Task.Run(async () => { using var browser = new HttpClient(); await browser.GetAsync(page); })),
-            () => DateTimeOffset.UtcNow);
-        await auth.SignInAsync(TestContext.Current.CancellationToken);
+        var auth = await session.Stub.SignInAsync(server, session.transport, session.folder);
         var api = new ApiClient(server, auth, session.transport);
         session.Services = new CustomizationServices(api) with { Yandex = new YandexAccountService(new Uri(session.Stub.Address + "/info?format=json")) };
         session.UserId = (string)session.Stub.State.User["id"]!;

@@ -1,4 +1,3 @@
-using System.Net.Http;
 using Zenvivia.Core;
 
 namespace Zenvivia.Tests.Knowledge;
@@ -19,13 +18,7 @@ public sealed class KnowledgeSession : IAsyncDisposable
     {
         var session = new KnowledgeSession(await StubServerFixture.StartAsync());
         var server = ServerAddress.FromUserInput(session.Stub.Address)!;
-        var auth = new Authenticator(new OAuthClient(server, session.transport), new FileSessionStore(session.folder, server),
-            new LoopbackSignInPresenter(page => _ = Task.Run(async () =>
-            {
-                using var browser = new HttpClient();
-                await browser.GetAsync(page);
-            })), () => DateTimeOffset.UtcNow);
-        await auth.SignInAsync(CancellationToken.None);
+        var auth = await session.Stub.SignInAsync(server, session.transport, session.folder);
         session.Api = new ApiClient(server, auth, session.transport);
         return session;
     }

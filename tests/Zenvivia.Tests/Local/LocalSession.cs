@@ -40,13 +40,7 @@ public sealed class LocalSession : IAsyncDisposable
         Directory.CreateDirectory(Home);
         Directory.CreateDirectory(Folder);
         var server = ServerAddress.FromUserInput(Stub.Address)!;
-        Auth = new Authenticator(new OAuthClient(server, transport), new FileSessionStore(Path.Combine(Root, "session"), server),
-            new LoopbackSignInPresenter(page => _ = Task.Run(async () =>
-            {
-                using var browser = new HttpClient();
-                await browser.GetAsync(page);
-            })));
-        await Auth.SignInAsync();
+        Auth = await Stub.SignInAsync(server, transport, Path.Combine(Root, "session"));
         Api = new ApiClient(server, Auth, transport);
         Engine = Create("storage");
         await Engine.StartAsync();

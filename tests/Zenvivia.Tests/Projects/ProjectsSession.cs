@@ -20,13 +20,7 @@ internal sealed class ProjectsSession : IAsyncDisposable
     {
         var session = new ProjectsSession(await StubServerFixture.StartAsync());
         var server = ServerAddress.FromUserInput(session.Stub.Address)!;
-        var auth = new Authenticator(new OAuthClient(server, session.transport), new FileSessionStore(session.folder, server),
-            new LoopbackSignInPresenter(page => _ = Task.Run(async () =>
-            {
-                using var browser = new HttpClient();
-                await browser.GetAsync(page);
-            })), () => DateTimeOffset.UtcNow);
-        await auth.SignInAsync();
+        var auth = await session.Stub.SignInAsync(server, session.transport, session.folder);
         session.Services = ProjectsServices.Over(new ApiClient(server, auth, session.transport));
         return session;
     }
