@@ -8,13 +8,13 @@ namespace Zenvivia.Tests.Agents;
 /// <summary>The agents jobs through <see cref="AgentsApi"/> and the Core rules that build its requests, against the stand-in.</summary>
 public sealed class AgentsApiTests : IAsyncLifetime
 {
-    private AgentsSession session = null!;
+    private ApiSession session = null!;
     private AgentsApi api = null!;
     private static CancellationToken Cancel => TestContext.Current.CancellationToken;
 
     public async ValueTask InitializeAsync()
     {
-        session = await AgentsSession.StartAsync();
+        session = await ApiSession.StartAsync();
         api = new AgentsApi(session.Api);
     }
 

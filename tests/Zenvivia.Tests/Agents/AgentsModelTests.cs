@@ -9,7 +9,7 @@ namespace Zenvivia.Tests.Agents;
 /// <summary>The agents jobs that live in the UI models, through <see cref="AgentsModel"/> over the real services and the stand-in.</summary>
 public sealed class AgentsModelTests : IAsyncLifetime
 {
-    private AgentsSession session = null!;
+    private ApiSession session = null!;
     private AgentsApi api = null!;
     private AgentsModel model = null!;
     private readonly FakeDesktop desktop = new();
@@ -27,7 +27,7 @@ public sealed class AgentsModelTests : IAsyncLifetime
 
     public async ValueTask InitializeAsync()
     {
-        session = await AgentsSession.StartAsync();
+        session = await ApiSession.StartAsync();
         api = new AgentsApi(session.Api);
         // Slug checks (400 ms) pass at once; toasts, polls and link watches wait until cancelled.
         model = new AgentsModel(AgentsServices.Over(session.Api),

@@ -43,7 +43,7 @@ public sealed class AgentsViewTests
         var errors = new Errors();
         var sink = Logger.Sink;
         Logger.Sink = errors;
-        await using var session = await AgentsSession.StartAsync();
+        await using var session = await ApiSession.StartAsync();
         var id = (await new AgentsApi(session.Api).CreateAsync(AgentFormRules.CreateForm("Юрист", "", "", "auto", false))).Id;
         using var model = new AgentsModel(AgentsServices.Over(session.Api), (_, cancellation) => Task.Delay(-1, cancellation));
         await model.ActivateAsync();

@@ -36,7 +36,7 @@ public sealed class KnowledgeModelTests
 
     private static LocalItem Item(string name, string text) => new(name, _ => Task.FromResult(Encoding.UTF8.GetBytes(text)));
 
-    private static (KnowledgeModel Model, Panels Panels) Section(KnowledgeSession session, Func<TimeSpan, CancellationToken, Task>? sleep = null)
+    private static (KnowledgeModel Model, Panels Panels) Section(ApiSession session, Func<TimeSpan, CancellationToken, Task>? sleep = null)
     {
         var panels = new Panels();
         return (new KnowledgeModel(KnowledgeServices.Over(session.Api), sleep ?? ((_, _) => Task.CompletedTask), filePanels: panels), panels);
@@ -45,7 +45,7 @@ public sealed class KnowledgeModelTests
     [AvaloniaFact]
     public async Task TheSectionLoadsBasesAndSwitchesToTheCollectionTree()
     {
-        await using var session = await KnowledgeSession.StartAsync();
+        await using var session = await ApiSession.StartAsync();
         var (model, _) = Section(session);
         await model.ActivateAsync();
         Assert.True(model.Bases.Phase.IsLoaded);
@@ -58,7 +58,7 @@ public sealed class KnowledgeModelTests
     [AvaloniaFact]
     public async Task BasesAreCreatedFilteredSortedAndDeleted()
     {
-        await using var session = await KnowledgeSession.StartAsync();
+        await using var session = await ApiSession.StartAsync();
         var (model, _) = Section(session);
         await model.ActivateAsync();
         foreach (var name in new[] { "Юристы", "Бухгалтерия" })
@@ -81,7 +81,7 @@ public sealed class KnowledgeModelTests
     [AvaloniaFact]
     public async Task FilesUploadThroughIndexingIntoTheBaseArePreviewedSavedAndRemoved()
     {
-        await using var session = await KnowledgeSession.StartAsync();
+        await using var session = await ApiSession.StartAsync();
         var (model, panels) = Section(session);
         await model.ActivateAsync();
         model.Bases.Sheet = new BasesSheet.Create();
@@ -118,7 +118,7 @@ public sealed class KnowledgeModelTests
     [AvaloniaFact]
     public async Task FoldersAreCreatedRenamedMovedFilledAndDeleted()
     {
-        await using var session = await KnowledgeSession.StartAsync();
+        await using var session = await ApiSession.StartAsync();
         var (model, panels) = Section(session);
         await model.ActivateAsync();
         await model.SelectAsync(KnowledgeArea.Collections);
@@ -151,7 +151,7 @@ public sealed class KnowledgeModelTests
     [AvaloniaFact]
     public async Task SearchWaitsForThePauseDropsAnEarlierQueryAndMergesServerHits()
     {
-        await using var session = await KnowledgeSession.StartAsync();
+        await using var session = await ApiSession.StartAsync();
         var pauses = new List<TaskCompletionSource>();
         var (model, panels) = Section(session, (delay, cancellation) =>
         {
@@ -185,7 +185,7 @@ public sealed class KnowledgeModelTests
     [AvaloniaFact]
     public async Task FolderAccessIsSharedWithEveryoneAfterConfirmationChangedAndRevoked()
     {
-        await using var session = await KnowledgeSession.StartAsync();
+        await using var session = await ApiSession.StartAsync();
         var (model, _) = Section(session);
         await model.ActivateAsync();
         await model.SelectAsync(KnowledgeArea.Collections);

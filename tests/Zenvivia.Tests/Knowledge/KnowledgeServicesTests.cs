@@ -15,7 +15,7 @@ public sealed class KnowledgeServicesTests
     [Fact]
     public async Task ABaseIsCreatedListedAndDeleted()
     {
-        await using var session = await KnowledgeSession.StartAsync();
+        await using var session = await ApiSession.StartAsync();
         var bases = KnowledgeServices.Over(session.Api).Bases;
         var created = await bases.CreateAsync("Регламенты", "Для отдела продаж", Token);
         Assert.Contains(await bases.ListAsync(Token), b => b.Id == created.Id && b.Name == "Регламенты" && b.CreatedAt is not null);
@@ -26,7 +26,7 @@ public sealed class KnowledgeServicesTests
     [Fact]
     public async Task AnUploadedFileJoinsTheBaseReadsBackAndIsRemoved()
     {
-        await using var session = await KnowledgeSession.StartAsync();
+        await using var session = await ApiSession.StartAsync();
         var services = KnowledgeServices.Over(session.Api);
         var created = await services.Bases.CreateAsync("База", "", Token);
         var uploaded = await services.Files.UploadAsync(Text("план.txt", "Сроки релиза"), Token);
@@ -45,7 +45,7 @@ public sealed class KnowledgeServicesTests
     [Fact]
     public async Task AFileWithoutTextReportsItsProcessingErrorAndTheBaseRefusesIt()
     {
-        await using var session = await KnowledgeSession.StartAsync();
+        await using var session = await ApiSession.StartAsync();
         var services = KnowledgeServices.Over(session.Api);
         var created = await services.Bases.CreateAsync("База", "", Token);
         var uploaded = await services.Files.UploadAsync(Text("пусто.txt", ""), Token);
@@ -57,7 +57,7 @@ public sealed class KnowledgeServicesTests
     [Fact]
     public async Task CollectionsFormATreeThatMovesAndDeletesWithItsSubtree()
     {
-        await using var session = await KnowledgeSession.StartAsync();
+        await using var session = await ApiSession.StartAsync();
         var collections = KnowledgeServices.Over(session.Api).Collections;
         var projects = await collections.CreateAsync("Проекты", "", "personal", "", "", Token);
         var alpha = await collections.CreateAsync("Альфа", "", "", "", projects.Id, Token);
@@ -94,7 +94,7 @@ public sealed class KnowledgeServicesTests
     [Fact]
     public async Task DocumentsAreUploadedFoundByTheirTextAndDeleted()
     {
-        await using var session = await KnowledgeSession.StartAsync();
+        await using var session = await ApiSession.StartAsync();
         var collections = KnowledgeServices.Over(session.Api).Collections;
         var notes = await collections.CreateAsync("Заметки по проекту", "", "personal", "", "", Token);
         var receipt = await collections.UploadDocumentAsync(notes.Id, Text("итоги.md", "Бюджет утверждён на второй квартал"), Token);
@@ -115,7 +115,7 @@ public sealed class KnowledgeServicesTests
     [Fact]
     public async Task AccessIsGrantedInBatchesOfAtMostFiveHundredChangedAndRevoked()
     {
-        await using var session = await KnowledgeSession.StartAsync();
+        await using var session = await ApiSession.StartAsync();
         var collections = KnowledgeServices.Over(session.Api).Collections;
         var folder = await collections.CreateAsync("Общая", "", "personal", "", "", Token);
         var candidates = await collections.AccessCandidatesAsync(folder.Id, Token);

@@ -16,7 +16,7 @@ public sealed class KnowledgeViewTests
     public async Task TheSectionViewsAndEverySheetShowWithoutBindingErrors()
     {
         using var log = new BindingLog();
-        await using var session = await KnowledgeSession.StartAsync();
+        await using var session = await ApiSession.StartAsync();
         var model = new KnowledgeModel(KnowledgeServices.Over(session.Api), (_, _) => Task.CompletedTask);
         var screen = new KnowledgeScreen(model);
         var window = new Window { Width = 1280, Height = 800, Content = new DockPanel { Children = { screen.Sidebar, screen.Content } } };

@@ -14,11 +14,11 @@ public sealed class MeetingsServiceTests
 
     private static readonly MeetingCalendar Moscow = MeetingCalendar.Fixed("Europe/Moscow", TimeSpan.FromHours(3));
 
-    private sealed class Clock(KnowledgeSession session)
+    private sealed class Clock(ApiSession session)
     {
         public DateTimeOffset Now { get; private set; } = Start(session);
 
-        private static DateTimeOffset Start(KnowledgeSession session)
+        private static DateTimeOffset Start(ApiSession session)
         {
             var now = DateTimeOffset.UtcNow;
             session.Stub.State.TranscriberClock = () => now;
@@ -39,7 +39,7 @@ public sealed class MeetingsServiceTests
     [Fact]
     public async Task TheBotRecordsAMeetingUntilItsTranscriptAndRecordingArePublished()
     {
-        await using var session = await KnowledgeSession.StartAsync();
+        await using var session = await ApiSession.StartAsync();
         var clock = new Clock(session);
         var meetings = TranscriberServices.Over(session.Api).Meetings;
         var meeting = Created(await meetings.CreateAsync(Draft(), Token));
@@ -63,7 +63,7 @@ public sealed class MeetingsServiceTests
     [Fact]
     public async Task RepeatingACreateWithTheSameRequestIdGivesTheSameMeeting()
     {
-        await using var session = await KnowledgeSession.StartAsync();
+        await using var session = await ApiSession.StartAsync();
         var meetings = TranscriberServices.Over(session.Api).Meetings;
         var draft = Draft();
         Assert.Equal(Created(await meetings.CreateAsync(draft, Token)).Id, Created(await meetings.CreateAsync(draft, Token)).Id);
@@ -73,7 +73,7 @@ public sealed class MeetingsServiceTests
     [Fact]
     public async Task AScheduledMeetingIsRenamedMovedCancelledAndDeleted()
     {
-        await using var session = await KnowledgeSession.StartAsync();
+        await using var session = await ApiSession.StartAsync();
         var clock = new Clock(session);
         var meetings = TranscriberServices.Over(session.Api).Meetings;
         var meeting = Created(await meetings.CreateAsync(Draft() with { JoinMode = MeetingJoinMode.Scheduled, ScheduledFor = clock.Now.AddHours(2) }, Token));
@@ -89,7 +89,7 @@ public sealed class MeetingsServiceTests
     [Fact]
     public async Task AStartedMeetingCannotBeMoved()
     {
-        await using var session = await KnowledgeSession.StartAsync();
+        await using var session = await ApiSession.StartAsync();
         var clock = new Clock(session);
         var meetings = TranscriberServices.Over(session.Api).Meetings;
         var meeting = Created(await meetings.CreateAsync(Draft(), Token));
@@ -100,7 +100,7 @@ public sealed class MeetingsServiceTests
     [Fact]
     public async Task AWeeklySeriesIsListedAndItsFutureRepeatsAreCancelled()
     {
-        await using var session = await KnowledgeSession.StartAsync();
+        await using var session = await ApiSession.StartAsync();
         var clock = new Clock(session);
         var meetings = TranscriberServices.Over(session.Api).Meetings;
         var form = new CreateMeetingForm("user-1", clock.Now, Moscow) { Url = Link, JoinMode = MeetingJoinMode.Scheduled, Repetition = MeetingRepetition.Weekly };
@@ -122,7 +122,7 @@ public sealed class MeetingsServiceTests
     [Fact]
     public async Task AnotherUsersRecordingNeedsAccessAndIncomingRequestsAreDecided()
     {
-        await using var session = await KnowledgeSession.StartAsync();
+        await using var session = await ApiSession.StartAsync();
         var meetings = TranscriberServices.Over(session.Api).Meetings;
         var shared = Assert.Single(await meetings.ListAsync(MeetingScope.Shared, Token));
         var receipt = Assert.IsType<MeetingCreateResult.AccessRequest>(await meetings.CreateAsync(Draft(shared.TelemostUrl), Token)).Receipt;
@@ -139,7 +139,7 @@ public sealed class MeetingsServiceTests
     [Fact]
     public async Task ASummaryIsBuiltFromTheTranscriptAndAStaleEditIsRefused()
     {
-        await using var session = await KnowledgeSession.StartAsync();
+        await using var session = await ApiSession.StartAsync();
         var clock = new Clock(session);
         var meetings = TranscriberServices.Over(session.Api).Meetings;
         var published = (await meetings.ListAsync(MeetingScope.Mine, Token)).Single(m => m.Id == "meeting-weekly");
@@ -160,7 +160,7 @@ public sealed class MeetingsServiceTests
     [Fact]
     public async Task SpeakersParticipantsReadersAndTheRagFolderAreSet()
     {
-        await using var session = await KnowledgeSession.StartAsync();
+        await using var session = await ApiSession.StartAsync();
         var meetings = TranscriberServices.Over(session.Api).Meetings;
         var published = (await meetings.ListAsync(MeetingScope.Mine, Token)).Single(m => m.Id == "meeting-weekly");
         var named = await meetings.NameSpeakerAsync(published.Id, "SPEAKER_02", new SpeakerNameSelection.DisplayName("Мария Иванова"), Token);
@@ -182,7 +182,7 @@ public sealed class MeetingsServiceTests
     [Fact]
     public async Task CalendarEventsOfTheWeekAreRecordedLinkedAndCreated()
     {
-        await using var session = await KnowledgeSession.StartAsync();
+        await using var session = await ApiSession.StartAsync();
         var clock = new Clock(session);
         var calendar = TranscriberServices.Over(session.Api).Calendar;
         var connection = Assert.Single(await calendar.ConnectionsAsync(Token), c => c.IsUsable);

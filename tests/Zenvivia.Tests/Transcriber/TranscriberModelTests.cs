@@ -16,7 +16,7 @@ public sealed class TranscriberModelTests
         public List<(byte[] Data, string Name)> Files { get; } = [];
     }
 
-    private static (TranscriberModel Model, Saved Saved) Section(KnowledgeSession session)
+    private static (TranscriberModel Model, Saved Saved) Section(ApiSession session)
     {
         var saved = new Saved();
         var environment = new TranscriberEnvironment
@@ -36,7 +36,7 @@ public sealed class TranscriberModelTests
     [Fact]
     public async Task TheFeedShowsHistorySharedMeetingsCountersAndFilters()
     {
-        await using var session = await KnowledgeSession.StartAsync();
+        await using var session = await ApiSession.StartAsync();
         var (model, _) = Section(session);
         await model.ActivateAsync();
         Assert.Contains(model.Feed.History.SelectMany(day => day.Meetings), m => m.Title == "Итоги недели");
@@ -53,7 +53,7 @@ public sealed class TranscriberModelTests
     [Fact]
     public async Task AScheduledWeeklyMeetingIsCreatedRenamedListedInItsSeriesAndCancelled()
     {
-        await using var session = await KnowledgeSession.StartAsync();
+        await using var session = await ApiSession.StartAsync();
         var (model, _) = Section(session);
         await model.ActivateAsync();
         model.OpenCreate();
@@ -76,7 +76,7 @@ public sealed class TranscriberModelTests
     [Fact]
     public async Task LivePollingFollowsARecordingMeetingEveryThirdTick()
     {
-        await using var session = await KnowledgeSession.StartAsync();
+        await using var session = await ApiSession.StartAsync();
         var (model, _) = Section(session);
         var clock = DateTimeOffset.UtcNow;
         session.Stub.State.TranscriberClock = () => clock;
@@ -96,7 +96,7 @@ public sealed class TranscriberModelTests
     [Fact]
     public async Task AnIncomingAccessRequestIsApproved()
     {
-        await using var session = await KnowledgeSession.StartAsync();
+        await using var session = await ApiSession.StartAsync();
         var (model, _) = Section(session);
         await model.ActivateAsync();
         var request = Assert.Single(model.IncomingRequests, r => r.Status == AccessRequestStatus.Pending);
@@ -108,7 +108,7 @@ public sealed class TranscriberModelTests
     [Fact]
     public async Task AMeetingOpensWithItsTranscriptSearchSeekAndExports()
     {
-        await using var session = await KnowledgeSession.StartAsync();
+        await using var session = await ApiSession.StartAsync();
         var (model, saved) = Section(session);
         await model.ActivateAsync();
         var published = model.Meetings.First(m => m.Status == MeetingStatus.Published && m.Title == "Итоги недели");
@@ -134,7 +134,7 @@ public sealed class TranscriberModelTests
     [Fact]
     public async Task ASummaryIsGeneratedWithTheChosenModelAndEditedOnItsVersion()
     {
-        await using var session = await KnowledgeSession.StartAsync();
+        await using var session = await ApiSession.StartAsync();
         var (model, _) = Section(session);
         var clock = DateTimeOffset.UtcNow;
         session.Stub.State.TranscriberClock = () => clock;
@@ -161,7 +161,7 @@ public sealed class TranscriberModelTests
     [Fact]
     public async Task AMeetingThatIsGoneShowsAsMissing()
     {
-        await using var session = await KnowledgeSession.StartAsync();
+        await using var session = await ApiSession.StartAsync();
         var (model, _) = Section(session);
         await model.ActivateAsync();
         model.OpenMeeting("no-such-meeting");
@@ -172,7 +172,7 @@ public sealed class TranscriberModelTests
     [Fact]
     public async Task CalendarEventsOfTheWeekAreRecordedAndTheChoiceIsRemembered()
     {
-        await using var session = await KnowledgeSession.StartAsync();
+        await using var session = await ApiSession.StartAsync();
         var (model, _) = Section(session);
         await model.ActivateAsync();
         model.OpenCalendar();

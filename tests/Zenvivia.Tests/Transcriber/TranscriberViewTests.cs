@@ -17,7 +17,7 @@ public sealed class TranscriberViewTests
     public async Task TheSectionTheMeetingTheCalendarAndEverySheetShowWithoutBindingErrors()
     {
         using var log = new BindingLog();
-        await using var session = await KnowledgeSession.StartAsync();
+        await using var session = await ApiSession.StartAsync();
         var model = new TranscriberModel(TranscriberServices.Over(session.Api), new TranscriberEnvironment
         {
             Preferences = new MemoryCalendarPreferences(),
