@@ -1,9 +1,12 @@
+using Xunit;
 using Avalonia;
 using Avalonia.Headless;
 using Avalonia.Themes.Fluent;
 using Zenvivia.UI.Design;
 
 [assembly: AvaloniaTestApplication(typeof(Zenvivia.Tests.TestApp))]
+// The job tests run one at a time: several start servers, sockets and time-bound waits that a loaded machine would starve.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace Zenvivia.Tests;
 
