@@ -9,32 +9,11 @@ namespace Zenvivia.UI.Design;
 public class ShimmerText : TextBlock
 {
     private readonly DateTime started = DateTime.UtcNow;
-    private bool animating;
+    private readonly AnimationFrames frames;
+
+    public ShimmerText() => frames = new AnimationFrames(this, Sweep);
 
     protected override Type StyleKeyOverride => typeof(TextBlock);
-
-    protected override void OnAttachedToVisualTree(VisualTreeAttachmentEventArgs e)
-    {
-        base.OnAttachedToVisualTree(e);
-        animating = true;
-        RequestFrame();
-    }
-
-    protected override void OnDetachedFromVisualTree(VisualTreeAttachmentEventArgs e)
-    {
-        animating = false;
-        base.OnDetachedFromVisualTree(e);
-    }
-
-    private void RequestFrame() =>
-        TopLevel.GetTopLevel(this)?.RequestAnimationFrame(_ =>
-        {
-            if (!animating)
-                return;
-            if (IsEffectivelyVisible)
-                Sweep();
-            RequestFrame();
-        });
 
     private void Sweep()
     {
