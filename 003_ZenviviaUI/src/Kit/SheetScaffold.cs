@@ -68,6 +68,8 @@ public class SheetScaffold : ContentControl
             ShowFooter();
 
             presenter.Margin = new Thickness(20, 4, 20, 8);
+            // The body scrolls in a sheet too tall for its room, so the footer stays in reach.
+            var body = new ScrollViewer { Content = presenter };
             DockPanel.SetDock(header, Dock.Top);
             DockPanel.SetDock(footer, Dock.Bottom);
             var frame = new Border
@@ -75,7 +77,7 @@ public class SheetScaffold : ContentControl
                 CornerRadius = new CornerRadius(14),
                 BorderThickness = new Thickness(1),
                 ClipToBounds = true,
-                Child = new DockPanel { Children = { header, footer, presenter } },
+                Child = new DockPanel { Children = { header, footer, body } },
             };
             frame[!Border.BoxShadowProperty] = new DynamicResourceExtension("Nk.Elevation.Raised");
             frame.Bind(Border.BackgroundProperty, sheet.GetObservable(BackgroundProperty));

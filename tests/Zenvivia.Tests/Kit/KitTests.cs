@@ -1,7 +1,13 @@
+using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.Media;
 using Avalonia.Styling;
 using Avalonia.Threading;
+using Avalonia.VisualTree;
 using Xunit;
 using Zenvivia.Core.Transcriber;
 using Zenvivia.UI.Design;
@@ -46,6 +52,44 @@ public sealed class KitTests
 
         host.Content = null;
         Assert.False(SheetHost.IsOpenIn(window));
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public void AnOpenSheetLetsTypedKeysOnAndStopsTheRest()
+    {
+        var field = new TextInput();
+        var window = new Window { Content = new SheetHost { Content = new SheetScaffold { Title = "Новая база", Content = field } } };
+        var handled = new List<bool>();
+        window.AddHandler(InputElement.KeyDownEvent, (_, e) => handled.Add(e.Handled), RoutingStrategies.Bubble, handledEventsToo: true);
+        window.Show();
+        field.Focus();
+
+        // X11 makes text input only of a key press left unhandled; a shortcut and Escape stay with the sheet.
+        window.KeyPress(Key.A, RawInputModifiers.None, PhysicalKey.A, "a");
+        window.KeyPress(Key.S, RawInputModifiers.Control, PhysicalKey.S, "s");
+        window.KeyPress(Key.Escape, RawInputModifiers.None, PhysicalKey.Escape, "\u001b");
+        Assert.Equal([false, true, true], handled);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public void ASheetTallerThanItsRoomScrollsItsBodyAndItsFooterTakesTheClick()
+    {
+        var clicks = 0;
+        var save = new Button { Content = "Создать" };
+        save.Click += (_, _) => clicks++;
+        var body = new Border { Height = 900, Background = Brushes.Gray };
+        var window = new Window { Width = 800, Height = 600, Content = new SheetHost { Content = new SheetScaffold { Title = "Триггер", MaxHeight = 400, Content = body, Footer = { save } } } };
+        window.Show();
+
+        var centre = save.TranslatePoint(new Point(save.Bounds.Width / 2, save.Bounds.Height / 2), window)!.Value;
+        window.MouseDown(centre, MouseButton.Left);
+        window.MouseUp(centre, MouseButton.Left);
+        Assert.Equal(1, clicks);
+        var scroll = body.FindAncestorOfType<ScrollViewer>()!;
+        scroll.ScrollToEnd();
+        Assert.True(scroll.Offset.Y > 0);
         window.Close();
     }
 
@@ -134,6 +178,9 @@ public sealed class KitTests
         Assert.Equal((IconKind.Check, null), KitIcons.Resolve("Check"));
         Assert.Equal((IconKind.None, "M5 12h14"), KitIcons.Resolve("M5 12h14"));
         Assert.Equal((IconKind.None, null), KitIcons.Resolve(null));
+        // Names the views pass that an existing glyph draws.
+        Assert.Equal([IconKind.Pin, IconKind.Undo, IconKind.Cross, IconKind.Chats],
+            new[] { "pin.fill", "arrow.uturn.left", "xmark.circle", "bubble.left.and.text.bubble.right" }.Select(name => KitIcons.Resolve(name).Kind));
 
         var icon = new Icon();
         Symbol.SetName(icon, "xmark");
