@@ -1,6 +1,9 @@
 using System.Text;
+using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.Input;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Xunit;
@@ -57,5 +60,25 @@ public sealed class KnowledgeViewTests
         Shown();
 
         Assert.True(log.Messages.Count == 0, string.Join("\n", log.Messages.Distinct()));
+    }
+
+    [AvaloniaFact]
+    public async Task ABaseOpensByAClickOnItsName()
+    {
+        await using var session = await ApiSession.StartAsync();
+        var model = new KnowledgeModel(KnowledgeServices.Over(session.Api), (_, _) => Task.CompletedTask);
+        var screen = new KnowledgeScreen(model);
+        var window = new Window { Width = 1280, Height = 800, Content = screen.Content };
+        window.Show();
+        await screen.ActivateAsync();
+        model.Bases.Sheet = new BasesSheet.Create();
+        await model.Bases.CreateAsync("Регламенты", "Для отдела продаж");
+        Dispatcher.UIThread.RunJobs();
+
+        var name = window.GetVisualDescendants().OfType<TextBlock>().Single(text => text.Text == "Регламенты");
+        var centre = name.TranslatePoint(new Point(name.Bounds.Width / 2, name.Bounds.Height / 2), window)!.Value;
+        window.MouseDown(centre, MouseButton.Left);
+        window.MouseUp(centre, MouseButton.Left);
+        Assert.Equal("Регламенты", model.OpenedBase?.Base.Name);
     }
 }

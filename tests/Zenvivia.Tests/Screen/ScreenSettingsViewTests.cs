@@ -1,6 +1,8 @@
 using System.Text.Json.Nodes;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
+using Avalonia.Layout;
+using Avalonia.VisualTree;
 using Avalonia.Headless.XUnit;
 using Xunit;
 using Zenvivia.Core.Screen;
@@ -55,10 +57,14 @@ public sealed class ScreenSettingsViewTests
         var window = new Window { Content = view };
         window.Show();
 
+        // The switch draws its knob on the right while on, on the left while off.
+        HorizontalAlignment Knob() => Named<ToggleButton>(view, "MasterSwitch").GetVisualDescendants().OfType<Avalonia.Controls.Shapes.Ellipse>().Single().HorizontalAlignment;
         Assert.True(Named<ToggleButton>(view, "MasterSwitch").IsChecked);
+        Assert.Equal(HorizontalAlignment.Right, Knob());
         Named<ToggleButton>(view, "MasterSwitch").Command!.Execute(null);
         Assert.False(model.IsActive);
         Assert.False(Named<ToggleButton>(view, "MasterSwitch").IsChecked);
+        Assert.Equal(HorizontalAlignment.Left, Knob());
         Assert.False(new ScreenPolicyStore(folder, true).Policy.IsEnabled);
         Named<ToggleButton>(view, "MasterSwitch").Command!.Execute(null);
         Assert.True(model.IsActive);
