@@ -20,8 +20,8 @@ namespace Zenvivia.UI.Chat;
 
 /// <summary>
 /// The composer under the conversation, over a <see cref="ComposerState"/>: the field, the files
-/// to send (picked or dropped), the model, masking, dictation with its wave, voice mode, and send
-/// or stop. Enter sends; Shift+Enter breaks the line.
+/// to send (picked or dropped), the chat's folder, mode and screen strip, the model, masking,
+/// dictation with its wave, voice mode, and send or stop. Enter sends; Shift+Enter breaks the line.
 /// </summary>
 public sealed class ComposerView : UserControl
 {
@@ -87,7 +87,16 @@ public sealed class ComposerView : UserControl
 			tools.Children.Add(control);
 		}
 
-		var body = new StackPanel { Spacing = 6, Children = { attachments, field, tools } };
+		// The folder, the run mode and screen control of this chat, over the composer's own models.
+		var strip = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 4 };
+		strip.Bind(IsVisibleProperty, new Binding(nameof(ComposerState.ShowsStrip)));
+		foreach (var (control, model) in new (Control, string)[] { (new Local.FolderStrip(), nameof(ComposerState.LocalWork)), (new Local.ModeMenu(), nameof(ComposerState.LocalWork)), (new Screen.ScreenStripControl(), nameof(ComposerState.ScreenStrip)) })
+		{
+			control.Bind(DataContextProperty, new Binding(model));
+			strip.Children.Add(control);
+		}
+
+		var body = new StackPanel { Spacing = 6, Children = { attachments, strip, field, tools } };
 		var frame = new Border
 		{
 			CornerRadius = new CornerRadius(18),

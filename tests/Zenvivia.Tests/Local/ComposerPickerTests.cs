@@ -1,8 +1,12 @@
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.LogicalTree;
+using Avalonia.VisualTree;
 using Xunit;
+using Zenvivia.UI.App;
+using Zenvivia.UI.Chat;
 using Zenvivia.UI.Local;
+using Zenvivia.UI.Screen;
 
 namespace Zenvivia.Tests.Local;
 
@@ -39,5 +43,34 @@ public sealed class ComposerPickerTests
         Assert.Equal(PermissionMode.Full, chosen!.Mode);
         composer.ModeMenu.Single(entry => entry.Title == PermissionModes.Title(PermissionMode.Sandbox)).Choose!();
         Assert.Equal(PermissionMode.Sandbox, chosen.Mode);
+    }
+
+    private sealed class Picker(string path) : IFolderPicker, IFolderRevealer
+    {
+        public Task<string?> PickFolderAsync(string message) => Task.FromResult<string?>(path);
+        public void Reveal(string directory) { }
+    }
+
+    [AvaloniaFact]
+    public async Task TheChatsComposerPicksAnotherFolderAndShowsItsModeAndScreenStrip()
+    {
+        await using var session = await LocalSession.StartAsync();
+        var picker = new Picker(session.Folder);
+        var state = new ComposerState();
+        var coordinator = new LocalWorkCoordinator(new LocalWorkModel(picker, picker, action => action()),
+            () => new OpenChat { ChatId = "chat-1", IsStarted = true }, composer: state.LocalWork);
+        await coordinator.StartAsync(new LocalEnvironmentAdapter(session.Engine, action => action()), Path.Combine(session.Root, "ui"));
+        state.ScreenStrip.Choice = new ScreenChoice(ScreenChoiceState.Available);
+        var window = new Window { Content = new ComposerView { DataContext = state } };
+        window.Show();
+        Assert.True(window.GetVisualDescendants().OfType<ScreenStripControl>().Single().IsEffectivelyVisible);
+
+        var strip = window.GetVisualDescendants().OfType<FolderStrip>().Single();
+        strip.GetVisualDescendants().OfType<Button>().Single(button => button.Name == "FolderButton").RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+        strip.Menu!.Items.OfType<MenuItem>().Single(item => (string?)item.Header == ComposerLocalWork.OtherFolderTitle).RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(MenuItem.ClickEvent));
+        await LocalSession.Until(() => state.LocalWork.FolderTitle == "work");
+        Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+        Assert.True(window.GetVisualDescendants().OfType<ModeMenu>().Single().IsEffectivelyVisible);
+        await coordinator.StopAsync();
     }
 }
