@@ -1,10 +1,17 @@
 using System.Net.Http;
+using Avalonia;
+using Avalonia.Automation;
+using Avalonia.Controls;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.Input;
 using Avalonia.Threading;
 using Xunit;
 using Zenvivia.Core;
 using Zenvivia.StubServer;
 using Zenvivia.UI.App;
+using Zenvivia.UI.Chat;
+using Zenvivia.UI.Kit;
 using Zenvivia.UI.License;
 using Zenvivia.UI.QuickInput;
 using Avalonia.VisualTree;
@@ -115,6 +122,68 @@ public sealed class StartTests
 			shell.SelectRail(shell.Sections.Single(item => item.Id == id));
 			await StartedApp.Until(() => shell.SectionContent is { } shown && shown != before && shell.Sections.Single(item => item.Id == id).IsSelected);
 		}
+	}
+
+	[AvaloniaFact]
+	public async Task AnOpenChatKeepsItsComposerStopAndQuestionInTheWindowAndCtrlNStartsAnother()
+	{
+		await using var app = await StartedApp.StartAsync();
+		await app.SignInAsync();
+		var shell = app.Model.Shell!;
+		bool Shown(Control control) => control.IsEffectivelyVisible && control.TranslatePoint(new Point(0, control.Bounds.Height), app.Window)?.Y <= app.Window.ClientSize.Height;
+		foreach (var said in new[] { "Первое", "how are you?" })
+		{
+			await StartedApp.Until(() => shell.Composer.IsIdle);
+			shell.Composer.Text = said;
+			shell.Composer.SendCommand.Execute(null);
+		}
+		await StartedApp.Until(() => shell.HasQuestion);
+		var view = app.Window.GetVisualDescendants().OfType<ConversationView>().Single();
+		Assert.True(Shown(view.GetVisualDescendants().OfType<ComposerView>().Single()));
+		Assert.True(Shown(view.GetVisualDescendants().OfType<Button>().Single(button => AutomationProperties.GetName(button) == "Остановить")));
+		var answer = view.GetVisualDescendants().OfType<QuestionCard>().Single().GetVisualDescendants().OfType<Button>().First(button => button.IsEffectivelyVisible);
+		Assert.True(Shown(answer));
+		answer.Command!.Execute(null);
+		await StartedApp.Until(() => shell.Messages.Any(message => message.IsAssistant && message.Text == "Вы написали: «Кратко»"));
+
+		app.Window.KeyPress(Key.N, RawInputModifiers.Control, PhysicalKey.N, "n");
+		await StartedApp.Until(() => shell.IsEmptyChat);
+	}
+
+	[AvaloniaFact]
+	public async Task AChatASectionHostsGoesBackToTheSectionsPage()
+	{
+		await using var app = await StartedApp.StartAsync(state => state.Chat.Open("hosted", null));
+		await app.SignInAsync();
+		var shell = app.Model.Shell!;
+		foreach (var section in new[] { AppSection.Agents, AppSection.Projects })
+		{
+			shell.SelectRail(shell.Sections.Single(item => item.Id == section.Id));
+			await StartedApp.Until(() => shell.SectionContent is not null);
+			var page = shell.SectionContent;
+			app.Model.Sections!.OpenChat("hosted", section);
+			await StartedApp.Until(() => shell.ShowsConversation);
+			var back = app.Window.GetVisualDescendants().OfType<Button>().Single(button => AutomationProperties.GetName(button) == $"Назад в «{section.Title}»");
+			Assert.True(back.IsEffectivelyVisible);
+			back.Command!.Execute(null);
+			Assert.Same(page, shell.SectionContent);
+		}
+	}
+
+	[AvaloniaFact]
+	public async Task KnowledgeAndCustomizationShowNoTabsOfTheirOwnBesideTheShellsSidebar()
+	{
+		await using var app = await StartedApp.StartAsync();
+		await app.SignInAsync();
+		var shell = app.Model.Shell!;
+		async Task<IEnumerable<Control>> Open(AppSection section)
+		{
+			shell.SelectRail(shell.Sections.Single(item => item.Id == section.Id));
+			await StartedApp.Until(() => shell.SectionContent?.GetVisualDescendants().OfType<SectionPage>().Any(page => page.IsEffectivelyVisible) == true);
+			return shell.SectionContent!.GetVisualDescendants().OfType<Control>();
+		}
+		Assert.False((await Open(AppSection.Knowledge)).OfType<SegmentedTabs>().Single(tabs => tabs.Name == "AreaTabs").IsVisible);
+		Assert.DoesNotContain((await Open(AppSection.Customization)).OfType<SectionPage>(), page => page.Title == AppSection.Customization.Title);
 	}
 
 	[AvaloniaFact]
