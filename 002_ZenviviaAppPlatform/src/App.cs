@@ -1,8 +1,10 @@
+using System.Runtime.Versioning;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Themes.Fluent;
 using Avalonia.Threading;
+using Microsoft.Win32;
 using Zenvivia.Core;
 using Zenvivia.UI.App;
 using Zenvivia.UI.Design;
@@ -44,6 +46,7 @@ internal sealed class App(ServerAddress? launchServer, SingleInstance? instance)
             LaunchAtLogin = Platform.LaunchAtLogin.ForThisSystem(),
         };
         if (OperatingSystem.IsWindows()) model.VoiceAudio = Platform.WindowsVoiceAudio.Create(action => Dispatcher.UIThread.Post(action));
+        if (OperatingSystem.IsWindows()) FollowSessionLock(model);
 
         var quickInput = new QuickInputWindow(new QuickInputViewModel(), [], "", "");
         quickInput.Model.Submitted += request =>
@@ -81,4 +84,12 @@ internal sealed class App(ServerAddress? launchServer, SingleInstance? instance)
         model.Start();
         base.OnFrameworkInitializationCompleted();
     }
+
+    /// <summary>Screen control learns of the session's lock and unlock; elsewhere than Windows nothing tells it.</summary>
+    [SupportedOSPlatform("windows")]
+    private static void FollowSessionLock(AppModel model) => SystemEvents.SessionSwitch += (_, change) =>
+    {
+        if (change.Reason is SessionSwitchReason.SessionLock or SessionSwitchReason.SessionUnlock)
+            Dispatcher.UIThread.Post(() => model.SetScreenLocked(change.Reason == SessionSwitchReason.SessionLock));
+    };
 }
