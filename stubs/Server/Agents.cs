@@ -192,10 +192,10 @@ public static partial class AgentsEndpoints
             });
         });
 
-        // An agent's chats: those it started with, and those opened with it in the chat.
+        // An agent's chats: those its runs started and those opened with it in the chat, newest first.
         app.MapGet(Base + "/{id}/chats", (string id) => stand.With(state, id, entry =>
-            Results.Json(new JsonArray([.. entry.Chats.Select(chat => chat.DeepClone()),
-                .. state.Chat.Chats.Values.Where(chat => chat.AgentId == id).Select(chat => (JsonNode)chat.Info())]))));
+            Results.Json(new JsonArray([.. state.Chat.Chats.Values.Where(chat => chat.AgentId == id)
+                .OrderByDescending(chat => chat.UpdatedAt).Select(chat => (JsonNode)chat.Info())]))));
 
         app.MapGet(Base + "/{id}/runs", (string id) => stand.With(state, id, entry =>
             Results.Json(new JsonArray([.. entry.Runs.Select(run => run.DeepClone())]))));
@@ -307,19 +307,16 @@ public static partial class AgentsEndpoints
                 return Error(404, "agent_trigger_not_found", "Триггер не найден.");
             var task = ((string?)trigger["task"] ?? "").Trim();
             var workflow = (string?)trigger["action"] == "workflow" ? stand.Scenario((string?)trigger["scenario_id"]) : null;
-            var chatId = (string?)trigger["target"]?["chat_id"];
-            if (chatId is null || entry.Chats.All(chat => (string?)chat["id"] != chatId))
+            // A run's chat is a chat of the agent's, opened like any other (Chat.cs).
+            if (!state.Chat.Chats.TryGetValue((string?)trigger["target"]?["chat_id"] ?? "", out var chat) || chat.AgentId != id)
             {
-                chatId = StubState.NewId();
-                entry.Chats.Insert(0, new JsonObject
-                {
-                    ["id"] = chatId,
-                    ["title"] = ((string?)trigger["name"]) is { Length: > 0 } title ? title : "Запуск по расписанию",
-                    ["updated_at"] = Now(),
-                    ["channel"] = (string?)trigger["channel"],
-                    ["scheduled"] = true,
-                });
+                chat = state.Chat.Open(StubState.NewId(), AuthEndpoints.UserOf(context));
+                chat.Title = ((string?)trigger["name"]) is { Length: > 0 } title ? title : "Запуск по расписанию";
+                chat.AgentId = id;
+                chat.Channel = (string?)trigger["channel"];
+                chat.Scheduled = true;
             }
+            var chatId = chat.Id;
             var run = new JsonObject
             {
                 ["id"] = StubState.NewId(),
@@ -338,6 +335,8 @@ public static partial class AgentsEndpoints
                 ["credits"] = 1,
             };
             entry.Runs.Insert(0, run);
+            chat.Messages.Add(new JsonObject { ["id"] = StubState.NewId(), ["role"] = "assistant", ["content"] = run["summary"]!.DeepClone(), ["status"] = "complete", ["timestamp"] = Now() });
+            chat.UpdatedAt = Now();
             trigger["last_run_at"] = Now();
             trigger["last_status"] = "done";
             return Results.Json(run.DeepClone());
@@ -595,7 +594,6 @@ public sealed class AgentsStand
         public List<JsonObject> Grants { get; } = [];
         public List<JsonObject> Versions { get; } = [];
         public List<JsonObject> Runs { get; } = [];
-        public List<JsonObject> Chats { get; } = [];
         public List<JsonObject> Workflows { get; set; } = [];
 
         /// <summary>A trigger as answered: a messenger trigger is connected while its channel has a bot.</summary>
@@ -814,7 +812,7 @@ public sealed class AgentsStand
         {
             ["projects"] = new JsonArray(new JsonObject { ["id"] = "project-1", ["name"] = "Отчёты" }),
             ["toolsets"] = new JsonArray(
-                new JsonObject { ["name"] = "web_search", ["title"] = "Поиск в интернете", ["description"] = "Ищет страницы и читает их." },
+                new JsonObject { ["name"] = "web_research", ["title"] = "Поиск в интернете", ["description"] = "Ищет страницы и читает их." },
                 new JsonObject { ["name"] = "files", ["title"] = "Файлы", ["description"] = "Читает загруженные файлы." }),
             ["skills"] = new JsonArray(
                 new JsonObject { ["id"] = "skill-summary", ["name"] = "Краткий пересказ", ["description"] = "Сжимает длинный текст." },

@@ -448,6 +448,9 @@ public sealed class StandChat(string id)
     public bool Pinned { get; set; }
     public string? UserId { get; set; }
     public string? AgentId { get; set; }
+    /// <summary>The channel an agent's run started the chat on, and whether a run (not a person) started it.</summary>
+    public string? Channel { get; set; }
+    public bool Scheduled { get; set; }
     public long CreatedAt { get; } = ChatEndpoints.Now();
     public long UpdatedAt { get; set; } = ChatEndpoints.Now();
     public long? ViewedAt { get; set; }
@@ -462,6 +465,7 @@ public sealed class StandChat(string id)
         ["id"] = Id, ["title"] = Title, ["pinned"] = Pinned, ["created_at"] = CreatedAt, ["updated_at"] = UpdatedAt,
         ["run_status"] = RunStatus, ["display_status"] = Display, ["status_updated_at"] = UpdatedAt,
         ["last_activity_at"] = UpdatedAt, ["viewed_at"] = ViewedAt, ["user_id"] = UserId, ["agent_id"] = AgentId,
+        ["channel"] = Channel, ["scheduled"] = Scheduled,
     };
 }
 

@@ -175,13 +175,16 @@ public sealed class AgentsModelTests : IAsyncLifetime
         await Until(() => settings.Skills.Kind == LoadKind.Loaded);
         settings.SetSkill("skill-summary", true);
         settings.Select(SettingsSection.Integrations);
-        await Until(() => settings.IntegrationOptions.Kind == LoadKind.Loaded);
+        await Until(() => settings.IntegrationOptions.Kind == LoadKind.Loaded && settings.Toolsets.Kind == LoadKind.Loaded);
+        // Web search is one switch, turned off here; the other built-in tools stay on.
+        settings.SetToolsets([.. settings.BuiltinToolsets.Select(toolset => toolset.Name).Where(ToolAccessRules.WebToolsets.Contains)], false);
         // With nothing stored every integration starts at write; one is turned off, the other set to read.
         settings.SetIntegration(settings.IntegrationRows.Single(row => row.IntegrationId == "mcp-2"), false);
         settings.SetIntegrationAccess(settings.IntegrationRows.Single(row => row.IntegrationId == "mcp-1"), IntegrationAccess.Read);
         await settings.SaveAsync();
         var agent = (await api.AgentAsync(id, Cancel)).Agent;
         Assert.Contains("skill-summary", agent.SkillIds);
+        Assert.Equal(["files"], agent.Toolsets);
         Assert.Equal(new AgentIntegration("mcp-1", IntegrationAccess.Read, IntegrationConnection.Corporate), Assert.Single(agent.Integrations));
 
         var workflows = settings.Workflows;
@@ -309,5 +312,11 @@ public sealed class AgentsModelTests : IAsyncLifetime
         runs.Toggle(listed);
         await Until(() => runs.Detail(run.Id).Kind == LoadKind.Loaded);
         Assert.Equal("1 кр.", RunRules.Credits(runs.Detail(run.Id).Value!.Credits).Replace(",00", ""));
+
+        // The run's chat opens as the chat section opens any chat, with what the run did in it.
+        var stack = Zenvivia.UI.App.ChatStack.Over(session.Api);
+        using var chat = new Zenvivia.Core.Chat.ConversationModel(listed.ChatId!, stack.Chats, stack.Turns, new(), isNew: false, needsTitle: false);
+        await chat.LoadAsync(Cancel);
+        Assert.Equal(run.Summary, Assert.Single(chat.Messages).Text);
     }
 }
