@@ -174,6 +174,9 @@ public static class ChatEndpoints
                 if (interruptId is not null && interruptId != entry.PendingInterrupt)
                     return Results.Json(new JsonObject { ["detail"] = new JsonObject { ["code"] = "interrupt_not_found", ["message"] = "Вопрос не найден." } }, statusCode: 409);
                 entry.PendingInterrupt = null;
+                // A turn in a folder on this computer names only its workspace: the device whose runner holds it runs it.
+                if (deviceId is null && state.Projects.Workspaces.GetValueOrDefault(workspaceId ?? "")?.Json["runner_id"]?.GetValue<string>() is { } runner)
+                    deviceId = state.Devices.Registered.Values.FirstOrDefault(device => device.RunnerId == runner)?.Id;
                 // A chat started from a project or workspace is listed in its history.
                 if (projectId is not null || workspaceId is not null) state.Projects.Link(chatId, projectId, workspaceId);
                 entry.Messages.Add(new JsonObject { ["id"] = StubState.NewId(), ["role"] = "user", ["content"] = said, ["timestamp"] = Now() });

@@ -55,18 +55,19 @@ public sealed class LocalWorkTests
     }
 
     [Fact]
-    public async Task AChatTurnFromThisComputerNamingAnActionRepliesWithItsResult()
+    public async Task AChatTurnInAFolderOfThisComputerNamingAnActionRepliesWithItsResult()
     {
         await using var session = await LocalSession.StartAsync();
         var folder = await session.Engine.AddFolderAsync(session.Folder);
         await session.Engine.SetModeAsync(FolderMode.Full, folder.WorkspaceId);
         var stack = ChatStack.Over(session.Api);
+        // As the window sends it: the folder's workspace and this computer's commands, which a workspace turn leaves out.
         using var chat = new ConversationModel("device-chat", stack.Chats, stack.Turns,
-            new SendContext { ScreenDeviceId = session.DeviceId, WorkspaceId = folder.WorkspaceId }, isNew: true, needsTitle: false);
+            new SendContext { ShellDeviceId = session.DeviceId, WorkspaceId = folder.WorkspaceId }, isNew: true, needsTitle: false);
         await chat.LoadAsync();
-        chat.Send("exec echo hi");
+        chat.Send("exec pwd");
         await LocalSession.Until(() => chat.Messages.Count == 2 && chat.Messages[1].State == MessageState.Complete);
-        Assert.Equal("hi\n\n(код выхода 0)", chat.Messages[1].Text);
+        Assert.Equal(session.Folder + "\n\n(код выхода 0)", chat.Messages[1].Text);
     }
 
     [Fact]
