@@ -63,7 +63,16 @@ public static partial class AgentsEndpoints
         });
 
         app.MapGet(Base + "/toolsets", () => Listed(state, stand.Toolsets));
-        app.MapGet(Base + "/skills", () => Listed(state, stand.Skills));
+        // The directory's skills, then the user's own from the skills library (Customization.cs).
+        app.MapGet(Base + "/skills", (HttpContext context) => Listed(state, stand.Skills.Concat(state.Customization.Skills
+            .Where(skill => (string?)skill["owner_id"] == AuthEndpoints.UserOf(context))
+            .Select(skill => new JsonObject
+            {
+                ["id"] = skill["id"]!.DeepClone(),
+                ["name"] = (string?)skill["display_name"] is { Length: > 0 } title ? title : (string?)skill["name"],
+                ["description"] = skill["description"]?.DeepClone(),
+                ["source"] = "user",
+            }))));
         app.MapGet(Base + "/plugins", () => Listed(state, stand.Plugins));
         app.MapGet(Base + "/integrations", () => Listed(state, stand.Integrations));
         app.MapGet(Base + "/workflows", () => Listed(state, stand.Scenarios.Select(scenario => new JsonObject

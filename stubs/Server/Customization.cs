@@ -559,6 +559,9 @@ public static class CustomizationEndpoints
         _ => new() { ["state"] = login.State },
     };
 
+    /// <summary>The integration's Google sign-in page, at the stand-in's https address.</summary>
+    private static string GoogleSignIn(WebApplication app, string id) => $"{StubServer.SecureAddress(app)}stand-in/google/authorize?integration={id}";
+
     private static void MapIntegrations(WebApplication app, StubState state, CustomizationStub data)
     {
         const string root = "/api/v1/mcp_servers";
@@ -621,7 +624,7 @@ public static class CustomizationEndpoints
                 if (kind == "google_native")
                 {
                     row["google_state"] = "pending";
-                    answer["authorize_url"] = $"https://{context.Request.Host}/stand-in/google/authorize?integration={id}";
+                    answer["authorize_url"] = GoogleSignIn(app, id);
                 }
                 return Results.Json(answer);
             }
@@ -731,7 +734,7 @@ public static class CustomizationEndpoints
                     {
                         ["state"] = active ? "active" : "pending", ["account"] = active ? "user@localhost" : null, ["services"] = services,
                         ["send_enabled"] = (bool?)row["secret"]?["allow_send"] ?? false,
-                        ["authorize_url"] = active ? null : $"https://{context.Request.Host}/stand-in/google/authorize?integration={id}",
+                        ["authorize_url"] = active ? null : GoogleSignIn(app, id),
                     });
                 }
                 return Results.Json(TelegramStatus(Login(id)));
@@ -775,6 +778,17 @@ public static class CustomizationEndpoints
                 if (login.State == "active") { row["status"] = "connected"; row["status_detail"] = ""; }
                 var hint = data.TelegramPasswords.GetValueOrDefault(login.Phone) is { Length: > 0 } secret ? secret[..1] + "…" : null;
                 return Results.Json(TelegramStatus(login, hint));
+            }
+        });
+
+        // Google's sign-in page (outside /api: the browser has no bearer): reaching it signs the integration in.
+        app.MapGet("/stand-in/google/authorize", (string integration) =>
+        {
+            lock (state.Gate)
+            {
+                if (data.Integrations.FirstOrDefault(item => (string?)item["id"] == integration && (string?)item["kind"] == "google_native") is not { } row) return NotFound();
+                row["google_state"] = "active";
+                return Results.Text($"Google: вход для «{row["display_name"]}» выполнен, окно можно закрыть.", "text/plain; charset=utf-8");
             }
         });
 
@@ -1015,6 +1029,24 @@ public static class CustomizationEndpoints
             scenario.Versions.Add(version);
             return version;
         }
+
+        // The user's starting scenarios from data.json (customization.scenarios), published, with the runs listed
+        // there: each run's values go through the graph, started hours_ago hours back.
+        var me = (string)state.User["id"]!;
+        lock (state.Gate)
+            foreach (var seed in state.Data["customization"]?["scenarios"]?.AsArray().OfType<JsonObject>() ?? [])
+            {
+                var scenario = new Scenario(new JsonObject
+                {
+                    ["id"] = StubState.NewId(), ["name"] = seed["name"]?.DeepClone(), ["user_id"] = me, ["description"] = seed["description"]?.DeepClone() ?? "",
+                    ["visibility"] = "personal", ["created_at"] = CustomizationStub.Now(), ["archived_at"] = null, ["status"] = "published",
+                });
+                data.Scenarios.Add(scenario);
+                NewVersion(scenario, seed["graph"] as JsonObject, null, null)["status"] = "published";
+                foreach (var run in seed["runs"]?.AsArray().OfType<JsonObject>() ?? [])
+                    data.Run((string)scenario.Row["id"]!, me, (string?)run["source"] ?? "section", run["values"]?.DeepClone().AsObject() ?? [],
+                        DateTimeOffset.UtcNow.AddHours(-((double?)run["hours_ago"] ?? 0)), (bool?)run["fails"] ?? false);
+            }
 
         app.MapGet(root + "/", (HttpContext context) =>
         {

@@ -39,7 +39,7 @@ public sealed class StubServerFixture : IAsyncLifetime
     public async ValueTask InitializeAsync()
     {
         await app.StartAsync();
-        Uri = new UriBuilder(app.Urls.Single()) { Host = "localhost" }.Uri;
+        Uri = new UriBuilder(app.Urls.First(url => url.StartsWith("http:", StringComparison.Ordinal))) { Host = "localhost" }.Uri;
     }
 
     /// <summary>

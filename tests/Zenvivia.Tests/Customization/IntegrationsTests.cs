@@ -44,16 +44,16 @@ public sealed class IntegrationsTests
     public async Task YandexAccountIsLookedUpAndAMismatchedEmailRefused()
     {
         await using var session = await CustomizationSession.StartAsync();
-        var token = new string('t', 30);
-        lock (session.Stub.State.Gate) session.Data.YandexAccounts[token] = "me@yandex.ru";
-        Assert.Equal("me@yandex.ru", await session.Services.Yandex.EmailAsync(token));
+        // The token data.json gives the stand-in's Yandex 360 account.
+        var (token, email) = session.Stub.State.Data["customization"]!["yandex_accounts"]!.AsObject().Select(pair => (pair.Key, (string)pair.Value!)).Single();
+        Assert.Equal(email, await session.Services.Yandex.EmailAsync(token));
         await Assert.ThrowsAsync<YandexAccountException>(() => session.Services.Yandex.EmailAsync(new string('x', 30)));
 
         var refused = await Assert.ThrowsAsync<ApiException>(() => session.Services.Integrations.CreateAsync(
             Payload("yandex_native", "Яндекс", Guid.NewGuid().ToString(), new JsonObject { ["email"] = "other@yandex.ru", ["oauth_token"] = token })));
         Assert.Equal("email_mismatch", refused.Server!.Code);
         var created = await session.Services.Integrations.CreateAsync(
-            Payload("yandex_native", "Яндекс", Guid.NewGuid().ToString(), new JsonObject { ["email"] = "me@yandex.ru", ["oauth_token"] = token }));
+            Payload("yandex_native", "Яндекс", Guid.NewGuid().ToString(), new JsonObject { ["email"] = email, ["oauth_token"] = token }));
         Assert.Equal("pending", (await session.Services.Integrations.UpdateSecretAsync(created.Integration.Id, new Dictionary<string, string> { ["calendar_app_password"] = "abcdefgh" })).CalendarState);
     }
 
@@ -90,7 +90,9 @@ public sealed class IntegrationsTests
         var status = await session.Services.Integrations.GoogleStatusAsync(created.Integration.Id);
         Assert.False(status.IsActive);
         Assert.NotNull(status.AuthorizeUrl);
-        lock (session.Stub.State.Gate) session.Data.Integrations.Single()["google_state"] = "active";
+        // The browser stand-in's way: follow the sign-in page at the stand-in's own https address.
+        using (var browser = new HttpClient(new HttpClientHandler { ServerCertificateCustomValidationCallback = HttpClientHandler.DangerousAcceptAnyServerCertificateValidator }))
+            (await browser.GetAsync(status.AuthorizeUrl, TestContext.Current.CancellationToken)).EnsureSuccessStatusCode();
         status = await session.Services.Integrations.GoogleStatusAsync(created.Integration.Id);
         Assert.True(status.IsActive);
         Assert.Equal("write", status.Services.Get("gmail"));

@@ -93,6 +93,29 @@ public sealed class ScenarioModelTests
     }
 
     [Fact]
+    public async Task TheStartingScenarioShowsTheRunsItHasHad()
+    {
+        await using var session = await CustomizationSession.StartAsync();
+        var scenario = (await session.Services.Workflows.ListAsync()).Single(item => item.Name == "Счета на оплату");
+        var runs = new ScenarioRunsModel(scenario.Id, new CustomizationContext(session.Services, currentUserId: session.UserId)) { TimeZone = TimeZoneInfo.Utc };
+        await runs.ReloadAsync();
+        Assert.Equal((3, 1), (runs.List.Count, runs.Count(WorkflowRunSeries.Error)));
+        runs.Open(runs.List[0]);
+        await runs.Opened!.LoadAsync();
+        Assert.Equal("Старт → Проверка суммы → Согласование", runs.Opened!.Card.Value!.PathLabel);
+    }
+
+    [Fact]
+    public async Task AnUploadedSkillIsOfferedForANode()
+    {
+        var (session, model, _) = await OpenAsync(WorkflowsTests.Graph());
+        await using var _ = session;
+        var skill = await session.Services.Skills.UploadAsync("SKILL.md", System.Text.Encoding.UTF8.GetBytes("---\nname: razbor\ndescription: Проверяет договор\n---\n"));
+        await model.LoadCatalogsAsync();
+        Assert.Contains(model.SkillOptions, option => option.Value == skill.Id);
+    }
+
+    [Fact]
     public async Task OwnTemplatesAreMadeEditedRemovedAndAddedToTheGraph()
     {
         var (session, model, _) = await OpenAsync(WorkflowsTests.Graph());

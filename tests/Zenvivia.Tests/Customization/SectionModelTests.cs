@@ -182,7 +182,7 @@ public sealed class SectionModelTests
         workflows.CreateForm.Description = "Согласование счетов";
         await workflows.CreateForm.SubmitAsync();
         Assert.NotNull(workflows.Scenario);
-        await Until(() => workflows.Scenarios.Value?.Count == 1);
+        await Until(() => workflows.Scenarios.Value?.Any(scenario => scenario.Name == "Счета") == true);
 
         workflows.StartCreate();
         workflows.CreateForm.Name = "Счета";

@@ -29,7 +29,7 @@ public sealed class WorkflowsTests
         await using var session = await CustomizationSession.StartAsync();
         var workflows = session.Services.Workflows;
         var created = await workflows.CreateAsync("Согласование", "Счета на оплату");
-        Assert.Equal("Согласование", Assert.Single(await session.Services.WorkflowSearchItemsAsync()).Title);
+        Assert.Contains("Согласование", (await session.Services.WorkflowSearchItemsAsync()).Select(item => item.Title));
         foreach (var (name, code) in new[] { ("  ", "scenario_name_required"), (new string('я', 121), "scenario_name_too_long"), ("Согласование", "scenario_name_taken") })
             Assert.Equal(code, WorkflowRefusal.FromError(await Assert.ThrowsAsync<ApiException>(() => workflows.CreateAsync(name, "")))!.Code);
         var detail = await workflows.DetailAsync(created.Id);
