@@ -174,6 +174,9 @@ public static class ChatEndpoints
                 if (interruptId is not null && interruptId != entry.PendingInterrupt)
                     return Results.Json(new JsonObject { ["detail"] = new JsonObject { ["code"] = "interrupt_not_found", ["message"] = "Вопрос не найден." } }, statusCode: 409);
                 entry.PendingInterrupt = null;
+                // A turn in a folder on this computer names only its workspace: the device whose runner holds it runs it.
+                if (deviceId is null && state.Projects.Workspaces.GetValueOrDefault(workspaceId ?? "")?.Json["runner_id"]?.GetValue<string>() is { } runner)
+                    deviceId = state.Devices.Registered.Values.FirstOrDefault(device => device.RunnerId == runner)?.Id;
                 // A chat started from a project or workspace is listed in its history.
                 if (projectId is not null || workspaceId is not null) state.Projects.Link(chatId, projectId, workspaceId);
                 entry.Messages.Add(new JsonObject { ["id"] = StubState.NewId(), ["role"] = "user", ["content"] = said, ["timestamp"] = Now() });
@@ -448,6 +451,9 @@ public sealed class StandChat(string id)
     public bool Pinned { get; set; }
     public string? UserId { get; set; }
     public string? AgentId { get; set; }
+    /// <summary>The channel an agent's run started the chat on, and whether a run (not a person) started it.</summary>
+    public string? Channel { get; set; }
+    public bool Scheduled { get; set; }
     public long CreatedAt { get; } = ChatEndpoints.Now();
     public long UpdatedAt { get; set; } = ChatEndpoints.Now();
     public long? ViewedAt { get; set; }
@@ -462,6 +468,7 @@ public sealed class StandChat(string id)
         ["id"] = Id, ["title"] = Title, ["pinned"] = Pinned, ["created_at"] = CreatedAt, ["updated_at"] = UpdatedAt,
         ["run_status"] = RunStatus, ["display_status"] = Display, ["status_updated_at"] = UpdatedAt,
         ["last_activity_at"] = UpdatedAt, ["viewed_at"] = ViewedAt, ["user_id"] = UserId, ["agent_id"] = AgentId,
+        ["channel"] = Channel, ["scheduled"] = Scheduled,
     };
 }
 
