@@ -34,13 +34,15 @@ internal sealed class RowMenu : Button
         Content = Ui.Icon("ellipsis", 16, "TextSecondary", 1.4);
         Flyout = menu;
         Ui.Tip(Ui.Named(this, help), help);
-        // Items are rebuilt on every open, so changes to Entries after construction show up the
-        // next time the menu opens.
-        menu.Opening += (_, _) =>
-        {
-            menu.Items.Clear();
-            foreach (var control in BuildMenu()) menu.Items.Add(control);
-        };
+    }
+
+    // Items are rebuilt on every open, so changes to Entries after construction show up the
+    // next time the menu opens.
+    protected override void OpenFlyout()
+    {
+        menu.Items.Clear();
+        foreach (var control in BuildMenu()) menu.Items.Add(control);
+        base.OpenFlyout();
     }
 
     /// <summary>

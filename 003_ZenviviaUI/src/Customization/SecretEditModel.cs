@@ -61,7 +61,7 @@ internal sealed class SecretEditModel : Model
         var nextErrors = new Dictionary<string, string>();
         foreach (var field in Fields)
         {
-            var message = field.ValidationError(Text(field));
+            var message = field.ValidationError(Text(field), isRequired: false);
             if (message != null) nextErrors[field.Key] = message;
         }
         errors = nextErrors;

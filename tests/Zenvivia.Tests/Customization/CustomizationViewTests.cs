@@ -1,9 +1,12 @@
 using System.Text;
 using System.Text.Json.Nodes;
+using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Logging;
 using Avalonia.Threading;
+using Avalonia.VisualTree;
 using Xunit;
 using Zenvivia.Core;
 using Zenvivia.Core.Customization;
@@ -215,5 +218,42 @@ public sealed class CustomizationViewTests
 
         window.Close();
         Assert.Empty(log.Errors);
+    }
+
+    [AvaloniaFact]
+    public async Task ASkillIsRenamedAndDeletedFromItsRowMenu()
+    {
+        await using var session = await CustomizationSession.StartAsync();
+        await session.Services.Skills.UploadAsync("SKILL.md", Encoding.UTF8.GetBytes("---\nname: razbor\ndescription: Договоры\n---\n"));
+        var model = new CustomizationModel(session.Services, null, new FeatureFlags { Enabled = new HashSet<string> { "user-skills" } }, session.UserId);
+        var skills = model.Skills;
+        model.Select(CustomizationTab.Skills);
+        await model.ActivateAsync();
+        var window = new Window { Width = 1000, Height = 700 };
+        window.Show();
+        await Show(window, SkillsViews.Tab(skills));
+        async Task Click(Control control)
+        {
+            var point = control.TranslatePoint(new Point(control.Bounds.Width / 2, control.Bounds.Height / 2), window)!.Value;
+            window.MouseDown(point, Avalonia.Input.MouseButton.Left);
+            window.MouseUp(point, Avalonia.Input.MouseButton.Left);
+            await Settle();
+        }
+        async Task Choose(string title)
+        {
+            await Click(window.GetVisualDescendants().OfType<RowMenu>().Single());
+            await Click(window.GetVisualDescendants().OfType<MenuItem>().Single(item => Equals(item.Header, title)));
+        }
+
+        await Choose("Переименовать");
+        var rename = Assert.IsType<SkillsSheet.Rename>(skills.Sheet).Model;
+        rename.Title = "Договоры";
+        await rename.SubmitAsync();
+        Assert.Equal("Договоры", Assert.Single(await session.Services.Skills.ListAsync()).Title);
+        await Settle();
+        await Choose("Удалить");
+        await Assert.IsType<SkillsSheet.Delete>(skills.Sheet).Model.ConfirmAsync();
+        Assert.Empty(await session.Services.Skills.ListAsync());
+        window.Close();
     }
 }

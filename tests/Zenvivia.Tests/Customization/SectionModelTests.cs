@@ -213,6 +213,14 @@ public sealed class SectionModelTests
         var created = Assert.Single(await session.Services.Integrations.ListAsync());
         Assert.Equal(("yandex_native", "connected"), (created.Kind, created.Status));
         Assert.Contains("me@yandex.ru", created.DisplayName);
+
+        // Only the calendar password is replaced; the blank fields keep their stored values.
+        await integrations.LoadInstalledAsync();
+        integrations.StartSecretEdit(created);
+        var secret = Assert.IsType<IntegrationsSheet.Secret>(integrations.Sheet).Model;
+        secret.SetText("abcdefgh12", secret.Fields.Single(field => field.Key == "calendar_app_password"));
+        await secret.SubmitAsync();
+        Assert.Null(integrations.Sheet);
     }
 
     [Fact]
