@@ -124,6 +124,15 @@ internal sealed partial class CalendarLane : Panel
         Children.Add(tile);
     }
 
+    // The lines span the lane; each tile stands at its hours, in its overlap column.
+    protected override Size ArrangeOverride(Size finalSize)
+    {
+        lines.Arrange(new Rect(finalSize));
+        foreach (var (segment, tile) in tiles)
+            tile.Arrange(CalendarGeometry.Tile(segment, finalSize.Width, hours.Start));
+        return finalSize;
+    }
+
     // Hour separators drawn directly, aligned with the ruler rows.
     private sealed class Lines : Control
     {

@@ -95,7 +95,7 @@ internal sealed class ParticipantEditorSheet : SheetView
         Title = detail.Label(speaker);
         customName.IsEnabled = role.IsEnabled = !busy;
         // Null entries are allowed here because Show filters them out.
-        var children = new List<Control> { Error(), saved is null ? null : Ui.InlineNotice(saved) };
+        var children = new List<Control> { Error(), saved is null ? null : Ui.InlineNotice(saved, MeetingTone.Success) };
 
         // With a single voice there is no picker, and the speakerId set in the constructor is
         // used.

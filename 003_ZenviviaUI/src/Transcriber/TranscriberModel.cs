@@ -1143,7 +1143,7 @@ public sealed class TranscriberModel : IDisposable
                 Show("Запись встречи уже организована. Вы добавлены к получателям записи и транскрипта.",
                     MeetingTone.Success);
             }
-            else if (mine.JoinMode == MeetingJoinMode.Auto)
+            else if (mine.JoinMode == MeetingJoinMode.Now)
             {
                 Show("Бот подключается к «" + mine.Title + "»", MeetingTone.Success);
             }

@@ -85,6 +85,7 @@ public sealed class TranscriberModelTests
         await model.SubmitCreateAsync();
         MeetingStatus Status() => model.Meetings.Single(m => m.Title == "Созвон").Status;
         Assert.Equal(MeetingStatus.Joining, Status());
+        Assert.Equal("Бот подключается к «Созвон»", model.Notice!.Text);
 
         clock = clock.AddSeconds(10);
         await model.PollAsync(1);
