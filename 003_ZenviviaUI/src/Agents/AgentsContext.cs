@@ -200,6 +200,7 @@ internal sealed class AgentsContext
         {
             // If this throws, nothing is opened and only the error notice is shown.
             var duplicate = await Services.Agents.DuplicateAsync(agentId);
+            await ReloadCatalog();
 
             Notify($"Создана копия: «{duplicate.Name}»");
             // Opens the copy's settings with the Id the service returned.

@@ -138,6 +138,7 @@ public sealed class AgentsModelTests : IAsyncLifetime
         await model.Home.CopyAgentAsync();
         await Until(() => model.Route.Kind == RouteKind.Settings);
         Assert.Equal("Создана копия: «Переводчик (копия)»", model.Notice!.Text);
+        Assert.Contains(model.Group(AgentCatalogScope.Mine).Value!, item => item.Agent.Name == "Переводчик (копия)");
     }
 
     [Fact]
