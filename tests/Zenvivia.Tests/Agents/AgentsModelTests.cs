@@ -58,7 +58,8 @@ public sealed class AgentsModelTests : IAsyncLifetime
         await model.ActivateAsync();
         model.ShowAgentSettings(id);
         var settings = model.Settings!;
-        await Until(() => settings.State.Kind == LoadKind.Loaded);
+        // The draft is filled just after the state reads Loaded; an edit before that would be overwritten.
+        await Until(() => settings.State.Value is { } loaded && settings.Values == new AgentFormValues(loaded.Agent));
         return settings;
     }
 
