@@ -45,17 +45,11 @@ public sealed class ComposerPickerTests
         Assert.Equal(PermissionMode.Sandbox, chosen.Mode);
     }
 
-    private sealed class Picker(string path) : IFolderPicker, IFolderRevealer
-    {
-        public Task<string?> PickFolderAsync(string message) => Task.FromResult<string?>(path);
-        public void Reveal(string directory) { }
-    }
-
     [AvaloniaFact]
     public async Task TheChatsComposerPicksAnotherFolderAndShowsItsModeAndScreenStrip()
     {
         await using var session = await LocalSession.StartAsync();
-        var picker = new Picker(session.Folder);
+        var picker = new LocalWorkModelTests.Picker(session.Folder);
         var state = new ComposerState();
         var coordinator = new LocalWorkCoordinator(new LocalWorkModel(picker, picker, action => action()),
             () => new OpenChat { ChatId = "chat-1", IsStarted = true }, composer: state.LocalWork);

@@ -7,7 +7,7 @@ namespace Zenvivia.Tests.Local;
 /// <summary>The window's local work: the model and coordinator over the adapter and the engine, against the stand-in.</summary>
 public sealed class LocalWorkModelTests
 {
-    private sealed class Picker(string path) : IFolderPicker, IFolderRevealer
+    internal sealed class Picker(string path) : IFolderPicker, IFolderRevealer
     {
         public Task<string?> PickFolderAsync(string message) => Task.FromResult<string?>(path);
         public void Reveal(string directory) { }
