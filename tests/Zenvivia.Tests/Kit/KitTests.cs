@@ -74,6 +74,33 @@ public sealed class KitTests
     }
 
     [AvaloniaFact]
+    public void AnOpenSheetClosesOnEscapeAndAClickBesideItAndEnterPressesItsDefaultButton()
+    {
+        var (closes, creates) = (0, 0);
+        var below = new Button { Content = "Добавить" };
+        var (field, notes) = (new TextInput(), new TextInput { AcceptsReturn = true });
+        var create = new Button { Content = "Создать", IsDefault = true };
+        create.Click += (_, _) => creates++;
+        var host = new SheetHost();
+        var window = new Window { Width = 800, Height = 600, Content = new Panel { Children = { below, host } } };
+        window.Show();
+        below.Focus();
+        host.Content = new SheetScaffold { Title = "Новая база", CloseCommand = new Command(() => closes++), Content = new StackPanel { Children = { field, notes } }, Footer = { create } };
+        Dispatcher.UIThread.RunJobs();
+
+        // Focus left on the screen below moves into the sheet, so Escape reaches it; Enter in a multi-line field stays a new line.
+        window.KeyPress(Key.Escape, RawInputModifiers.None, PhysicalKey.Escape, "\u001b");
+        field.Focus();
+        window.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, "\r");
+        notes.Focus();
+        window.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, "\r");
+        window.MouseDown(new Point(10, 300), MouseButton.Left);
+        Assert.Equal((2, 1), (closes, creates));
+        Assert.Contains("\n", notes.Text);
+        window.Close();
+    }
+
+    [AvaloniaFact]
     public void ASheetTallerThanItsRoomScrollsItsBodyAndItsFooterTakesTheClick()
     {
         var clicks = 0;
