@@ -546,8 +546,12 @@ public static partial class AgentsEndpoints
 
     internal static long Now() => DateTimeOffset.UtcNow.ToUnixTimeSeconds();
 
+    /// <summary>A trigger with a cron schedule runs next at its next occurrence in its time zone; else after its interval.</summary>
     private static long NextRun(JsonObject trigger) =>
-        Now() + 60L * ((int?)trigger["interval_minutes"] is { } minutes and > 0 ? minutes : 60);
+        Cronos.CronExpression.TryParse((string?)trigger["cron"] ?? "", out var cron)
+            && cron.GetNextOccurrence(DateTimeOffset.UtcNow, TimeZoneInfo.FindSystemTimeZoneById((string?)trigger["timezone"] ?? "UTC")) is { } next
+            ? next.ToUnixTimeSeconds()
+            : Now() + 60L * ((int?)trigger["interval_minutes"] is { } minutes and > 0 ? minutes : 60);
 
     private static string DeepLink(string channel, string username) =>
         (channel == "telegram" ? "https://t.me/" : "https://max.ru/") + username + "?start=" + StubState.NewId()[..12];

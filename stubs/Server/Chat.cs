@@ -30,7 +30,7 @@ public static class ChatEndpoints
         app.MapGet("/api/v1/chats/list", () =>
         {
             lock (state.Gate)
-                return Results.Json(new JsonArray([.. chat.Chats.Values.OrderByDescending(c => c.UpdatedAt).Select(c => c.Info())]));
+                return Results.Json(new JsonArray([.. chat.Chats.Values.OrderByDescending(c => c.UpdatedAt).Select(c => c.Info(state.Projects.ChatLinks.GetValueOrDefault(c.Id)))]));
         });
 
         app.MapGet("/api/v1/chats/statuses", (string? ids) =>
@@ -174,6 +174,8 @@ public static class ChatEndpoints
                 if (interruptId is not null && interruptId != entry.PendingInterrupt)
                     return Results.Json(new JsonObject { ["detail"] = new JsonObject { ["code"] = "interrupt_not_found", ["message"] = "Вопрос не найден." } }, statusCode: 409);
                 entry.PendingInterrupt = null;
+                // An answered question's row is complete.
+                if (interruptId is not null && entry.Messages.LastOrDefault(m => (string?)m["status"] == "awaiting_clarification") is { } asked) asked["status"] = "complete";
                 // A turn in a folder on this computer names only its workspace: the device whose runner holds it runs it.
                 if (deviceId is null && state.Projects.Workspaces.GetValueOrDefault(workspaceId ?? "")?.Json["runner_id"]?.GetValue<string>() is { } runner)
                     deviceId = state.Devices.Registered.Values.FirstOrDefault(device => device.RunnerId == runner)?.Id;
@@ -185,7 +187,9 @@ public static class ChatEndpoints
                 entry.Messages.Add(run.Stored);
                 entry.UpdatedAt = Now();
             }
-            _ = Task.Run(() => run.PlayAsync(state, said, asking: interruptId is null && said.TrimEnd().EndsWith('?'), chat.FrameDelay, deviceId, workspaceId));
+            // A chat given another folder names it as its desktop folder.
+            var folder = workspaceId ?? body["metadata"]?["desktop_folder"]?.GetValue<string>();
+            _ = Task.Run(() => run.PlayAsync(state, said, asking: interruptId is null && said.TrimEnd().EndsWith('?'), chat.FrameDelay, deviceId, folder));
             return Sse(context, state, run, "0");
         });
 
@@ -463,12 +467,13 @@ public sealed class StandChat(string id)
     public TurnRun? Run { get; set; }
     public string? PendingInterrupt { get; set; }
 
-    public JsonObject Info() => new()
+    /// <summary>The list item, with the project and folder the chat is linked to.</summary>
+    public JsonObject Info(ChatLink? link = null) => new()
     {
         ["id"] = Id, ["title"] = Title, ["pinned"] = Pinned, ["created_at"] = CreatedAt, ["updated_at"] = UpdatedAt,
         ["run_status"] = RunStatus, ["display_status"] = Display, ["status_updated_at"] = UpdatedAt,
         ["last_activity_at"] = UpdatedAt, ["viewed_at"] = ViewedAt, ["user_id"] = UserId, ["agent_id"] = AgentId,
-        ["channel"] = Channel, ["scheduled"] = Scheduled,
+        ["channel"] = Channel, ["scheduled"] = Scheduled, ["project_id"] = link?.ProjectId, ["workspace_id"] = link?.WorkspaceId,
     };
 }
 

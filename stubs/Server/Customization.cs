@@ -67,7 +67,7 @@ public sealed class CustomizationStub
     /// Runs a scenario's current graph: from the start node along the edges, a condition taking the
     /// first branch whose rules the values meet (else "else"); every node of the graph gets one record.
     /// </summary>
-    public JsonObject Run(string scenarioId, string userId, string source, JsonObject values, DateTimeOffset startedAt, bool fails = false)
+    public JsonObject Run(string scenarioId, string userId, string source, JsonObject values, DateTimeOffset startedAt, bool fails = false, string? userName = null)
     {
         var scenario = Scenario(scenarioId) ?? throw new KeyNotFoundException(scenarioId);
         var graph = scenario.Current["graph"]?.AsObject() ?? new JsonObject { ["nodes"] = new JsonArray(), ["edges"] = new JsonArray() };
@@ -122,7 +122,7 @@ public sealed class CustomizationStub
             ["scenario_id"] = scenarioId,
             ["version"] = scenario.Current["version"]?.DeepClone(),
             ["user_id"] = userId,
-            ["user_name"] = userId,
+            ["user_name"] = userName ?? userId,
             ["source"] = source,
             ["status"] = fails ? "failed" : "ok",
             ["duration_ms"] = step * 1000,
@@ -1045,7 +1045,7 @@ public static class CustomizationEndpoints
                 NewVersion(scenario, seed["graph"] as JsonObject, null, null)["status"] = "published";
                 foreach (var run in seed["runs"]?.AsArray().OfType<JsonObject>() ?? [])
                     data.Run((string)scenario.Row["id"]!, me, (string?)run["source"] ?? "section", run["values"]?.DeepClone().AsObject() ?? [],
-                        DateTimeOffset.UtcNow.AddHours(-((double?)run["hours_ago"] ?? 0)), (bool?)run["fails"] ?? false);
+                        DateTimeOffset.UtcNow.AddHours(-((double?)run["hours_ago"] ?? 0)), (bool?)run["fails"] ?? false, (string?)state.User["name"]);
             }
 
         app.MapGet(root + "/", (HttpContext context) =>

@@ -149,6 +149,8 @@ public sealed class AgentsModel : IDisposable
         var loadingContext = LoadContextAsync();
         if (groups.Count == 0) await LoadCatalogAsync();
         await loadingContext;
+        // An open home refetches its chats, so one just made in its chat is listed on return.
+        if (Home is { State: HomeState.Loaded, IsPlatformAdmin: false } open) await open.LoadChatsAsync();
     }
 
     public void ShowAgent(string id) => OpenAgent(id);

@@ -107,6 +107,10 @@ public sealed class AgentsModelTests : IAsyncLifetime
         await Until(() => home.State == HomeState.Loaded && home.Chats.Kind == LoadKind.Loaded);
         Assert.Equal("Юрист", home.Detail!.Agent.Name);
         Assert.Single(home.Chats.Value!);
+        // Back from a chat just made with the agent, the open home lists it.
+        await new Zenvivia.Core.Chat.AgentsService(session.Api).CreateChatAsync(id, "Новый чат", Cancel);
+        await model.ActivateAsync();
+        Assert.Equal(2, home.Chats.Value!.Count);
         model.ShowAgent("missing");
         await Until(() => model.Home!.State == HomeState.Missing);
     }
@@ -228,10 +232,12 @@ public sealed class AgentsModelTests : IAsyncLifetime
         triggers.StartCreating();
         var form = triggers.Form!;
         form.SetChannel(AgentChannel.Web);
-        form.Values = form.Values with { Kind = TriggerKind.Cron, Name = "Сводка", Task = "Собери сводку", Timezone = "Europe/Moscow" };
+        form.Values = form.Values with { Kind = TriggerKind.Cron, Name = "Сводка", Task = "Собери сводку", Cron = "30 21 * * *", Timezone = "Europe/Moscow" };
         await form.SaveAsync();
         Assert.Null(triggers.Form);
         var created = triggers.List.Single(trigger => trigger.Kind == TriggerKind.Cron);
+        // The next run is the schedule's next occurrence in its time zone.
+        Assert.Equal(new TimeSpan(21, 30, 0), TimeZoneInfo.ConvertTime(created.NextRunAt!.Value, TimeZoneInfo.FindSystemTimeZoneById("Europe/Moscow")).TimeOfDay);
 
         await triggers.RunNowAsync(created);
         Assert.Contains("Собери сводку", (await api.RunsAsync(id, Cancel))[0].Summary);

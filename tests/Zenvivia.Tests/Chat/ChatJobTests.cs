@@ -124,6 +124,10 @@ public sealed class ChatJobTests : IAsyncLifetime
         model.Answer("Кратко");
         await ChatSession.Until(() => model.Phase == ConversationPhase.Idle && model.Messages[^1].Text == "Вы написали: «Кратко»");
         Assert.Null(model.PendingQuestion);
+        // Reopened, the answered question's turn reads complete, not stopped.
+        using var reopened = Conversation("ask");
+        await reopened.LoadAsync();
+        Assert.Equal(MessageState.Complete, reopened.Messages[1].State);
     }
 
     [Fact]

@@ -100,6 +100,7 @@ public sealed class ScenarioModelTests
         var runs = new ScenarioRunsModel(scenario.Id, new CustomizationContext(session.Services, currentUserId: session.UserId)) { TimeZone = TimeZoneInfo.Utc };
         await runs.ReloadAsync();
         Assert.Equal((3, 1), (runs.List.Count, runs.Count(WorkflowRunSeries.Error)));
+        Assert.Equal("Пользователь стенда", runs.List[0].UserName);
         runs.Open(runs.List[0]);
         await runs.Opened!.LoadAsync();
         Assert.Equal("Старт → Проверка суммы → Согласование", runs.Opened!.Card.Value!.PathLabel);

@@ -68,6 +68,16 @@ public sealed class LocalWorkTests
         chat.Send("exec pwd");
         await LocalSession.Until(() => chat.Messages.Count == 2 && chat.Messages[1].State == MessageState.Complete);
         Assert.Equal(session.Folder + "\n\n(код выхода 0)", chat.Messages[1].Text);
+        // The chat list tells the chat's folder, as reopening it reads it.
+        Assert.Equal(folder.WorkspaceId, (await stack.Chats.ListAsync()).Single().WorkspaceId);
+
+        // A chat given this folder after it has run names it as its desktop folder, and runs there.
+        using var moved = new ConversationModel("moved-chat", stack.Chats, stack.Turns,
+            new SendContext { ShellDeviceId = session.DeviceId, ShellFolderId = folder.WorkspaceId }, isNew: true, needsTitle: false);
+        await moved.LoadAsync();
+        moved.Send("exec pwd");
+        await LocalSession.Until(() => moved.Messages.Count == 2 && moved.Messages[1].State == MessageState.Complete);
+        Assert.Equal(session.Folder + "\n\n(код выхода 0)", moved.Messages[1].Text);
     }
 
     [Fact]
