@@ -1,5 +1,6 @@
 using Avalonia.Automation;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Media;
 using Zenvivia.UI.Kit;
 
@@ -18,7 +19,11 @@ internal static class SelectFields
         Action<string?> choose, string name, string placeholder, Func<string?>? empty = null, bool required = false,
         Func<bool>? disabled = null, Action? open = null, Func<bool>? marked = null, bool mono = false)
     {
-        var box = new ComboBox { PlaceholderText = placeholder, HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Stretch };
+        // The options themselves are the items, so the closed box shows the chosen label as text rather than a copy of the item.
+        var box = new ComboBox { PlaceholderText = placeholder, HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Stretch,
+            // An empty box and a recycled item build their templates for null.
+            ItemTemplate = new FuncDataTemplate<SelectOption?>((option, _) => Item(option)),
+            SelectionBoxItemTemplate = new FuncDataTemplate<SelectOption?>((option, _) => new TextBlock { Text = option?.Label }) };
         if (mono) box.FontFamily = new FontFamily("Consolas, Menlo, monospace");
         if (required) box.Classes.Add("required");
         AutomationProperties.SetName(box, name);
@@ -40,7 +45,7 @@ internal static class SelectFields
                 if (!next.SequenceEqual(shown))
                 {
                     shown = next;
-                    box.ItemsSource = next.Select(Item).ToList();
+                    box.ItemsSource = next;
                 }
                 var id = selected();
                 var index = id is null ? -1 : shown.ToList().FindIndex(option => option.Id == id);
@@ -57,10 +62,7 @@ internal static class SelectFields
         return box;
     }
 
-    private static ComboBoxItem Item(SelectOption option) => new()
-    {
-        Content = option.Caption is { Length: > 0 } caption
-            ? new StackPanel { Children = { new TextBlock { Text = option.Label }, new TextBlock { Text = caption, FontSize = 12, Opacity = 0.7, TextWrapping = TextWrapping.Wrap } } }
-            : new TextBlock { Text = option.Label },
-    };
+    private static Control Item(SelectOption? option) => option?.Caption is { Length: > 0 } caption
+        ? new StackPanel { Children = { new TextBlock { Text = option.Label }, new TextBlock { Text = caption, FontSize = 12, Opacity = 0.7, TextWrapping = TextWrapping.Wrap } } }
+        : new TextBlock { Text = option?.Label };
 }

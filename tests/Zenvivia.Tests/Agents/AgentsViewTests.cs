@@ -38,6 +38,29 @@ public sealed class AgentsViewTests
         string.Join(" | ", window.GetVisualDescendants().OfType<SheetScaffold>().Where(sheet => sheet.IsEffectivelyVisible).Select(sheet => sheet.Title)) is { Length: > 0 } titles ? titles : null;
 
     [AvaloniaFact]
+    public void ASelectFieldShowsTheChosenLabelInItsClosedBox()
+    {
+        var live = new Live();
+        SelectOption[] options = [new("daily", "Каждый день"), new("weekly", "Каждую неделю", "по понедельникам")];
+        var box = (ComboBox)SelectFields.Select(live, () => options, () => "weekly", _ => { }, "Повторять", "Выберите");
+        var window = new Window { Content = box };
+        window.Show();
+        Dispatcher.UIThread.RunJobs();
+
+        var shown = box.GetVisualDescendants().OfType<TextBlock>().Where(text => text.IsEffectivelyVisible).Select(text => text.Text);
+        Assert.Equal(["Каждую неделю"], shown);
+        // Its list opens again on other options, which recycles the items.
+        box.IsDropDownOpen = true;
+        Dispatcher.UIThread.RunJobs();
+        box.IsDropDownOpen = false;
+        options = [options[1]];
+        live.Update();
+        box.IsDropDownOpen = true;
+        Dispatcher.UIThread.RunJobs();
+        window.Close();
+    }
+
+    [AvaloniaFact]
     public async Task SectionAndSidebarOpenOnALoadedModelAndEverySheetOpensOverThem()
     {
         var errors = new Errors();

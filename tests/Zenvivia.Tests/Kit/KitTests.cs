@@ -131,6 +131,41 @@ public sealed class KitTests
         window.Close();
     }
 
+    [AvaloniaFact]
+    public void OnlyTheSelectedSidebarRowIsHighlighted()
+    {
+        var rows = new[] { new SidebarItem { Title = "Юрист" }, new SidebarItem { Title = "Юрист (копия)" } };
+        var window = new Window { Content = new SidebarColumn { Rows = { rows[0], rows[1] } } };
+        window.Show();
+        window.TryFindResource("Nk.SidebarSelected", window.ActualThemeVariant, out var selected);
+
+        // A catalogue reload takes the rows out and puts them back; a row unselected meanwhile loses its highlight.
+        var panel = (StackPanel)rows[0].Parent!;
+        rows[0].IsSelected = true;
+        panel.Children.Clear();
+        rows[0].IsSelected = false;
+        rows[1].IsSelected = true;
+        panel.Children.AddRange(rows);
+        Assert.Equal([false, true], rows.Select(row => Equals(row.Background, selected)));
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public void ASwitchToggleDrawsAsASwitchAndFlipsOnAClick()
+    {
+        var on = false;
+        var toggle = Zenvivia.UI.Agents.Ui.Toggle(new Live(), "Включён", () => on, value => on = value);
+        var window = new Window { Content = new StackPanel { Children = { toggle } } };
+        window.Show();
+
+        Assert.Equal(new Size(38, 22), toggle.Bounds.Size);
+        var centre = toggle.TranslatePoint(new Point(19, 11), window)!.Value;
+        window.MouseDown(centre, MouseButton.Left);
+        window.MouseUp(centre, MouseButton.Left);
+        Assert.True(on);
+        window.Close();
+    }
+
     [Fact]
     public void SeekBarPositionIsClampedToTheTrack()
     {

@@ -74,7 +74,7 @@ public sealed class TranscriberViewTests
     }
 
     [AvaloniaFact]
-    public async Task ACalendarMeetingStandsAtItsHourAndARenamedSpeakerShowsSuccess()
+    public async Task ACalendarMeetingStandsAtItsHourAsABareCardAndARenamedSpeakerShowsSuccess()
     {
         await using var session = await ApiSession.StartAsync();
         var model = new TranscriberModel(TranscriberServices.Over(session.Api), new TranscriberEnvironment
@@ -95,6 +95,9 @@ public sealed class TranscriberViewTests
         Dispatcher.UIThread.RunJobs();
         var tile = window.GetVisualDescendants().OfType<CalendarEventTile>().Single(t => t.GetVisualDescendants().OfType<TextBlock>().Any(text => text.Text == "Ретро"));
         Assert.Equal(((19 - CalendarLayout.Hours(model.Calendar.Segments).Start) * 56 + 2, 52d), (tile.Bounds.Y, tile.Bounds.Height));
+        // The tile's button is its card alone, with no button band around it.
+        var button = tile.Children.OfType<Button>().First();
+        Assert.Equal(button.Bounds.Size, ((Control)button.Content!).Bounds.Size);
 
         model.OpenMeeting("meeting-weekly");
         await model.Detail!.ActivateAsync();
