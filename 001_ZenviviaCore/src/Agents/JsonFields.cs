@@ -43,7 +43,7 @@ public sealed class JsonFields : IEquatable<JsonFields>, IEnumerable<KeyValuePai
     /// <summary>
     /// A missing name and a JSON null both read as null; use Contains to tell them apart.
     /// </summary>
-    public JsonNode? this[string name] => fields[name];
+    public JsonNode? this[string name] => fields[name]?.DeepClone();
 
     public bool Contains(string name) => fields.ContainsKey(name);
 
@@ -68,7 +68,8 @@ public sealed class JsonFields : IEquatable<JsonFields>, IEnumerable<KeyValuePai
     /// </summary>
     public override int GetHashCode() => fields.Count;
 
-    public IEnumerator<KeyValuePair<string, JsonNode?>> GetEnumerator() => fields.GetEnumerator();
+    public IEnumerator<KeyValuePair<string, JsonNode?>> GetEnumerator() =>
+        fields.Select(pair => new KeyValuePair<string, JsonNode?>(pair.Key, pair.Value?.DeepClone())).GetEnumerator();
 
     IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 
