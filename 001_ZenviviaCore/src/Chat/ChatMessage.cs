@@ -121,10 +121,10 @@ public sealed record ChatMessage(string Id, ChatRole Role, string Text)
         MessageContent content = MessageContent.Parse(stored.Content, false);
         // The fallback id is used only when the stored row has no id.
         string id = stored.Id ?? fallbackId;
-        // Any role other than Assistant is loaded as a User row with only its text and
-        // attachments. Turn data and the stored status are ignored.
+        // Any role other than Assistant is loaded as a User row with only its text,
+        // attachments and files. Turn data and the stored status are ignored.
         if (stored.Role != ChatRole.Assistant)
-            return new ChatMessage(id, ChatRole.User, content.Text) { Attachments = content.Attachments };
+            return new ChatMessage(id, ChatRole.User, content.Text) { Attachments = content.Attachments, Files = content.Files };
 
         // Guards are checked in order. An "in_progress" reply that is not the last assistant row,
         // or comes when live rows are not allowed, falls through to Cancelled, and so does

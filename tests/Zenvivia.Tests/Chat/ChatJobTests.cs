@@ -146,6 +146,16 @@ public sealed class ChatJobTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task AFileLinkedInAUserMessageIsKeptOnReopening()
+    {
+        lock (session.Stub.State.Gate)
+            Stand.Open("linked", "user-1").Messages.Add(new JsonObject { ["id"] = "m0", ["role"] = "user", ["content"] = "Вот отчёт [отчёт.pdf](/api/v1/files/a1b2c3/content)" });
+        using var model = Conversation("linked");
+        await model.LoadAsync();
+        Assert.Equal("отчёт.pdf", model.Messages[0].Files.Single().Name);
+    }
+
+    [Fact]
     public async Task AnAskedForVideoIsPolledUntilReadyAndItsFileLoads()
     {
         using var model = Conversation("video", isNew: true);
