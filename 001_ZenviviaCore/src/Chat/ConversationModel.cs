@@ -414,7 +414,7 @@ public sealed class ConversationModel : IDisposable
 
         var media = pendingMedia;
         if (media is not null && (interrupt is null || interrupt.InterruptId == media.InterruptId)) waiting = waiting with { MediaPause = media };
-        else PendingMedia = null;
+        else PendingMedia = waiting.MediaPause;
 
         // Written back even when unchanged, so the last message always carries the question and
         // media hold that are kept.
