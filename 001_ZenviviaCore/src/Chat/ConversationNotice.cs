@@ -70,7 +70,7 @@ public sealed record ConversationPhase(ConversationPhaseKind Kind, int Attempt =
         => new(ConversationPhaseKind.Reconnecting, attempt, maxAttempts);
 
     /// <summary>True while a run owns the chat; admission and cancellation follow it.</summary>
-    public bool IsResponding => Kind is ConversationPhaseKind.Responding or ConversationPhaseKind.Stopping;
+    public bool IsResponding => Kind is ConversationPhaseKind.Responding or ConversationPhaseKind.Stopping or ConversationPhaseKind.Reconnecting;
 
     /// <summary>The user-visible line for the live phase, or null when idle.</summary>
     public string? StatusText => Kind switch

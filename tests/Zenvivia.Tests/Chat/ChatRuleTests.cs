@@ -34,6 +34,8 @@ public sealed class ChatRuleTests
         Assert.Equal(["2"], turns.Resumed);
         Assert.Equal([typeof(TurnUpdate.Event), typeof(TurnUpdate.Event), typeof(TurnUpdate.Reconnecting), typeof(TurnUpdate.Reconnected),
             typeof(TurnUpdate.Event), typeof(TurnUpdate.Event)], updates.Select(update => update.GetType()));
+        // While it reconnects the run still owns the chat, so it can be stopped.
+        Assert.True(ConversationPhase.Reconnecting(1, 3).IsResponding);
     }
 
     [Fact]
