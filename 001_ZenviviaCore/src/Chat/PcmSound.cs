@@ -17,10 +17,10 @@ public static class SpeechShaper {
 
     public static short[] Shape(PcmSound sound) {
         if (sound.SampleRate <= 0 || sound.Samples.Length == 0) return [];
-        // A smaller step plays the same samples faster and, being smaller, higher; speeding
+        // A larger step plays the same samples faster and, being larger, higher; speeding
         // up by 10% while sounding a touch sharp needs the pair of them at that ratio.
         var source = (double)sound.SampleRate / PlayerRate;
-        var shaped = Quicken(Resample(sound.Samples, source * PitchRate), Tempo);
+        var shaped = Quicken(Resample(sound.Samples, source / PitchRate), Tempo);
         var samples = new short[shaped.Length];
         for (var index = 0; index < shaped.Length; index++)
             samples[index] = (short)Math.Round(Math.Clamp(shaped[index], -1f, 1f) * short.MaxValue);

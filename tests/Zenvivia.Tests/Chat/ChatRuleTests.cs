@@ -85,6 +85,17 @@ public sealed class ChatRuleTests
         Assert.False(Assert.IsType<MarkdownBlock.Code>(Assert.Single(MarkdownParser.Parse("```\nнезакрыт"))).Closed);
     }
 
+    [Fact]
+    public void SpokenRepliesComeOutHigherAndQuickerThanRecorded()
+    {
+        var rate = SpeechShaper.PlayerRate;
+        var tone = Enumerable.Range(0, rate).Select(index => 0.5f * (float)Math.Sin(2 * Math.PI * 220 * index / rate)).ToArray();
+        var shaped = SpeechShaper.Shape(new PcmSound(tone, rate));
+        Assert.True(shaped.Length < tone.Length);
+        var crossings = shaped.Zip(shaped.Skip(1)).Count(pair => pair.First < 0 != pair.Second < 0);
+        Assert.True(crossings * rate / 2.0 / shaped.Length > 230);
+    }
+
     private static TurnFrame Frame(string id, string data) => new(TurnEvent.Parse(data).Single(), id);
 
     private static async Task<List<TurnUpdate>> Read(IAsyncEnumerable<TurnUpdate> updates)
