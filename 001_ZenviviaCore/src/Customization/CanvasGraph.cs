@@ -370,7 +370,7 @@ public readonly record struct CanvasViewport(CanvasPoint Offset, double Zoom)
         return new CanvasViewport(
             new CanvasPoint(
                 size.Width / 2 - (size.Width / 2 - fitted.Offset.X) / fitted.Zoom * zoom,
-                60),
+                60 - (bounds?.MinY ?? 0) * zoom),
             zoom);
     }
 

@@ -65,4 +65,12 @@ public sealed class CanvasRulesTests
         Assert.Equal([504d], columns);
         Assert.Equal(500, CanvasSnap.Offset(["a"], new CanvasSize(498, 0), graph, 2).Offset.Width);
     }
+
+    [Fact]
+    public void OpeningPutsTheContentsTopSixtyPointsDown()
+    {
+        var bounds = new CanvasRect(100, 400, 2000, 900);
+        var view = CanvasViewport.Opening(bounds, new CanvasSize(1096, 800));
+        Assert.Equal(60, view.Screen(new CanvasPoint(bounds.X, bounds.Y)).Y, 6);
+    }
 }
