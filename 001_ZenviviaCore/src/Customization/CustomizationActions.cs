@@ -135,7 +135,7 @@ public sealed record CorporateConnection(string Key, string Name, bool IsAvailab
         if (key == null) return null;
         return new CorporateConnection(
             key, JsonSupport.NonBlank(Json.At(json, "name")) ?? key,
-            Json.Bool(Json.At(json, "available")) ?? false);
+            Json.Bool(Json.At(json, "available")) ?? true);
     }
 }
 
