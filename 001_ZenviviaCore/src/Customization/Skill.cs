@@ -64,7 +64,7 @@ public sealed record Skill(string Id, string Name)
             DisplayName = Json.Str(Json.At(json, "display_name")) ?? "",
             Description = Json.Str(Json.At(json, "description")) ?? "",
             HasScripts = Json.Bool(Json.At(json, "has_scripts")) ?? false,
-            IsEnabled = Json.Bool(Json.At(json, "enabled")) ?? false,
+            IsEnabled = Json.Bool(Json.At(json, "enabled")) ?? true,
             Status = Json.Str(Json.At(json, "status")) ?? "installed",
             StatusDetail = Json.Str(Json.At(json, "status_detail")) ?? "",
             CreatedAt = JsonSupport.Timestamp(Json.At(json, "created_at")),
