@@ -58,7 +58,16 @@ public sealed class FileSessionStore : ISessionStore
         var stored = OperatingSystem.IsWindows() ? Protect(json) : json;
 
         var pending = path + ".new";
-        File.WriteAllBytes(pending, stored);
+        File.Delete(pending);
+        var options = new FileStreamOptions { Mode = FileMode.CreateNew, Access = FileAccess.Write };
+        if (!OperatingSystem.IsWindows())
+        {
+            options.UnixCreateMode = UnixFileMode.UserRead | UnixFileMode.UserWrite;
+        }
+        using (var stream = new FileStream(pending, options))
+        {
+            stream.Write(stored);
+        }
         if (!OperatingSystem.IsWindows())
         {
             // The mode is set before the move, so the file appears under its final name already

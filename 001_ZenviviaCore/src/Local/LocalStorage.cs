@@ -34,9 +34,13 @@ internal static class LocalStorage
         try
         {
             Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-            File.WriteAllBytes(pending, content);
+            // Created limited to its owner, so no one else can open it while it is written.
+            File.Delete(pending);
+            var options = new FileStreamOptions { Mode = FileMode.CreateNew, Access = FileAccess.Write };
             if (!OperatingSystem.IsWindows())
-                File.SetUnixFileMode(pending, UnixFileMode.UserRead | UnixFileMode.UserWrite);
+                options.UnixCreateMode = UnixFileMode.UserRead | UnixFileMode.UserWrite;
+            using (var stream = new FileStream(pending, options))
+                stream.Write(content);
             File.Move(pending, path, overwrite: true);
         }
         catch (Exception error) when (error is IOException or UnauthorizedAccessException)
