@@ -108,6 +108,8 @@ public sealed class ApprovalBroker
             new TaskCompletionSource<ApprovalOutcome>(TaskCreationOptions.RunContinuationsAsynchronously),
             new CancellationTokenSource());
 
+        var expiryToken = waiter.Expiry.Token;
+
         // Storing and publishing under one lock keeps subscribers from seeing a queue that lacks a
         // request already stored.
         using (Lock.Scope _ = gate.EnterScope())
@@ -120,7 +122,7 @@ public sealed class ApprovalBroker
 
         // Not awaited: the timer runs beside the wait, and Finish cancels its token so that a
         // request settled earlier stops it.
-        _ = ExpireAsync(request.Id, remaining, waiter.Expiry.Token);
+        _ = ExpireAsync(request.Id, remaining, expiryToken);
 
         return waiter.Completion.Task;
     }
