@@ -292,9 +292,9 @@ public sealed class IgnoreRules : IEquatable<IgnoreRules>
             RegexBody body = RegexFor(pattern.Segments);
             if (pattern.Negated)
             {
-                // A widened regex would reveal paths the pattern does not name, so an inexact
-                // negation yields no rule.
-                if (body.Exact)
+                // A widened regex would reveal paths the pattern does not name, and a regex cannot
+                // tell a folder from a file, so an inexact or folder-only negation yields no rule.
+                if (body.Exact && !pattern.DirectoryOnly)
                 {
                     hidden.Add(new SandboxRule(SandboxEffect.Reveal, prefix + body.Regex + body.SelfAndInside + "$"));
                 }
