@@ -262,7 +262,8 @@ internal sealed class LowIntegritySandbox(
     {
         lock (gate)
         {
-            if (grant.Count == 0 && grant.Version == version)
+            if (grant.Count == 0 && grant.Version == version
+                && grants.TryGetValue(grant.Path, out var current) && ReferenceEquals(current, grant))
                 Revoke(grant);
         }
     }
