@@ -76,7 +76,19 @@ internal sealed class LoopbackSignIn : IWebSignIn
     {
         client.ReceiveTimeout = client.SendTimeout = 5_000;
         var stream = client.GetStream();
-        var target = await ReadRequestTargetAsync(stream, cancellation).ConfigureAwait(false);
+        // Socket timeouts do not apply to async reads, so the request line gets its own deadline.
+        using var deadline = CancellationTokenSource.CreateLinkedTokenSource(cancellation);
+        deadline.CancelAfter(5_000);
+        string? target;
+        try
+        {
+            target = await ReadRequestTargetAsync(stream, deadline.Token).ConfigureAwait(false);
+        }
+        catch (OperationCanceledException) when (!cancellation.IsCancellationRequested)
+        {
+            // A connection that sends no request line in time is dropped and listening continues.
+            return null;
+        }
         // The relative target is resolved against the redirect address, so the result keeps the
         // loopback host and port.
         var callback = target is null ? null : new Uri(new Uri(RedirectUri), target);

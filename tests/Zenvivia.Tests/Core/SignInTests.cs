@@ -1,4 +1,6 @@
+using System.Net;
 using System.Net.Http;
+using System.Net.Sockets;
 using Xunit;
 using Zenvivia.Core;
 
@@ -43,6 +45,23 @@ public sealed class SignInTests : IAsyncLifetime
     {
         Assert.Equal(AuthStatus.SignedIn, auth.State.Status);
         Assert.NotNull(new FileSessionStore(folder, server).Load());
+    }
+
+    [Fact]
+    public async Task AConnectionThatSendsNothingDoesNotHoldUpTheCallback()
+    {
+        await using var signIn = new LoopbackSignInPresenter(_ => { }).Begin();
+        using var silent = new TcpClient();
+        await silent.ConnectAsync(IPAddress.Loopback, new Uri(signIn.RedirectUri).Port, TestContext.Current.CancellationToken);
+        _ = Task.Run(async () =>
+        {
+            using var browser = new HttpClient();
+            await browser.GetAsync(signIn.RedirectUri + "?code=x&state=y");
+        });
+        using var limit = CancellationTokenSource.CreateLinkedTokenSource(TestContext.Current.CancellationToken);
+        limit.CancelAfter(TimeSpan.FromSeconds(20));
+        var callback = await signIn.AuthenticateAsync(new Uri("http://127.0.0.1/"), limit.Token);
+        Assert.Equal("/oauth/callback", callback.AbsolutePath);
     }
 
     [Fact]
