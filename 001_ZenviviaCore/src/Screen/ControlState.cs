@@ -95,6 +95,6 @@ namespace Zenvivia.Core.Screen {
         /// </summary>
         private void Clear(ControlPhase phase) { Snapshot = Snapshot with { Phase = phase, Target = null, Activity = "", IsWaitingForPerson = false, PauseCause = null }; ownActionUntil = null; }
         /// <summary>A new, specifically entitled act may control again; a stopped state is otherwise final.</summary>
-        public void Rearm() { if (Snapshot.Phase is not ControlPhase.Stopped) return; Snapshot = Snapshot with { Phase = ControlPhase.Idle }; stoppedTurns.Clear(); currentTurn = null; }
+        public void Rearm() { if (Snapshot.Phase is not ControlPhase.Stopped) return; Snapshot = Snapshot with { Phase = ControlPhase.Idle }; currentTurn = null; }
     }
 }
