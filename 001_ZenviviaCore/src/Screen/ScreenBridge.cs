@@ -135,44 +135,50 @@ public sealed class ScreenBridge : IScreenActionPerforming
         }, CancellationToken.None);
 
         ScreenOutcome<JsonNode> result;
-        // The subscriptions end before the call leaves calls. Any late notification then finds no
-        // entry and returns.
-        using (current.Approvals.Subscribe(requests => ApprovalsChanged(requests, call.Id)))
-        using (current.Control.Subscribe(snapshot => ControlChanged(snapshot, call.Id)))
+        ScreenJournalEntry? entry;
+        try
         {
-            result = await current.Executor.PerformAsync(
-                call.Id,
-                call.Action,
-                call.Arguments,
-                call.Actor,
-                call.ChatId,
-                call.TurnId,
-                call.Deadline,
-                chatGate.SkipsConfirmations(call.ChatId),
-                cancellation).ConfigureAwait(false);
+            // The subscriptions end before the call leaves calls. Any late notification then finds no
+            // entry and returns.
+            using (current.Approvals.Subscribe(requests => ApprovalsChanged(requests, call.Id)))
+            using (current.Control.Subscribe(snapshot => ControlChanged(snapshot, call.Id)))
+            {
+                result = await current.Executor.PerformAsync(
+                    call.Id,
+                    call.Action,
+                    call.Arguments,
+                    call.Actor,
+                    call.ChatId,
+                    call.TurnId,
+                    call.Deadline,
+                    chatGate.SkipsConfirmations(call.ChatId),
+                    cancellation).ConfigureAwait(false);
+            }
         }
-
-        bool finish;
-        lock (gate)
+        finally
         {
-            calls.Remove(call.Id);
-            // Only the last active call performs a deferred finish, and it clears the flag so the
-            // finish runs once.
-            finish = calls.Count == 0 && finishWhenIdle;
+            bool finish;
+            lock (gate)
+            {
+                calls.Remove(call.Id);
+                // Only the last active call performs a deferred finish, and it clears the flag so the
+                // finish runs once.
+                finish = calls.Count == 0 && finishWhenIdle;
+                if (finish)
+                    finishWhenIdle = false;
+            }
+
+            // The writer is completed after the call leaves calls, so no handler writes to it
+            // afterwards. Awaiting the emitter delivers every queued update before the outcome
+            // returns.
+            pipe.Writer.TryComplete();
+            await emitter.ConfigureAwait(false);
+
+            // A missing entry gives an empty Summary and null details.
+            entry = journal.Take(call.Id);
             if (finish)
-                finishWhenIdle = false;
+                await current.Executor.FinishAsync().ConfigureAwait(false);
         }
-
-        // The writer is completed after the call leaves calls, so no handler writes to it
-        // afterwards. Awaiting the emitter delivers every queued update before the outcome
-        // returns.
-        pipe.Writer.TryComplete();
-        await emitter.ConfigureAwait(false);
-
-        // A missing entry gives an empty Summary and null details.
-        var entry = journal.Take(call.Id);
-        if (finish)
-            await current.Executor.FinishAsync().ConfigureAwait(false);
 
         return new ScreenActionOutcome(result, new ScreenActionReport
         {
