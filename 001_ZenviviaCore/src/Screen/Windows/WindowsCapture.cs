@@ -38,7 +38,7 @@ internal sealed class WindowsCapture : IWindowCaptureSystem
         if (!NativeMethods.GetWindowRect(window, out var bounds) || frame.Width < 1 || frame.Height < 1) throw SystemFailure.Gone();
 
         var image = Draw(bounds.Right - bounds.Left, bounds.Bottom - bounds.Top, (target, width, height) =>
-            NativeMethods.PrintWindow(window, target, NativeMethods.PwRenderFullContent));
+            NativeMethods.PrintWindow(window, target, NativeMethods.PwRenderFullContent), blankFails: true);
 
         // A program that does not answer, or draws nothing for the asking, is still on the
         // screen, and the screen has it, so the picture is taken from there instead.
@@ -91,7 +91,7 @@ internal sealed class WindowsCapture : IWindowCaptureSystem
     /// be drawn is not enough to know that anything was drawn: a program that has nothing in
     /// it, or a screen that is off, gives a black rectangle of the right size.
     /// </summary>
-    private static ScreenImage? Draw(int width, int height, Func<nint, int, int, bool> paint)
+    private static ScreenImage? Draw(int width, int height, Func<nint, int, int, bool> paint, bool blankFails = false)
     {
         // Capped at 64 million pixels, 256 MB at four bytes each, which also keeps the byte count
         // inside an int.
@@ -122,8 +122,16 @@ internal sealed class WindowsCapture : IWindowCaptureSystem
             Marshal.Copy(pixels, data, 0, data.Length);
             // Drawing leaves the fourth byte of every pixel at zero, which a picture reads as
             // fully transparent. A window has no part of it that is meant to show through, so
-            // the whole of it is opaque.
-            for (var offset = 3; offset < data.Length; offset += 4) data[offset] = 255;
+            // the whole of it is opaque. When blankFails is set, a surface with no colour anywhere
+            // in it was not drawn, so it gives null as a failed paint does; the screen itself may
+            // really show a black window, so its copy is kept.
+            var drawn = false;
+            for (var offset = 3; offset < data.Length; offset += 4)
+            {
+                drawn |= data[offset - 3] != 0 || data[offset - 2] != 0 || data[offset - 1] != 0;
+                data[offset] = 255;
+            }
+            if (!drawn && blankFails) return null;
             return new ScreenImage(width, height, data);
         }
         finally
