@@ -204,7 +204,8 @@ internal sealed class WindowsSpeechPlayer(Action<Action> post) : ISpeechPlayer
         {
             lock (gate)
             {
-                return pending.TryDequeue(out Phrase? phrase) ? phrase : null;
+                // A pending flush holds back newer phrases until the worker has handled it.
+                return !isFlushing && pending.TryDequeue(out Phrase? phrase) ? phrase : null;
             }
         }
 
