@@ -185,6 +185,10 @@ internal sealed class SkillEditorModel : Model
             Draft = loaded.RawMarkdown;
             if (loaded.DisplayName.Length > 0)
                 Title = loaded.DisplayName;
+            // The reloaded SKILL.md text is shown under its own path, and a file load still in
+            // flight is outdated.
+            ++fileRequest;
+            SelectedPath = SkillEditorModel.MainFile;
             FileContent = new SkillFileContent.Text(loaded.RawMarkdown);
         }
         catch (Exception error)
