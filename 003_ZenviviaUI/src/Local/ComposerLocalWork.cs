@@ -233,8 +233,8 @@ public sealed class ComposerLocalWork : Observable
         nameof(ShowsFolder), nameof(IsFolderFixed), nameof(IsFolderButton),
         nameof(IsFolderChoice), nameof(FolderTitle),
         nameof(FolderTip), nameof(FolderIconData), nameof(IsFolderQuiet),
-        nameof(IsFolderFaint),
-        nameof(ShowsMode),
+        nameof(IsFolderFaint), nameof(SelectedFolder), nameof(FolderMenu),
+        nameof(ShowsMode), nameof(ModeMenu),
         nameof(ModeTitle), nameof(ModeTip), nameof(ModeIconData),
         nameof(IsModeWarning), nameof(IsModeDanger),
     ];
