@@ -51,12 +51,16 @@ public sealed class ServiceLogsModel:ProjectsObservable
     public async Task SelectTailAsync(int tail){if(tail==Tail)return;Tail=tail;await LoadAsync();}
     public async Task LoadAsync()
     {
-        // A call made while a read is running returns at once. It neither waits for that read nor
-        // queues a second one.
+        // A call made while a read is running returns at once. That read repeats itself if the
+        // service or tail changed while it ran.
         if(IsLoading)return;IsLoading=true;
         // An empty Service is sent as null and reads the combined log. FileName then yields
         // "services.log".
-        try{Text=await hub.Services.Code.ServiceLogsAsync(WorkspaceId,Service.Length==0?null:Service,Tail);Error=null;}
+        try{
+            string requested;int requestedTail;string? loaded;
+            do{requested=Service;requestedTail=Tail;loaded=await hub.Services.Code.ServiceLogsAsync(WorkspaceId,requested.Length==0?null:requested,requestedTail);}
+            while(requested!=Service||requestedTail!=Tail);
+            Text=loaded;Error=null;}
         catch(Exception error) when(error is not OperationCanceledException){Error=ProjectsFailures.FailureText(error,"Не удалось прочитать логи");}
         finally{IsLoading=false;}
     }

@@ -139,6 +139,10 @@ public sealed class WorkspaceModelTests
         var logs = new ServiceLogsModel(id, model.Hub, "web");
         await logs.LoadAsync();
         Assert.Contains("web", logs.Text);
+        var reading = logs.LoadAsync();
+        await logs.SelectServiceAsync("db");
+        await reading;
+        Assert.Equal("", logs.Text);
         var board = new ServicesBoardModel(model.Hub);
         await board.RefreshAsync();
         Assert.Single(Assert.Single(board.Groups).Services);
