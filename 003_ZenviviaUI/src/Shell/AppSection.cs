@@ -65,6 +65,7 @@ public sealed record AppSection(string Id, string Title, IconKind Icon)
             // Its screens sit on both `agents` and `neuroclaw`.
             "agents" => !Blocked("agents", "neuroclaw"),
             "transcriber" => !Blocked("transcriber"),
+            "projects" or "knowledge" or "customization" => !Blocked(section.Id),
 
             // Open only to administrator roles.
             "control-panel" => role is "master_admin" or "super_admin",
