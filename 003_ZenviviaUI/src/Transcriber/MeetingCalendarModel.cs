@@ -192,6 +192,7 @@ public sealed class MeetingCalendarModel
     calendars = [];
     events = [];
     eventsPhase = LoadPhase.Idle;
+    eventsToken++;
     ClearSelection();
     await LoadCalendarsAsync();
   }

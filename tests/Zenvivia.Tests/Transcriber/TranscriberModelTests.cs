@@ -170,6 +170,43 @@ public sealed class TranscriberModelTests
         Assert.True(model.Detail.IsMissing);
     }
 
+    /// <summary>The stand-in's calendar service with every events request held until Release.</summary>
+    private sealed class HeldEvents(IMeetingCalendarService inner) : IMeetingCalendarService
+    {
+        public TaskCompletionSource Release { get; } = new();
+        public Task<IReadOnlyList<CalendarConnection>> ConnectionsAsync(CancellationToken cancellation = default) => inner.ConnectionsAsync(cancellation);
+        public Task<IReadOnlyList<CalendarOption>> CalendarsAsync(string integrationId, CancellationToken cancellation = default) => inner.CalendarsAsync(integrationId, cancellation);
+        public async Task<IReadOnlyList<CalendarEvent>> EventsAsync(string integrationId, string calendarId, DateTimeOffset from, DateTimeOffset to, CancellationToken cancellation = default)
+        {
+            await Release.Task;
+            return await inner.EventsAsync(integrationId, calendarId, from, to, cancellation);
+        }
+        public Task<MeetingCreateResult> RecordAsync(string integrationId, string calendarId, string eventId, CancellationToken cancellation = default) => inner.RecordAsync(integrationId, calendarId, eventId, cancellation);
+        public Task<CalendarEvent> AddLinkAsync(string integrationId, string calendarId, string eventId, string telemostUrl, CancellationToken cancellation = default) => inner.AddLinkAsync(integrationId, calendarId, eventId, telemostUrl, cancellation);
+        public Task<CalendarEvent> CreateLinkAsync(string integrationId, string calendarId, string eventId, string telemostIntegrationId, CancellationToken cancellation = default) => inner.CreateLinkAsync(integrationId, calendarId, eventId, telemostIntegrationId, cancellation);
+        public Task<CalendarEvent> CreateEventAsync(string integrationId, CalendarEventDraft draft, CancellationToken cancellation = default) => inner.CreateEventAsync(integrationId, draft, cancellation);
+    }
+
+    [Fact]
+    public async Task EventsArrivingAfterTheIntegrationChangedAreDropped()
+    {
+        await using var session = await ApiSession.StartAsync();
+        var (section, _) = Section(session);
+        var held = new HeldEvents(section.Services.Calendar);
+        var model = new TranscriberModel(section.Services with { Calendar = held }, section.Environment);
+        await model.ActivateAsync();
+        model.OpenCalendar();
+        var calendar = model.Calendar!;
+        await calendar.ActivateAsync();
+        await calendar.SelectIntegrationAsync("int-yandex");
+        var loading = calendar.SelectCalendarAsync("cal-work");
+        await calendar.SelectIntegrationAsync("int-google");
+        held.Release.SetResult();
+        await loading;
+        Assert.True(calendar.EventsPhase.IsIdle);
+        Assert.Empty(calendar.Events);
+    }
+
     [Fact]
     public async Task CalendarEventsOfTheWeekAreRecordedAndTheChoiceIsRemembered()
     {
