@@ -209,7 +209,7 @@ public sealed class TranscriberModel : IDisposable
                 }
                 Set(ref user, loaded);
             }
-            catch (OperationCanceledException)
+            catch (OperationCanceledException) when (isDisposed)
             {
                 return;
             }
