@@ -34,6 +34,8 @@ public sealed class ChatRuleTests
         Assert.Equal(["2"], turns.Resumed);
         Assert.Equal([typeof(TurnUpdate.Event), typeof(TurnUpdate.Event), typeof(TurnUpdate.Reconnecting), typeof(TurnUpdate.Reconnected),
             typeof(TurnUpdate.Event), typeof(TurnUpdate.Event)], updates.Select(update => update.GetType()));
+        // While it reconnects the run still owns the chat, so it can be stopped.
+        Assert.True(ConversationPhase.Reconnecting(1, 3).IsResponding);
     }
 
     [Fact]
@@ -81,6 +83,17 @@ public sealed class ChatRuleTests
         Assert.Equal([MarkdownAlignment.Leading, MarkdownAlignment.Trailing], table.Alignments);
         Assert.Equal(new MarkdownBlock.Paragraph("Текст **жирный**"), blocks[4]);
         Assert.False(Assert.IsType<MarkdownBlock.Code>(Assert.Single(MarkdownParser.Parse("```\nнезакрыт"))).Closed);
+    }
+
+    [Fact]
+    public void SpokenRepliesComeOutHigherAndQuickerThanRecorded()
+    {
+        var rate = SpeechShaper.PlayerRate;
+        var tone = Enumerable.Range(0, rate).Select(index => 0.5f * (float)Math.Sin(2 * Math.PI * 220 * index / rate)).ToArray();
+        var shaped = SpeechShaper.Shape(new PcmSound(tone, rate));
+        Assert.True(shaped.Length < tone.Length);
+        var crossings = shaped.Zip(shaped.Skip(1)).Count(pair => pair.First < 0 != pair.Second < 0);
+        Assert.True(crossings * rate / 2.0 / shaped.Length > 230);
     }
 
     private static TurnFrame Frame(string id, string data) => new(TurnEvent.Parse(data).Single(), id);
