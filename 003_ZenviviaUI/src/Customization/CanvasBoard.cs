@@ -46,6 +46,9 @@ internal sealed class CanvasBoard : Control
         // Любая перемена модели или холста — перерисовка.
         Reactive.Watch<CanvasBoard>(this, [model, canvas], static board => board.InvalidateVisual());
 
+        // Размер холста нужен модели: по нему ставится вид при открытии и вписывается схема.
+        SizeChanged += (_, e) => canvas.SetBoardSize(new CanvasSize(e.NewSize.Width, e.NewSize.Height), model.CanvasGraph);
+
         // Перья зависят от темы, и при её смене собираются заново.
         ActualThemeVariantChanged += (_, _) =>
         {

@@ -175,6 +175,8 @@ public sealed class CustomizationViewTests
         scenario.SelectTab(ScenarioTab.Schema);
         scenario.SelectNode("check");
         await Show(window, ScenarioViews.Scenario(scenario, context, () => { }));
+        // The board hands its size on, so the scheme gets its opening view.
+        Assert.NotEqual(CanvasViewport.Initial, scenario.Canvas.Viewport);
         scenario.Canvas.ShowsProblems = true;
         scenario.OpenLibrary();
         await Show(window, NodeLibraryViews.LibrarySheet(scenario));
