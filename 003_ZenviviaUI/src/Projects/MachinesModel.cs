@@ -45,12 +45,12 @@ public sealed class MachinesModel : ProjectsObservable
     /// </summary>
     public static readonly TimeSpan ProvisionInterval = TimeSpan.FromSeconds(3);
 
-    private MachinesSheet? dtc;
-    private string? dte;
-    private bool dtf;
-    private bool dtg;
+    private MachinesSheet? sheet;
+    private string? sheetError;
+    private bool isSubmitting;
+    private bool isReprovisioning;
     private readonly HashSet<string> checkingIds = new(StringComparer.Ordinal);
-    private RunnerDraft dtd = new();
+    private RunnerDraft draft = new();
 
     /// <summary>
     /// Создаёт раздел подключения к Code.
@@ -72,8 +72,8 @@ public sealed class MachinesModel : ProjectsObservable
     /// </summary>
     public MachinesSheet? Sheet
     {
-        get => dtc;
-        set => Change(ref dtc, value);
+        get => sheet;
+        set => Change(ref sheet, value);
     }
 
     /// <summary>
@@ -81,8 +81,8 @@ public sealed class MachinesModel : ProjectsObservable
     /// </summary>
     public RunnerDraft Draft
     {
-        get => dtd;
-        set => Change(ref dtd, value);
+        get => draft;
+        set => Change(ref draft, value);
     }
 
     /// <summary>
@@ -90,8 +90,8 @@ public sealed class MachinesModel : ProjectsObservable
     /// </summary>
     public string? SheetError
     {
-        get => dte;
-        private set => Change(ref dte, value);
+        get => sheetError;
+        private set => Change(ref sheetError, value);
     }
 
     /// <summary>
@@ -99,8 +99,8 @@ public sealed class MachinesModel : ProjectsObservable
     /// </summary>
     public bool IsSubmitting
     {
-        get => dtf;
-        private set => Change(ref dtf, value);
+        get => isSubmitting;
+        private set => Change(ref isSubmitting, value);
     }
 
     /// <summary>
@@ -113,8 +113,8 @@ public sealed class MachinesModel : ProjectsObservable
     /// </summary>
     public bool IsReprovisioning
     {
-        get => dtg;
-        private set => Change(ref dtg, value);
+        get => isReprovisioning;
+        private set => Change(ref isReprovisioning, value);
     }
 
     private INeurocodeApi Code => Hub.Services.Code;
