@@ -150,7 +150,7 @@ public static class AgentFormRules
         var next = ToolAccessRules.Migrated(values.Toolsets, values.Integrations, values.AllowWriteTools, options);
         var prior = ToolAccessRules.Migrated(
             agent.Toolsets, agent.Integrations, agent.AllowWriteTools, options);
-        var toolsCanged = !SameSet(next.Toolsets, prior.Toolsets);
+        var toolsChanged = !SameSet(next.Toolsets, prior.Toolsets);
         var integrationsChanged = !ToolAccessRules.Same(next.Integrations, prior.Integrations);
         // Once the stored agent has any MCP toolset, any change at all makes both toolsets and
         // integrations resend in migrated form, and that includes scalar changes already in body.
@@ -158,8 +158,8 @@ public static class AgentFormRules
         // would change the result. Example: an MCP agent with only a new name gets name, toolsets
         // and integrations.
         var projecting = agent.Toolsets.Any(ToolAccessRules.IsMcp)
-            && (toolsCanged || integrationsChanged || body.Count > 0);
-        if (toolsCanged || projecting)
+            && (toolsChanged || integrationsChanged || body.Count > 0);
+        if (toolsChanged || projecting)
         {
             body["toolsets"] = Strings(next.Toolsets);
         }
