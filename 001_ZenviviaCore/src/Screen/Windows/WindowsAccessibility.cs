@@ -1,7 +1,7 @@
 using System.Runtime.InteropServices;
 using System.Runtime.Versioning;
 using static Zenvivia.Core.Screen.Windows.NativeMethods;
-using static Zenvivia.Core.Control.Nix.UiaInterop;
+using static Zenvivia.Core.Screen.Windows.UiaInterop;
 
 namespace Zenvivia.Core.Screen.Windows;
 
