@@ -16,7 +16,7 @@ public sealed partial class ScreenExecutor
         PermissionStatus screenRecording = await this.StatusAsync(new SystemPermission.ScreenRecording()).ConfigureAwait(continueOnCapturedContext: false);
         List<AppInfo> apps = new List<AppInfo>();
         bool truncated = false;
-        List<AppGrant> afters = policy.Apps.ToList();
+        List<AppGrant> grants = policy.Apps.ToList();
         if (policy.AllowsAllApps)
         {
             // Tracks grant ids already queued so a running app granted explicitly is not appended
@@ -37,12 +37,12 @@ public sealed partial class ScreenExecutor
                 AppGrant appGrant = policy.Grant(item.BundleId);
                 if (appGrant != null && ids.Add(appGrant.Id))
                 {
-                    afters.Add(appGrant);
+                    grants.Add(appGrant);
                 }
             }
         }
 
-        foreach (AppGrant grant in afters)
+        foreach (AppGrant grant in grants)
         {
             // Checked before adding, so truncation is only flagged when another grant remains. A
             // limit of 0 lists nothing.
