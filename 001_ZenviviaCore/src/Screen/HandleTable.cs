@@ -23,10 +23,10 @@ internal sealed class HandleTable<TElement>(int capacity, IEqualityComparer<TEle
         // Re-handing an element that is still held returns its existing token, compared with the
         // given comparer.
         if (tokens.TryGetValue(element, out var raw)) return new(raw);
-        var raw0 = next++;
-        tokens[element] = raw0;
-        elements[raw0] = element;
-        order.Add(raw0);
+        var fresh = next++;
+        tokens[element] = fresh;
+        elements[fresh] = element;
+        order.Add(fresh);
         // Evicts in insertion order. Head only moves forward, so the list is not shifted on each
         // eviction.
         while (elements.Count > Capacity && head < order.Count)
@@ -41,7 +41,7 @@ internal sealed class HandleTable<TElement>(int capacity, IEqualityComparer<TEle
             order.RemoveRange(0, head);
             head = 0;
         }
-        return new(raw0);
+        return new(fresh);
     }
 
     public bool TryElement(ElementToken token, out TElement element) => elements.TryGetValue(token.Raw, out element!);
