@@ -301,11 +301,11 @@ public sealed partial class Authenticator : IAccessTokenProvider
             // than a failed request.
             using (gate.EnterScope())
             {
-                var current2 = session;
+                var latest = session;
                 // No leeway applies here: the token is used right up to its expiry.
-                if (current2 is not null && current2.AccessTokenExpiresAt > now())
+                if (latest is not null && latest.AccessTokenExpiresAt > now())
                 {
-                    return current2.AccessToken;
+                    return latest.AccessToken;
                 }
             }
 
