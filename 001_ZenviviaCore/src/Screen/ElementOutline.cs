@@ -292,24 +292,24 @@ public static partial class ElementOutline
         if (!string.IsNullOrEmpty(attributes.Url) && attributes.Role is "AXLink" or "AXWebArea") {
             parts.Add("-> " + ScreenText.Quoted(attributes.Url, options.UrlLength));
         }
-        var attributes2 = new List<string>();
+        var flags = new List<string>();
         if (secretKind != null) {
-            attributes2.Add("secure");
+            flags.Add("secure");
         }
         if (!attributes.IsEnabled) {
-            attributes2.Add("disabled");
+            flags.Add("disabled");
         }
         if (attributes.IsFocused) {
-            attributes2.Add("focused");
+            flags.Add("focused");
         }
         if (attributes.IsSelected) {
-            attributes2.Add("selected");
+            flags.Add("selected");
         }
         if (attributes.IsTextInput && secretKind == null && !attributes.Settable.HasFlag(ElementSettable.Value)) {
-            attributes2.Add("readonly");
+            flags.Add("readonly");
         }
-        if (attributes2.Count > 0) {
-            parts.Add($"({string.Join(", ", attributes2)})");
+        if (flags.Count > 0) {
+            parts.Add($"({string.Join(", ", flags)})");
         }
         var actions = new List<string>();
         // A secure field lists no actions at all, so the only way to tell it apart is the "secure"
