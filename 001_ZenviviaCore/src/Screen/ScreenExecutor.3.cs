@@ -382,13 +382,13 @@ public sealed partial class ScreenExecutor
                 if (pointer.Kind == PointerKind.Draw)
                 {
                     // The whole drawing is checked before the mouse takes its first step.
-                    var window2 = new ScreenRect(ScreenPoint.Zero, target.Window.Frame.Size);
+                    var bounds = new ScreenRect(ScreenPoint.Zero, target.Window.Frame.Size);
                     // Every point of every stroke must lie in the window, so the input is rejected
                     // before any movement starts.
-                    foreach (var point2 in pointer.Strokes.SelectMany(stroke => stroke))
-                        if (!window2.Contains(point2))
+                    foreach (var point in pointer.Strokes.SelectMany(stroke => stroke))
+                        if (!bounds.Contains(point))
                             throw new ScreenError(ScreenErrorCode.Unsupported,
-                                $"Рисунок выходит за окно: точка {Whole(point2.X)}, {Whole(point2.Y)}, а окно — {Whole(window2.Width)}×{Whole(window2.Height)} точек. Координаты считаются от левого верхнего угла окна.");
+                                $"Рисунок выходит за окно: точка {Whole(point.X)}, {Whole(point.Y)}, а окно — {Whole(bounds.Width)}×{Whole(bounds.Height)} точек. Координаты считаются от левого верхнего угла окна.");
                     var starts = new List<PointFacts>();
                     // Only the first point of each stroke is examined; empty strokes are skipped.
                     foreach (var stroke in pointer.Strokes)
