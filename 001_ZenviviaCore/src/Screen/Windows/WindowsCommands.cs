@@ -69,9 +69,9 @@ internal sealed class WindowsCommands(WindowsApplications applications, WindowsA
                 if (!selection)
                     return Get(Get(Get(document, "Folder"), "Self"), "Path") as string ?? "";
                 var selected = Call(document, "SelectedItems");
-                var count2 = Convert.ToInt32(Get(selected, "Count"), CultureInfo.InvariantCulture);
+                var selectedCount = Convert.ToInt32(Get(selected, "Count"), CultureInfo.InvariantCulture);
                 var names = new List<string>();
-                for (var chosen = 0; chosen < count2; chosen++)
+                for (var chosen = 0; chosen < selectedCount; chosen++)
                 {
                     if (Get(Call(selected, "Item", chosen), "Path") is string path) names.Add(path);
                 }
