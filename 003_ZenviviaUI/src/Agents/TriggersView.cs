@@ -41,7 +41,7 @@ internal static class TriggersView
 
         // Both warnings and the budget appear only when a timed trigger exists; the agent warning
         // needs Enabled to be false, so a missing agent shows nothing.
-        Control body2 = Ui.FormColumn(
+        Control form = Ui.FormColumn(
             Ui.V(12,
                 Ui.Hint("Триггер — пара «канал + тип запуска». Обычный триггер на канал один: агент либо отвечает в этом канале, либо нет. Триггеров по времени может быть несколько.", AgentTone.Neutral),
                 Ui.Enabled(Ui.Press("Добавить триггер", model.StartCreating, "secondary"),
@@ -53,7 +53,7 @@ internal static class TriggersView
             body,
             Ui.Visible(Budget(model, live), live, () => model.HasTimed));
 
-        return new SectionScroll { Content = body2 };
+        return new SectionScroll { Content = form };
     }
 
     private static StackPanel Budget(AgentTriggersModel model, Live live)
