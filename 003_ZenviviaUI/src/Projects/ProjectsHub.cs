@@ -214,9 +214,9 @@ public sealed class ProjectsHub : ProjectsObservable
             {
                 var workspacesTask = Attempt.Of(() => Services.Code.WorkspacesAsync());
                 var runnersTask = Attempt.Of(() => Services.Code.RunnersAsync());
-                if ((await workspacesTask).TryGet(out var list2))
+                if ((await workspacesTask).TryGet(out var loadedWorkspaces))
                 {
-                    SetWorkspaces(list2);
+                    SetWorkspaces(loadedWorkspaces);
                 }
                 else
                 {
