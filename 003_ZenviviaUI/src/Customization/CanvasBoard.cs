@@ -453,8 +453,8 @@ internal sealed class CanvasBoard : Control
         var zoom = canvas.Viewport.Zoom;
         // The saved frame is in screen units, so the minimum size in world units is scaled by
         // zoom. At zoom 2 the smallest allowed width on screen is twice the world minimum.
-        var minWidth = (double)WorkflowSticky.MinimumSize.Width * zoom;
-        var minHeight = (double)WorkflowSticky.MinimumSize.Height * zoom;
+        var minWidth = WorkflowSticky.MinimumSize.Width * zoom;
+        var minHeight = WorkflowSticky.MinimumSize.Height * zoom;
         var rest = corner.RestFrame;
 
         var x = rest.MinX;
