@@ -42,8 +42,7 @@ public sealed class WorkflowsService : IWorkflowsService
         List<T> output = new List<T>();
         // OfType<T> also removes nulls, so the list holds only items the reader accepted.
         output.AddRange(items.Select(read).OfType<T>());
-        IReadOnlyList<T> result = output;
-        return result;
+        return output;
     }
 
     public Task<IReadOnlyList<WorkflowScenario>> ListAsync(CancellationToken cancellation = default(CancellationToken))

@@ -243,8 +243,7 @@ internal static class ScenarioViews
         var notices = Region.Keyed(model, () => (model.HasConflict, model.LatestVersionNumber,
             model.IsGraphModel, model.CanOverwrite, model.IsSaving, model.SaveError,
             model.StatusNotice, IsReadOnly(model)), _ => Notices(model));
-        var top = new DockPanel { Children = { Ui.Dock(notices, Dock.Top), Ui.Dock(rule, Dock.Top), new SchemaLayout(canvas, side) } };
-        return top;
+        return new DockPanel { Children = { Ui.Dock(notices, Dock.Top), Ui.Dock(rule, Dock.Top), new SchemaLayout(canvas, side) } };
     }
 
     /// <summary>

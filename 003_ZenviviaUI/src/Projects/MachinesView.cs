@@ -30,7 +30,7 @@ internal static class MachinesView
         return Ui.Layers(page, Ui.Sheets(() => model.Sheet?.Id, () => model.Sheet is { } sheet ? MachinesSheets.Build(model, sheet) : null));
         Control Content(State state)
         {
-            Control control = state switch
+            return state switch
             {
                 State.Disabled => new EmptyState(){Symbol = "server.rack", Title = "НейроCode недоступен", Message = "Обратитесь к администратору, чтобы включить его."}, 
                 State.Loading => new LoadingState(), 
@@ -44,7 +44,6 @@ internal static class MachinesView
                 }), 
                 _ => new SectionScroll(){Content = Ui.Column(16, Ui.When(() => hub.Capabilities?.ExecutorWarning is not null, () => Parts.InlineFailure(() => hub.Capabilities?.ExecutorWarning, null)), Ui.Each(new RowGroup(), () => model.Runners, runner => runner.Id, runner => RunnerRow(model, runner)))}
             };
-            return control;
         }
     }
     /// <summary>One machine row — status, configuration, check, remove.</summary>
