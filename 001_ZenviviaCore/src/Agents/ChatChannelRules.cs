@@ -113,9 +113,8 @@ public static class ChatChannelRules
         }
 
         // A chat with no runs passes a null latest run and skips both trigger checks.
-        IReadOnlyList<AgentChatRow> rows = [.. chats.Select(chat => new AgentChatRow(
+        return [.. chats.Select(chat => new AgentChatRow(
             chat,
             Channel(chat, bot, peers, journalChatId, latest.GetValueOrDefault(chat.Id))))];
-        return rows;
     }
 }

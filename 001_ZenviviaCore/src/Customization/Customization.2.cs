@@ -38,7 +38,7 @@ public sealed record IntegrationCard(IntegrationActions Actions)
         var connectorMetadata = Json.At(Json.At(json, "metadata"), "connector");
         // Secret fields are listed only when "can_edit_secret" is exactly true; otherwise the list
         // is empty even if fields are sent.
-        var card = new IntegrationCard(new IntegrationActions
+        return new IntegrationCard(new IntegrationActions
         {
             CanRename = canRename,
             CanToggle = canToggle,
@@ -72,8 +72,6 @@ public sealed record IntegrationCard(IntegrationActions Actions)
                 && JsonSupport.NonBlank(Json.At(connectorMetadata, "pinned_version")) is { } pinnedVersion
                 ? new IntegrationConnector(package, pinnedVersion) : null,
         };
-
-        return card;
 
         IntegrationSection<T>? Section<T>(string key, Func<JsonNode?, T?> parse)
             where T : class

@@ -26,7 +26,7 @@ public sealed record Project(string Id, string Name)
     {
         // A missing or blank id yields null, so a caller can drop entries it cannot address.
         if (JsonReading.NonBlank(Json.At(json, "id")) is not { } id) return null;
-        var project = new Project(id, Json.Str(Json.At(json, "name")) ?? "")
+        return new Project(id, Json.Str(Json.At(json, "name")) ?? "")
         {
             // Absent use_memory and web_search read as true, matching the property defaults.
             // Absent updated_at falls back to created_at, then to the Unix epoch.
@@ -39,7 +39,6 @@ public sealed record Project(string Id, string Name)
                 ?? JsonReading.EpochSeconds(Json.At(json, "created_at"))
                 ?? DateTimeOffset.UnixEpoch,
         };
-        return project;
     }
 
     /// <summary>Returns a copy whose non-null fields from <paramref name="patch"/> replace this one.</summary>

@@ -31,14 +31,13 @@ public sealed record ProjectDetail(Project Project)
         // fail to decode are skipped.
         var project = Project.FromJson(Json.At(json, "project"));
         if (project is null) return null;
-        var detail = new ProjectDetail(project)
+        return new ProjectDetail(project)
         {
             Files = Json.Arr(Json.At(json, "files")).Select(ProjectFile.FromJson).OfType<ProjectFile>().ToList(),
             Knowledge = Json.Arr(Json.At(json, "knowledge")).Select(ProjectKnowledge.FromJson).OfType<ProjectKnowledge>().ToList(),
             AccessLevel = ProjectAccess.LevelFromJson(Json.At(json, "access_level")),
             Owner = ProjectOwner.FromJson(Json.At(json, "owner")),
         };
-        return detail;
     }
 }
 
@@ -110,7 +109,7 @@ public sealed record ProjectChat(string Id, string Title)
         // A chat without a non-blank id is dropped, while a blank or missing title becomes "Новый
         // чат".
         if (id is null) return null;
-        var chat = new ProjectChat(id, JsonReading.NonBlank(Json.At(json, "title")) ?? "Новый чат")
+        return new ProjectChat(id, JsonReading.NonBlank(Json.At(json, "title")) ?? "Новый чат")
         {
             // If neither timestamp parses, UpdatedAt stays at the Unix epoch.
             IsPinned = Json.Bool(Json.At(json, "pinned")) ?? false,
@@ -122,7 +121,6 @@ public sealed record ProjectChat(string Id, string Title)
             ProjectId = JsonReading.NonBlank(Json.At(json, "project_id")),
             WorkspaceId = JsonReading.NonBlank(Json.At(json, "workspace_id")),
         };
-        return chat;
     }
 }
 

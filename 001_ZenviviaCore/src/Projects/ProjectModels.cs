@@ -82,7 +82,7 @@ public sealed record ProjectSettingsDraft
 
    public ProjectPatch Patch(Project project)
    {
-      var patch = new ProjectPatch
+      return new ProjectPatch
       {
          Name = Name.Trim() != project.Name ? Name.Trim() : null,
          Description = Description.Trim() != project.Description ? Description.Trim() : null,
@@ -94,7 +94,6 @@ public sealed record ProjectSettingsDraft
                         || KnowledgeIds.Count != project.KnowledgeIds.Count ? KnowledgeIds : null,
          WebSearch = WebSearch != project.WebSearch ? WebSearch : null
       };
-      return patch;
    }
 }
 

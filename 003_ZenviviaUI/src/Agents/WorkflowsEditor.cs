@@ -316,7 +316,7 @@ internal sealed class WorkflowsEditor
         {
             // The copy is required: Items may be the saved list itself. Assigning to the original
             // item would change Saved too, and IsDirty would then see no difference.
-            var edited = item with
+            return item with
             {
                 // A number from the loaded versions wins. If it is unknown, the old number is kept
                 // only when re-pinning the same version id; otherwise it is null. For example, pinning
@@ -324,8 +324,6 @@ internal sealed class WorkflowsEditor
                 PinnedVersion = version ?? (versionId == item.PinnedVersionId ? item.PinnedVersion : null),
                 PinnedVersionId = versionId,
             };
-
-            return edited;
         });
     }
 

@@ -26,7 +26,7 @@ public sealed class CustomizationSidebarView : UserControl
     private static Control Build(CustomizationModel model)
     {
         var source = new INotifyPropertyChanged[] { model, model.Skills, model.Workflows, model.Integrations, model.Plugins };
-        var sidebar = new SidebarColumn
+        return new SidebarColumn
         {
             Header = { Region.Keyed(source, () => (model.ActiveTab, HasOpenItem(model), model.IsSkillsEnabled, model.IsPluginsVisible), _ =>
             {
@@ -50,7 +50,6 @@ public sealed class CustomizationSidebarView : UserControl
             }) },
             Rows = { Region.Keyed(source, () => RowsKey(model), _ => Rows(model)!) },
         };
-        return sidebar;
     }
 
     /// <summary>

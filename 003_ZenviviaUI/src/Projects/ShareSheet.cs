@@ -116,13 +116,12 @@ internal static class ShareSheet
 
         Control Buttons(Control mark)
         {
-            var button = new Button
+            return new Button
             {
                 Content = Ui.Row(8, mark, Ui.Brush(Ui.Text("Выбрать всех", "label"), TextBlock.ForegroundProperty, "Nk.Text")),
                 Command = Ui.Do(model.ToggleAll),
                 HorizontalAlignment = HorizontalAlignment.Left
             };
-            return button;
         }
     }
 

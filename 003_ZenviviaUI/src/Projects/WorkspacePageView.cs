@@ -151,13 +151,12 @@ internal static class WorkspacePageView
         // The resources column sits in the Auto column. When ResourcesUnsupported hides it, the
         // star column gives chats the full width.
         Grid.SetColumn(Ui.Visible(resourcesColumn, () => !model.ResourcesUnsupported), 1);
-        var twoColumns = new Grid
+        return new Grid
         {
             ColumnDefinitions = new ColumnDefinitions("*,Auto"),
             Margin = new Thickness(32, 0),
             Children = { chatsColumn, resourcesColumn },
         };
-        return twoColumns;
     }
 
     private static Control ResourcesPanel(WorkspaceScreenModel model)

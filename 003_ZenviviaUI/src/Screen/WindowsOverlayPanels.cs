@@ -42,7 +42,7 @@ public sealed class WindowsOverlayPanels : IOverlayPanels, IDisposable
 
     private static Window MakePanel(Control content, string title)
     {
-        var panel = new Window
+        return new Window
         {
             Title = title,
             Content = content,
@@ -55,8 +55,6 @@ public sealed class WindowsOverlayPanels : IOverlayPanels, IDisposable
             Background = Brushes.Transparent,
             TransparencyLevelHint = [WindowTransparencyLevel.Transparent],
         };
-
-        return panel;
     }
 
     /// <summary>
