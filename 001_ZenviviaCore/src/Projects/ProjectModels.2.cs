@@ -3,7 +3,7 @@ using Zenvivia.Core.Chat;
 
 namespace Zenvivia.Core.Projects;
 
-/// <summary>A project with its files, knowledge, owner and the caller's access level (#31).</summary>
+/// <summary>A project with its files, knowledge, owner and the caller's access level.</summary>
 public sealed record ProjectDetail(Project Project)
 {
     private readonly ValueList<ProjectFile> files = ValueList.Create<ProjectFile>();
@@ -41,7 +41,7 @@ public sealed record ProjectDetail(Project Project)
     }
 }
 
-/// <summary>Partial update: absent fields are left untouched (#18).</summary>
+/// <summary>Partial update: absent fields are left untouched.</summary>
 public sealed record ProjectPatch
 {
     private readonly ValueList<string>? knowledgeIds;
@@ -70,7 +70,7 @@ public sealed record ProjectPatch
     /// <summary>True when the name, description or instructions change.</summary>
     public bool ChangesText => Name is not null || Description is not null || Instructions is not null;
 
-    /// <summary>Wire body for a partial update (#18): only fields the caller actually set.</summary>
+    /// <summary>Wire body for a partial update: only fields the caller actually set.</summary>
     public JsonObject ToJson()
     {
         var body = new JsonObject();
@@ -86,7 +86,7 @@ public sealed record ProjectPatch
     }
 }
 
-/// <summary>A chat listed under a project or a workspace (#34).</summary>
+/// <summary>A chat listed under a project or a workspace.</summary>
 public sealed record ProjectChat(string Id, string Title)
 {
     public bool IsPinned { get; init; }
@@ -153,7 +153,7 @@ public static class AccessLabels
         [AccessGrantLevel.Reader, AccessGrantLevel.Editor];
 }
 
-/// <summary>Who can see a project and with what level (#31).</summary>
+/// <summary>Who can see a project and with what level.</summary>
 public sealed record AccessGrant(AccessSubjectType SubjectType, string SubjectId, string Label, AccessGrantLevel Level)
 {
     /// <summary>Targets are keyed by type AND id, and users and teams are named independently — the bare id would collide.</summary>
@@ -169,7 +169,7 @@ public sealed record AccessGrant(AccessSubjectType SubjectType, string SubjectId
         return new AccessGrant(type, subjectId, JsonReading.NonBlank(Json.At(json, "label")) ?? subjectId, level);
     }
 
-    /// <summary>Throws the malformed sentinel when the grants array is missing; entries that fail to decode are skipped (#32).</summary>
+    /// <summary>Throws the malformed sentinel when the grants array is missing; entries that fail to decode are skipped.</summary>
     public static IReadOnlyList<AccessGrant> List(JsonNode? json)
     {
         // A missing or non-array "grants" throws, while an empty array returns an empty list.

@@ -3,7 +3,7 @@ using Zenvivia.Core.Projects;
 
 namespace Zenvivia.UI.Projects;
 
-// Вьюмодель раздела проектов (docs/panel-structure.md, #128).
+// Вьюмодель раздела проектов.
 //
 // Собственное состояние раздела лежит в одном месте. Его может читать и окно, и правая колонка,
 // без ссылки на само окно. Страницы получают хаб и Navigate.
@@ -48,7 +48,7 @@ public sealed class ProjectsHub : ProjectsObservable
     // Пути устройства, разрешенные на момент сборки сервисов. Не наблюдаемы.
     public DeviceFolders? DeviceFolders { get; set; }
 
-    // Дерево раздела (#131).
+    // Дерево раздела.
     public ProjectsTree Tree { get; }
 
     // Данные раздела только для чтения: менять их можно лишь через методы хаба.
