@@ -46,7 +46,7 @@ internal sealed partial class ActionExecutor
         ["net"] = network == NetworkAccess.Closed ? "off" : "on",
         ["sandbox"] = sandbox.Facts.Kind,
         // The shell the device's run_command takes — narrated into the system prompt so the model types that
-        // shell's syntax rather than an assumed Unix one (`NK-1669`).
+        // shell's syntax rather than an assumed Unix one.
         ["shell"] = configuration.Shell.Name,
     };
 
@@ -109,7 +109,7 @@ internal sealed partial class ActionExecutor
         }
 
         // The wire types make "both" and "neither" unrepresentable, so a body carrying either is someone
-        // else's protocol rather than a broken one of ours — `NK-1616` keeps `unsupported` for exactly that.
+        // else's protocol rather than a broken one of ours — `unsupported` is kept for exactly that.
         var text = OptionalString(arguments, "content");
         var encoded = OptionalString(arguments, "content_b64");
         byte[] content;
@@ -229,7 +229,7 @@ internal sealed partial class ActionExecutor
             foreach (var (name, value) in fields)
             {
                 // Validated here, in the executor that owns the contract, rather than inherited from
-                // the tool schema's texts — FTW-033 found those texts drawing no line at all, and a
+                // the tool schema's texts — those texts drew no line at all, and a
                 // null entry would have aborted dispatch instead of refusing one call.
                 if (!VariableName().IsMatch(name) || Json.Str(value) is not { } text || text.Contains('\0'))
                 {
@@ -286,7 +286,7 @@ internal sealed partial class ActionExecutor
         {
             throw new ActionException(ActionErrorCode.Cancelled, "Команда остановлена.");
         }
-        // `NK-1669` — a cmd.exe failure carries no hint for the model, so the executor adds one when the note applies.
+        // A cmd.exe failure carries no hint for the model, so the executor adds one when the note applies.
         var windows = GuestCommand.WindowsNote(shell, outcome.ExitCode, outcome.Stderr);
         // When stderr is empty, the note stands alone. Otherwise trailing whitespace is trimmed
         // and a blank line separates the two, so "x\n" becomes "x\n\n" followed by the note.
@@ -381,7 +381,7 @@ internal sealed partial class ActionExecutor
         return variables;
     }
 
-    // ---- haven_diff (NK-1635) ---------------------------------------------------------------------
+    // ---- haven_diff -------------------------------------------------------------------------------
     //
     // Real git, run in the guest with the network off and every mutation stopped — used only when the
     // workspace is already a repository, so nothing is ever created on the user's disk. Without one the
@@ -471,7 +471,7 @@ internal sealed partial class ActionExecutor
             foreach (var change in changes.Where(change => !root.Ignore.IsHidden(change.Path, false)))
             {
                 files.Add(new JsonObject { ["path"] = change.Path, ["status"] = TurnFileStatuses.Wire(change.Status) });
-                // A secret's content never leaves the guest, even as a diff line — the same rule reads follow (`FTW-024`).
+                // A secret's content never leaves the guest, even as a diff line — the same rule reads follow.
                 if (!SecretFiles.LooksSecret(change.Path))
                     builder.Append(TextDiff.Unified(change.Path, change.Before, change.After));
             }
