@@ -16,7 +16,7 @@ using Avalonia.Markup.Xaml.MarkupExtensions;
 namespace Zenvivia.UI.Chat;
 
 /// <summary>
-/// Assistant prose as markdown (SPEC §23.12): paragraphs, headings,
+/// Assistant prose as markdown: paragraphs, headings,
 /// lists, tables, blockquotes and code fences with a copy action.
 ///
 /// The block tree is what <see cref="MarkdownParser"/> produces; this
@@ -63,7 +63,7 @@ public sealed class MarkdownView : UserControl
     private IReadOnlyList<MarkdownBlock> shown = [];
 
     /// <summary>
-    /// Rebuild the child list incrementally (VISUAL-DESIGN-QA.md §19.3):
+    /// Rebuild the child list incrementally:
     /// the source changes on every token, so a re-melt must never
     /// replace the whole tree. Blocks that are unchanged (MarkdownBlock
     /// is record-based, so equality is structural) keep their control
@@ -98,7 +98,7 @@ public sealed class MarkdownView : UserControl
         shown = blocks;
     }
 
-    // SD-5: the theme's themed-element names (SURFACE-DECISIONS.md §(e)),
+    // The theme's themed-element names,
     // so observed overrides of these tokens land in rendered prose
     private const string Prose = "Nk.TextChat";
     private const string Muted = "Nk.TextSecondary";
@@ -245,7 +245,7 @@ public sealed class MarkdownView : UserControl
                 {
                     head,
                     // long lines scroll inside the code block instead of
-                    // blowing the bubble wider than the pane (QA GUI-090)
+                    // blowing the bubble wider than the pane
                     new ScrollViewer
                     {
                         HorizontalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Auto,
@@ -290,7 +290,7 @@ public sealed class MarkdownView : UserControl
     }
 
     /// <summary>
-    /// A ballot box for a task item (SPEC §23.12) and a small dot for a
+    /// A ballot box for a task item and a small dot for a
     /// bullet: the completed box wears the accent text colour
     /// (<c>--accent-text</c>). An ordered item shows its number
     /// followed by a period.
@@ -387,10 +387,9 @@ public sealed class MarkdownView : UserControl
                     isHeader ? 16 : 20);
                 text.Margin = new Thickness(16, 10);
                 // a very long cell wraps inside this cap instead of
-                // storming the column's width out (VISUAL-DESIGN-QA.md §9.7;
-                // SPEC §23.12's wide-content allowance)
+                // storming the column's width out
                 text.MaxWidth = 360;
-                // §22: numeric cells keep their tabular figures
+                // numeric cells keep their tabular figures
                 text.FontFeatures = FontFeatureCollection.Parse("tnum");
                 if (isHeader)
                     text.FontWeight = FontWeight.Medium;
