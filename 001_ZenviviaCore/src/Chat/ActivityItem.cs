@@ -5,12 +5,12 @@ namespace Zenvivia.Core.Chat;
 /// <summary>One structured row of a chat's activity timeline.</summary>
 /// <remarks>
 /// Mirrors Moxie-CLI's V7 activity record field for field, and carries both on the REST list
-/// (open-units.md [T68 §2.3]) and as a <c>type: "activity"</c> WebSocket event. It is data, never
+/// and as a <c>type: "activity"</c> WebSocket event. It is data, never
 /// free text: rendering it must not depend on reading any content. An item may still omit
 /// <see cref="Description"/> and <see cref="Actions"/>, and an unknown field or action
 /// value is tolerated rather than rejected, so a newer server adding one does not fail line
-/// ingestion [T68 §3.2]. Structured rows like this, rather than phrase reweaving, are why the
-/// running indicator survives a future table-driven UI translation [T94]: localization re-derives
+/// ingestion. Structured rows like this, rather than phrase reweaving, are why the
+/// running indicator survives a future table-driven UI translation: localization re-derives
 /// the phrase from these fields and different free text is never parsed as meaning.
 /// </remarks>
 /// <param name="Id">Stable per-activity identifier; later observations of the same item replace the earlier observation.</param>
