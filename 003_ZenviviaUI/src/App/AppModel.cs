@@ -80,7 +80,7 @@ public sealed class AppModel : Observable, IDisposable
 	/// <summary>The welcome and pairing state machine; the window watches this while no session is open.</summary>
 	public SignInViewModel SignIn { get; }
 
-	/// <summary>The subscription in front of §3. The window watches it above everything.</summary>
+	/// <summary>The subscription. The window watches it above everything.</summary>
 	public LicenseModel License { get; }
 
 	/// <summary>The running shell, or <c>null</c> while the welcome screen holds the window.</summary>
@@ -99,7 +99,7 @@ public sealed class AppModel : Observable, IDisposable
 	/// it. Changing the stored server replaces this wholesale — every call is bound to one address.</summary>
 	public AppServices Services => services;
 
-	/// <summary>The theme the whole window wears, and the window's own choice for every control it owns — §11 owns the
+	/// <summary>The theme the whole window wears, and the window's own choice for every control it owns — the window owns the
 	/// glass even though the palette itself stays Avalonia's standard one, so a control that resolved its brushes at style
 	/// time cannot be asked to flip a theme after it exists. Setting this both stores the choice (so the next launch opens
 	/// with your colours, not a flash of whatever the defaults would be) and applies it immediately, which is what lets the
@@ -121,7 +121,7 @@ public sealed class AppModel : Observable, IDisposable
 
 	/// <summary>
 	/// Opens on whatever the last run left behind. A stored session goes straight into the chat — the server is asked in the
-	/// background — while §3 below supersedes it: a subscription that is not in a group signs you out, and a lapsed one holds
+	/// background — while the subscription supersedes it: a subscription that is not in a group signs you out, and a lapsed one holds
 	/// everything until it is topped up.
 	/// </summary>
 	public void Start()
@@ -145,7 +145,7 @@ public sealed class AppModel : Observable, IDisposable
 	/// second Войти during an active attempt both land in a <see cref="OperationCanceledException"/> catch, which leaves
 	/// the button back on <c>Войти</c> and drops the wait line — <see cref="CancelSignIn"/> is what triggers it. A
 	/// timeout arrives through the same catch, shows its own message, and marks the single server address unhealthy
-	/// because it is the only address the app has at runtime (§13).
+	/// because it is the only address the app has at runtime.
 	/// </summary>
 	public async Task SignInAsync()
 	{
@@ -180,7 +180,7 @@ public sealed class AppModel : Observable, IDisposable
 		}
 		catch (OperationCanceledException)
 		{
-			// Back is not a failure: the attempt is over and the next one starts clean (§13).
+			// Back is not a failure: the attempt is over and the next one starts clean.
 			post(delegate
 			{
 				SignIn.Show(SignInPhase.Idle);
@@ -211,8 +211,8 @@ public sealed class AppModel : Observable, IDisposable
 
 	/// <summary>
 	/// Takes the server from the welcome field before opening the browser, refusing a blank or malformed
-	/// address so the phase stays on the welcome and the message stays put (§13). A valid new address drops
-	/// the session and the cached results from the old installation — §1.2 is explicit about switching.
+	/// address so the phase stays on the welcome and the message stays put. A valid new address drops
+	/// the session and the cached results from the old installation.
 	/// </summary>
 	private bool ApplyServerFromSignIn()
 	{
@@ -241,7 +241,7 @@ public sealed class AppModel : Observable, IDisposable
 
 	/// <summary>
 	/// Builds a fresh client against the server the settings hold — called once an address changes, so deleting
-	/// the stored one takes effect without relaunching (§13: change the address, sign in again). Nothing survives
+	/// the stored one takes effect without relaunching (change the address, sign in again). Nothing survives
 	/// from the old client by hand: the backlog, the worker host and the model snapshot cache all live in it.
 	/// </summary>
 	private void Reconnect()
@@ -425,7 +425,7 @@ public sealed class AppModel : Observable, IDisposable
 	/// <summary>Where the window asks for a folder to grant — <c>null</c> until it wires its unwrapped picker.</summary>
 	public IFolderPicker? FolderPicker { get; set; }
 
-	/// <summary>Where the window hands a folder's path to the file manager — macOS' Finder, always the revealer (§12).</summary>
+	/// <summary>Where the window hands a folder's path to the file manager — macOS' Finder, always the revealer.</summary>
 	public IFolderRevealer? FolderRevealer { get; set; }
 
 	/// <summary>
@@ -465,7 +465,7 @@ public sealed class AppModel : Observable, IDisposable
 
 	/// <summary>A fresh recording of the microphone — wired by the window to the capture layer's own recorder, since Zenvivia.Core's
 	/// <see cref="IVoiceAudio"/> is what VoiceStack types against. <c>null</c> until the window wires it: the chat model then
-	/// simply has no microphone (§15).</summary>
+	/// simply has no microphone.</summary>
 	public IVoiceAudio? VoiceAudio { get; set; }
 	public ILaunchAtLogin? LaunchAtLogin { get; set; }
 
@@ -473,11 +473,11 @@ public sealed class AppModel : Observable, IDisposable
 	/// The chord the user has a shortcut bound to, or <c>null</c> for none. The graph cannot itself read an accelerator
 	/// Avalonia keeps to <c>(key, modifiers)</c> with no string form, so the window owns the chord and pushes the spoken
 	/// form here — and a remembered choice is out before the window has anything to bind, which this property holds for the
-	/// Settings page to show until the chord lands (§12).
+	/// Settings page to show until the chord lands.
 	/// </summary>
 	public string? QuickInputShortcut { get; set; }
 
-	/// <summary>The chord that stops the response and every local worker — <c>null</c> while none is bound (§12).</summary>
+	/// <summary>The chord that stops the response and every local worker — <c>null</c> while none is bound.</summary>
 	public string? StopShortcut { get; set; }
 
 	/// <summary>
@@ -562,7 +562,7 @@ public sealed class AppModel : Observable, IDisposable
 		// The next host of the same kind is opened immediately — on this same tick whenever it is the other side of a screen
 		// switch. Its window wires its handler against the very module the agent host is guaranteed to retire as it closes,
 		// so the new window's retire-on-close would clear that module and hide a window that was just built around it. It
-		// must wait for what this one did to the shared owners, which §0.11 says a caller can rely on because closing
+		// must wait for what this one did to the shared owners, which a caller can rely on because closing
 		// completes before opening begins.
 		localWorkClosed = host.Settled;
 	}
@@ -601,7 +601,7 @@ public static class Greeting
 /// What a live session is built from: the resolved address, the one HTTP transport every authenticated
 /// call shares, and the session verifier that closes the GET-has-no-body gap on <c>/api/messages</c>,
 /// <c>/api/attachments/{id}</c> and <c>/api/home</c>. Kept apart from <see cref="AppModel"/> so a fake transport
-/// and an in-memory store can stand in for all of them in the tests, which is where §35 step 2's "closing the
+/// and an in-memory store can stand in for all of them in the tests, which is where "closing the
 /// application during verification does not cancel verification" gets proved.
 /// </summary>
 public sealed class AppServices : IDisposable
@@ -639,7 +639,7 @@ public sealed class AppServices : IDisposable
 
 	/// <summary>The production wiring: the fixed server, the platform routing table, and the session file with a per-launch
 	/// fallback. The fallback is what keeps sign-in alive on a spot where the cache folder cannot be written —
-	/// <c>ZENVIVIA_TEST_NO_CACHE</c> points exactly there (§27.3), and prompting on every launch with a sign-in that then fails to stick
+	/// <c>ZENVIVIA_TEST_NO_CACHE</c> points exactly there, and prompting on every launch with a sign-in that then fails to stick
 	/// would be worse than a session that does not outlive the process.</summary>
 	public static AppServices Live(ServerAddress server, AppSettings settings, LocalWorkSetup? local = null)
 		=> new(
@@ -664,7 +664,7 @@ public sealed class AppServices : IDisposable
 
 /// <summary>
 /// The palette names' public spoken form. Kept apart from <see cref="AppearanceControl"/> because the root owns applying
-/// them (§11 wears the glass) while the control only offers and previews the choices.
+/// them (the root wears the glass) while the control only offers and previews the choices.
 /// </summary>
 public static class AppearanceChoices
 {
@@ -689,7 +689,7 @@ public static class AppearanceChoices
 }
 
 /// <summary>
-/// The subscription's mirror of the last answer the server gave (§3.3, §18.8): a grant the server has already ended — a
+/// The subscription's mirror of the last answer the server gave: a grant the server has already ended — a
 /// lapsed term, a refund — would otherwise still be honoured for the twenty-four hours of its token, because nothing else
 /// here contacts the server again until the next launch.
 /// </summary>
@@ -707,7 +707,7 @@ public sealed class SettingsLicenseStore : ILicenseMemoryStore
 }
 
 /// <summary>
-/// The model the user had open in one state at a time, moved by three transitions and nothing else (§15.4.1): asking a
+/// The model the user had open in one state at a time, moved by three transitions and nothing else: asking a
 /// question about a model changes that model alone, changing it writes the new one to the client's own store, and asking
 /// about another conversation must not change anything at all. Anything in between is that last thing again — and in
 /// particular a reply's echo must never be readable back as the user's own last selection, which a second place holding
@@ -733,7 +733,7 @@ public sealed class SettingsModelPreference : IModelPreferenceStore
 /// Two user choices the client owns and nothing else stores: which palette the
 /// window wears, and which address it calls. Storing the address here is what keeps
 /// ServerConfig.json the only file in the installation this process never edits
-/// (§1.2) — its child reads that value on every launch and would put it straight
+/// — its child reads that value on every launch and would put it straight
 /// back. Neither setting is secret; the session file carries the only one that is.
 /// </summary>
 public sealed class AppSettings
@@ -747,7 +747,7 @@ public sealed class AppSettings
 
 	/// <param name="path">The settings file, or <c>null</c> to keep the choices in memory for the run.</param>
 	/// <param name="launchServer">An address fixed for this run (<c>--zenvivia-server</c>): nothing the user picks
-	/// stores under the production key, and signing in cannot switch it either (§13).</param>
+	/// stores under the production key, and signing in cannot switch it either.</param>
 	public AppSettings(string? path = null, ServerAddress? launchServer = null)
 	{
 		this.path = path;
@@ -763,8 +763,8 @@ public sealed class AppSettings
 		"Zenvivia",
 		"settings.json");
 
-	/// <summary>The fixed address from <c>--zenvivia-server</c>, or <c>null</c> when this run uses the stored one
-	/// (§1.2, §13). It is argument order independent, so a verifier can exercise sign-in and a refused account
+	/// <summary>The fixed address from <c>--zenvivia-server</c>, or <c>null</c> when this run uses the stored one.
+	/// It is argument order independent, so a verifier can exercise sign-in and a refused account
 	/// without perturbing this installation's choice.</summary>
 	public ServerAddress? LaunchServer { get; }
 
@@ -803,7 +803,7 @@ public sealed class AppSettings
 
 	/// <summary>
 	/// The model the last conversation had open, or <c>null</c> for <c>auto</c>. A user setting like theme and address —
-	/// never written by the graph, which asks through <see cref="ChatController.Reply"/> (§15.4.1) — because a value that
+	/// never written by the graph, which asks through <see cref="ChatController.Reply"/> — because a value that
 	/// outlived the process would make the first question after a restart speak for the user though no reply had been given.
 	/// </summary>
 	public string? Model
@@ -827,9 +827,9 @@ public sealed class AppSettings
 	}
 
 	/// <summary>
-	/// The subscription token and the last answer recorded against it (§3.3). An empty memory clears the key outright, so
+	/// The subscription token and the last answer recorded against it. An empty memory clears the key outright, so
 	/// signing out of the subscription leaves nothing behind for the next launch to trust. The token part is this installation's own
-	/// choice and never the host's decision (§3.1): a key belongs to it and only it.
+	/// choice and never the host's decision: a key belongs to it and only it.
 	/// </summary>
 	public LicenseMemory License
 	{
