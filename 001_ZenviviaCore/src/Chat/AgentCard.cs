@@ -14,14 +14,14 @@ public sealed record AgentCard(string Id, string Name)
 
     private readonly ValueList<string> toolsets = ValueList.Create<string>([]);
 
-    /// <summary>What the agent may do (spec 25).</summary>
+    /// <summary>What the agent may do.</summary>
     public IReadOnlyList<string> Toolsets { get => toolsets; init => toolsets = ValueList.From<string>(value); }
     public AgentCardStatus Status
     {    get; init; }
 
     private readonly ValueList<ToolAction> tools = ValueList.Create<ToolAction>([]);
 
-    /// <summary>Tool calls reported for the agent (spec 24).</summary>
+    /// <summary>Tool calls reported for the agent.</summary>
     public IReadOnlyList<ToolAction> Tools { get => tools; init => tools = ValueList.From<ToolAction>(value); }
     public string? Result
     {    get; init; }
@@ -55,7 +55,7 @@ public sealed record AgentCard(string Id, string Name)
     {    get; init; }
 
     /// <summary>
-    /// Only the fields a card carries, read from the phone's JSON projection (spec 23/25).
+    /// Only the fields a card carries, read from the phone's JSON projection.
     /// </summary>
     internal static AgentCard? FromJson(JsonNode? json)
     {
@@ -73,7 +73,7 @@ public sealed record AgentCard(string Id, string Name)
         };
     }
 
-    /// <summary>Fold one delta or one terminal update into the card (spec 23/25).</summary>
+    /// <summary>Fold one delta or one terminal update into the card.</summary>
     internal AgentCard Apply(AgentUpdate update) =>
         this with
         {

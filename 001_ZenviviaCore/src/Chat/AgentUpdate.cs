@@ -2,7 +2,7 @@ using System.Text.Json.Nodes;
 
 namespace Zenvivia.Core.Chat;
 
-/// <summary>What the phone sends for one agent (spec 25, §Agent result): a full
+/// <summary>What the phone sends for one agent: a full
 /// snapshot normally, or the finish/fail terminal summary.</summary>
 public sealed record AgentUpdate(string Id)
 {
@@ -23,7 +23,7 @@ public sealed record AgentUpdate(string Id)
         public string? Goal
     {    get; init; }
 
-    /// <summary>What the agent may do (spec 25).</summary>
+    /// <summary>What the agent may do.</summary>
     public IReadOnlyList<string>? Toolsets { get => toolsets; init => toolsets = ValueList.From<string>(value); }
     /// <summary>
     /// A null status leaves both the card's status and its current action as they were.
