@@ -2,7 +2,7 @@ namespace Zenvivia.Core.Local;
 
 /// <summary>
 /// Refused local work for a reason that is the computer's own
-/// (<c>docs/SPEC.md</c> ch. 7.1, requirement 7.1: a computer is more than a
+/// (a computer is more than a
 /// chat, and a failure which names no parameter must say what is actually
 /// going on).
 /// </summary>
@@ -48,7 +48,7 @@ public sealed class LocalEnvironmentException : Exception
     public enum Failure
     {
         /// <summary>
-        /// Chat workspaces are keyed by device (SPEC ch. 11.12), and there is
+        /// Chat workspaces are keyed by device, and there is
         /// no device until the environment has signed in and linked. Creating a
         /// workspace for an unknown id would open one which no later device can
         /// ever reach.

@@ -4,10 +4,9 @@ using Zenvivia.Core.Local;
 namespace Zenvivia.Core.Local;
 
 /// <summary>
-/// Everything the device knows about itself right now, as ONE value
-/// (<c>docs/SPEC.md</c> ch. 7.5, requirements 7.3 and 7.5).
+/// Everything the device knows about itself right now, as ONE value.
 /// <para>
-/// 7.5 requires one source of truth shared by the desktop application, the
+/// There must be one source of truth shared by the desktop application, the
 /// local service and the MCP module. A single snapshot travels that one path:
 /// the MCP module fetches it, the desktop paints it, the status bar summarises
 /// it. Nothing else is allowed to keep a parallel account of what is running
@@ -41,7 +40,7 @@ public sealed record LocalEnvironmentState
 
     /// <summary>
     /// Whether an interactive chat may currently carry commands
-    /// (requirement 4.3 asks for local commands in an interactive chat, and a
+    /// (local commands are asked for in an interactive chat, and a
     /// chat which was never linked to this computer lets WHOEVER is connected
     /// use it — so the interactive path may only run while one is).
     /// </summary>

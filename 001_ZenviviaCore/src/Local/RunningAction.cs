@@ -5,7 +5,7 @@ namespace Zenvivia.Core.Local;
 /// <summary>
 /// What this computer is doing right now, in plain language, recorded
 /// BEFORE the action runs and removed when it ends —
-/// <c>docs/SPEC.md</c> ch. 7.2, requirement 7.1: "running now" is one of the
+/// "running now" is one of the
 /// four mandatory widgets on the chat surface, and knowing what the device
 /// is busy doing is what lets a viewer decline to interrupt it.
 /// <para>
@@ -17,8 +17,8 @@ namespace Zenvivia.Core.Local;
 /// this is a screen cache that an action's completion removes.
 /// </para>
 /// <para>
-/// One action may span several turns: requirement 6.1 has a brutal command
-/// which is asked once ("ran a long time ago") and then KEEPS going across
+/// One action may span several turns: a brutal command
+/// is asked once ("ran a long time ago") and then KEEPS going across
 /// later turns until it is stopped — and a turn which only reports on it is
 /// not presented as a turn which asked for it. That is why this is keyed by
 /// its own <see cref="Id"/> and carries the <see cref="TurnId"/> only as
