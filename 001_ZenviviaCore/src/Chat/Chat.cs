@@ -93,7 +93,7 @@ public sealed record CurrentTurn(CurrentTurnStatus Status)
 // =====================================================================
 //  Pure helpers for merging public active-agent stream projections
 //
-//  The §3.10.12 rule lives here: agentCard/toolEvent are the public, POST-ready shape of what is happening
+//  The rule lives here: agentCard/toolEvent are the public, POST-ready shape of what is happening
 //  NOW, but they are still ephemeral projections -- model/tool/hosted internals are not part of the
 //  integration API. A consumer paints its UI from them and closes the still-open ones on terminal run_finished.
 //  Kept pure (no Godot types) so a desktop client or tests can reuse the exact same merge.

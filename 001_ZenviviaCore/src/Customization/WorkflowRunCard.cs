@@ -4,10 +4,10 @@ using Zenvivia.Core.Chat;
 
 namespace Zenvivia.Core.Customization;
 
-// Отчётная карточка выполнения проверки (docs/workflow-v1.md §8.5). Чистое представление поверх
+// Отчётная карточка выполнения проверки. Чистое представление поверх
 // ответа интерпретатора workflow.run: id → заголовок, обойдённый путь, терминальная ошибка
-// workflow_execution_error, книга данных run.result в виде словарей (по
-// docs/workflow-data-model.md §9.6). Без Avalonia: адаптер workflow.run разбирает им провода и
+// workflow_execution_error, книга данных run.result в виде словарей.
+// Без Avalonia: адаптер workflow.run разбирает им провода и
 // показывает тексты, диалоговый оркестратор — сохраняет одной строкой в историю.
 public sealed record WorkflowRunCardNode(
     string Id,
@@ -176,7 +176,7 @@ public sealed record WorkflowRunCard
     public string PathLabel => String.Join(" → ", Path.Select(TitleOf));
 
     // Книга проверки в человеческом виде: ключи объектов отсортированы по ordinal
-    // (docs/workflow-data-model.md §9.6, единый с Values: одна карточка — один порядок).
+    // (единый с Values: одна карточка — один порядок).
     // Null, когда книги нет.
     public string? ResultText
     {

@@ -3,7 +3,7 @@ using Zenvivia.Core.Chat;
 
 namespace Zenvivia.Core.Projects;
 
-/// <summary>The access picker's options — from <c>GET /chats/access/candidates</c> (§16).</summary>
+/// <summary>The access picker's options — from <c>GET /chats/access/candidates</c>.</summary>
 public sealed record AccessCandidates
 {
     /// <summary>

@@ -3,7 +3,7 @@ using System.Text.Json.Nodes;
 namespace Zenvivia.Core.Projects;
 
 /// <summary>
-/// One subject's new access level, as the server spells it (§16).
+/// One subject's new access level, as the server spells it.
 /// </summary>
 public sealed record AccessChange(AccessSubjectType SubjectType, string SubjectId, AccessGrantLevel Level)
 {

@@ -24,7 +24,7 @@ using UiState = Zenvivia.UI.Local.LocalEnvironmentState;
 namespace Zenvivia.UI.App;
 
 /// <summary>
-/// Runs off the UI isolate (§14.4), so it publishes through the dispatcher, has a latest
+/// Runs off the UI isolate, so it publishes through the dispatcher, has a latest
 /// snapshot the moment the window opens, and owns the engine once told to dispose. The
 /// handler is removed before the engine is disposed, so the closing state the engine raises
 /// on its way down is not delivered.

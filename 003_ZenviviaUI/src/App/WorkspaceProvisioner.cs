@@ -7,9 +7,9 @@ using InvalidIdentifierException = Zenvivia.Core.Chat.InvalidIdentifierException
 namespace Zenvivia.UI.App;
 
 /// <summary>
-/// §11.3 creates and deletes workspaces through the server, authenticated as this user. A
+/// Creates and deletes workspaces through the server, authenticated as this user. A
 /// work folder is a workspace like any other, so it shows up in the list and its chats are
-/// ordinary ones, just bound to something the local runner has added (§3.3).
+/// ordinary ones, just bound to something the local runner has added.
 /// </summary>
 public sealed class WorkspaceProvisioner(ApiClient api) : IWorkspaceProvisioning
 {

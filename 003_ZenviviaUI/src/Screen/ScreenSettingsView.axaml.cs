@@ -8,7 +8,7 @@ namespace Zenvivia.UI.Screen;
 
 /// <summary>
 /// Settings panel body for Screenshot: a master switch, per-app selectors ticked
-/// from currently-running apps, and a default detail level (§7.6, §7.7). The
+/// from currently-running apps, and a default detail level. The
 /// chrome (theme, pages) is composed in <see cref="SettingsPanelView"/>.
 /// </summary>
 public partial class ScreenSettingsView : UserControl
