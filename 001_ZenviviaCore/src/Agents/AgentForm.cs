@@ -184,7 +184,7 @@ public static class AgentFormRules
             return new AgentIssue(AgentField.Name, "Укажите имя агента на вкладке «Основное».", null);
         }
 
-        if (values.Description.Trim().Length > 500)
+        if (values.Description.Trim().Length > AgentLimits.Description)
         {
             return new AgentIssue(
                 AgentField.Description,
@@ -192,11 +192,11 @@ public static class AgentFormRules
                 null);
         }
 
-        if (values.Brief.Trim().Length > 20000)
+        if (values.Brief.Trim().Length > AgentLimits.Brief)
         {
             return new AgentIssue(
                 AgentField.Brief,
-                $"Сократите системный промпт до {AgentFormat.Number(20000d, 0)} символов.",
+                $"Сократите системный промпт до {AgentFormat.Number(AgentLimits.Brief, 0)} символов.",
                 null);
         }
 
@@ -208,7 +208,7 @@ public static class AgentFormRules
         var starters = Starters.Cleaned(values.Starters);
         // Count and length apply to the cleaned list, so entries that cleaning drops are not
         // counted.
-        if (starters.Count > 6)
+        if (starters.Count > Starters.Limit)
         {
             return new AgentIssue(
                 AgentField.Starters,
@@ -216,7 +216,7 @@ public static class AgentFormRules
                 null);
         }
 
-        if (starters.Any(item => item.Length > 200))
+        if (starters.Any(item => item.Length > Starters.MaxLength))
         {
             return new AgentIssue(
                 AgentField.Starters,

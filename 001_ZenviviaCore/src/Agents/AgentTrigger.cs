@@ -58,7 +58,7 @@ public sealed record AgentTrigger(string Id, AgentChannel Channel, TriggerKind K
 
     public bool AllowWriteTools { get; init; }
 
-    public int MaxRunsPerDay { get; init; } = 48;
+    public int MaxRunsPerDay { get; init; } = TriggerLimits.DefaultRunsPerDay;
 
     public DateTimeOffset? LastRunAt { get; init; }
 
@@ -104,7 +104,7 @@ public sealed record AgentTrigger(string Id, AgentChannel Channel, TriggerKind K
             TargetPeerId = Json.Int(Json.At(Json.At(json, "target"), "external_chat_id")),
             ChatMode = AgentsJson.Filled(json, "chat_mode") ?? "single",
             AllowWriteTools = AgentsJson.Flag(json, "allow_write_tools", false),
-            MaxRunsPerDay = AgentsJson.Whole(json, "max_runs_per_day") ?? 48,
+            MaxRunsPerDay = AgentsJson.Whole(json, "max_runs_per_day") ?? TriggerLimits.DefaultRunsPerDay,
             LastRunAt = AgentsJson.Time(json, "last_run_at"),
             NextRunAt = AgentsJson.Time(json, "next_run_at"),
             LastStatus = AgentsJson.Filled(json, "last_status"),

@@ -38,8 +38,8 @@ public sealed record TriggerFormValues(AgentChannel Channel, TriggerKind Kind)
     public static TriggerFormValues From(AgentTrigger trigger) => new(trigger.Channel, trigger.Kind)
     {
         Name = trigger.Name,
-        Cron = trigger.Cron ?? "0 9 * * 1-5",
-        Interval = (trigger.IntervalMinutes ?? 30).ToString(CultureInfo.InvariantCulture),
+        Cron = trigger.Cron ?? TriggerLimits.DefaultCron,
+        Interval = (trigger.IntervalMinutes ?? TriggerLimits.DefaultIntervalMinutes).ToString(CultureInfo.InvariantCulture),
         Timezone = trigger.Timezone.Length == 0 ? TimezoneOption.System : trigger.Timezone,
         QuietEnabled = trigger.QuietHours != null,
         QuietStart = StoredTime(trigger.QuietHours?.Start ?? "22:00"),

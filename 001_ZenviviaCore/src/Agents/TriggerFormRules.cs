@@ -22,15 +22,15 @@ public static class TriggerFormRules
     /// 5 to 10080 minutes inclusive; text that does not parse is invalid.
     /// </summary>
     public static bool IsIntervalValid(string text) =>
-        WholeNumber(text) is { } value && value is >= 5 and <= 10080;
+        WholeNumber(text) is { } value && value is >= TriggerLimits.MinIntervalMinutes and <= TriggerLimits.MaxIntervalMinutes;
 
     /// <summary>
     /// 1 to 288 inclusive. 288 is the number of 5-minute intervals in 1440 minutes.
     /// </summary>
     public static bool IsRunLimitValid(string text) =>
-        WholeNumber(text) is { } value && value is >= 1 and <= 288;
+        WholeNumber(text) is { } value && value is >= TriggerLimits.MinRunsPerDay and <= TriggerLimits.MaxRunsPerDay;
 
-    public static string IntervalLimitText => AgentFormat.Number(10080d, 0);
+    public static string IntervalLimitText => AgentFormat.Number(TriggerLimits.MaxIntervalMinutes, 0);
 
     /// <summary>
     /// Only heartbeat triggers are checked; cron and other kinds never get an interval issue.
@@ -194,7 +194,7 @@ public static class TriggerFormRules
         IReadOnlyList<WorkflowRunField> runFields
     )
     {
-        if (values.Name.Trim().Length > 120)
+        if (values.Name.Trim().Length > TriggerLimits.NameLength)
             return new TriggerIssue(TriggerField.Name, "Название длиннее 120 символов.");
         // The creation limit and the bot check apply only to new triggers.
         if (!isEditing && !TriggerRules.CanCreate(triggers, values.Channel, values.Kind))
@@ -240,10 +240,10 @@ public static class TriggerFormRules
                 var value = FieldValue(field, values.FieldValues);
                 if (field.Required && IsEmpty(value))
                     return new TriggerIssue(TriggerField.Fields, "Заполните поле «" + field.Title + "».", field.Name);
-                if (Json.Str(value) is { } text && text.Length > 4000)
+                if (Json.Str(value) is { } text && text.Length > TriggerLimits.FieldValueLength)
                     return new TriggerIssue(
                         TriggerField.Fields,
-                        $"Значение поля «{field.Title}» длиннее {AgentFormat.Number(4000d, 0)} символов.",
+                        $"Значение поля «{field.Title}» длиннее {AgentFormat.Number(TriggerLimits.FieldValueLength, 0)} символов.",
                         field.Name
                     );
             }
@@ -257,8 +257,8 @@ public static class TriggerFormRules
         }
         // The task length cap applies to workflow triggers too, because CreateForm sends the task
         // for both actions.
-        if (task.Length > 8000)
-            return new TriggerIssue(TriggerField.Task, "Текст длиннее " + AgentFormat.Number(8000d, 0) + " символов.");
+        if (task.Length > TriggerLimits.TaskLength)
+            return new TriggerIssue(TriggerField.Task, "Текст длиннее " + AgentFormat.Number(TriggerLimits.TaskLength, 0) + " символов.");
         if (RunLimitIssue(values) is { } limit)
             return new TriggerIssue(TriggerField.MaxRuns, limit);
         return null;

@@ -132,7 +132,7 @@ public static class TriggerRules
     // A second ordinary trigger on a channel is refused; timed ones are allowed up to the
     // agent-wide limit.
     public static bool CanCreate(IReadOnlyList<AgentTrigger> triggers, AgentChannel channel, TriggerKind kind) =>
-        Kinds(channel).Contains(kind) && (TriggerKinds.IsTimed(kind) ? TimedCount(triggers) < 20 : !HasMessageTrigger(triggers, channel));
+        Kinds(channel).Contains(kind) && (TriggerKinds.IsTimed(kind) ? TimedCount(triggers) < TriggerLimits.MaxTimed : !HasMessageTrigger(triggers, channel));
 
     // The first pair that can still be created, so the dialog opens showing a combination
     // that can actually be added. `isAvailable` filters out channels that are not a place

@@ -401,7 +401,7 @@ internal sealed class AccessEditor(AgentSettingsModel owner)
 		try
 		{
 			var version = await root.Services.Agents.PublishAsync(
-				agentId, AgentText.Prefix(PublishSummary.Trim(), 1000));
+				agentId, AgentText.Prefix(PublishSummary.Trim(), AgentLimits.VersionSummary));
 			// A successful publish drops any earlier toolsets refusal.
 			ToolsetsRefusal = null;
 			owner.Sheet = null;

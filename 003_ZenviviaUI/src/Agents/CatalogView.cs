@@ -119,7 +119,7 @@ internal static class CatalogView
             () => model.SlugError, "Предлагается из имени. Используется в адресе API агента: латинские буквы в нижнем регистре, цифры и дефис, от 3 до 40 знаков.",
             model.UseSuggestion);
         var description = Ui.Field(live, "Описание", Ui.Area(live, () => model.Description,
-            text => model.Description = text.Prefix(500), "Коротко о том, что агент умеет. Описание видно в каталоге.", minHeight: 72),
+            text => model.Description = text.Prefix(AgentLimits.Description), "Коротко о том, что агент умеет. Описание видно в каталоге.", minHeight: 72),
             error: () => model.FieldError(AgentField.Description));
         var systemHint = Ui.Visible(Ui.Hint("Системный агент станет доступен пользователям всех организаций после публикации. Менять его могут суперадмины платформы."),
             live, () => model.IsSystem);

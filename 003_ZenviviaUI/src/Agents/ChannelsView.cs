@@ -425,7 +425,7 @@ static class ChannelsView
     {
         // The stored name is limited with AgentText.Prefix(text, 120); the gateway form uses the
         // same limit.
-        var name = Ui.Input(live, () => api.Name, text => api.Name = AgentText.Prefix(text, 120), "Например, CRM или сайт");
+        var name = Ui.Input(live, () => api.Name, text => api.Name = AgentText.Prefix(text, AgentLimits.ApiKeyName), "Например, CRM или сайт");
         name.KeyDown += (_, e) =>
         {
             if (e.Key == Key.Return)
@@ -475,7 +475,7 @@ static class ChannelsView
             () => api.Accounts.Error is not null,
             _ => Ui.InlineError(api.Accounts.Error ?? "", () => Ui.Fire(api.LoadAsync(true))));
 
-        var name = Ui.Field("Название ключа", Ui.Input(live, () => api.Gateway.Name, text => api.Gateway = api.Gateway with { Name = AgentText.Prefix(text, 120) }, "Например, CRM"));
+        var name = Ui.Field("Название ключа", Ui.Input(live, () => api.Gateway.Name, text => api.Gateway = api.Gateway with { Name = AgentText.Prefix(text, AgentLimits.ApiKeyName) }, "Например, CRM"));
 
         // Five columns: the three limit fields sit at 0, 2 and 4, with 12-pixel gaps at 1 and 3.
         // The first field gets no column call and stays in column 0.

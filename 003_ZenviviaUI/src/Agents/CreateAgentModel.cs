@@ -70,7 +70,7 @@ sealed class CreateAgentModel
 
     public void SetSlug(string value)
     {
-        TypedSlug = AgentText.Prefix(value.ToLowerInvariant(), 40);
+        TypedSlug = AgentText.Prefix(value.ToLowerInvariant(), AgentLimits.Slug);
         fieldErrors.Remove(AgentField.Slug);
         var candidate = AgentFormRules.NormalizedSlug(Slug);
         // If nothing is left after normalizing, pending work is cancelled and the server is not
@@ -88,7 +88,7 @@ sealed class CreateAgentModel
     public void SetName(string value)
     {
         fieldErrors.Remove(AgentField.Name);
-        Name = AgentText.Prefix(value, 120);
+        Name = AgentText.Prefix(value, AgentLimits.Name);
         // Once the user has typed a slug, changes to the name no longer produce suggestions.
         if (TypedSlug is not null) return;
         var candidate = Name.Trim();

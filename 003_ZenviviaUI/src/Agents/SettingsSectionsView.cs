@@ -412,7 +412,7 @@ internal static class SettingsSectionsView
         Control hint = Ui.Field("Когда использовать",
             Ui.Area(live,
                 () => item().WhenToUse,
-                text => editor.Change(id, draft => draft with { WhenToUse = AgentText.Prefix(text, 300) }),
+                text => editor.Change(id, draft => draft with { WhenToUse = AgentText.Prefix(text, AgentLimits.WorkflowHint) }),
                 item().Description.Length == 0
                     ? "Например: при проверке договора поставки на риски"
                     : item().Description,

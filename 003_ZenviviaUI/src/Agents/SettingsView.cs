@@ -154,7 +154,7 @@ internal static class SettingsView
             CloseCommand = new Command(() => model.Sheet = null),
             Content = Ui.V(12,
                 Ui.Field("Что изменилось", Ui.Area(live, () => editor.PublishSummary,
-                        text => editor.PublishSummary = AgentText.Prefix(text, 1000),
+                        text => editor.PublishSummary = AgentText.Prefix(text, AgentLimits.VersionSummary),
                     "Например: добавил проверку доверенностей и новый воркфлоу.", minHeight: 88),
                     "Описание видно в истории версий. Его можно не заполнять."),
                 Ui.Hint(live, () => editor.PublishError, AgentTone.Danger))
@@ -204,10 +204,10 @@ internal static class SettingsView
     private static Control Main(AgentSettingsModel model, Live live) => Ui.V(24,
         Ui.FormGroup("Об агенте", null,
             Ui.Field(live, "Имя", Ui.Input(live, () => model.Values.Name,
-                text => model.Values = model.Values with { Name = AgentText.Prefix(text, 120) }, "Например, «ИИ Юрист»"),
+                text => model.Values = model.Values with { Name = AgentText.Prefix(text, AgentLimits.Name) }, "Например, «ИИ Юрист»"),
                 error: () => model.Error(AgentField.Name)),
             CatalogView.SlugField(live, () => model.Values.Slug,
-                text => model.Values = model.Values with { Slug = AgentText.Prefix(text.ToLowerInvariant(), 40) },
+                text => model.Values = model.Values with { Slug = AgentText.Prefix(text.ToLowerInvariant(), AgentLimits.Slug) },
                 () => model.SlugState, () => model.SlugError,
                 "Используется в адресе API агента. Латинские буквы в нижнем регистре, цифры и дефис, от 3 до 40 знаков; первый знак — буква.",
                 () =>
@@ -218,7 +218,7 @@ internal static class SettingsView
                     if (offer != null) model.Values = model.Values with { Slug = offer };
                 }),
             Ui.Field(live, "Описание", Ui.Area(live, () => model.Values.Description,
-                    text => model.Values = model.Values with { Description = AgentText.Prefix(text, 500) },
+                    text => model.Values = model.Values with { Description = AgentText.Prefix(text, AgentLimits.Description) },
                     "Например: проверяет договоры и готовит сводки по юридическим вопросам.", minHeight: 64),
                 () => "Коротко о том, что агент умеет: описание видно в каталоге и на странице агента.",
                 error: () => model.Error(AgentField.Description)),
@@ -263,7 +263,7 @@ internal static class SettingsView
             }),
         Ui.FormGroup("Заметки агента", null,
             Ui.Field(live, "Рабочие заметки", Ui.Area(live, () => model.Values.Notes,
-                    text => model.Values = model.Values with { Notes = AgentText.Prefix(text, 8000) },
+                    text => model.Values = model.Values with { Notes = AgentText.Prefix(text, AgentLimits.Notes) },
                     "Агент сохранит здесь важное из своей работы.", minHeight: 80),
                 () => "Рабочие заметки между запусками. Агент обновляет их сам, а вы можете внести правки.",
                 error: () => model.Error(AgentField.Notes))),
@@ -317,7 +317,7 @@ internal static class SettingsView
                             model.Values = model.Values with
                             {
                                 Starters = [.. model.Values.Starters.Select((item, at) => at == index
-                                    ? AgentText.Prefix(text, 200) : item)]
+                                    ? AgentText.Prefix(text, Starters.MaxLength) : item)]
                             };
                     }, "Например: «Проверь договор поставки»");
                 // Removal goes by position, so of two identical starters only this row's entry is

@@ -191,7 +191,7 @@ internal static class TriggerActionView
         {
             editor = Ui.Input(live,
                 () => Zenvivia.Core.Json.Str(FieldValue()) ?? "",
-                text => model.SetField(field.Name, AgentText.Prefix(text, 4000)));
+                text => model.SetField(field.Name, AgentText.Prefix(text, TriggerLimits.FieldValueLength)));
         }
         // Required fields get " *" after the title.
         return Ui.Field(live, field.Required ? field.Title + " *" : field.Title, editor,

@@ -378,7 +378,7 @@ internal sealed class TriggerFormModel
         {
             var result = new List<string>();
             // At most 20 timed triggers in total; at 20 or more the note appears.
-            if (IsTimed && TriggerRules.TimedCount(List) >= 20)
+            if (IsTimed && TriggerRules.TimedCount(List) >= TriggerLimits.MaxTimed)
                 result.Add(TriggerCopy.TimedLimit);
             if (TriggerRules.HasMessageTrigger(List, Values.Channel))
                 result.Add("Обычный триггер канала «" + ChannelCopy.Title(Values.Channel) + "» уже есть — второй создать нельзя.");

@@ -106,7 +106,7 @@ internal static class TriggerFormView
         // Typed text is cut to its first 120 characters. Channel triggers use the pair label as
         // placeholder, timed ones an example name.
         var name = Ui.Field(live, "Название", Ui.Bind(Ui.Input(live, () => model.Values.Name,
-            (string text) => model.Values = model.Values with { Name = AgentText.Prefix(text, 120) }),
+            (string text) => model.Values = model.Values with { Name = AgentText.Prefix(text, TriggerLimits.NameLength) }),
             live, (TextInput input) => input.PlaceholderText = model.IsTimed
                 ? "Например, «Утренняя сводка»"
                 : TriggerRules.PairLabel(model.Values.Channel, model.Values.Kind)),

@@ -127,7 +127,7 @@ internal sealed class WorkflowsEditor
     /// <summary>
     /// The limit of the number of bindings has been reached — add the command is blocked.
     /// </summary>
-    public bool IsFull => Items.Count >= 20;
+    public bool IsFull => Items.Count >= AgentLimits.Workflows;
 
     /// <summary>
     /// The scenarios of the catalog to add — those that are not yet in the items.
@@ -271,7 +271,7 @@ internal sealed class WorkflowsEditor
     /// <param name="option">Добавляемый сценарий.</param>
     public void Add(WorkflowOption option) => Update(current =>
 
-        current.Count >= 20
+        current.Count >= AgentLimits.Workflows
         || current.Any(item => item.ScenarioId == option.Id)
             ? current
             : [.. current, WorkflowDraft.From(option)]);
