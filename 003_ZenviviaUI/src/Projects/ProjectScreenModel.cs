@@ -484,7 +484,7 @@ public sealed partial class ProjectScreenModel : ProjectsObservable
         // The flag is cleared only after a definite answer.
         Hub.UnconfirmedCreations.Add(key);
         // Up to five names are tried, numbered by attempt 0 to 4.
-        for (int attempt = 0; attempt < 5; attempt++)
+        for (int attempt = 0; attempt < MachineRules.WorkspaceNameAttempts; attempt++)
         {
             try
             {
@@ -501,7 +501,7 @@ public sealed partial class ProjectScreenModel : ProjectsObservable
             {
                 // Another tab or window took the name between reading the list and
                 // posting — the next attempt picks the next candidate number.
-                if (ProjectsFailures.FailureCode(error) == "workspace_name_taken" && attempt + 1 < 5) continue;
+                if (ProjectsFailures.FailureCode(error) == "workspace_name_taken" && attempt + 1 < MachineRules.WorkspaceNameAttempts) continue;
                 // A client failure is a definite rejection, so no sandbox exists and the flag
                 // clears. Other failures, such as a lost connection, keep it, since the server may
                 // have created one.
@@ -526,9 +526,9 @@ public sealed partial class ProjectScreenModel : ProjectsObservable
         // One place keeps every draft inside the server's limits.
         edited = edited with
         {
-            Name = ProjectsText.Prefix(edited.Name, 120),
-            Description = ProjectsText.Prefix(edited.Description, 1000),
-            Instructions = ProjectsText.Prefix(edited.Instructions, 20000),
+            Name = ProjectsText.Prefix(edited.Name, ProjectRules.NameLimit),
+            Description = ProjectsText.Prefix(edited.Description, ProjectRules.DescriptionLimit),
+            Instructions = ProjectsText.Prefix(edited.Instructions, ProjectRules.InstructionsLimit),
         };
         // A change that leaves the draft equal to the current one schedules no save, for example
         // input beyond a limit that the clipping above removes.
@@ -662,7 +662,7 @@ public sealed partial class ProjectScreenModel : ProjectsObservable
         try
         {
             // Like the draft editor, the sheet trims its text and keeps it within the 20000 limit.
-            string instructions = ProjectsText.Prefix(InstructionsText.Trim(), 20000);
+            string instructions = ProjectsText.Prefix(InstructionsText.Trim(), ProjectRules.InstructionsLimit);
             Project saved = await Services.Projects.UpdateAsync(
                 ProjectId, new ProjectPatch { Instructions = instructions });
             if (Detail is not null) Detail = Detail with { Project = saved };

@@ -83,7 +83,7 @@ internal static class ProjectSheets
             Ui.Area("Что модель должна знать и как отвечать в этом проекте: роль, стиль, ограничения, важный контекст",
                 200,
                 () => model.InstructionsText,
-                value => model.InstructionsText = ProjectsText.Prefix(value, 20000)),
+                value => model.InstructionsText = ProjectsText.Prefix(value, ProjectRules.InstructionsLimit)),
             Ui.When(() => model.SheetError != null, () => InlineError(() => model.SheetError)));
         return sheet;
     }

@@ -165,9 +165,9 @@ public sealed class ShareModel : ProjectsObservable
             // Grants go out in batches of at most 500. For 1200 recipients that is 500, 500 and
             // 200; if the third call fails, the message starts with "Выдано 1000 из 1200." and
             // only the 200 stay selected.
-            for (var index = 0; index < changes.Count; index += 500)
+            for (var index = 0; index < changes.Count; index += ProjectRules.AccessBatchLimit)
             {
-                var batch = changes.Skip(index).Take(500).ToList();
+                var batch = changes.Skip(index).Take(ProjectRules.AccessBatchLimit).ToList();
                 var grants = await Api.GrantBatchAsync(ProjectId, batch);
                 // Grants is refreshed after every batch, so recipients already granted show as
                 // granted even if a later batch fails.

@@ -284,7 +284,7 @@ public sealed partial class WorkspaceFilesModel : ProjectsObservable
         IsLoadingFile = true;
         try
         {
-            var page = await Code.ReadFileAsync(WorkspaceId, path, offset, 100_000);
+            var page = await Code.ReadFileAsync(WorkspaceId, path, offset, WorkspaceRules.FilePageLimit);
             // The user moved to another file during the read, so this page is dropped.
             if (path != SelectedPath)
                 return;
@@ -324,7 +324,7 @@ public sealed partial class WorkspaceFilesModel : ProjectsObservable
         int offset = 0;
         while (true)
         {
-            var page = await Code.ReadFileAsync(WorkspaceId, path, offset, 100_000);
+            var page = await Code.ReadFileAsync(WorkspaceId, path, offset, WorkspaceRules.FilePageLimit);
             if (!page.IsText)
                 throw new FileFailureException(FileFailure.Unavailable);
             if (page.Offset is { } returnedOffset && returnedOffset != offset)
@@ -332,7 +332,7 @@ public sealed partial class WorkspaceFilesModel : ProjectsObservable
             result.Append(page.Text);
             // Checked after appending, so the limit trips on the page that crosses 2,000,000
             // characters.
-            if (result.Length > 2_000_000)
+            if (result.Length > WorkspaceRules.FileEditLimit)
                 throw new FileFailureException(FileFailure.TooLarge);
             if (page.NextOffset is not { } next)
                 return result.ToString();
@@ -598,7 +598,7 @@ public sealed partial class WorkspaceFilesModel : ProjectsObservable
                 }
                 // Only the first page of up to 100,000 characters is searched. A longer file
                 // counts as unfinished below.
-                var page = await Attempt.OrNull(() => Code.ReadFileAsync(WorkspaceId, entry.Path, 0, 100_000));
+                var page = await Attempt.OrNull(() => Code.ReadFileAsync(WorkspaceId, entry.Path, 0, WorkspaceRules.FilePageLimit));
                 if (generation != searchGeneration)
                     return;
                 if (page is null)

@@ -642,9 +642,9 @@ public sealed class WorkspaceScreenModel : ProjectsObservable
         WorkspaceSettingsDraft next = change(Draft);
         Draft = next with
         {
-            Name = ProjectsText.Prefix(next.Name, 120),
-            Description = ProjectsText.Prefix(next.Description, 2000),
-            Instructions = ProjectsText.Prefix(next.Instructions, 20000)
+            Name = ProjectsText.Prefix(next.Name, WorkspaceRules.NameLimit),
+            Description = ProjectsText.Prefix(next.Description, WorkspaceRules.DescriptionLimit),
+            Instructions = ProjectsText.Prefix(next.Instructions, WorkspaceRules.InstructionsLimit)
         };
         SettingsError = null;
     }

@@ -129,7 +129,7 @@ public sealed class WorkspaceTerminalModel : ProjectsObservable
             var dir = EffectiveDirectory;
             // The entry is added before execution so it shows as pending. History keeps only the
             // last 50 entries.
-            Entries = Entries.Append(new TerminalEntry(id, text, dir)).TakeLast(50).ToList();
+            Entries = Entries.Append(new TerminalEntry(id, text, dir)).TakeLast(WorkspaceRules.TerminalHistoryLimit).ToList();
             // The input is cleared right away, before the outcome is known.
             Command = "";
             ExecResult? result = null;
@@ -184,7 +184,7 @@ public sealed class WorkspaceTerminalModel : ProjectsObservable
         try
         {
             // Reads one page of up to 100000 from offset 0.
-            var page = await hub.Services.Code.ReadFileAsync(WorkspaceId, "package.json", 0, 100000);
+            var page = await hub.Services.Code.ReadFileAsync(WorkspaceId, "package.json", 0, WorkspaceRules.FilePageLimit);
             // A non-text file, or one longer than a page (NextOffset set), is not parsed. A null
             // from PackageScripts is reported the same way.
             IReadOnlyList<string>? found = page.IsText && page.NextOffset is null
