@@ -331,7 +331,7 @@ public readonly record struct CanvasViewport(CanvasPoint Offset, double Zoom)
     /// <paramref name="zoom"/> held to the canvas's zoom range, 20%–200% — the floor keeps a
     /// scroll-out from collapsing the stack to nothing.
     /// </summary>
-    public static double Clamped(double zoom) => System.Math.Min(2, System.Math.Max(0.2, zoom));
+    public static double Clamped(double zoom) => System.Math.Min(CanvasMetrics.MaximumZoom, System.Math.Max(CanvasMetrics.MinimumZoom, zoom));
 
     /// <summary>
     /// The view presenting <paramref name="bounds"/> — the smallest rect containing every
@@ -350,8 +350,8 @@ public readonly record struct CanvasViewport(CanvasPoint Offset, double Zoom)
         var area = size.Height - padding.Top - padding.Bottom;
         // 96 points of width are held back, and the zoom stays within 0.2–1. For example, a
         // 1096-wide window and content 2000 wide give 0.5, unless the height is tighter.
-        var zoom = System.Math.Max(0.2, System.Math.Min(1,
-            System.Math.Min((size.Width - 96) / rect.Width, area / rect.Height)));
+        var zoom = System.Math.Max(CanvasMetrics.MinimumZoom, System.Math.Min(1,
+            System.Math.Min((size.Width - CanvasMetrics.FitSideMargin) / rect.Width, area / rect.Height)));
         return new CanvasViewport(
             new CanvasPoint(
                 (size.Width - rect.Width * zoom) / 2 - rect.MinX * zoom,
@@ -407,7 +407,7 @@ public readonly record struct CanvasViewport(CanvasPoint Offset, double Zoom)
         if (!zooming)
             return Panned(delta);
         return Zoomed(
-            Zoom * System.Math.Exp(delta.Height * 0.005), anchor);
+            Zoom * System.Math.Exp(delta.Height * CanvasMetrics.WheelZoomRate), anchor);
     }
 
     /// <summary>This view moved by a screen-point translation.</summary>

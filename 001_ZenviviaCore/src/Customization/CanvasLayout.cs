@@ -10,7 +10,7 @@ public static class CanvasLayout
     /// columns need three node widths plus 384.
     /// </summary>
     private static double StripWidth(int columns) =>
-        Math.Max(760, columns * CanvasMetrics.NodeSize.Width + (columns - 1) * 112 + 160);
+        Math.Max(CanvasMetrics.MinimumWidth, columns * CanvasMetrics.NodeSize.Width + (columns - 1) * CanvasMetrics.ColumnGap + 160);
     /// <summary>
     /// Centres a row of count nodes in the strip. Rows start at y 80 and step down by node height
     /// plus 130.
@@ -18,8 +18,8 @@ public static class CanvasLayout
     private static CanvasPoint Origin(int index, int count, int row, double stripWidth)
     {
         var node = CanvasMetrics.NodeSize;
-        var width = count * node.Width + (count - 1) * 112;
-        return new((stripWidth - width) / 2 + index * (node.Width + 112), 80 + row * (node.Height + 130));
+        var width = count * node.Width + (count - 1) * CanvasMetrics.ColumnGap;
+        return new((stripWidth - width) / 2 + index * (node.Width + CanvasMetrics.ColumnGap), CanvasMetrics.Padding + row * (node.Height + CanvasMetrics.RowGap));
     }
 
     public static CanvasGraph Graph(WorkflowGraph graph)
@@ -142,11 +142,11 @@ public static class CanvasLayout
         var column = (stripWidth - CanvasMetrics.NodeSize.Width) / 2;
         var nodes = new List<CanvasNode>
         {
-            new(EntryId, "Входные данные", "Вход", $"Полей запуска: {variableCount}", "doc.text", CanvasTone.Input, new(column, 80)),
+            new(EntryId, "Входные данные", "Вход", $"Полей запуска: {variableCount}", "doc.text", CanvasTone.Input, new(column, CanvasMetrics.Padding)),
         };
         // Step rows sit one row lower because the entry holds row 0, and the result goes below the
         // last step row.
-        var row = CanvasMetrics.NodeSize.Height + 130;
+        var row = CanvasMetrics.NodeSize.Height + CanvasMetrics.RowGap;
         for (var index = 0; index < rows.Count; index++)
         {
             var members = rows[index];
@@ -171,7 +171,7 @@ public static class CanvasLayout
             "Завершение сценария",
             "checkmark.rectangle",
             CanvasTone.Result,
-            new(column, 80 + (rows.Count + 1) * row)) { IsInspectable = false });
+            new(column, CanvasMetrics.Padding + (rows.Count + 1) * row)) { IsInspectable = false });
 
         var ids = steps.Select(step => step.Id).ToHashSet();
         var outputs = steps.SelectMany(step => step.DependsOn).ToHashSet();

@@ -330,7 +330,7 @@ sealed class CanvasPainter(CanvasInk ink)
         {
             var (stripeToken, softness) = CanvasTones.Soft(node.Tone);
             context.FillRectangle(ink.Brush(stripeToken, softness),
-                new Rect(rect.X, rect.Y, 47.6, rect.Height));
+                new Rect(rect.X, rect.Y, CanvasMetrics.AccentWidth, rect.Height));
 
             // Strip along the bottom of a node that still needs setup, with a hairline on top.
             if (isInvalid)
@@ -354,10 +354,10 @@ sealed class CanvasPainter(CanvasInk ink)
         var hairline = 1.0 / Zoom;
         var contentHeight = rect.Height - (isInvalid ? 24 : 0);
 
-        var textX = rect.X + 47.6 + 14;
+        var textX = rect.X + CanvasMetrics.AccentWidth + 14;
         // 14 units of gap after the stripe and 12 before the right edge. A card 240 wide gets text
         // 166.4 wide starting 61.6 from its left.
-        var textWidth = rect.Width - 47.6 - 26;
+        var textWidth = rect.Width - CanvasMetrics.AccentWidth - 26;
         // A lone title is centered on mid. With a description, the title occupies mid-21..mid-1
         // and the description mid+1..mid+21.
         var mid = rect.Y + contentHeight / 2;

@@ -166,7 +166,7 @@ sealed class ScenarioCanvasModel : Model
     /// ZoomIn and ZoomOut step by 0.1 without consulting these.
     /// </summary>
     public bool CanZoomIn => Viewport.Zoom < 2;
-    public bool CanZoomOut => Viewport.Zoom > 0.2;
+    public bool CanZoomOut => Viewport.Zoom > CanvasMetrics.MinimumZoom;
 
     /// <summary>
     /// Invariant culture keeps the digits stable across locales. Halves round up, so 0.125 shows as
@@ -175,8 +175,8 @@ sealed class ScenarioCanvasModel : Model
     public string ZoomLabel =>
         $"{Math.Round(Viewport.Zoom * 100, MidpointRounding.AwayFromZero).ToString(System.Globalization.CultureInfo.InvariantCulture)}%";
 
-    public void ZoomIn() => Viewport = Viewport.Zoomed(Viewport.Zoom + 0.1, BoardSize);
-    public void ZoomOut() => Viewport = Viewport.Zoomed(Viewport.Zoom - 0.1, BoardSize);
+    public void ZoomIn() => Viewport = Viewport.Zoomed(Viewport.Zoom + CanvasMetrics.ZoomStep, BoardSize);
+    public void ZoomOut() => Viewport = Viewport.Zoomed(Viewport.Zoom - CanvasMetrics.ZoomStep, BoardSize);
     public void ResetZoom() => Viewport = Viewport.Zoomed(1, BoardSize);
 
     private CanvasViewport? panOrigin;

@@ -1035,7 +1035,7 @@ internal sealed class ScenarioModel(
     /// <summary>
     /// The graph holds at most 150 steps; OpenLibrary and AddNode both check this limit.
     /// </summary>
-    public bool CanAddNode => CanEditStructure && (Graph?.Nodes.Count ?? 0) < 150;
+    public bool CanAddNode => CanEditStructure && (Graph?.Nodes.Count ?? 0) < CanvasMetrics.NodeLimit;
     public bool CanUndo => CanEditStructure && History.CanUndo;
     public bool CanRedo => CanEditStructure && History.CanRedo;
 
