@@ -34,7 +34,7 @@ public sealed class DictationModel
     private bool isFinalEnabled;
     private LevelMeter meter = new(LevelStep);
     private PcmDownsampler streamDownsampler = new(8000);
-    private PcmDownsampler finalDownsampler = new(16000);
+    private PcmDownsampler finalDownsampler = new(DictationService.FinalSampleRate);
 
     // The recording socket, its sender and the task owning the events.
     private ISpeechSocket? socket;
@@ -156,11 +156,11 @@ public sealed class DictationModel
         hasFinalFailed = false;
         finalMaxDuration = config.FinalMaxDuration;
         // The cap counts samples at 16 kHz, for example 300 seconds gives 4,800,000 samples.
-        finalLimit = (int)(config.FinalMaxDuration * 16000);
+        finalLimit = (int)(config.FinalMaxDuration * DictationService.FinalSampleRate);
         meter = new LevelMeter(LevelStep);
         // New instances per run, so nothing from a previous recording carries into this one.
         streamDownsampler = new PcmDownsampler(config.StreamSampleRate);
-        finalDownsampler = new PcmDownsampler(16000);
+        finalDownsampler = new PcmDownsampler(DictationService.FinalSampleRate);
         if (!isStreaming && !isFinalEnabled)
         {
             Phase = DictationPhase.Idle;
@@ -561,7 +561,7 @@ public sealed class DictationModel
     /// </summary>
     private async Task<string?> TranscribeFinalAsync(short[] samples, CancellationToken cancellation)
     {
-        var audio = Pcm.Wav(samples, 16000);
+        var audio = Pcm.Wav(samples, DictationService.FinalSampleRate);
         // Cancelled in the finally block, so whichever of the request and the deadline loses is
         // cancelled too.
         using var limit = CancellationTokenSource.CreateLinkedTokenSource(cancellation);

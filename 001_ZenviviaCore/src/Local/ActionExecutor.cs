@@ -84,7 +84,7 @@ internal sealed partial class ActionExecutor
             target,
             file,
             OptionalInt(arguments, "offset") ?? 0,
-            OptionalInt(arguments, "limit") ?? 100_000,
+            OptionalInt(arguments, "limit") ?? FileActions.DefaultReadChunk,
             SecretFiles.LooksSecret(target.Relative) || (file.Content is { } s && SecretFiles.ContainsPrivateKey(s)));
     }
 
@@ -433,7 +433,7 @@ internal sealed partial class ActionExecutor
             {
                 // No flag is set here because output already exceeds the cap. The Prefix below
                 // then shortens it, and the truncated comparison reports that.
-                if (UnicodeText.Count(output) > 400_000) break;
+                if (UnicodeText.Count(output) > GitDiff.CharacterLimit) break;
                 // Running out of time can leave output under the cap, so this case alone needs
                 // framed to report the diff as cut short.
                 if (clock.Elapsed > UntrackedBudget) { framed = true; break; }
@@ -442,7 +442,7 @@ internal sealed partial class ActionExecutor
                 output += GitDiff.FilterBlocks(block, Usable);
             }
         }
-        var text = UnicodeText.Prefix(output, 400_000);
+        var text = UnicodeText.Prefix(output, GitDiff.CharacterLimit);
         return new JsonObject
         {
             ["ok"] = true,
@@ -476,7 +476,7 @@ internal sealed partial class ActionExecutor
                     builder.Append(TextDiff.Unified(change.Path, change.Before, change.After));
             }
         }
-        var diff = UnicodeText.Prefix(builder.ToString(), 400_000);
+        var diff = UnicodeText.Prefix(builder.ToString(), GitDiff.CharacterLimit);
         return new JsonObject
         {
             ["ok"] = true,

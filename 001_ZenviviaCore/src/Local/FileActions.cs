@@ -192,7 +192,7 @@ internal static class FileActions
             var size = guarded.Length;
             // The second argument tells IsText whether the 8192-byte probe already covers the
             // whole file.
-            var probe = guarded.ReadPrefix(8192);
+            var probe = guarded.ReadPrefix(FileContent.ProbeLength);
             // The text test runs before the size limit, so a large binary file reports its size
             // instead of failing as too big.
             if (!FileContent.IsText(probe, size <= probe.Length))

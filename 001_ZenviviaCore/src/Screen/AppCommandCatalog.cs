@@ -65,7 +65,7 @@ public static class AppCommandCatalog
       // No parameter is optional: a missing value and an empty one are refused alike.
       if (!parameters.TryGetValue(parameter.Name, out System.String value) || value.Length == 0) throw new ScreenError(ScreenErrorCode.Unsupported, $"Команде {command.Signature} нужен параметр «{parameter.Name}».");
       var isDrawing = parameter.Kind == AppCommandParameterKind.StrokePath;
-      var maxLength = isDrawing ? 12000 : 2000;
+      var maxLength = isDrawing ? StrokePath.MaxLength : 2000;
       // Control characters and DEL are refused. A stroke path may still hold tab, newline and
       // carriage return between its numbers.
       var strayMark = value.Any(character =>
