@@ -48,7 +48,7 @@ public abstract class TreeRow : Design.Observable
     internal TreeRowState State { get; private set; }
 
     /// <summary>Иерархия только в коллекциях; вложенный документ просто чуть отступает.</summary>
-    private protected virtual double Inset => State.Depth * 22d + 20d;
+    private protected virtual double Inset => State.Depth * RagCollectionsModel.Indent + 20d;
 
     /// <summary>
     /// Worked example: a document at depth 1 has an inset of 1 * 22 + 20 = 42, so its left padding
@@ -91,7 +91,7 @@ public sealed class CollectionTreeRow : TreeRow
     /// Collections drop the extra 20, so they sit to the left of their own documents. At depth 0
     /// the left padding is just 16.
     /// </summary>
-    private protected override double Inset => State.Depth * 22d;
+    private protected override double Inset => State.Depth * RagCollectionsModel.Indent;
 
     /// <summary>
     /// Collection rows are always built with a collection; this property throws if one is missing.

@@ -307,7 +307,7 @@ internal static class CalendarGeometry
         // x = 63, y = (9.5 − 8) × 56 + 2 = 86, and width 55.
         var width = laneWidth / segment.Columns;
         return new Rect(segment.Column * width + 3,
-            (segment.StartMinute / 60.0 - firstHour) * 56 + 2,
+            (segment.StartMinute / 60.0 - firstHour) * CalendarLayout.HourHeight + 2,
             Math.Max(0, width - 5), TileHeight(segment));
     }
 
@@ -316,7 +316,7 @@ internal static class CalendarGeometry
     /// the result never goes below zero.
     /// </summary>
     public static double TileHeight(CalendarSegment segment) =>
-        Math.Max(0, (segment.EndMinute - segment.StartMinute) / 60.0 * 56 - 4);
+        Math.Max(0, (segment.EndMinute - segment.StartMinute) / 60.0 * CalendarLayout.HourHeight - 4);
 
     /// <summary>
     /// A title gets at least one line and at most two, and only one when the tile shares its row.

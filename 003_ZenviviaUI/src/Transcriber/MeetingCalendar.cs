@@ -55,7 +55,7 @@ internal sealed class CalendarWeekGrid : Border
         // 168 px.
         for (var hour = hours.Start; hour < hours.End; hour++)
         {
-            var row = new Border { Height = 56 };
+            var row = new Border { Height = CalendarLayout.HourHeight };
             var label = Ui.Text($"{hour:00}:00", "micro", "TextTertiary");
             label.VerticalAlignment = VerticalAlignment.Top;
             label.Margin = new Thickness(8, 3, 0, 0);
@@ -94,7 +94,7 @@ internal sealed class CalendarWeekGrid : Border
     private static Grid Columns()
     {
         var grid = new Grid();
-        grid.ColumnDefinitions.Add(new ColumnDefinition(52, GridUnitType.Pixel));
+        grid.ColumnDefinitions.Add(new ColumnDefinition(CalendarGeometry.HoursWidth, GridUnitType.Pixel));
         for (var day = 0; day < 7; day++)
             grid.ColumnDefinitions.Add(new ColumnDefinition(1, GridUnitType.Star));
         return grid;
@@ -110,7 +110,7 @@ internal sealed partial class CalendarLane : Panel
     public CalendarLane(HourRange hours, bool isWeekend)
     {
         this.hours = hours;
-        Height = hours.Count * 56d;
+        Height = hours.Count * CalendarLayout.HourHeight;
         VerticalAlignment = VerticalAlignment.Top;
         if (isWeekend) this[!BackgroundProperty] = Ui.Res("Surface");
         // Not hit-testable, so clicks on the lines reach the tiles.
@@ -157,7 +157,7 @@ internal sealed partial class CalendarLane : Panel
             // Draws a 1 px rule at the top of each hour row (y = 0, 56, 112…) and one along the
             // left edge as the column divider.
             for (var row = 0; row < count; row++)
-                context.FillRectangle(brush, new Rect(0, row * 56d,
+                context.FillRectangle(brush, new Rect(0, row * CalendarLayout.HourHeight,
                     Bounds.Width, 1));
             context.FillRectangle(brush, new Rect(0, 0, 1, Bounds.Height));
         }
