@@ -41,7 +41,7 @@ public sealed partial class ScreenExecutor(
 
     internal const string ShellProcess = "explorer.exe";
 
-    // StoppedError, ElevatedError and WorkLayers: the copies built are those in ScreenExecutor.5.cs.
+    // StoppedError, ElevatedError and WorkLayers: the copies built are those in ScreenExecutor.Types.cs.
 
     public event Action<SystemPermission>? PermissionNeeded;
 
