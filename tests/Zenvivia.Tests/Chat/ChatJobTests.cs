@@ -118,7 +118,8 @@ public sealed class ChatJobTests : IAsyncLifetime
         using var model = Conversation("ask", isNew: true);
         await model.LoadAsync();
         model.Send("Как дела?");
-        await ChatSession.Until(() => model.Phase == ConversationPhase.Idle && model.PendingQuestion is not null);
+        // Answered only once the server's row has replaced the streamed one, as the reload runs off the test's thread.
+        await ChatSession.Until(() => { lock (session.Stub.State.Gate) return model.Phase == ConversationPhase.Idle && model.PendingQuestion is not null && model.Messages[^1].Id == Stand.Chats["ask"].Run!.MessageId; });
         Assert.Equal(["Кратко", "Подробно"], model.PendingQuestion.Options);
 
         model.Answer("Кратко");
