@@ -24,7 +24,7 @@ public sealed class LocalWorkTests
         await using var session = await LocalSession.StartAsync();
         await using var second = session.Create("second");
         await second.StartAsync();
-        await LocalSession.Until(() => second.State.Link is LinkState.Online);
+        await LocalSession.Until(() => second.State is { Link: LinkState.Online, Device: not null });
         Assert.Equal(session.DeviceId, second.State.Device!.Id);
         await LocalSession.Until(() => session.Engine.State.Link is LinkState.Offline { Reason: OfflineReason.Replaced });
     }
