@@ -215,7 +215,8 @@ public sealed class SectionModelTests
         Assert.Contains("me@yandex.ru", created.DisplayName);
 
         // Only the calendar password is replaced; the blank fields keep their stored values.
-        await integrations.LoadInstalledAsync();
+        // The card comes with the list's reload that the creation started in the background.
+        await Until(() => integrations.ActionsFor(created) is not null);
         integrations.StartSecretEdit(created);
         var secret = Assert.IsType<IntegrationsSheet.Secret>(integrations.Sheet).Model;
         secret.SetText("abcdefgh12", secret.Fields.Single(field => field.Key == "calendar_app_password"));
