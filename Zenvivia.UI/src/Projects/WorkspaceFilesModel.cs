@@ -28,6 +28,7 @@ public sealed partial class WorkspaceFilesModel : ProjectsObservable
     private int? totalChars;
     private int? nextOffset;
     private bool isLoadingFile;
+    private string? loadingPath;
     private string? fileError;
     private bool isEditing;
     private string editText = "";
@@ -277,10 +278,11 @@ public sealed partial class WorkspaceFilesModel : ProjectsObservable
     private async Task LoadPageAsync(int offset)
     {
         var path = SelectedPath;
-        // Only one page read runs at a time. A call made while one is in flight returns without
-        // reading.
-        if (path is null || IsLoadingFile)
+        // Only one page read of a file runs at a time. A call made while one of the same file is in
+        // flight returns without reading.
+        if (path is null || IsLoadingFile && loadingPath == path)
             return;
+        loadingPath = path;
         IsLoadingFile = true;
         try
         {
@@ -311,7 +313,9 @@ public sealed partial class WorkspaceFilesModel : ProjectsObservable
         }
         finally
         {
-            IsLoadingFile = false;
+            // A read of another file started meanwhile still holds the flag.
+            if (loadingPath == path)
+                IsLoadingFile = false;
         }
     }
 
@@ -353,6 +357,7 @@ public sealed partial class WorkspaceFilesModel : ProjectsObservable
         // so editing a partial view would truncate the file on save.
         if (!IsFullyLoaded)
         {
+            loadingPath = path;
             IsLoadingFile = true;
             try
             {
@@ -375,7 +380,8 @@ public sealed partial class WorkspaceFilesModel : ProjectsObservable
             }
             finally
             {
-                IsLoadingFile = false;
+                if (loadingPath == path)
+                    IsLoadingFile = false;
             }
         }
         EditText = Text;
@@ -698,7 +704,7 @@ public sealed partial class WorkspaceFilesModel : ProjectsObservable
             // RefreshAsync returns early if a refresh is already running, so the parent is
             // reloaded explicitly as well.
             await LoadAsync(parent);
-            await OpenAsync(target);
+            await SelectAsync(target);
         }
         catch (Exception failure) when (failure is not OperationCanceledException)
         {

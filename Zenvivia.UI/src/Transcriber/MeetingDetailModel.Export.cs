@@ -36,7 +36,9 @@ public sealed partial class MeetingDetailModel
             var name = ExportBaseName + suffix + "." + format.ToString().ToLowerInvariant();
             byte[] data = format switch
             {
-                MeetingExportFormat.Txt => Encoding.UTF8.GetBytes(TranscriptParser.PlainText(exported, TranscriptParser.Document(exported, []))),
+                MeetingExportFormat.Txt => Encoding.UTF8.GetBytes(kind == MeetingExportKind.Summary
+                    ? summary?.Text ?? ""
+                    : TranscriptParser.PlainText(exported, TranscriptParser.Document(exported, []))),
                 MeetingExportFormat.Pdf => await Meetings.ExportAsync(MeetingId, MeetingExportFormat.Pdf, kind, Lifetime),
                 _ => await Meetings.ExportAsync(MeetingId, MeetingExportFormat.Docx, kind, Lifetime)
             };

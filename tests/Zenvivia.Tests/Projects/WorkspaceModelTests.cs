@@ -73,13 +73,23 @@ public sealed class WorkspaceModelTests
         await using var session = await ProjectsSession.StartAsync();
         var (_, screen, id) = await OpenAsync(session);
         await session.Services.Code.WriteFileAsync(id, "src/app.ts", "let a = 1;\n");
+        await session.Services.Code.WriteFileAsync(id, "src/old.ts", "old");
         var files = screen.Files;
         await files.LoadRootAsync();
+        // A file chosen while another is still loading is read all the same.
+        var first = files.SelectAsync("src/old.ts");
         await files.SelectAsync("src/app.ts");
+        await first;
         Assert.Equal("let a = 1;\n", files.Text);
 
         await files.StartEditingAsync();
         files.EditText = "let a = 2;\n";
+        // A new file waits behind the unsaved prompt instead of dropping the edit.
+        files.PresentNewFile();
+        files.NewFilePath = "src/new.ts";
+        await files.CreateFileAsync();
+        Assert.Equal(new FilesSheet.Unsaved("src/new.ts"), files.Sheet);
+        Assert.Equal(("src/app.ts", "let a = 2;\n"), (files.SelectedPath, files.EditText));
         await session.Services.Code.WriteFileAsync(id, "src/app.ts", "let a = 3;\n");
         Assert.False(await files.SaveAsync());
         Assert.NotNull(files.SaveError);

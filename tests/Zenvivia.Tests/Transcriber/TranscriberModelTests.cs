@@ -1,3 +1,4 @@
+using System.Text;
 using Xunit;
 using Zenvivia.Core.Transcriber;
 using Zenvivia.Tests.Knowledge;
@@ -136,7 +137,7 @@ public sealed class TranscriberModelTests
     public async Task ASummaryIsGeneratedWithTheChosenModelAndEditedOnItsVersion()
     {
         await using var session = await ApiSession.StartAsync();
-        var (model, _) = Section(session);
+        var (model, saved) = Section(session);
         var clock = DateTimeOffset.UtcNow;
         session.Stub.State.TranscriberClock = () => clock;
         await model.ActivateAsync();
@@ -157,6 +158,10 @@ public sealed class TranscriberModelTests
         detail.SummaryDraft = detail.SummaryDraft! with { Text = "Релиз готов" };
         await detail.SaveSummaryAsync();
         Assert.Equal("Релиз готов", detail.Summary!.Text);
+
+        await detail.ExportAsync(MeetingExportFormat.Txt, MeetingExportKind.Summary);
+        var (data, name) = Assert.Single(saved.Files);
+        Assert.Equal(("Итоги недели-саммари.txt", "Релиз готов"), (name, Encoding.UTF8.GetString(data)));
     }
 
     [Fact]
